@@ -130,10 +130,10 @@ public class PlayerProfile : SaveDataContainer<PlayerProfile.PlayerProfileSaveDa
         newBestRace = true;
         newMaxSpeed = true;
 
-        // With a known track, start from its stored record; otherwise the scratch record keeps
-        // what the last call left in it.
-        if (raceName != null && m_savedRaceRecords.ContainsKey(raceName))
-            m_unsavedRaceRecords = m_savedRaceRecords[raceName];
+        // With a known track, start from its stored record, and with a new track from none;
+        // without a name, the scratch record keeps what the last call left in it.
+        if (raceName != null)
+            m_unsavedRaceRecords = m_savedRaceRecords.ContainsKey(raceName) ? m_savedRaceRecords[raceName] : new SRaceRecords();
 
         // A MaxSpeed of zero or less counts as "no record yet". For example, stored lap 42.5 with
         // new lap 40.1 gives newBestLap true and stores 40.1, while new lap 45.0 gives false and

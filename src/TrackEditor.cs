@@ -403,7 +403,7 @@ public class TrackEditor : MonoBehaviour
 		SaveFileObject.EResultCode eResultCode = TrackManager.LoadTrack(trackName);
 		// The grid below is built from control points 0 and 1 even when loading fails, so
 		// TrackSpline must still hold at least two points in that case.
-		if (eResultCode == SaveFileObject.EResultCode.Ok)
+		if (eResultCode == SaveFileObject.EResultCode.Success)
 		{
 			LoadTrack(TrackManager.TrackSpline);
 		}
