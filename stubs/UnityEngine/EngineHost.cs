@@ -28,6 +28,8 @@ namespace UnityEngine
         private static readonly List<PendingCall> s_invokes = new List<PendingCall>();
         private static readonly List<PendingCall> s_destroys = new List<PendingCall>();
         private static readonly Dictionary<Type, Dictionary<string, MethodInfo>> s_messageCache = new Dictionary<Type, Dictionary<string, MethodInfo>>();
+        private static readonly Dictionary<string, Action> s_sceneBuilders = new Dictionary<string, Action>();
+        private static string s_requestedScene;
 
         internal static double s_time;
         internal static double s_fixedTime;
@@ -59,6 +61,29 @@ namespace UnityEngine
             return prefab;
         }
 
+        // The builder that makes a scene's objects when the game loads the scene by that name.
+        public static void RegisterScene(string name, Action build)
+        {
+            s_sceneBuilders[name] = build;
+        }
+
+        // One frame's key press, seen by Input.GetKeyDown during the next frame.
+        public static void PressKey(KeyCode key)
+        {
+            Input.s_keysDown.Add(key);
+        }
+
+        public static void SetMousePosition(Vector3 position)
+        {
+            Input.mousePosition = position;
+        }
+
+        public static void SetScreenSize(int width, int height)
+        {
+            Screen.width = width;
+            Screen.height = height;
+        }
+
         // Destroys every object and resets time, so that each test starts from an empty engine.
         public static void Reset()
         {
@@ -73,6 +98,8 @@ namespace UnityEngine
             s_coroutines.Clear();
             s_invokes.Clear();
             s_destroys.Clear();
+            s_requestedScene = null;
+            Input.s_keysDown.Clear();
             s_time = s_fixedTime = s_unscaledTime = 0.0;
             s_frameCount = 0;
             Time.timeScale = 1.0f;
@@ -87,6 +114,7 @@ namespace UnityEngine
         private static void StepFrame()
         {
             ++s_frameCount;
+            LoadRequestedScene();
             RunPendingStarts();
 
             s_unscaledTime += FrameDeltaTime;
@@ -112,7 +140,34 @@ namespace UnityEngine
 
             if (EndOfFrame != null)
                 EndOfFrame();
+            Input.s_keysDown.Clear();
             RunDestroys();
+        }
+
+        internal static void RequestScene(string name)
+        {
+            s_requestedScene = name;
+        }
+
+        // Every object of the old scene goes, then the new scene's builder makes its objects.
+        private static void LoadRequestedScene()
+        {
+            if (s_requestedScene == null)
+                return;
+            string name = s_requestedScene;
+            s_requestedScene = null;
+            Action build;
+            if (!s_sceneBuilders.TryGetValue(name, out build))
+            {
+                Debug.LogError(string.Format("Scene '{0}' couldn't be loaded because it has not been added to the build settings or the AssetBundle has not been loaded.", name));
+                return;
+            }
+            foreach (GameObject go in s_gameObjects.Values.ToArray())
+            {
+                if (!go.m_destroyed && go.transform.parent == null)
+                    DestroyNow(go);
+            }
+            build();
         }
 
         private static void RunPendingStarts()

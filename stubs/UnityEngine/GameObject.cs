@@ -44,6 +44,11 @@ namespace UnityEngine
             get { return m_transform; }
         }
 
+        public GameObject gameObject
+        {
+            get { return this; }
+        }
+
         public bool activeSelf
         {
             get { return m_activeSelf; }

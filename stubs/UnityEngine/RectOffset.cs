@@ -1,32 +1,20 @@
-// Stand-in for UnityEngine.RectOffset (the engine can't be had here): the members this game calls, as the engine documents them.
+// Stand-in for UnityEngine.RectOffset (the engine can't be had here): margins or padding, in whole
+// pixels, on each side of a rectangle.
 using System;
 
 namespace UnityEngine
 {
-    // Margins or padding, in whole pixels, on each side of a rectangle.
     [Serializable]
     public class RectOffset
     {
-        public int left { get; set; }
-        public int right { get; set; }
-        public int top { get; set; }
-        public int bottom { get; set; }
+        [SerializeField] private int m_Left;
+        [SerializeField] private int m_Right;
+        [SerializeField] private int m_Top;
+        [SerializeField] private int m_Bottom;
 
-        public RectOffset()
-        {
-        }
-
-        public RectOffset(int left, int right, int top, int bottom)
-        {
-            this.left = left;
-            this.right = right;
-            this.top = top;
-            this.bottom = bottom;
-        }
-
-        public override string ToString()
-        {
-            return "RectOffset (l:" + left + " r:" + right + " t:" + top + " b:" + bottom + ")";
-        }
+        public int left { get { return m_Left; } set { m_Left = value; } }
+        public int right { get { return m_Right; } set { m_Right = value; } }
+        public int top { get { return m_Top; } set { m_Top = value; } }
+        public int bottom { get { return m_Bottom; } set { m_Bottom = value; } }
     }
 }

@@ -1,0 +1,174 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Text;
+using Rewired;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.SceneManagement;
+using UnityEngine.UI;
+
+/// <summary>
+/// The start: does the engine's part. Loads the "Splash" scene, reads one command a line from the
+/// script file given, or from standard input, steps frames and prints the game's log.
+/// </summary>
+public static class Program
+{
+    public static int Main(string[] args)
+    {
+        Application.logMessageReceived += (condition, stackTrace, type) =>
+            Console.WriteLine(type == LogType.Log ? condition : "[" + type + "] " + condition + (type == LogType.Exception ? "\n" + stackTrace : ""));
+
+        // The scene is built at the first frame, so that what the script plugs in before is there.
+        Scenes.RegisterAll();
+        SceneManager.LoadScene(Scenes.Splash);
+
+        TextReader input = args.Length > 0 ? new StreamReader(args[0]) : Console.In;
+        string line;
+        while ((line = input.ReadLine()) != null)
+        {
+            string[] words = line.Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
+            if (words.Length == 0 || words[0].StartsWith("#"))
+                continue;
+            if (words[0] == "quit")
+                break;
+            try
+            {
+                Run(words);
+            }
+            catch (Exception e) when (e is ArgumentException || e is FormatException || e is IndexOutOfRangeException || e is InvalidOperationException)
+            {
+                Console.WriteLine("? " + line + ": " + e.Message);
+            }
+        }
+        return 0;
+    }
+
+    private static void Run(string[] words)
+    {
+        switch (words[0])
+        {
+            case "frames":
+                EngineHost.Step(int.Parse(words[1]));
+                break;
+            case "press":
+            case "release":
+                SetAction(ActionId(words[1]), words[0] == "press" ? 1.0f : 0.0f, words.Length > 2 ? words[2] : null);
+                break;
+            case "axis":
+                SetAction(ActionId(words[1]), float.Parse(words[2], System.Globalization.CultureInfo.InvariantCulture), words.Length > 3 ? words[3] : null);
+                break;
+            case "key":
+                EngineHost.PressKey((KeyCode)Enum.Parse(typeof(KeyCode), words[1], true));
+                break;
+            case "mouse":
+                EngineHost.SetMousePosition(new Vector3(float.Parse(words[1]), float.Parse(words[2]), 0.0f));
+                InputHost.MouseMoved();
+                break;
+            case "click":
+                PointerHost.Click(Find(words[1]));
+                break;
+            case "select":
+                EventSystem.current.SetSelectedGameObject(Find(words[1]));
+                break;
+            case "plug":
+                Console.WriteLine("joystick " + InputHost.PlugJoystick().id + " plugged");
+                break;
+            case "unplug":
+                InputHost.UnplugJoystick(int.Parse(words[1]));
+                break;
+            case "dump":
+                Console.Write(Dump());
+                break;
+            default:
+                throw new ArgumentException("unknown command");
+        }
+    }
+
+    //------------------------------------------------------------------------------------------------------------------
+    // An action by id or by its RewiredActions name.
+    private static int ActionId(string word)
+    {
+        int id;
+        if (int.TryParse(word, out id))
+            return id;
+        FieldInfo field = typeof(RewiredActions).GetField(word);
+        if (field == null)
+            throw new ArgumentException("no action " + word);
+        return (int)field.GetValue(null);
+    }
+
+    // Without a player, the value comes from the first joystick, else the keyboard, and reaches every
+    // player that holds that controller, as a real press does.
+    private static void SetAction(int actionId, float value, string playerWord)
+    {
+        if (playerWord != null)
+        {
+            int playerId = playerWord == "system" ? ReInput.players.GetSystemPlayer().id : int.Parse(playerWord);
+            InputHost.SetAxis(playerId, actionId, value);
+            return;
+        }
+        Controller source = ReInput.controllers.Joysticks.Count > 0 ? (Controller)ReInput.controllers.Joysticks[0] : ReInput.players.GetPlayer(0).controllers.Keyboard;
+        foreach (Player player in ReInput.players.GetPlayers(true))
+        {
+            if (player.controllers.ContainsController(source.type, source.id))
+                InputHost.SetAxis(player.id, actionId, value, source);
+        }
+    }
+
+    // A path of object names from a root, e.g. "Canvas/Menu/Play".
+    private static GameObject Find(string path)
+    {
+        string[] parts = path.Split(new[] { '/' }, 2);
+        foreach (Transform root in Roots())
+        {
+            if (root.name != parts[0])
+                continue;
+            Transform found = parts.Length > 1 ? root.Find(parts[1]) : root;
+            if (found != null)
+                return found.gameObject;
+        }
+        throw new ArgumentException("no object " + path);
+    }
+
+    private static IEnumerable<Transform> Roots()
+    {
+        return UnityEngine.Object.FindObjectsOfType<Transform>().Where(t => t.parent == null);
+    }
+
+    //------------------------------------------------------------------------------------------------------------------
+    // What the screen shows: the active objects, their texts and images, and the selection.
+    private static string Dump()
+    {
+        StringBuilder text = new StringBuilder();
+        foreach (Transform root in Roots())
+            Dump(root, 0, text);
+        GameObject selected = EventSystem.current != null ? EventSystem.current.currentSelectedGameObject : null;
+        text.AppendLine("selected: " + (selected != null ? selected.name : "none"));
+        return text.ToString();
+    }
+
+    private static void Dump(Transform transform, int depth, StringBuilder text)
+    {
+        if (!transform.gameObject.activeInHierarchy)
+            return;
+        StringBuilder line = new StringBuilder(new string(' ', depth * 2) + transform.name);
+        Text label = transform.GetComponent<Text>();
+        if (label != null && label.enabled)
+            line.Append(" \"" + label.text + "\"");
+        Graphic graphic = transform.GetComponent<Graphic>();
+        if (graphic != null && graphic.enabled)
+            line.Append(string.Format(System.Globalization.CultureInfo.InvariantCulture, " alpha={0:0.##}", graphic.canvasRenderer.GetAlpha() * graphic.color.a));
+        Selectable selectable = transform.GetComponent<Selectable>();
+        if (selectable != null && !selectable.interactable)
+            line.Append(" (disabled)");
+        Toggle toggle = transform.GetComponent<Toggle>();
+        if (toggle != null)
+            line.Append(toggle.isOn ? " [x]" : " [ ]");
+        text.AppendLine(line.ToString());
+        foreach (Transform child in transform)
+            Dump(child, depth + 1, text);
+    }
+}

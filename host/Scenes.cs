@@ -1,0 +1,37 @@
+using UnityEngine;
+using UnityEngine.UI;
+
+/// <summary>
+/// The scenes' content, built in code: the plainest set of objects and serialized values that lets
+/// the game's code run. The engine loads a scene by name through the builder registered here.
+/// </summary>
+public static class Scenes
+{
+    public const string Splash = "Splash";
+    public const string Main = "Main";
+
+    public static void RegisterAll()
+    {
+        EngineHost.RegisterScene(Splash, BuildSplash);
+    }
+
+    private static GameObject UiObject(string name, Transform parent)
+    {
+        GameObject go = new GameObject(name);
+        go.AddComponent<RectTransform>();
+        if (parent != null)
+            go.transform.SetParent(parent, false);
+        return go;
+    }
+
+    private static void BuildSplash()
+    {
+        GameObject canvas = UiObject("Canvas", null);
+        canvas.AddComponent<Canvas>();
+        Image image = UiObject("SplashImage", canvas.transform).AddComponent<Image>();
+
+        SplashScreen splash = new GameObject("SplashScreen").AddComponent<SplashScreen>();
+        Inspector.Set(splash, "m_splashImage", image);
+        Inspector.Set(splash, "m_loadLevel", Main);
+    }
+}

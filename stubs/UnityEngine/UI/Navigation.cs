@@ -1,0 +1,67 @@
+// Stand-in for UnityEngine.UI.Navigation (the engine can't be had here): how a Selectable hands the
+// selection on with a pad or the arrow keys, kept as data.
+using System;
+
+namespace UnityEngine.UI
+{
+    [Serializable]
+    public struct Navigation
+    {
+        [Flags]
+        public enum Mode
+        {
+            None = 0,
+            Horizontal = 1,
+            Vertical = 2,
+            Automatic = 3,
+            Explicit = 4
+        }
+
+        [SerializeField] private Mode m_Mode;
+        [SerializeField] private Selectable m_SelectOnUp;
+        [SerializeField] private Selectable m_SelectOnDown;
+        [SerializeField] private Selectable m_SelectOnLeft;
+        [SerializeField] private Selectable m_SelectOnRight;
+
+        public Mode mode
+        {
+            get { return m_Mode; }
+            set { m_Mode = value; }
+        }
+
+        public Selectable selectOnUp
+        {
+            get { return m_SelectOnUp; }
+            set { m_SelectOnUp = value; }
+        }
+
+        public Selectable selectOnDown
+        {
+            get { return m_SelectOnDown; }
+            set { m_SelectOnDown = value; }
+        }
+
+        public Selectable selectOnLeft
+        {
+            get { return m_SelectOnLeft; }
+            set { m_SelectOnLeft = value; }
+        }
+
+        public Selectable selectOnRight
+        {
+            get { return m_SelectOnRight; }
+            set { m_SelectOnRight = value; }
+        }
+
+        // A Selectable's navigation unless set otherwise: automatic.
+        public static Navigation defaultNavigation
+        {
+            get
+            {
+                Navigation navigation = new Navigation();
+                navigation.m_Mode = Mode.Automatic;
+                return navigation;
+            }
+        }
+    }
+}

@@ -1,0 +1,50 @@
+// Stand-in for UnityEngine.UI.ToggleGroup (the engine can't be had here): the toggles registered with
+// it (those active with it as their group), of which at most one is on; with allowSwitchOff off, the
+// last one on can't be turned off.
+using System;
+using System.Collections.Generic;
+using UnityEngine.EventSystems;
+
+namespace UnityEngine.UI
+{
+    public class ToggleGroup : UIBehaviour
+    {
+        [SerializeField] private bool m_AllowSwitchOff = false;
+
+        private readonly List<Toggle> m_Toggles = new List<Toggle>();
+
+        public bool allowSwitchOff
+        {
+            get { return m_AllowSwitchOff; }
+            set { m_AllowSwitchOff = value; }
+        }
+
+        // Turns every other registered toggle off.
+        public void NotifyToggleOn(Toggle toggle)
+        {
+            if (toggle == null || !m_Toggles.Contains(toggle))
+                throw new ArgumentException(string.Format("Toggle {0} is not part of ToggleGroup {1}", toggle, this));
+            foreach (Toggle other in m_Toggles.ToArray())
+            {
+                if (other != toggle)
+                    other.isOn = false;
+            }
+        }
+
+        public void RegisterToggle(Toggle toggle)
+        {
+            if (!m_Toggles.Contains(toggle))
+                m_Toggles.Add(toggle);
+        }
+
+        public void UnregisterToggle(Toggle toggle)
+        {
+            m_Toggles.Remove(toggle);
+        }
+
+        public bool AnyTogglesOn()
+        {
+            return m_Toggles.Find(toggle => toggle.isOn) != null;
+        }
+    }
+}
