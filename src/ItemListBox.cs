@@ -48,16 +48,16 @@ public class ItemListBox: MenuBase
     {
         // The UI map is enabled only while the box holds inputs; DoResetInputs turns it off again
         // and removes the Escape delegate.
-        Player.controllers.maps.SetMapsEnabled(true, (int)InputMapCategoryName.UI);
+        Player.controllers.maps.SetMapsEnabled(true, RewiredMaps.ItemListBox);
 
-        Player.AddInputEventDelegate(OnCancel, UpdateLoopType.Update, InputActionEventType.ButtonJustReleased, (int)InputActionName.Escape);
+        Player.AddInputEventDelegate(OnCancel, UpdateLoopType.Update, InputActionEventType.ButtonJustReleased, RewiredActions.GenericDialog_Cancel);
     }
 
     protected override void DoResetInputs()
     {
         Player.RemoveInputEventDelegate(OnCancel);
 
-        Player.controllers.maps.SetMapsEnabled(false, (int)InputMapCategoryName.UI);
+        Player.controllers.maps.SetMapsEnabled(false, RewiredMaps.ItemListBox);
     }
 
     protected override void OnSetPlayer()

@@ -78,14 +78,14 @@ public class MessageBox : MenuBase
 
     protected override void DoSetupInputs()
     {
-        Player.controllers.maps.SetMapsEnabled(true, RewiredConsts.EActionCategory.MessageBox);
+        Player.controllers.maps.SetMapsEnabled(true, RewiredMaps.MessageBox);
 
-        Player.AddInputEventDelegate(OnSubmit, UpdateLoopType.Update, InputActionEventType.ButtonJustPressed, RewiredConsts.EAction.Submit);
-        Player.AddInputEventDelegate(OnCancel, UpdateLoopType.Update, InputActionEventType.ButtonJustPressed, RewiredConsts.EAction.Cancel);
+        Player.AddInputEventDelegate(OnSubmit, UpdateLoopType.Update, InputActionEventType.ButtonJustPressed, RewiredActions.GenericDialog_Ok);
+        Player.AddInputEventDelegate(OnCancel, UpdateLoopType.Update, InputActionEventType.ButtonJustPressed, RewiredActions.GenericDialog_Cancel);
         // The X action is bound only when m_xEvent is set; Show sets it only in YesNoCancel mode.
         if (m_xEvent != null)
         {
-            Player.AddInputEventDelegate(OnX, UpdateLoopType.Update, InputActionEventType.ButtonJustPressed, RewiredConsts.EAction.X);
+            Player.AddInputEventDelegate(OnX, UpdateLoopType.Update, InputActionEventType.ButtonJustPressed, RewiredActions.GenericDialog_OptionalAction1);
         }
     }
 
@@ -95,7 +95,7 @@ public class MessageBox : MenuBase
         Player.RemoveInputEventDelegate(OnCancel);
         Player.RemoveInputEventDelegate(OnX);
 
-        Player.controllers.maps.SetMapsEnabled(false, RewiredConsts.EActionCategory.MessageBox);
+        Player.controllers.maps.SetMapsEnabled(false, RewiredMaps.MessageBox);
     }
 
     protected override void Update()

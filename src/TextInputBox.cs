@@ -60,11 +60,11 @@ public class TextInputBox : MenuBase
 
     protected override void DoSetupInputs()
     {
-        Player.controllers.maps.SetMapsEnabled(true, RewiredConsts.EActionCategory.TextInputBox);
+        Player.controllers.maps.SetMapsEnabled(true, RewiredMaps.TextInputBox);
 
-        Player.AddInputEventDelegate(OnSubmit, UpdateLoopType.Update, InputActionEventType.ButtonJustPressed, RewiredConsts.EAction.Submit);
-        Player.AddInputEventDelegate(OnCancel, UpdateLoopType.Update, InputActionEventType.ButtonJustPressed, RewiredConsts.EAction.Cancel);
-        Player.AddInputEventDelegate(OnVirtualKeyboard, UpdateLoopType.Update, InputActionEventType.ButtonJustPressed, RewiredConsts.EAction.X);
+        Player.AddInputEventDelegate(OnSubmit, UpdateLoopType.Update, InputActionEventType.ButtonJustPressed, RewiredActions.GenericDialog_Ok);
+        Player.AddInputEventDelegate(OnCancel, UpdateLoopType.Update, InputActionEventType.ButtonJustPressed, RewiredActions.GenericDialog_Cancel);
+        Player.AddInputEventDelegate(OnVirtualKeyboard, UpdateLoopType.Update, InputActionEventType.ButtonJustPressed, RewiredActions.GenericDialog_OptionalAction1);
     }
 
     protected override void DoResetInputs()
@@ -73,7 +73,7 @@ public class TextInputBox : MenuBase
         Player.RemoveInputEventDelegate(OnCancel);
         Player.RemoveInputEventDelegate(OnVirtualKeyboard);
 
-        Player.controllers.maps.SetMapsEnabled(false, RewiredConsts.EActionCategory.TextInputBox);
+        Player.controllers.maps.SetMapsEnabled(false, RewiredMaps.TextInputBox);
     }
     
     public void Show(string text, Sprite iconImage, UnityAction okButtonEvent, UnityAction cancelButtonEvent, Player player, string defaultText = "")

@@ -46,7 +46,10 @@ namespace UnityEngine
             foreach (KeyValuePair<Object, Object> pair in clones)
             {
                 if (pair.Key is Component)
+                {
                     CopyFields(pair.Key, pair.Value, clones, 0);
+                    FillSerializedNulls(pair.Value, 0);
+                }
             }
             EngineHost.RefreshActiveState(root);
             return clones[original];
@@ -126,6 +129,45 @@ namespace UnityEngine
                 found |= !field.FieldType.IsValueType || (field.FieldType != type && HasReferenceFields(field.FieldType));
             s_structsWithReferences[type] = found;
             return found;
+        }
+
+        // The engine's serializer never leaves a serialized field null unless it holds an Object: a
+        // string is empty, an array or list empty, and a serializable class a new instance.
+        internal static void FillSerializedNulls(object target, int depth)
+        {
+            if (depth >= MaxDepth)
+                return;
+            for (Type type = target.GetType(); type != null && type != typeof(object); type = type.BaseType)
+            {
+                foreach (FieldInfo field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                {
+                    if (!IsSerialized(field) || typeof(Object).IsAssignableFrom(field.FieldType) || field.FieldType.IsValueType)
+                        continue;
+                    object value = field.GetValue(target);
+                    if (value == null)
+                    {
+                        if (field.FieldType == typeof(string))
+                            value = string.Empty;
+                        else if (field.FieldType.IsArray)
+                            value = Array.CreateInstance(field.FieldType.GetElementType(), 0);
+                        else
+                            value = CreateInstance(field.FieldType);
+                        field.SetValue(target, value);
+                    }
+                    if (value is IList)
+                    {
+                        foreach (object item in (IList)value)
+                        {
+                            if (item != null && !(item is Object) && !(item is string) && !item.GetType().IsValueType)
+                                FillSerializedNulls(item, depth + 1);
+                        }
+                    }
+                    else if (!(value is string))
+                    {
+                        FillSerializedNulls(value, depth + 1);
+                    }
+                }
+            }
         }
 
         private static void CopyFields(object source, object destination, Dictionary<Object, Object> clones, int depth)

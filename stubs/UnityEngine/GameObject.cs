@@ -121,6 +121,7 @@ namespace UnityEngine
             }
 
             Component component = (Component)Activator.CreateInstance(componentType, true);
+            Cloner.FillSerializedNulls(component, 0);
             if (component is Transform)
             {
                 ReplaceTransform((Transform)component);

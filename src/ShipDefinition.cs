@@ -1,0 +1,17 @@
+using System;
+using UnityEngine;
+
+/// <summary>
+/// One ship as the menus show it: its name, pictures and ratings, each rating a number of gauge dots.
+/// </summary>
+[Serializable]
+public class ShipDefinition
+{
+    public string name;
+    public Sprite icon;
+    public Sprite preview;
+    public int speed;
+    public int accel;
+    public int body;
+    public int grip;
+}
