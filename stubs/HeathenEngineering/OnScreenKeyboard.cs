@@ -80,10 +80,24 @@ namespace HeathenEngineering.OSK.v2
 
         private void Close()
         {
+            ReleaseInputs();
+            Destroy(gameObject);
+        }
+
+        // Destroyed with the box that opened it, it lets go of its player's inputs too.
+        private void OnDestroy()
+        {
+            ReleaseInputs();
+        }
+
+        private void ReleaseInputs()
+        {
+            if (m_player == null)
+                return;
             m_player.RemoveInputEventDelegate(OnSubmitAction);
             m_player.RemoveInputEventDelegate(OnCancelAction);
             m_player.controllers.maps.SetMapsEnabled(false, m_mapCategory);
-            Destroy(gameObject);
+            m_player = null;
         }
     }
 }

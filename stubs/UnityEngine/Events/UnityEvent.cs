@@ -42,7 +42,7 @@ namespace UnityEngine.Events
         // A listener as the inspector stores it that takes the event's own argument (a "dynamic" one).
         public void AddPersistentListener(UnityAction<T0> call)
         {
-            AddPersistentCall(call, true);
+            AddPersistentCall(call, PersistentCall.EMode.EventDefined, 0);
         }
 
         public void Invoke(T0 arg0)

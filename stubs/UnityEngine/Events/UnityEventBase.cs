@@ -27,18 +27,24 @@ namespace UnityEngine.Events
         // A listener as the inspector stores it: a method with no parameter on a UnityEngine.Object.
         public void AddPersistentListener(UnityAction call)
         {
-            AddPersistentCall(call, false);
+            AddPersistentCall(call, PersistentCall.EMode.Void, 0);
+        }
+
+        // A listener as the inspector stores it, with the fixed int argument it is called with.
+        public void AddPersistentListener(UnityAction<int> call, int argument)
+        {
+            AddPersistentCall(call, PersistentCall.EMode.Int, argument);
         }
 
         // Keeps the delegate's target object and method name only, as the inspector does.
-        internal void AddPersistentCall(Delegate call, bool eventDefined)
+        internal void AddPersistentCall(Delegate call, PersistentCall.EMode mode, int intArgument)
         {
             if (call == null)
                 throw new ArgumentNullException("call");
             Object target = call.Target as Object;
             if (ReferenceEquals(target, null))
                 throw new ArgumentException(string.Format("A persistent listener needs a method of a UnityEngine.Object; {0} isn't one.", call.Method.Name));
-            PersistentCalls.Add(new PersistentCall(target, call.Method.Name, eventDefined));
+            PersistentCalls.Add(new PersistentCall(target, call.Method.Name, mode, intArgument));
         }
 
         private List<PersistentCall> PersistentCalls
@@ -87,7 +93,7 @@ namespace UnityEngine.Events
         #endregion
 
         //--------------------------------------------------------------------------------------------------------------
-        // Persistent listeners get the event's arguments (or none), runtime listeners are
+        // Persistent listeners get the event's arguments, their fixed one or none; runtime listeners are
         // handed to invokeRuntimeCall. A listener whose target object was destroyed is skipped.
         protected void InvokeCalls(object[] eventArgs, Type[] eventArgTypes, Action<Delegate> invokeRuntimeCall)
         {
