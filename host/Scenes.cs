@@ -15,20 +15,10 @@ public static class Scenes
         EngineHost.RegisterScene(Splash, BuildSplash);
     }
 
-    private static GameObject UiObject(string name, Transform parent)
-    {
-        GameObject go = new GameObject(name);
-        go.AddComponent<RectTransform>();
-        if (parent != null)
-            go.transform.SetParent(parent, false);
-        return go;
-    }
-
     private static void BuildSplash()
     {
-        GameObject canvas = UiObject("Canvas", null);
-        canvas.AddComponent<Canvas>();
-        Image image = UiObject("SplashImage", canvas.transform).AddComponent<Image>();
+        Canvas canvas = Ui.Canvas("Canvas");
+        Image image = Ui.Image("SplashImage", canvas.transform);
 
         SplashScreen splash = new GameObject("SplashScreen").AddComponent<SplashScreen>();
         Inspector.Set(splash, "m_splashImage", image);
