@@ -15,8 +15,7 @@ public class MenuBase : MonoBehaviour
     private Button m_baseDefaultButton;
     private Button m_currentDefaultButton;
     private bool m_setupOnFocus;
-    private bool m_hasShownElements;
-    private ControllerType m_shownControllerType;
+    private ControllerType? m_shownControllerType;
     private readonly List<UIBehaviour> m_mouseSpecificElements = new List<UIBehaviour>();
     private readonly List<UIBehaviour> m_gamepadSpecificElements = new List<UIBehaviour>();
 
@@ -108,9 +107,8 @@ public class MenuBase : MonoBehaviour
             return;
         }
 
-        if (!m_hasShownElements || controller.type != m_shownControllerType)
+        if (controller.type != m_shownControllerType)
         {
-            m_hasShownElements = true;
             m_shownControllerType = controller.type;
             ShowInputSpecificElements(controller.type != ControllerType.Joystick, controller.type == ControllerType.Joystick);
         }

@@ -285,11 +285,8 @@ namespace UnityEngine
 
         private static void RunInvokes()
         {
-            foreach (PendingCall call in s_invokes.ToArray())
+            foreach (PendingCall call in TakeDue(s_invokes))
             {
-                if (call.time > s_time + TimeEpsilon)
-                    continue;
-                s_invokes.Remove(call);
                 MonoBehaviour target = (MonoBehaviour)call.target;
                 if (!target.m_destroyed && target.gameObject.IsLive)
                     SendMessage(target, call.methodName, null);
@@ -425,13 +422,16 @@ namespace UnityEngine
 
         private static void RunDestroys()
         {
-            foreach (PendingCall call in s_destroys.ToArray())
-            {
-                if (call.time > s_time + TimeEpsilon)
-                    continue;
-                s_destroys.Remove(call);
+            foreach (PendingCall call in TakeDue(s_destroys))
                 DestroyNow(call.target);
-            }
+        }
+
+        // The calls whose time has come, taken off the list; those added while they run wait a frame.
+        private static PendingCall[] TakeDue(List<PendingCall> calls)
+        {
+            PendingCall[] due = calls.Where(call => call.time <= s_time + TimeEpsilon).ToArray();
+            calls.RemoveAll(call => call.time <= s_time + TimeEpsilon);
+            return due;
         }
 
         internal static void DestroyNow(Object obj)
