@@ -47,20 +47,20 @@ public class ShipController_Player : IShipController
     {
         // Accel and brake use ButtonPressed, which fires every held frame, paired with a single
         // JustReleased stop.
-        m_player.AddInputEventDelegate(Accel_Start, UpdateLoopType.Update, InputActionEventType.ButtonPressed, (int) GameInput.EButtons.Accel);
-        m_player.AddInputEventDelegate(Accel_Stop, UpdateLoopType.Update, InputActionEventType.ButtonJustReleased, (int) GameInput.EButtons.Accel);
+        m_player.AddInputEventDelegate(Accel_Start, UpdateLoopType.Update, InputActionEventType.ButtonPressed, RewiredActions.Gameplay_Accelerate);
+        m_player.AddInputEventDelegate(Accel_Stop, UpdateLoopType.Update, InputActionEventType.ButtonJustReleased, RewiredActions.Gameplay_Accelerate);
 
-        m_player.AddInputEventDelegate(Brake_Start, UpdateLoopType.Update, InputActionEventType.ButtonPressed, (int) GameInput.EButtons.Brake);
-        m_player.AddInputEventDelegate(Brake_Stop, UpdateLoopType.Update, InputActionEventType.ButtonJustReleased, (int) GameInput.EButtons.Brake);
+        m_player.AddInputEventDelegate(Brake_Start, UpdateLoopType.Update, InputActionEventType.ButtonPressed, RewiredActions.Gameplay_Brake);
+        m_player.AddInputEventDelegate(Brake_Stop, UpdateLoopType.Update, InputActionEventType.ButtonJustReleased, RewiredActions.Gameplay_Brake);
 
         // With no event type, the axis handler receives updates for the analog value.
-        m_player.AddInputEventDelegate(Turn_Set, UpdateLoopType.Update, (int) GameInput.EButtons.Turn);
-		m_player.AddInputEventDelegate(Slide_Set, UpdateLoopType.Update, (int) GameInput.EButtons.Slide);
+        m_player.AddInputEventDelegate(Turn_Set, UpdateLoopType.Update, RewiredActions.Gameplay_Turn);
+		m_player.AddInputEventDelegate(Slide_Set, UpdateLoopType.Update, RewiredActions.Gameplay_Slide);
 
-        m_player.AddInputEventDelegate(Boost_Once, UpdateLoopType.Update, InputActionEventType.ButtonJustPressed, (int) GameInput.EButtons.Boost);
-        m_player.AddInputEventDelegate(Camera_Once, UpdateLoopType.Update, InputActionEventType.ButtonJustPressed, (int) GameInput.EButtons.Camera);
-        m_player.AddInputEventDelegate(Respawn_Once, UpdateLoopType.Update, InputActionEventType.ButtonJustPressed, (int) GameInput.EButtons.Respawn);
-        m_player.AddInputEventDelegate(Start_Once, UpdateLoopType.Update, InputActionEventType.ButtonJustPressed, (int) GameInput.EButtons.Start);
+        m_player.AddInputEventDelegate(Boost_Once, UpdateLoopType.Update, InputActionEventType.ButtonJustPressed, RewiredActions.Gameplay_Boost);
+        m_player.AddInputEventDelegate(Camera_Once, UpdateLoopType.Update, InputActionEventType.ButtonJustPressed, RewiredActions.Gameplay_Camera);
+        m_player.AddInputEventDelegate(Respawn_Once, UpdateLoopType.Update, InputActionEventType.ButtonJustPressed, RewiredActions.Gameplay_Respawn);
+        m_player.AddInputEventDelegate(Start_Once, UpdateLoopType.Update, InputActionEventType.ButtonJustPressed, RewiredActions.Default_Start);
     }
 
     private void Accel_Start(InputActionEventData inputData)

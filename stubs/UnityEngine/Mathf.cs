@@ -24,6 +24,11 @@ namespace UnityEngine
             return (float)Math.Cos(f);
         }
 
+        public static float Tan(float f)
+        {
+            return (float)Math.Tan(f);
+        }
+
         public static float Atan2(float y, float x)
         {
             return (float)Math.Atan2(y, x);

@@ -232,6 +232,11 @@ namespace UnityEngine
             return localToWorldMatrix.MultiplyVector(vector);
         }
 
+        public Vector3 TransformVector(float x, float y, float z)
+        {
+            return TransformVector(new Vector3(x, y, z));
+        }
+
         public Vector3 InverseTransformVector(Vector3 vector)
         {
             return worldToLocalMatrix.MultiplyVector(vector);
