@@ -24,7 +24,7 @@ public static class Menus
     {
         ActionGlyphMap map = ScriptableObject.CreateInstance<ActionGlyphMap>();
         map.name = "ActionGlyphMap";
-        SetList(map, "m_glyphs",
+        Inspector.SetList(map, "m_glyphs",
             ActionGlyphs(RewiredActions.Submit, "A", "Enter"),
             ActionGlyphs(RewiredActions.Cancel, "B", "Esc"),
             ActionGlyphs(RewiredActions.Menu_Previous, "LB", "Q"),
@@ -189,7 +189,7 @@ public static class Menus
         Button second = Ui.Button("SecondTab", bar.transform, secondTab);
         second.onClick.AddPersistentListener(tabs.SelectTab, 1);
         Glyph("Next", bar.transform, glyphs, RewiredActions.Menu_Next);
-        SetList(tabs, "m_tabs",
+        Inspector.SetList(tabs, "m_tabs",
             new object[] { "selectable", first, "onSelect", ClickedEvent(onFirstTab) },
             new object[] { "selectable", second, "onSelect", ClickedEvent(onSecondTab) });
         return tabs;
@@ -246,7 +246,7 @@ public static class Menus
         object[][] entries = new object[values.Length][];
         for (int i = 0; i < values.Length; ++i)
             entries[i] = new object[] { "value", values[i], "text", texts[i] };
-        SetList(option, "m_options", entries);
+        Inspector.SetList(option, "m_options", entries);
         Inspector.Set(option, "m_defaultOptionIndex", defaultIndex);
         Inspector.Set(option, "m_valueText", Ui.Text("Value", t));
         Inspector.Set(option, "m_selectableItem", Ui.Object("Item", t).AddComponent<Selectable>());
@@ -260,22 +260,4 @@ public static class Menus
     }
 
     #endregion
-
-    //------------------------------------------------------------------------------------------------------------------
-    // A serialized list whose entries are of a type the class keeps private: each entry is given as
-    // field names and values, as the inspector's data holds them.
-    private static void SetList(object target, string fieldName, params object[][] entries)
-    {
-        FieldInfo field = target.GetType().GetField(fieldName, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-        IList list = (IList)Activator.CreateInstance(field.FieldType);
-        Type entryType = field.FieldType.GetGenericArguments()[0];
-        foreach (object[] values in entries)
-        {
-            object entry = Activator.CreateInstance(entryType, true);
-            for (int i = 0; i < values.Length; i += 2)
-                Inspector.Set(entry, (string)values[i], values[i + 1]);
-            list.Add(entry);
-        }
-        Inspector.Set(target, fieldName, list);
-    }
 }

@@ -37,17 +37,17 @@ public class TrackOrnament_Overpass : ITrackOrnament
     public override IEnumerator ComputeTransformAtTime(TrackDecorator decorator, Track track, TrackSection section, float t, TrackSectionMesh.ETrackSide trackSide, EnvironmentManager environmentManager)
     {
         TrackProceduralData.TrackData trackCenterData = new TrackProceduralData.TrackData();
-        track.GetProceduralCenterData_Time(section.LocalToGlobalDistance(t),
+        track.GetProceduralCenterData_Time(section.LocalToGlobalT(t),
             ref trackCenterData);
 
         TransformCenter(section, trackCenterData.CenterPosition, trackCenterData.CenterDirection, trackCenterData.TrackNormal);
 
         TrackProceduralData.TrackData trackLeftBorderData = new TrackProceduralData.TrackData();
-        track.GetProceduralBorderData_Time(section.LocalToGlobalDistance(t), TrackSectionMesh.ETrackSide.Left,
+        track.GetProceduralBorderData_Time(section.LocalToGlobalT(t), TrackSectionMesh.ETrackSide.Left,
             ref trackLeftBorderData);
 
         TrackProceduralData.TrackData trackRightBorderData = new TrackProceduralData.TrackData();
-        track.GetProceduralBorderData_Time(section.LocalToGlobalDistance(t), TrackSectionMesh.ETrackSide.Right,
+        track.GetProceduralBorderData_Time(section.LocalToGlobalT(t), TrackSectionMesh.ETrackSide.Right,
             ref trackRightBorderData);
 
         TransformElements(trackLeftBorderData.ClosestBorderProjection, trackRightBorderData.ClosestBorderProjection, trackCenterData.CenterDirection, trackCenterData.TrackNormal);

@@ -75,6 +75,11 @@ namespace UnityEngine
             return (float)Math.Floor(f);
         }
 
+        public static int CeilToInt(float f)
+        {
+            return (int)Math.Ceiling(f);
+        }
+
         public static int FloorToInt(float f)
         {
             return (int)Math.Floor(f);
