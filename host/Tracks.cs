@@ -207,8 +207,19 @@ public static class Tracks
         Inspector.Set(environment, "m_uSkyProPrefab", EngineHost.CreatePrefab("uSkyPro").AddComponent<uSkyPro>());
         Inspector.Set(environment, "m_terrainGeneratorPrefab", EngineHost.CreatePrefab("TerrainGenerator").AddComponent<TerrainGenerator>());
         Inspector.Set(environment, "m_terrainObjectsResourcesPath", TerrainObjectsPath);
-        Inspector.Set(environment, "m_terrainDecoratorPrefab", EngineHost.CreatePrefab("TerrainDecorator").AddComponent<TerrainDecorator>());
+        TerrainDecorator decorator = EngineHost.CreatePrefab("TerrainDecorator").AddComponent<TerrainDecorator>();
+        Inspector.Set(decorator, "m_terrainObjectPrefabs", new List<TerrainObject> { TerrainObjectPrefab("Rock", 4.0f), TerrainObjectPrefab("Tree", 2.0f) });
+        Inspector.Set(environment, "m_terrainDecoratorPrefab", decorator);
         return environment;
+    }
+
+    // Scenery the terrain decorator scatters off the track, with the box it takes up.
+    private static TerrainObject TerrainObjectPrefab(string name, float size)
+    {
+        GameObject prefab = Renderable(name, name);
+        prefab.AddComponent<BoxCollider>().size = new Vector3(size, size * 2.0f, size);
+        Resources.Register(TerrainObjectsPath + name, prefab);
+        return prefab.AddComponent<TerrainObject>();
     }
 
     #endregion

@@ -35,7 +35,7 @@ public class TrackOrnament_Simple : ITrackOrnament
         Vector3 lookDir = trackData.TrackDirection;
         if (!m_followTrackTwist)
         {
-            lookDir = Vector3.Dot(trackData.TrackDirection, Vector3.up) != 0 ?
+            lookDir = Mathf.Abs(Vector3.Dot(trackData.TrackDirection, Vector3.up)) < 1.0f ?
                       Vector3.ProjectOnPlane(trackData.TrackDirection, Vector3.up) : Vector3.right;
         }
 
@@ -86,7 +86,7 @@ public class TrackOrnament_Simple : ITrackOrnament
         Vector3 lookDir = trackData.TrackDirection;
         if (!m_followTrackTwist)
         {
-            lookDir = Vector3.Dot(trackData.TrackDirection, Vector3.up) != 0 ?
+            lookDir = Mathf.Abs(Vector3.Dot(trackData.TrackDirection, Vector3.up)) < 1.0f ?
                       Vector3.ProjectOnPlane(trackData.TrackDirection, Vector3.up) : Vector3.right;
         }
 

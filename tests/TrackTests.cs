@@ -1,4 +1,7 @@
+using System.IO;
+using System.IO.Compression;
 using System.Linq;
+using LibNoise.Generator;
 using UnityEngine;
 using Xunit;
 
@@ -16,24 +19,46 @@ public class TrackTests : EngineTest
         EngineHost.Step();
     }
 
-    // Four curves round the origin, 200 across, 16 wide; open or closed into a loop.
+    // A circuit, 16 wide: a straight line of ten curves, then tight turns with an S-bend; open, or
+    // closed into a loop by a last left turn.
     private Bezier Spline(bool loop)
     {
+        Vector3[] turns =
+        {
+            new Vector3(221, 0, 0), new Vector3(221, 0, 21),
+            new Vector3(221, 0, 60), new Vector3(221, 0, 100),
+            new Vector3(221, 0, 121), new Vector3(242, 0, 121),
+            new Vector3(263, 0, 121), new Vector3(263, 0, 142),
+            new Vector3(263, 0, 200), new Vector3(263, 0, 260),
+            new Vector3(263, 0, 281), new Vector3(242, 0, 281),
+            new Vector3(100, 0, 281), new Vector3(-42, 0, 281),
+            new Vector3(-63, 0, 281), new Vector3(-63, 0, 260),
+            new Vector3(-63, 0, 140), new Vector3(-63, 0, 21),
+        };
         Bezier spline = m_manager.TrackSplineCopy;
-        spline.SetInitialCurve(new[] { new Vector3(0, 0, -100), new Vector3(100, 0, -100), new Vector3(100, 0, 0) });
-        spline.AppendCurve(new[] { new Vector3(100, 0, 100), new Vector3(0, 0, 100) }, Vector3.up, 0.0f, 16.0f);
-        spline.AppendCurve(new[] { new Vector3(-100, 0, 100), new Vector3(-100, 0, 0) }, Vector3.up, 0.0f, 16.0f);
+        spline.Loop = false;
+        spline.SetInitialCurve(new[] { new Vector3(-42, 0, 0), new Vector3(-29.9f, 0, 0), new Vector3(-17.8f, 0, 0) });
+        for (int i = 2; i <= 10; ++i)
+            spline.AppendCurve(new[] { new Vector3(-42 + 24.2f * (i - 0.5f), 0, 0), new Vector3(-42 + 24.2f * i, 0, 0) }, Vector3.up, 0.0f, 16.0f);
+        for (int i = 0; i < turns.Length; i += 2)
+            spline.AppendCurve(new[] { turns[i], turns[i + 1] }, Vector3.up, 0.0f, 16.0f);
         if (loop)
+        {
             spline.Loop = true;
-        else
-            spline.AppendCurve(new[] { new Vector3(-100, 0, -100), new Vector3(-10, 0, -100) }, Vector3.up, 0.0f, 16.0f);
+            spline.SetControlPoint(spline.ControlPointCount - 1, new Vector3(-63, 0, 0));
+        }
         return spline;
     }
 
+    // Frames run until the job is done; its worker threads are given the time they need.
     private static void StepWhile(System.Func<bool> busy)
     {
-        for (int frame = 0; frame < 5000 && busy(); ++frame)
+        System.Diagnostics.Stopwatch watch = System.Diagnostics.Stopwatch.StartNew();
+        while (busy() && watch.Elapsed.TotalSeconds < 60.0)
+        {
             EngineHost.Step();
+            System.Threading.Thread.Sleep(0);
+        }
         Assert.False(busy());
     }
 
@@ -42,6 +67,17 @@ public class TrackTests : EngineTest
         m_manager.TrackSpline = Spline(loop);
         m_manager.StartGenerateTrack(false);
         StepWhile(() => m_manager.IsGeneratingTrack);
+    }
+
+    private void GenerateEnvironment()
+    {
+        m_manager.StartGenerateEnvironment(false);
+        StepWhile(() => m_manager.IsGeneratingEnvironment);
+    }
+
+    private TerrainObject[] TerrainObjects()
+    {
+        return m_manager.EnvironmentManager.TerrainDecorator.GetComponentsInChildren<TerrainObject>();
     }
 
     private static float SplineLength(Bezier spline)
@@ -58,7 +94,7 @@ public class TrackTests : EngineTest
     {
         Generate();
 
-        Assert.Equal(4, m_manager.Track.Sections.Count);
+        Assert.Equal(20, m_manager.Track.Sections.Count);
         foreach (TrackSection section in m_manager.Track.Sections)
         {
             Assert.True(section.SectionMesh.LODs[0].GetComponent<MeshFilter>().sharedMesh.triangles.Length > 0);
@@ -66,7 +102,7 @@ public class TrackTests : EngineTest
         }
         TrackOrnament_ExtremityLine[] lines = Object.FindObjectsOfType<TrackOrnament_ExtremityLine>();
         Assert.Single(lines);
-        Assert.Equal(new Vector3(0, 0, -100), lines[0].transform.position);
+        Assert.Equal(new Vector3(-42, 0, 0), lines[0].transform.position);
         Assert.Equal(SplineLength(m_manager.TrackSpline), m_manager.TrackLength, 0.01f * m_manager.TrackLength);
     }
 
@@ -76,7 +112,7 @@ public class TrackTests : EngineTest
         Generate(false);
 
         TrackOrnament_ExtremityLine finish = Object.FindObjectsOfType<TrackOrnament_ExtremityLine>().Single(line => line.name.StartsWith("FinishLine"));
-        Assert.True(Vector3.Distance(new Vector3(-10, 0, -100), finish.transform.position) < 1.0f);
+        Assert.True(Vector3.Distance(new Vector3(-63, 0, 21), finish.transform.position) < 1.0f);
     }
 
     [Fact]
@@ -111,6 +147,122 @@ public class TrackTests : EngineTest
             track.GetProceduralData(byDistance.Time, Vector3.Lerp(byDistance.CenterPosition, right.TrackProjection, 0.5f) + Vector3.up * 3.0f, ref projected);
             Assert.Equal(0.5f, projected.TransversalRatio, 0.02f);
             Assert.True(projected.TrackProjection.y < 0.01f);
+        }
+    }
+
+    [Fact]
+    public void ASavedTrackLoadsBackItsSplineBoostPadsNameAndTerrainObjects()
+    {
+        Generate();
+        m_manager.RegisterModifierSaveData(1, new[] { new TrackModifier.ModifierSaveData { m_type = TrackModifier.EModifierType.BoostPad, m_coordinates = new Vector2(0.5f, 0.25f) } });
+        GenerateEnvironment();
+        Vector3[] points = m_manager.TrackSpline.ControlPoints.ToArray();
+        Vector3[] terrainObjects = TerrainObjects().Select(terrainObject => terrainObject.transform.position).ToArray();
+        Assert.NotEmpty(terrainObjects);
+        Assert.Equal(SaveFileObject.EResultCode.Success, m_manager.SaveTrack("Oval", m_manager.TrackLength));
+
+        m_manager.ClearProcedural();
+        m_manager.TrackSpline = Spline(false);
+        EngineHost.Step();
+        Assert.Empty(TerrainObjects());
+        Assert.Equal(SaveFileObject.EResultCode.Success, m_manager.LoadTrackMetadata("Oval"));
+        Assert.Equal("Oval", m_manager.TrackMetadata.TrackName);
+        Assert.False(m_manager.TrackSpline.Loop);
+
+        Assert.Equal(SaveFileObject.EResultCode.Success, m_manager.LoadTrack("Oval"));
+        Assert.Equal("Oval", m_manager.TrackName);
+        Assert.True(m_manager.TrackSpline.Loop);
+        Assert.Equal(points, m_manager.TrackSpline.ControlPoints);
+        Assert.Equal(terrainObjects, TerrainObjects().Select(terrainObject => terrainObject.transform.position));
+        m_manager.StartGenerateTrack(false);
+        StepWhile(() => m_manager.IsGeneratingTrack);
+        TrackModifierBoostPad boostPad = Object.FindObjectsOfType<TrackModifierBoostPad>().Single();
+        Assert.True(boostPad.GetComponent<MeshFilter>().sharedMesh.vertexCount > 0);
+        Assert.Equal(1, m_manager.Track.Sections.IndexOf(boostPad.GetComponentInParent<TrackSection>()));
+
+        Assert.Equal(SaveFileObject.EResultCode.Error_FileNotFound, m_manager.LoadTrack("Missing"));
+    }
+
+    [Fact]
+    public void ATrackInsideABundleIsListedAndLoaded()
+    {
+        Generate();
+        m_manager.SaveTrack("Oval", m_manager.TrackLength);
+        string bundlePath = Path.Combine(DataPath, "tracks.zip");
+        using (ZipArchive zip = ZipFile.Open(bundlePath, ZipArchiveMode.Create))
+            zip.CreateEntryFromFile(m_manager.GetTrackFilePath("Oval"), "assets/tracks/oval.bytes");
+        AssetBundle bundle = AssetBundle.LoadFromFile(bundlePath);
+
+        Assert.Equal(new[] { "oval" }, m_manager.ListTrackNames(bundle));
+        Assert.Equal(new[] { "Oval" }, m_manager.ListTrackNames());
+        m_manager.ClearProcedural();
+        Assert.Equal(SaveFileObject.EResultCode.Success, m_manager.LoadTrack("oval", bundle));
+        Assert.Equal("Oval", m_manager.TrackName);
+    }
+
+    [Fact]
+    public void TheTerrainStaysUnderTheTrackAndFollowsTheNoiseAwayFromIt()
+    {
+        Generate();
+        GenerateEnvironment();
+        EnvironmentManager environment = m_manager.EnvironmentManager;
+
+        for (float distance = 0.0f; distance < m_manager.TrackLength; distance += 10.0f)
+        {
+            for (float ratio = -1.0f; ratio <= 1.0f; ratio += 0.5f)
+            {
+                TrackProceduralData.TrackData data = new TrackProceduralData.TrackData();
+                m_manager.Track.GetProceduralData(distance, ratio, ref data);
+                Assert.True(environment.GetTerrainHeight(data.TrackProjection.x, data.TrackProjection.z) < data.TrackProjection.y);
+            }
+        }
+
+        // Far from the track, on the terrain's samples, the ground is the noise over its height.
+        NoiseProvider<Perlin> noise = new NoiseProvider<Perlin>();
+        float[] heights = Enumerable.Range(-5, 11).Select(i => environment.GetTerrainHeight(i * 62.5f, 750.0f)).ToArray();
+        for (int i = -5; i <= 5; ++i)
+            Assert.Equal(-40.0f + 160.0f * noise.GetValue(1.7f * i * 62.5f / 500.0f, 1.7f * 750.0f / 500.0f), heights[i + 5], 2);
+        Assert.True(heights.Max() - heights.Min() > 20.0f);
+
+        Vector3[] centre = Enumerable.Range(0, (int)m_manager.TrackLength).Select(distance =>
+        {
+            TrackProceduralData.TrackData data = new TrackProceduralData.TrackData();
+            m_manager.Track.GetProceduralCenterData_Distance(distance, ref data);
+            return data.CenterPosition;
+        }).ToArray();
+        foreach (TerrainObject terrainObject in TerrainObjects())
+        {
+            Vector3 position = terrainObject.transform.position;
+            Assert.Equal(environment.GetTerrainHeight(position.x, position.z), position.y, 3);
+            Assert.True(centre.Min(point => Vector2.Distance(new Vector2(point.x, point.z), new Vector2(position.x, position.z))) > 8.0f, "on the track at " + position);
+        }
+    }
+
+    [Fact]
+    public void DecorationPlacesOrnamentsByTheirRulesWithoutOverlaps()
+    {
+        Generate();
+        GenerateEnvironment();
+        m_manager.StartDecorateTrack(3, false);
+        StepWhile(() => m_manager.IsDecoratingTrack);
+
+        ITrackOrnament[] ornaments = Object.FindObjectsOfType<ITrackOrnament>();
+        foreach (string name in new[] { "Pylon", "Tower", "Billboard" })
+            Assert.Contains(ornaments, ornament => ornament.PrefabPath == name);
+        // The gantry spans the middle of the straight line.
+        ITrackOrnament gantry = ornaments.Single(ornament => ornament.PrefabPath == "Gantry");
+        Assert.Equal(5, gantry.GetComponentInParent<TrackSection>().SectionIndex);
+        Assert.True(Vector3.Distance(new Vector3(79, 0, 0), gantry.transform.position) < 0.1f);
+        foreach (ITrackOrnament heavy in ornaments.Where(ornament => ornament.PlaceWithColliders))
+        {
+            foreach (ITrackOrnament other in ornaments.Where(ornament => ornament != heavy && ornament.PlaceWithColliders))
+            {
+                Vector3[] corners = null;
+                Utils.GeomHelper.BuildVerticesFromBoxCollider(other.GetComponent<BoxCollider>(), ref corners);
+                Assert.DoesNotContain(corners, corner => Utils.GeomHelper.PointInOABB(corner, heavy.GetComponent<BoxCollider>()));
+            }
+            foreach (TerrainObject terrainObject in TerrainObjects())
+                Assert.False(Utils.GeomHelper.PointInOABB(terrainObject.transform.position, heavy.GetComponent<BoxCollider>()));
         }
     }
 }
