@@ -243,6 +243,7 @@ public static class Tracks
         Inspector.Set(preview, "m_trackingCamera", camera);
         Inspector.Set(preview, "m_targetTexture", camera.targetTexture);
         Inspector.Set(preview, "m_trackingCameraFollow", false);
+        Inspector.Set(preview, "m_trackingCameraOffset", new Vector3(0.0f, 5.0f, 0.0f));
         Inspector.Set(preview, "m_finishLinePrefab", Renderable("FinishLineMarker", "Marker"));
         Inspector.Set(preview, "m_playerOwnerPrefab", Renderable("PlayerMarker", "Marker"));
         Inspector.Set(preview, "m_otherPlayerPrefab", Renderable("OtherPlayerMarker", "Marker"));

@@ -40,14 +40,16 @@ public partial class TrackPreview
 
     /*****************************************************************************/
     /// <summary>
-    /// Pixel box around the sampled centreline on the tracking camera, counted from the corner of
-    /// the camera's pixel rect and widened on each side by m_trackingCameraMargin of its size. It
-    /// starts empty on every call. The landmark is the start line's position, on the same scale.
+    /// Pixel box around the sampled centreline on the tracking camera, widened on each side by
+    /// m_trackingCameraMargin of its size: its extent, and its origin (lower left corner) counted
+    /// from the corner of the camera's pixel rect. The fitting loops grow the camera until the
+    /// extent fits the rect, then move it until the origin sits a few pixels in. The landmark is
+    /// the start line's position, counted the same way.
     /// </summary>
-    private void    ComputeScreenBounds     ( ref Vector2 min, ref Vector2 max, ref Vector2 landmark )
+    private void    ComputeScreenBounds     ( ref Vector2 extent, ref Vector2 origin, ref Vector2 landmark )
     {
-        min         = Vector3.one * Mathf.Infinity;
-        max         = Vector3.one * Mathf.NegativeInfinity;
+        Vector2                                 min             = Vector3.one * Mathf.Infinity;
+        Vector2                                 max             = Vector3.one * Mathf.NegativeInfinity;
 
         for ( int i = 0; i < m_sampledPositions.Count; ++ i )
         {
@@ -57,8 +59,8 @@ public partial class TrackPreview
         Vector2                                 margin          = ( max - min ) * m_trackingCameraMargin;
         Vector2                                 rectOrigin      = m_trackingCamera.pixelRect.position;
 
-        min         = min - margin - rectOrigin;
-        max         = max + margin - rectOrigin;
+        extent      = max - min + margin * 2.0f;
+        origin      = min - margin - rectOrigin;
         landmark    = ( Vector2 ) m_trackingCamera.WorldToScreenPoint ( m_bezier.GetPoint ( 0.0f ) ) - rectOrigin;
     } /* ComputeScreenBounds () */
 }

@@ -265,4 +265,27 @@ public class TrackTests : EngineTest
                 Assert.False(Utils.GeomHelper.PointInOABB(terrainObject.transform.position, heavy.GetComponent<BoxCollider>()));
         }
     }
+
+    [Fact]
+    public void APreviewOfATracksMetadataIsATubeAroundItsPointsFramedByItsCamera()
+    {
+        Generate();
+        m_manager.SaveTrack("Circuit", m_manager.TrackLength);
+        m_manager.LoadTrackMetadata("Circuit");
+        TrackPreview preview = Object.Instantiate(Tracks.PreviewPrefab());
+        EngineHost.Step();
+
+        preview.BuildPreview(m_manager.TrackMetadata);
+
+        Vector3[] vertices = preview.GetComponent<MeshFilter>().sharedMesh.vertices;
+        int ringSize = 5;
+        Assert.Equal((int)(m_manager.TrackLength / 10.0f) + 1, vertices.Length / ringSize);
+        Camera camera = preview.GetComponentInChildren<Camera>();
+        for (int ring = 0; ring < vertices.Length; ring += ringSize)
+        {
+            Vector3 centre = (vertices[ring] + vertices[ring + 2]) * 0.5f;
+            Assert.Equal(Vector3.Distance(vertices[ring + 1], centre), Vector3.Distance(vertices[ring], centre), 3);
+            Assert.True(camera.pixelRect.Contains(camera.WorldToScreenPoint(preview.transform.TransformPoint(centre))));
+        }
+    }
 }

@@ -2,8 +2,8 @@ using System.Collections.Generic;
 using UnityEngine;
 using Xunit;
 
-// Scratch checks of the tracker and the hover on a generated loop, with a plain tracked object.
-public class TrackerScratchTests : EngineTest
+// Checks of the tracker and the hover on a generated loop, with a plain tracked object.
+public class TrackerTests : EngineTest
 {
     public class Probe : MonoBehaviour, GameObjectTracker.ITrackingObject
     {
