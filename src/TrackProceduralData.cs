@@ -127,7 +127,7 @@ public class TrackProceduralData
 		m_data.Add(entry);
 		m_maxStep = Mathf.Max(m_maxStep, step);
 
-		// The samples close into a loop when the last one lies within two sample steps of the first:
+		// The samples close into a loop when the last one lies within two and a half sample steps of the first:
 		// the last section's final rows give no sample, and the step before them can be a short one.
 		float closingStep = Vector3.Distance(center, m_data[0].Center);
 		m_isLoop = m_data.Count > 2 && closingStep <= m_maxStep * 2.5f;
