@@ -47,7 +47,7 @@ namespace UnityEngine
         public override bool Equals(object other)
         {
             Object obj = other as Object;
-            if (obj == null && other != null)
+            if (ReferenceEquals(obj, null) && other != null)
                 return false;
             return this == obj;
         }
