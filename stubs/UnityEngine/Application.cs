@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.Application (the engine can't be had here): the data folders, the log
+// Stand-in for UnityEngine.Application (the engine can't be had here): the data and streaming assets folders, the log
 // event the host prints, and OpenURL, which only logs the address.
 using System;
 using System.IO;
@@ -29,6 +29,12 @@ namespace UnityEngine
                 Directory.CreateDirectory(path);
                 return path;
             }
+        }
+
+        // The StreamingAssets folder beside the program: the build copies it from the repo root.
+        public static string streamingAssetsPath
+        {
+            get { return Path.Combine(AppContext.BaseDirectory, "StreamingAssets"); }
         }
 
         public static void OpenURL(string url)
