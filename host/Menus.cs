@@ -57,7 +57,7 @@ public static class Menus
 
     private static ShipDefinition Ship(string name, int speed, int accel, int body, int grip)
     {
-        return new ShipDefinition
+        ShipDefinition ship = new ShipDefinition
         {
             name = name,
             icon = new Sprite { name = name + " icon" },
@@ -67,6 +67,8 @@ public static class Menus
             body = body,
             grip = grip,
         };
+        Race.AddShipPrefabs(ship);
+        return ship;
     }
 
     #endregion

@@ -2,7 +2,8 @@ using System;
 using UnityEngine;
 
 /// <summary>
-/// One ship as the menus show it: its name, pictures and ratings, each rating a number of gauge dots.
+/// One ship as the menus show it: its name, pictures and ratings, each rating a number of gauge dots;
+/// and the ship the race spawns, with the model a ghost of it shows.
 /// </summary>
 [Serializable]
 public class ShipDefinition
@@ -14,4 +15,6 @@ public class ShipDefinition
     public int accel;
     public int body;
     public int grip;
+    public ShipBehavior shipPrefab;
+    public ShipAnimator shipAnimatorPrefab;
 }

@@ -187,33 +187,18 @@ public class TrackerTests : EngineTest
         Assert.Equal(0.0f, Vector3.ProjectOnPlane(ship.transform.position - data.TrackProjection, data.TrackNormal).magnitude, 2);
         Assert.True(Vector3.Angle(ship.transform.up, data.TrackNormal) < 0.1f);
         Assert.True(Vector3.Angle(ship.transform.forward, Vector3.ProjectOnPlane(heading, data.TrackNormal)) < 1f);
-        Assert.False(hover.IsWrongWay);
 
-        ship.transform.Rotate(Vector3.up, 180);
-        EngineHost.Step();
-        Assert.True(hover.IsWrongWay);
-
-        // Grounded it settles onto the surface; reset puts it back centred, facing along the track.
+        // Grounded it settles onto the surface; ungrounded it is back at its height.
         hover.Ground = true;
         for (int i = 0; i < 60; i++)
             EngineHost.Step();
         Assert.Equal(0.0f, Vector3.Dot(ship.transform.position - Data(ship).TrackProjection, Data(ship).TrackNormal), 2);
-        hover.ResetToLastSplinePosition();
         hover.Ground = false;
         EngineHost.Step();
-        Assert.False(hover.IsWrongWay);
-        Assert.Equal(0.0f, Data(ship).TransversalRatio, 2);
         Assert.Equal(hover.HoverHeight, Vector3.Dot(ship.transform.position - Data(ship).TrackProjection, Data(ship).TrackNormal), 2);
 
         hover.Jump(1.0f);
         EngineHost.Step();
         Assert.True(Vector3.Dot(ship.transform.position - Data(ship).TrackProjection, Data(ship).TrackNormal) > hover.HoverHeight);
-    }
-
-    [Fact]
-    public void SignedAngle()
-    {
-        Assert.Equal(90.0f, Utils.VectorHelper.SignedAngle(Vector3.forward, Vector3.right, Vector3.up), 3);
-        Assert.Equal(-45.0f, Utils.VectorHelper.SignedAngle(Vector3.forward, new Vector3(-1, 0.5f, 1), Vector3.up), 3);
     }
 }

@@ -50,6 +50,9 @@ namespace UnityEngine
             set { m_Rect = value; }
         }
 
+        // Per layer, the distance past which its objects aren't drawn (0: the far clip plane).
+        public float[] layerCullDistances { get; set; } = new float[32];
+
         public RenderTexture targetTexture
         {
             get { return m_TargetTexture; }
