@@ -113,6 +113,12 @@ public static class Race
         Inspector.Set(animator, "m_sparksParticleSystemPrefab", Particles("Sparks"));
         Inspector.Set(animator, "m_smokeParticleSystemPrefab", Particles("Smoke"));
         Inspector.Set(animator, "m_smokeOriginTransform", smokeOrigin.transform);
+        Inspector.Set(animator, "m_yawRotationSmoothing", 10.0f);
+        Inspector.Set(animator, "m_pitchRotationSmoothing", 10.0f);
+        Inspector.Set(animator, "m_rollRotationSmoothing", 10.0f);
+        Inspector.Set(animator, "m_yawMax", 10.0f);
+        Inspector.Set(animator, "m_pitchMax", 5.0f);
+        Inspector.Set(animator, "m_rollMax", 20.0f);
         Inspector.Set(animator, "m_collisionBlinkRate", 10);
         Inspector.Set(animator, "m_collisionBlinkDuration", 0.5f);
         return animator;
@@ -174,7 +180,7 @@ public static class Race
         return gameplay;
     }
 
-    // Beside the track; its camera, on a child, shakes as the ships go by.
+    // Beside the track; its camera, on a child, shakes as the ships go by close to it.
     private static CameraFixe FixedCameraPrefab()
     {
         GameObject prefab = EngineHost.CreatePrefab("CameraFixe");
@@ -183,21 +189,17 @@ public static class Race
         lens.AddComponent<Camera>();
         lens.AddComponent<EZCameraShake.CameraShaker>();
         CameraFixe fixe = prefab.AddComponent<CameraFixe>();
-        Inspector.Set(fixe, "m_updateType", ICameraCustom.EUpdateType.LateUpdate);
         Inspector.Set(fixe, "m_durationMin", 3.0f);
         Inspector.Set(fixe, "m_durationMax", 5.0f);
-        Inspector.Set(fixe, "m_cameraShakeDistanceMin", 10.0f);
-        Inspector.Set(fixe, "m_cameraShakePosition", new Vector3(0.2f, 0.2f, 0.2f));
         return fixe;
     }
 
-    // A camera and its view, updated after the ships move, lasting between the two durations.
+    // A camera and its view, lasting between the two durations.
     private static T View<T>(string name, float durationMin, float durationMax) where T : ICameraCustom
     {
         GameObject prefab = EngineHost.CreatePrefab(name);
         prefab.AddComponent<Camera>();
         T view = prefab.AddComponent<T>();
-        Inspector.Set(view, "m_updateType", ICameraCustom.EUpdateType.LateUpdate);
         Inspector.Set(view, "m_durationMin", durationMin);
         Inspector.Set(view, "m_durationMax", durationMax);
         return view;

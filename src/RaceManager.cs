@@ -105,6 +105,7 @@ public class RaceManager : MonoBehaviour
 
         SpawnPlayerViews();
 
+        // The camera managers make their cameras in their Start.
         yield return null;
 
         foreach (Racer racer in m_racers)
@@ -112,7 +113,11 @@ public class RaceManager : MonoBehaviour
             racer.Ship.SetState(ShipBehavior.EShipState.Ready);
             if (racer.CameraManager != null)
             {
-                racer.GameplayCamera = racer.CameraManager.GameplayCamera.GetComponentInParent<CameraGameplay>();
+                // The gameplay view is the camera's object or one above it, inactive until shown.
+                Transform view = racer.CameraManager.GameplayCamera.transform;
+                while (view.GetComponent<CameraGameplay>() == null)
+                    view = view.parent;
+                racer.GameplayCamera = view.GetComponent<CameraGameplay>();
                 racer.CameraManager.GameplayCameraIndex = PlayerProfile.CameraIndex[racer.PlayerIndex];
                 ++m_introsRunning;
             }
@@ -132,6 +137,10 @@ public class RaceManager : MonoBehaviour
     private void SpawnShips()
     {
         int shipCount = PlayerNumber + CPUNumber;
+        // An open track has only its first few units behind the line: the rows close up to fit there.
+        float rowSpacing = m_gridRowSpacing;
+        if (!TrackManager.TrackSpline.Loop)
+            rowSpacing = Mathf.Min(rowSpacing, (m_openTrackStartDistance - m_gridFirstRowDistance) / ((shipCount + 1) / 2));
         for (int i = 0; i < shipCount; ++i)
         {
             Racer racer = new Racer();
@@ -152,7 +161,7 @@ public class RaceManager : MonoBehaviour
             ShipBehavior ship = Instantiate(m_shipDefinitionList[definitionIndex].shipPrefab);
             ship.name = m_shipDefinitionList[definitionIndex].name + " " + (i + 1);
             ship.transform.SetParent(transform);
-            PlaceOnGrid(ship, i);
+            PlaceOnGrid(ship, i, rowSpacing);
 
             // The tracker goes first: the controller setter hands it to the AI.
             ship.ObjectTracker = m_objectTracker;
@@ -175,20 +184,15 @@ public class RaceManager : MonoBehaviour
     }
 
     //------------------------------------------------------------------------------------------------------------------
-    private void PlaceOnGrid(ShipBehavior ship, int gridIndex)
+    private void PlaceOnGrid(ShipBehavior ship, int gridIndex, float rowSpacing)
     {
         // Two ships a row, rows further back from the start line one after the other.
-        bool isLoop = TrackManager.TrackSpline.Loop;
-        float distance = (isLoop ? 0f : m_openTrackStartDistance) - m_gridFirstRowDistance - (gridIndex / 2) * m_gridRowSpacing;
+        float distance = (TrackManager.TrackSpline.Loop ? 0f : m_openTrackStartDistance) - m_gridFirstRowDistance - (gridIndex / 2) * rowSpacing;
         float transversalRatio = gridIndex % 2 == 0 ? -m_gridLaneRatio : m_gridLaneRatio;
 
         Vector3 point = Vector3.zero, direction = Vector3.zero, normal = Vector3.zero;
         int sectionIndex = 0;
         TrackManager.FindTrackData(distance, transversalRatio, ref point, ref direction, ref normal, ref sectionIndex);
-        // Before the first sample of an open track, the ship waits on the line the track starts along.
-        if (!isLoop && distance < 0f)
-            point += direction * distance;
-
         ship.transform.position = point + normal * ship.GetComponent<TrackHover>().HoverHeight;
         ship.transform.rotation = Quaternion.LookRotation(direction, normal);
     }
@@ -543,7 +547,9 @@ public class RaceManager : MonoBehaviour
         Time.timeScale = 1f;
         // The sparks pool is shared by every ship, and its sparks go with these ships.
         ShipAnimator.ClearCollisionSparksPool();
-        // The gameplay cameras are the only views not made under this object.
+        // The menu and the gameplay cameras are the only views not made under this object.
+        if (m_menu != null)
+            Destroy(m_menu.gameObject);
         foreach (Racer racer in m_racers)
         {
             if (racer.GameplayCamera != null)

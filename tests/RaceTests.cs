@@ -241,6 +241,24 @@ public class RaceTests : EngineTest
     }
 
     [Fact]
+    public void OnAnOpenTrackTheRaceIsOneRunFromItsStartLineToItsFinishLine()
+    {
+        Bezier spline = m_track.TrackSplineCopy;
+        spline.Loop = false;
+        m_track.TrackSpline = spline;
+        Generate();
+        StartRace(players: 1, cpus: 4, laps: 3, difficulty: 2);
+        ShipBehavior[] ships = Ships();
+
+        // Five ships in three rows between the start of the track and its line, 10 units on.
+        Assert.Equal(new[] { 6f, 6f, 4f, 4f, 2f }, ships.Select(ship => Mathf.Round(Tracking(ship).Distance)));
+
+        // Three laps asked for, yet the CPUs are through at the finish line.
+        StepUntilRacing(ships[0]);
+        StepUntil(() => ships.Skip(1).All(ship => ship.Finished), 40);
+    }
+
+    [Fact]
     public void BoostIsLockedUntilItsLapThenDrainsEnergyAndABoostPadBoostsForFree()
     {
         StartRace(laps: 3);
@@ -358,6 +376,7 @@ public class RaceTests : EngineTest
             Pick(exit.ToUpper());
             Assert.Equal(new[] { exit }, m_exits);
             Assert.True(m_race == null);
+            Assert.Empty(Object.FindObjectsOfType<ICameraCustom>());
             Assert.Equal(1f, Time.timeScale);
             m_exits.Clear();
         }
