@@ -306,14 +306,14 @@ public class TrackEditor : MonoBehaviour
 			// The decorator is only asked to rebuild when the track changed since the last play,
 			// skipping a costly refresh for unchanged tracks.
 			m_trackManager.TrackDecorator.NeedRefresh = m_terrainDecorator.HasTrackChangedSinceLastPlay;
-			m_trackManager.TrackDecorator.ShowOrnaments(visible: true);
-			m_terrainDecorator.FinalizeDecoration(relevelStartEndZones: false, createTerrainColliders: true, applyColorTexFinalPass: false, 15);
+			m_trackManager.TrackDecorator.ShowOrnaments(show: true);
+			m_terrainDecorator.FinalizeDecoration(false, true, false, 15);
 		}
 		else
 		{
-			m_terrainDecorator.FinalizeDecoration(relevelStartEndZones: false, createTerrainColliders: false, applyColorTexFinalPass: false, 4);
+			m_terrainDecorator.FinalizeDecoration(false, false, false, 4);
 		}
-		SceneDirector.PlayTrack(m_splineInstance.BezierSpline, isEditor: true, generateEnvironment);
+		SceneDirector.PlayTrack(m_splineInstance.BezierSpline, fromEditor: true, generateEnvironment);
 	}
 
 	public bool IsTrackValid()
@@ -331,7 +331,7 @@ public class TrackEditor : MonoBehaviour
 		{
 			// Entering the editor takes controllers from every playing player and gives all
 			// joysticks to the system player, so any pad can drive the editor.
-			IList<Player> players = ReInput.players.GetPlayers(includePlayersNotPlaying: false);
+			IList<Player> players = ReInput.players.GetPlayers(false);
 			foreach (Player player in players)
 			{
 				if (player.isPlaying)
@@ -343,7 +343,7 @@ public class TrackEditor : MonoBehaviour
 			}
 			foreach (Joystick joystick in ReInput.controllers.Joysticks)
 			{
-				m_player.controllers.AddController<Joystick>(joystick.id, skipDisabledControllers: false);
+				m_player.controllers.AddController<Joystick>(joystick.id, removeFromOtherPlayers: false);
 			}
 		}
 		m_player.controllers.maps.SetMapsEnabled(enable, 4);
@@ -420,7 +420,7 @@ public class TrackEditor : MonoBehaviour
 
 	public void LoadTrack(Bezier trackSpline)
 	{
-		m_splineInstance.SetFromSpline(trackSpline, createLastControlPoint: true, -1, -1, createLastSectionControlPoints: false);
+		m_splineInstance.SetFromSpline(trackSpline, clearProcedural: true, -1, -1, skipExtremityPrefabs: false);
 		m_trackManager.GetSectionSaveData(out var saveData);
 		m_splineInstance.SetTrackData(saveData);
 		// A loaded track skips the startup group by marking it done; Update then installs its
@@ -466,7 +466,7 @@ public class TrackEditor : MonoBehaviour
 		{
 			if (m_currentToolGroup.IsStartupGroup)
 			{
-				m_currentToolGroup.Reset();
+				m_currentToolGroup.Reset(true);
 			}
 			else
 			{

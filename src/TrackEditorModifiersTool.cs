@@ -80,21 +80,21 @@ public class TrackEditorModifiersTool : TrackEditorSplinePointSelectTool
         // alongside the modifier actions.
         base.RegisterInputs();
 
-        RegisterButtonInput(RewiredConsts.Action.Modifiers_MoveModifierUp, InputActionEventType.ButtonJustPressed, OnStartMoveModifierUp);
-        RegisterButtonInput(RewiredConsts.Action.Modifiers_MoveModifierUp, InputActionEventType.ButtonJustReleased, OnStopMoveModifier);
+        RegisterButtonInput(RewiredActions.Editor_MoveModifierUp, InputActionEventType.ButtonJustPressed, OnStartMoveModifierUp);
+        RegisterButtonInput(RewiredActions.Editor_MoveModifierUp, InputActionEventType.ButtonJustReleased, OnStopMoveModifier);
 
-        RegisterButtonInput(RewiredConsts.Action.Modifiers_MoveModifierDown, InputActionEventType.ButtonJustPressed, OnStartMoveModifierDown);
-        RegisterButtonInput(RewiredConsts.Action.Modifiers_MoveModifierDown, InputActionEventType.ButtonJustReleased, OnStopMoveModifier);
+        RegisterButtonInput(RewiredActions.Editor_MoveModifierDown, InputActionEventType.ButtonJustPressed, OnStartMoveModifierDown);
+        RegisterButtonInput(RewiredActions.Editor_MoveModifierDown, InputActionEventType.ButtonJustReleased, OnStopMoveModifier);
 
-        RegisterButtonInput(RewiredConsts.Action.Modifiers_MoveModifierLeft, InputActionEventType.ButtonJustPressed, OnStartMoveModifierLeft);
-        RegisterButtonInput(RewiredConsts.Action.Modifiers_MoveModifierLeft, InputActionEventType.ButtonJustReleased, OnStopMoveModifier);
+        RegisterButtonInput(RewiredActions.Editor_MoveModifierLeft, InputActionEventType.ButtonJustPressed, OnStartMoveModifierLeft);
+        RegisterButtonInput(RewiredActions.Editor_MoveModifierLeft, InputActionEventType.ButtonJustReleased, OnStopMoveModifier);
 
-        RegisterButtonInput(RewiredConsts.Action.Modifiers_MoveModifierRight, InputActionEventType.ButtonJustPressed, OnStartMoveModifierRight);
-        RegisterButtonInput(RewiredConsts.Action.Modifiers_MoveModifierRight, InputActionEventType.ButtonJustReleased, OnStopMoveModifier);
+        RegisterButtonInput(RewiredActions.Editor_MoveModifierRight, InputActionEventType.ButtonJustPressed, OnStartMoveModifierRight);
+        RegisterButtonInput(RewiredActions.Editor_MoveModifierRight, InputActionEventType.ButtonJustReleased, OnStopMoveModifier);
 
-        RegisterButtonInput(RewiredConsts.Action.Modifiers_AddBoostPad, InputActionEventType.ButtonJustShortPressed, OnAddBoostPad);
+        RegisterButtonInput(RewiredActions.Editor_AddBoostPad, InputActionEventType.ButtonJustShortPressed, OnAddBoostPad);
 
-        RegisterButtonInput(RewiredConsts.Action.Editor_DeleteSelectable, InputActionEventType.ButtonJustShortPressed, OnDeleteModifier);
+        RegisterButtonInput(RewiredActions.Editor_Delete, InputActionEventType.ButtonJustShortPressed, OnDeleteModifier);
     }
 
     //------------------------------------------------------------------------

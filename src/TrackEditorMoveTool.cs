@@ -35,15 +35,15 @@ public class TrackEditorMoveTool : TrackEditorSplinePointSelectTool
     {
         base.RegisterInputs();
 
-        RegisterButtonInput(RewiredConsts.Action.Editor_Move_2D, InputActionEventType.ButtonPressedForTime, OnStartMovingShortcut, 0.1f);
-        RegisterButtonInput(RewiredConsts.Action.Editor_Move_2D, InputActionEventType.ButtonPressedForTimeJustReleased, OnStopMovingShortcut, 0.1f);
+        RegisterButtonInput(RewiredActions.Editor_Select, InputActionEventType.ButtonPressedForTime, OnStartMovingShortcut, new object[] { 0.1f });
+        RegisterButtonInput(RewiredActions.Editor_Select, InputActionEventType.ButtonPressedForTimeJustReleased, OnStopMovingShortcut, new object[] { 0.1f });
 
-        RegisterButtonInput(RewiredConsts.Action.Editor_Move_ElevationUp, InputActionEventType.ButtonJustPressed, OnStartElevateUp);
-        RegisterButtonInput(RewiredConsts.Action.Editor_Move_ElevationUp, InputActionEventType.ButtonJustReleased, OnStopElevate);
-        RegisterButtonInput(RewiredConsts.Action.Editor_Move_ElevationDown, InputActionEventType.ButtonJustPressed, OnStartElevateDown);
-        RegisterButtonInput(RewiredConsts.Action.Editor_Move_ElevationDown, InputActionEventType.ButtonJustReleased, OnStopElevate);
+        RegisterButtonInput(RewiredActions.Editor_ElevateUp, InputActionEventType.ButtonJustPressed, OnStartElevateUp);
+        RegisterButtonInput(RewiredActions.Editor_ElevateUp, InputActionEventType.ButtonJustReleased, OnStopElevate);
+        RegisterButtonInput(RewiredActions.Editor_ElevateDown, InputActionEventType.ButtonJustPressed, OnStartElevateDown);
+        RegisterButtonInput(RewiredActions.Editor_ElevateDown, InputActionEventType.ButtonJustReleased, OnStopElevate);
 
-        RegisterButtonInput(RewiredConsts.Action.Editor_Move_SnapToGrid, InputActionEventType.ButtonJustShortPressed, OnSnapToGrid);
+        RegisterButtonInput(RewiredActions.Editor_SnapToGrid, InputActionEventType.ButtonJustShortPressed, OnSnapToGrid);
     }
 
     //------------------------------------------------------------------------

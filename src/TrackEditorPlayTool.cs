@@ -23,13 +23,15 @@ public class TrackEditorPlayTool : TrackEditorTool
 	protected override void RegisterInputs()
 	{
 		base.RegisterInputs();
-		RegisterButtonInput((int)EInputAction.UI_PLAY_TRACK, InputActionEventType.ButtonJustPressed, OnPlay);
+		RegisterButtonInput(RewiredActions.Editor_PlayTrack, InputActionEventType.ButtonJustPressed, OnPlay);
+		RegisterButtonInput(RewiredActions.Editor_PlayTrack_QuickTest, InputActionEventType.ButtonJustPressed, OnQuickTest);
 	}
 
 	protected override void UnregisterInputs()
 	{
 		base.UnregisterInputs();
 		UnregisterButtonInput(OnPlay);
+		UnregisterButtonInput(OnQuickTest);
 	}
 
 	private void OnPlay(InputActionEventData inputData)

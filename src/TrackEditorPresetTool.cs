@@ -112,7 +112,7 @@ public class TrackEditorPresetTool : TrackEditorTool
 
 		RefreshCamera(TrackSpline.LastPoint);
 
-		TrackSpline.LastPoint.RefreshRenderPointsAround(false, true);
+		TrackSpline.LastPoint.RefreshRenderPointsAround(false, true, false);
 
 		// Example: last control point at (0,0,0) with direction (0,0,3) gives a new point at
 		// (0,0,10).

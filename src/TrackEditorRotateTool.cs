@@ -28,28 +28,28 @@ public class TrackEditorRotateTool : TrackEditorSplinePointSelectTool
 	{
 		base.RegisterInputs();
 		// Each direction is bound twice: pressing starts the rotation and releasing stops it.
-		RegisterButtonInput((int)EInputAction.UI_ROTATE_LEFT,
+		RegisterButtonInput(RewiredActions.Editor_RotateLeft,
 			Rewired.InputActionEventType.ButtonJustPressed, 
 			new System.Action<Rewired.InputActionEventData>(OnStartRotateLeft));
-		RegisterButtonInput((int)EInputAction.UI_ROTATE_LEFT,
+		RegisterButtonInput(RewiredActions.Editor_RotateLeft,
 			Rewired.InputActionEventType.ButtonJustReleased, 
 			new System.Action<Rewired.InputActionEventData>(OnStopRotate));
-		RegisterButtonInput((int)EInputAction.UI_ROTATE_RIGHT,
+		RegisterButtonInput(RewiredActions.Editor_RotateRight,
 			Rewired.InputActionEventType.ButtonJustPressed, 
 			new System.Action<Rewired.InputActionEventData>(OnStartRotateRight));
-		RegisterButtonInput((int)EInputAction.UI_ROTATE_RIGHT,
+		RegisterButtonInput(RewiredActions.Editor_RotateRight,
 			Rewired.InputActionEventType.ButtonJustReleased, 
 			new System.Action<Rewired.InputActionEventData>(OnStopRotate));
-		RegisterButtonInput((int)EInputAction.UI_ROTATE_UP,
+		RegisterButtonInput(RewiredActions.Editor_SlopeUp,
 			Rewired.InputActionEventType.ButtonJustPressed, 
 			new System.Action<Rewired.InputActionEventData>(OnStartSlopeUp));
-		RegisterButtonInput((int)EInputAction.UI_ROTATE_UP,
+		RegisterButtonInput(RewiredActions.Editor_SlopeUp,
 			Rewired.InputActionEventType.ButtonJustReleased, 
 			new System.Action<Rewired.InputActionEventData>(OnStopSlope));
-		RegisterButtonInput((int)EInputAction.UI_ROTATE_DOWN,
+		RegisterButtonInput(RewiredActions.Editor_SlopeDown,
 			Rewired.InputActionEventType.ButtonJustPressed, 
 			new System.Action<Rewired.InputActionEventData>(OnStartSlopeDown));
-		RegisterButtonInput((int)EInputAction.UI_ROTATE_DOWN,
+		RegisterButtonInput(RewiredActions.Editor_SlopeDown,
 			Rewired.InputActionEventType.ButtonJustReleased, 
 			new System.Action<Rewired.InputActionEventData>(OnStopSlope));
 	}
@@ -133,7 +133,7 @@ public class TrackEditorRotateTool : TrackEditorSplinePointSelectTool
 		for (int i = 0; i < TrackSpline.Sections.Count; i++)
 		{
 			(TrackSpline.Sections[i] as TrackEditorSplineSection).SuspendColliderUpdate = false;
-			(TrackSpline.Sections[i] as TrackEditorSplineSection).RefreshRenderPoints(false, true, false);
+			(TrackSpline.Sections[i] as TrackEditorSplineSection).RefreshRenderPoints(false, true, false, false);
 		}
 	}
 

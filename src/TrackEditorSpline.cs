@@ -832,7 +832,7 @@ public class TrackEditorSpline : MonoBehaviour
         helperPoint.IsHelper = true;
     }
     
-    public void UpdateHelperPoint(int index, bool enforceTangents)
+    public void UpdateHelperPoint(int index, bool enforceTangents = false)
     {
         int pointId = m_trackSpline.ComputePointIndex(index) / (m_trackSpline.ControlPointsPerCurveCount - 1);
 
@@ -861,7 +861,7 @@ public class TrackEditorSpline : MonoBehaviour
         RefreshRenderPointsAroundSection(pointId, true, false, true, true, true);
     }
 
-    public void UpdateControlPoint(int index, Vector3 pos, bool moveNeighbourTangents, bool enforceAllTangents)
+    public void UpdateControlPoint(int index, Vector3 pos, bool moveNeighbourTangents = false, bool enforceAllTangents = false)
     {
         int pointId = m_trackSpline.ComputePointIndex(index) / (m_trackSpline.ControlPointsPerCurveCount - 1);
 
@@ -1082,7 +1082,7 @@ public class TrackEditorSpline : MonoBehaviour
     }
 
     public void RefreshRenderPointsAroundSection(int sectionIndex, bool refreshLine, bool refreshCollider, bool refreshMesh,
-                                                 bool refreshLeft, bool refreshRight)
+                                                 bool refreshLeft = true, bool refreshRight = true)
     {
         // First pass refreshes the section and its direct neighbours with priority.
         int iLeft = refreshLeft ? sectionIndex - 1 : sectionIndex;

@@ -31,7 +31,7 @@ public class TrackEditorSplinePointSelectTool : TrackEditorCursorTool
 	protected override void RegisterInputs()
 	{
 		base.RegisterInputs();
-		RegisterButtonInput((int)EInputAction.UI_SELECT, 
+		RegisterButtonInput(RewiredActions.Editor_Select, 
 			Rewired.InputActionEventType.ButtonJustReleased, 
 			new System.Action<Rewired.InputActionEventData>(OnSelect));
 	}

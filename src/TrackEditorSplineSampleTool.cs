@@ -66,16 +66,16 @@ public class TrackEditorSplineSampleTool : TrackEditorBrushTool
 	protected override void RegisterInputs()
 	{
 		base.RegisterInputs();
-		RegisterButtonInput(InputActionIDs.ReInput_UI_OK, InputActionEventType.ButtonJustPressed, OnAddPoint);
-		RegisterButtonInput(InputActionIDs.ReInput_UI_RightShoulderButton, (InputActionEventType)14, OnSnapToStartPlane);
-		RegisterButtonInput(InputActionIDs.ReInput_UI_RightShoulderButton, (InputActionEventType)15, OnUnsnapFromStartPlane);
-		RegisterButtonInput(InputActionIDs.ReInput_UI_LeftShoulderButton, (InputActionEventType)14, OnFlattenSlope);
-		RegisterButtonInput(InputActionIDs.ReInput_UI_LeftShoulderButton, (InputActionEventType)15, OnUnflattenSlope);
-		RegisterButtonInput(InputActionIDs.ReInput_UI_MenuCancel, (InputActionEventType)12, OnUndo);
-		RegisterButtonInput(InputActionIDs.ReInput_UI_MenuUp, InputActionEventType.ButtonJustPressed, OnStartElevateUp);
-		RegisterButtonInput(InputActionIDs.ReInput_UI_MenuUp, InputActionEventType.ButtonJustReleased, OnStopElevate);
-		RegisterButtonInput(InputActionIDs.ReInput_UI_MenuDown, InputActionEventType.ButtonJustPressed, OnStartElevateDown);
-		RegisterButtonInput(InputActionIDs.ReInput_UI_MenuDown, InputActionEventType.ButtonJustReleased, OnStopElevate);
+		RegisterButtonInput(RewiredActions.Editor_Select, InputActionEventType.ButtonJustPressed, OnAddPoint);
+		RegisterButtonInput(RewiredActions.Editor_Snap, (InputActionEventType)14, OnSnapToStartPlane);
+		RegisterButtonInput(RewiredActions.Editor_Snap, (InputActionEventType)15, OnUnsnapFromStartPlane);
+		RegisterButtonInput(RewiredActions.Editor_FlattenSlope, (InputActionEventType)14, OnFlattenSlope);
+		RegisterButtonInput(RewiredActions.Editor_FlattenSlope, (InputActionEventType)15, OnUnflattenSlope);
+		RegisterButtonInput(RewiredActions.Editor_Undo, (InputActionEventType)12, OnUndo);
+		RegisterButtonInput(RewiredActions.Editor_ElevateUp, InputActionEventType.ButtonJustPressed, OnStartElevateUp);
+		RegisterButtonInput(RewiredActions.Editor_ElevateUp, InputActionEventType.ButtonJustReleased, OnStopElevate);
+		RegisterButtonInput(RewiredActions.Editor_ElevateDown, InputActionEventType.ButtonJustPressed, OnStartElevateDown);
+		RegisterButtonInput(RewiredActions.Editor_ElevateDown, InputActionEventType.ButtonJustReleased, OnStopElevate);
 	}
 	protected override void UnregisterInputs()
 	{

@@ -115,20 +115,20 @@ public abstract class TrackEditorTool : MonoBehaviour
 
 	protected virtual void RegisterInputs()
 	{
-		RegisterButtonInput((int)TrackEditorInputs.RotateCamera_Horizontal, InputActionEventType.AxisActive, OnRotateCamera_Horizontal);
-		RegisterButtonInput((int)TrackEditorInputs.RotateCamera_Vertical, InputActionEventType.AxisActive, OnRotateCamera_Vertical);
-		RegisterButtonInput((int)TrackEditorInputs.RotateCameraMouse, InputActionEventType.ButtonJustPressed, OnStartRotatingCamera);
-		RegisterButtonInput((int)TrackEditorInputs.RotateCameraMouse, InputActionEventType.ButtonJustReleased, OnStopRotatingCamera);
-		RegisterButtonInput((int)TrackEditorInputs.PanCameraKeyboard_Up, InputActionEventType.ButtonPressed, OnPanCameraKeyboard_Up);
-		RegisterButtonInput((int)TrackEditorInputs.PanCameraKeyboard_Down, InputActionEventType.ButtonPressed, OnPanCameraKeyboard_Down);
-		RegisterButtonInput((int)TrackEditorInputs.PanCameraKeyboard_Left, InputActionEventType.ButtonPressed, OnPanCameraKeyboard_Left);
-		RegisterButtonInput((int)TrackEditorInputs.PanCameraKeyboard_Right, InputActionEventType.ButtonPressed, OnPanCameraKeyboard_Right);
-		RegisterButtonInput((int)TrackEditorInputs.ZoomIn, InputActionEventType.AxisActive, OnZoomIn);
-		RegisterButtonInput((int)TrackEditorInputs.ZoomOut, InputActionEventType.AxisActive, OnZoomOut);
-		RegisterButtonInput((int)TrackEditorInputs.ZoomMouse, InputActionEventType.AxisActive, OnZoomWithMouse);
-		RegisterButtonInput((int)TrackEditorInputs.ChangeCameraMode, (InputActionEventType)12, OnToggleCameraMode);
-		RegisterButtonInput((int)TrackEditorInputs.ToggleHighPrecision, InputActionEventType.ButtonJustPressed, OnEnableHighPrecision);
-		RegisterButtonInput((int)TrackEditorInputs.ToggleHighPrecision, InputActionEventType.ButtonJustReleased, OnDisableHighPrecision);
+		RegisterButtonInput(RewiredActions.Editor_RotateCameraHorizontal, InputActionEventType.AxisActive, OnRotateCamera_Horizontal);
+		RegisterButtonInput(RewiredActions.Editor_RotateCameraVertical, InputActionEventType.AxisActive, OnRotateCamera_Vertical);
+		RegisterButtonInput(RewiredActions.Editor_RotateCameraWithMouse, InputActionEventType.ButtonJustPressed, OnStartRotatingCamera);
+		RegisterButtonInput(RewiredActions.Editor_RotateCameraWithMouse, InputActionEventType.ButtonJustReleased, OnStopRotatingCamera);
+		RegisterButtonInput(RewiredActions.Editor_PanCameraUp, InputActionEventType.ButtonPressed, OnPanCameraKeyboard_Up);
+		RegisterButtonInput(RewiredActions.Editor_PanCameraDown, InputActionEventType.ButtonPressed, OnPanCameraKeyboard_Down);
+		RegisterButtonInput(RewiredActions.Editor_PanCameraLeft, InputActionEventType.ButtonPressed, OnPanCameraKeyboard_Left);
+		RegisterButtonInput(RewiredActions.Editor_PanCameraRight, InputActionEventType.ButtonPressed, OnPanCameraKeyboard_Right);
+		RegisterButtonInput(RewiredActions.Editor_ZoomIn, InputActionEventType.AxisActive, OnZoomIn);
+		RegisterButtonInput(RewiredActions.Editor_ZoomOut, InputActionEventType.AxisActive, OnZoomOut);
+		RegisterButtonInput(RewiredActions.Editor_ZoomWithMouse, InputActionEventType.AxisActive, OnZoomWithMouse);
+		RegisterButtonInput(RewiredActions.Editor_ToggleCameraMode, (InputActionEventType)12, OnToggleCameraMode);
+		RegisterButtonInput(RewiredActions.Editor_HighPrecision, InputActionEventType.ButtonJustPressed, OnEnableHighPrecision);
+		RegisterButtonInput(RewiredActions.Editor_HighPrecision, InputActionEventType.ButtonJustReleased, OnDisableHighPrecision);
 	}
 
 	protected virtual void UnregisterInputs()

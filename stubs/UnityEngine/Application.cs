@@ -1,5 +1,5 @@
 // Stand-in for UnityEngine.Application (the engine can't be had here): the data folders, the log
-// event the host prints, and OpenURL, which only logs the address.
+// event the host prints, the streaming assets folder, and OpenURL, which only logs the address.
 using System;
 using System.IO;
 
@@ -28,6 +28,19 @@ namespace UnityEngine
                     path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "Game");
                 Directory.CreateDirectory(path);
                 return path;
+            }
+        }
+
+        // StreamingAssets/ at the root of the repository, the folder that holds Game.csproj above the
+        // running program.
+        public static string streamingAssetsPath
+        {
+            get
+            {
+                DirectoryInfo folder = new DirectoryInfo(AppContext.BaseDirectory);
+                while (folder != null && !File.Exists(Path.Combine(folder.FullName, "Game.csproj")))
+                    folder = folder.Parent;
+                return Path.Combine(folder != null ? folder.FullName : Directory.GetCurrentDirectory(), "StreamingAssets");
             }
         }
 

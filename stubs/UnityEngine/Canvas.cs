@@ -1,10 +1,16 @@
 // Stand-in for UnityEngine.Canvas (the engine can't be had here): the root of a UI, drawn by nobody;
-// it keeps whether it is enabled. worldCamera (TrackEditor.cs:528, TrackEditorSelectable.cs:466) waits
-// for the Camera stand-in: [SerializeField] private Camera m_Camera behind a worldCamera property.
+// it keeps whether it is enabled and the camera its world-anchored elements are placed through.
 namespace UnityEngine
 {
     [RequireComponent(typeof(RectTransform))]
     public sealed class Canvas : Behaviour
     {
+        [SerializeField] private Camera m_Camera;
+
+        public Camera worldCamera
+        {
+            get { return m_Camera; }
+            set { m_Camera = value; }
+        }
     }
 }

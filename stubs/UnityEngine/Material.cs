@@ -34,6 +34,18 @@ namespace UnityEngine
             set { m_properties["_MainTex_ST"] = value; }
         }
 
+        public Vector2 mainTextureScale
+        {
+            get { object value; return m_properties.TryGetValue("_MainTex_Scale", out value) ? (Vector2)value : Vector2.one; }
+            set { m_properties["_MainTex_Scale"] = value; }
+        }
+
+        // Nothing is drawn: the pass is always there.
+        public bool SetPass(int pass)
+        {
+            return true;
+        }
+
         public bool HasProperty(string propertyName)
         {
             return m_properties.ContainsKey(propertyName);

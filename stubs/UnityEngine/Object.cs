@@ -114,6 +114,13 @@ namespace UnityEngine
 
         //--------------------------------------------------------------------------------------------------------------
         // Only objects in the running scene: prefabs the host keeps and inactive objects are left out.
+        // The first live one, or null.
+        public static T FindObjectOfType<T>() where T : Object
+        {
+            Object[] found = FindObjectsOfType(typeof(T));
+            return found.Length > 0 ? (T)found[0] : null;
+        }
+
         public static T[] FindObjectsOfType<T>() where T : Object
         {
             List<T> found = new List<T>();

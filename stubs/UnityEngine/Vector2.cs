@@ -20,6 +20,7 @@ namespace UnityEngine
 
         public static Vector2 zero { get { return new Vector2(0.0f, 0.0f); } }
         public static Vector2 up { get { return new Vector2(0.0f, 1.0f); } }
+        public static Vector2 one { get { return new Vector2(1.0f, 1.0f); } }
 
         public float magnitude
         {
