@@ -1,6 +1,7 @@
 // Stand-in for UnityEngine.LayerMask (the engine can't be had here): a bit per layer, read as an int.
 namespace UnityEngine
 {
+    [System.Serializable]
     public struct LayerMask
     {
         [SerializeField] private int m_Mask;
