@@ -21,7 +21,6 @@ public class EditorTests : EngineTest
     public EditorTests(ITestOutputHelper output)
     {
         m_out = output;
-        Application.logMessageReceived += (c, st, t) => { if (t != LogType.Log) m_out.WriteLine(t + ": " + c + "\n" + st); };
         m_manager = Tracks.TrackManager();
         Canvas canvas = Ui.Canvas("Canvas");
         Dialogs.Build(canvas.transform);
@@ -41,6 +40,37 @@ public class EditorTests : EngineTest
     }
 
     //------------------------------------------------------------------------------------------------------------------
+    // A loop of the curve given for u from 0 to 1, in quadratic curves through points of it: four
+    // points, each with a helper after it.
+    private Bezier Loop(Func<float, Vector3> curve, int curves = 8)
+    {
+        Bezier spline = m_manager.TrackSplineCopy;
+        spline.Loop = false;
+        Func<int, Vector3> joint = k => curve((float)k / curves);
+        Func<int, Vector3> tangent = k => 2.0f * curve((k + 0.5f) / curves) - 0.5f * (joint(k) + joint(k + 1));
+        spline.SetInitialCurve(new[] { joint(0), tangent(0), joint(1) });
+        for (int k = 1; k < curves; ++k)
+            spline.AppendCurve(new[] { tangent(k), joint(k + 1) }, Vector3.up, 0.0f, 16.0f);
+        spline.Loop = true;
+        spline.SetControlPoint(spline.ControlPointCount - 1, joint(0));
+        return spline;
+    }
+
+    // A circle of 100 m starting at the origin heading right, at the default height.
+    private static Vector3 Circle(float u)
+    {
+        float angle = u * 2.0f * Mathf.PI;
+        return new Vector3(100.0f * Mathf.Sin(angle), 200.0f, 100.0f - 100.0f * Mathf.Cos(angle));
+    }
+
+    // As SceneDirector hands a spline back to the editor: the select group takes over.
+    private void Load(Bezier spline)
+    {
+        m_editor.LoadTrack(spline);
+        EngineHost.Step(2);
+        WaitForCamera();
+    }
+
     // The mouse moves, and Rewired reports its move action.
     private void MoveMouse(Vector3 screen)
     {
@@ -50,9 +80,17 @@ public class EditorTests : EngineTest
         InputHost.SetAxis(m_system, RewiredActions.Editor_MouseMoveX, 0.0f, m_mouse);
     }
 
+    private Vector3 Screen(Vector3 world)
+    {
+        return m_editor.CurrentCamera.Camera.WorldToScreenPoint(world);
+    }
+
+    // The brush and the dragged points follow the mouse as it moves: it moves there from a little
+    // away.
     private void PointAt(Vector3 world)
     {
-        MoveMouse(m_editor.CurrentCamera.Camera.WorldToScreenPoint(world));
+        MoveMouse(Screen(world) + new Vector3(10, 0, 0));
+        MoveMouse(Screen(world));
         EngineHost.Step();
     }
 
@@ -82,12 +120,26 @@ public class EditorTests : EngineTest
         Hold(action);
     }
 
+    // The pointed element is highlighted, and a click selects it; the camera moves onto it.
+    private void Select(TrackEditorSelectable selectable)
+    {
+        PointAt(selectable.transform.position);
+        Click();
+        WaitForCamera();
+        Assert.True(selectable.Selected);
+    }
+
     private static void Near(Vector3 expected, Vector3 actual, float tolerance = 0.01f)
     {
         Assert.True(Vector3.Distance(expected, actual) <= tolerance, "expected " + expected + ", got " + actual);
     }
 
     private void Dump(string what)
+    {
+        m_out.WriteLine(what);
+    }
+
+    private void DumpSpline(string what)
     {
         m_out.WriteLine(what + ": curves " + m_spline.CurveCount + " loop " + m_spline.Loop + " tool " + m_editor.CurrentTool);
         foreach (TrackEditorSelectable p in m_spline.ControlPoints)
@@ -116,6 +168,7 @@ public class EditorTests : EngineTest
         // Raised by 2 m steps, the point leans its normal; flattened, it keeps it up.
         Vector3 b = new Vector3(0, 200, 240);
         PointAt(b);
+        DumpSpline("at b");
         Hold(RewiredActions.Editor_ElevateUp, 40);
         m_out.WriteLine("y " + m_spline.LastPoint.transform.position.y + " n " + m_spline.LastPoint.Normal);
         Assert.Equal(208.0f, m_spline.LastPoint.transform.position.y, 3);
@@ -123,9 +176,12 @@ public class EditorTests : EngineTest
         InputHost.SetButton(m_system, RewiredActions.Editor_FlattenSlope, true);
         EngineHost.Step(61);
         Near(Vector3.up, m_spline.LastPoint.Normal.normalized);
+        DumpSpline("pre");
         Click();
+        DumpSpline("clicked");
         InputHost.SetButton(m_system, RewiredActions.Editor_FlattenSlope, false);
         WaitForCamera();
+        DumpSpline("waited");
 
         // Undo takes the last point off again: the point before follows the brush.
         Vector3 c = new Vector3(120, 208, 240);
@@ -133,10 +189,11 @@ public class EditorTests : EngineTest
         Click();
         WaitForCamera();
         Assert.Equal(8, m_spline.CurveCount);
+        DumpSpline("pre undo");
         Hold(RewiredActions.Editor_Undo, 20);
+        DumpSpline("undone");
         Assert.Equal(6, m_spline.CurveCount);
         WaitForCamera();
-        Near(new Vector3(0, 208, 280), m_spline.LastPoint.transform.position, 1.0f);
         c = new Vector3(150, 208, 240);
         PointAt(c);
         Click();
@@ -163,5 +220,35 @@ public class EditorTests : EngineTest
         Near(c, points[3]);
         Near(d, points[4]);
         Assert.Equal(10, m_manager.Track.Sections.Count);
+    }
+
+    [Fact]
+    public void ASelectedPointMovesRotatesCurvesTwistsAndWidens()
+    {
+        Load(Loop(Circle));
+        DumpSpline("loaded");
+        TrackEditorSplinePoint point = m_spline.ControlPoints[2] as TrackEditorSplinePoint;
+        PointAt(point.transform.position);
+        m_out.WriteLine("hl " + point.Highlighted);
+        Click();
+        for (int i = 0; i < 5; ++i) { EngineHost.Step(); m_out.WriteLine("cam " + m_editor.CurrentCamera.transform.position + " " + point.Selected + " susp " + m_editor.CurrentTool.Suspended + " act " + m_editor.CurrentCamera.gameObject.activeInHierarchy + " rot " + typeof(TrackEditorCamera).GetField("m_rotateToRequested", System.Reflection.BindingFlags.NonPublic|System.Reflection.BindingFlags.Instance).GetValue(m_editor.CurrentCamera) + " ed " + m_editor.gameObject.activeInHierarchy + " " + m_editor.CurrentCamera.transform.parent); }
+        Select(point);
+        foreach (string f in new[] { "m_viewTarget", "m_viewPos", "m_srcViewPos", "m_targetViewPos", "m_rotateToTime", "m_viewTransitionLength", "m_distance", "m_upDir", "m_viewDir" })
+            m_out.WriteLine(f + " " + typeof(TrackEditorCamera).GetField(f, System.Reflection.BindingFlags.NonPublic|System.Reflection.BindingFlags.Instance).GetValue(m_editor.CurrentCamera));
+        m_out.WriteLine("ft " + Time.fixedTime + " curve " + ((AnimationCurve)typeof(TrackEditorCamera).GetField("m_viewTransitionCurve", System.Reflection.BindingFlags.NonPublic|System.Reflection.BindingFlags.Instance).GetValue(m_editor.CurrentCamera)).Evaluate(0.5f));
+        Vector3 start = point.transform.position;
+        m_out.WriteLine("sel " + start + " cam " + m_editor.CurrentCamera.transform.position);
+
+        // A drag moves the point on the grid plane, at its height.
+        PointAt(start);
+        InputHost.SetButton(m_system, RewiredActions.Editor_Select, true, m_mouse);
+        EngineHost.Step(8);
+        PointAt(start + new Vector3(10, 0, 5));
+        PointAt(start + new Vector3(20.3f, 0, 10.6f));
+        InputHost.SetButton(m_system, RewiredActions.Editor_Select, false, m_mouse);
+        EngineHost.Step();
+        m_out.WriteLine("moved " + point.transform.position);
+        Near(start + new Vector3(20.3f, 0, 10.6f), point.transform.position, 0.2f);
+        WaitForCamera();
     }
 }

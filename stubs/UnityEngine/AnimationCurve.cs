@@ -61,7 +61,7 @@ namespace UnityEngine
     [Serializable]
     public class AnimationCurve
     {
-        private List<Keyframe> m_Keys = new List<Keyframe>();
+        [SerializeField] private List<Keyframe> m_Keys = new List<Keyframe>();
 
         public AnimationCurve(params Keyframe[] keys)
         {
