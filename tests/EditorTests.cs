@@ -60,7 +60,7 @@ public class EditorTests : EngineTest
     private static Vector3 Circle(float u)
     {
         float angle = u * 2.0f * Mathf.PI;
-        return new Vector3(100.0f * Mathf.Sin(angle), 200.0f, 100.0f - 100.0f * Mathf.Cos(angle));
+        return new Vector3(60.0f * Mathf.Sin(angle), 200.0f, 60.0f - 60.0f * Mathf.Cos(angle));
     }
 
     // As SceneDirector hands a spline back to the editor: the select group takes over.
@@ -127,6 +127,19 @@ public class EditorTests : EngineTest
         Click();
         WaitForCamera();
         Assert.True(selectable.Selected);
+    }
+
+    // Pressed on the point, held, moved through the positions and let go.
+    private void Drag(Vector3 from, params Vector3[] through)
+    {
+        PointAt(from);
+        InputHost.SetButton(m_system, RewiredActions.Editor_Select, true, m_mouse);
+        EngineHost.Step(8);
+        foreach (Vector3 position in through)
+            PointAt(position);
+        InputHost.SetButton(m_system, RewiredActions.Editor_Select, false, m_mouse);
+        EngineHost.Step();
+        WaitForCamera();
     }
 
     private static void Near(Vector3 expected, Vector3 actual, float tolerance = 0.01f)
@@ -228,27 +241,51 @@ public class EditorTests : EngineTest
         Load(Loop(Circle));
         DumpSpline("loaded");
         TrackEditorSplinePoint point = m_spline.ControlPoints[2] as TrackEditorSplinePoint;
-        PointAt(point.transform.position);
-        m_out.WriteLine("hl " + point.Highlighted);
-        Click();
-        for (int i = 0; i < 5; ++i) { EngineHost.Step(); m_out.WriteLine("cam " + m_editor.CurrentCamera.transform.position + " " + point.Selected + " susp " + m_editor.CurrentTool.Suspended + " act " + m_editor.CurrentCamera.gameObject.activeInHierarchy + " rot " + typeof(TrackEditorCamera).GetField("m_rotateToRequested", System.Reflection.BindingFlags.NonPublic|System.Reflection.BindingFlags.Instance).GetValue(m_editor.CurrentCamera) + " ed " + m_editor.gameObject.activeInHierarchy + " " + m_editor.CurrentCamera.transform.parent); }
         Select(point);
-        foreach (string f in new[] { "m_viewTarget", "m_viewPos", "m_srcViewPos", "m_targetViewPos", "m_rotateToTime", "m_viewTransitionLength", "m_distance", "m_upDir", "m_viewDir" })
-            m_out.WriteLine(f + " " + typeof(TrackEditorCamera).GetField(f, System.Reflection.BindingFlags.NonPublic|System.Reflection.BindingFlags.Instance).GetValue(m_editor.CurrentCamera));
-        m_out.WriteLine("ft " + Time.fixedTime + " curve " + ((AnimationCurve)typeof(TrackEditorCamera).GetField("m_viewTransitionCurve", System.Reflection.BindingFlags.NonPublic|System.Reflection.BindingFlags.Instance).GetValue(m_editor.CurrentCamera)).Evaluate(0.5f));
+        int joint = point.PointIndex / 2;
         Vector3 start = point.transform.position;
-        m_out.WriteLine("sel " + start + " cam " + m_editor.CurrentCamera.transform.position);
 
         // A drag moves the point on the grid plane, at its height.
-        PointAt(start);
-        InputHost.SetButton(m_system, RewiredActions.Editor_Select, true, m_mouse);
-        EngineHost.Step(8);
-        PointAt(start + new Vector3(10, 0, 5));
-        PointAt(start + new Vector3(20.3f, 0, 10.6f));
-        InputHost.SetButton(m_system, RewiredActions.Editor_Select, false, m_mouse);
-        EngineHost.Step();
-        m_out.WriteLine("moved " + point.transform.position);
-        Near(start + new Vector3(20.3f, 0, 10.6f), point.transform.position, 0.2f);
-        WaitForCamera();
+        Drag(start, start + new Vector3(10, 0, 5), start + new Vector3(20.3f, 0, 10.6f));
+        Near(start + new Vector3(20.3f, 0, 10.6f), point.transform.position, 0.05f);
+
+        // With grid snapping on, it lands on the grid's nodes.
+        Hold(RewiredActions.Editor_SnapToGrid, 20);
+        start = point.transform.position;
+        Drag(start, start + new Vector3(-10.2f, 0, 5.1f));
+        Hold(RewiredActions.Editor_SnapToGrid, 20);
+        Vector3 snapped = point.transform.position;
+        Near(new Vector3(Mathf.Round(start.x - 10.2f), 200, Mathf.Round(start.z + 5.1f)), snapped, 0.001f);
+
+        // Rotated, the point turns its direction by a 45 degree step; sloped, it pitches it by one.
+        Vector3 direction = point.Direction;
+        Hold(RewiredActions.Editor_ToolMenuRight);
+        Assert.IsType<TrackEditorRotateTool>(m_editor.CurrentTool);
+        Hold(RewiredActions.Editor_RotateLeft);
+        Assert.Equal(45.0f, Vector3.Angle(direction, point.Direction), 1);
+        Assert.Equal(0.0f, point.Direction.y, 3);
+        Hold(RewiredActions.Editor_SlopeUp);
+        Assert.Equal(45.0f, Vector3.Angle(Vector3.ProjectOnPlane(point.Direction, Vector3.up), point.Direction), 1);
+
+        // Curved and twisted by a 22.5 degree step each.
+        Vector3 normal = point.Normal;
+        Hold(RewiredActions.Editor_ToolMenuRight);
+        Hold(RewiredActions.Editor_CurveUp);
+        Assert.Equal(22.5f, m_spline.BezierSpline.GetCurvature(joint), 3);
+        Hold(RewiredActions.Editor_TwistRight);
+        Assert.Equal(22.5f, Vector3.Angle(normal, point.Normal), 1);
+
+        // Widened by 2 m steps up to 20 m, narrowed down to 4 m.
+        Hold(RewiredActions.Editor_ToolMenuRight);
+        Assert.IsType<TrackEditorWidthTool>(m_editor.CurrentTool);
+        Assert.Equal(16.0f, m_spline.BezierSpline.GetWidth(joint));
+        Hold(RewiredActions.Editor_IncreaseTrackWidth);
+        Assert.Equal(18.0f, m_spline.BezierSpline.GetWidth(joint));
+        for (int i = 0; i < 2; ++i)
+            Hold(RewiredActions.Editor_IncreaseTrackWidth);
+        Assert.Equal(20.0f, m_spline.BezierSpline.GetWidth(joint));
+        for (int i = 0; i < 9; ++i)
+            Hold(RewiredActions.Editor_DecreaseTrackWidth);
+        Assert.Equal(4.0f, m_spline.BezierSpline.GetWidth(joint));
     }
 }

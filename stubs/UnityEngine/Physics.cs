@@ -139,14 +139,14 @@ namespace UnityEngine
                 Matrix4x4 bounds = BoxAxes(transform, local.center, inflated);
                 if (!Inside(bounds, origin) && !IntersectBox(bounds, origin, direction, out boundsDistance, out boundsNormal))
                     return false;
-                Vector3[] vertices = mesh.vertices;
+                Vector3[] vertices = WorldVertices(transform, mesh);
                 int[] triangles = mesh.triangles;
                 bool found = false;
                 for (int i = 0; i + 2 < triangles.Length; i += 3)
                 {
-                    Vector3 a = transform.TransformPoint(vertices[triangles[i]]);
-                    Vector3 b = transform.TransformPoint(vertices[triangles[i + 1]]);
-                    Vector3 c = transform.TransformPoint(vertices[triangles[i + 2]]);
+                    Vector3 a = vertices[triangles[i]];
+                    Vector3 b = vertices[triangles[i + 1]];
+                    Vector3 c = vertices[triangles[i + 2]];
                     float t;
                     if (IntersectTriangle(a, b, c, origin, direction, out t) && (!found || t < distance))
                     {
@@ -181,11 +181,11 @@ namespace UnityEngine
                 Mesh mesh = ((MeshCollider)collider).sharedMesh;
                 if (mesh == null || mesh.vertices == null || mesh.triangles == null)
                     return false;
-                Vector3[] vertices = mesh.vertices;
+                Vector3[] vertices = WorldVertices(transform, mesh);
                 int[] triangles = mesh.triangles;
                 for (int i = 0; i + 2 < triangles.Length; i += 3)
                 {
-                    Shape triangle = Shape.Triangle(transform.TransformPoint(vertices[triangles[i]]), transform.TransformPoint(vertices[triangles[i + 1]]), transform.TransformPoint(vertices[triangles[i + 2]]));
+                    Shape triangle = Shape.Triangle(vertices[triangles[i]], vertices[triangles[i + 1]], vertices[triangles[i + 2]]);
                     if (triangle.Overlaps(box))
                         return true;
                 }
@@ -205,6 +205,16 @@ namespace UnityEngine
             Vector3 worldCenter = transform.TransformPoint(center);
             return new Matrix4x4(transform.TransformVector(new Vector3(half.x, 0.0f, 0.0f)), transform.TransformVector(new Vector3(0.0f, half.y, 0.0f)),
                 transform.TransformVector(new Vector3(0.0f, 0.0f, half.z)), new Vector4(worldCenter.x, worldCenter.y, worldCenter.z, 1.0f));
+        }
+
+        private static Vector3[] WorldVertices(Transform transform, Mesh mesh)
+        {
+            Matrix4x4 toWorld = transform.localToWorldMatrix;
+            Vector3[] vertices = mesh.vertices;
+            Vector3[] world = new Vector3[vertices.Length];
+            for (int i = 0; i < vertices.Length; ++i)
+                world[i] = toWorld.MultiplyPoint3x4(vertices[i]);
+            return world;
         }
 
         private static bool Inside(Matrix4x4 box, Vector3 point)
