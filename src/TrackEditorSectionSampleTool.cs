@@ -64,7 +64,7 @@ public class TrackEditorSectionSampleTool : TrackEditorSplineSampleTool
 			// The first point is placed 40 units along that direction, and the spline is refreshed
 			// before the brush is put on it.
 			AddPoint(LeftmostSection.FirstPoint.transform.position + dir * 40, true);
-			TrackSpline.TrackManager.RefreshSpline(TrackSpline.BezierSpline, true);
+			TrackSpline.TrackManager.RefreshSpline(TrackSpline.BezierSpline, false);
 			BrushPosition = TrackSpline.LastPoint.transform.position;
 		}
 		else

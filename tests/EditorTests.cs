@@ -21,6 +21,8 @@ public class EditorTests : EngineTest
     public EditorTests(ITestOutputHelper output)
     {
         m_out = output;
+        Application.LogCallback h = null; h = (c, st, t) => { if (t != LogType.Log) { try { m_out.WriteLine(t + ": " + c + "\n" + st); } catch { Application.logMessageReceived -= h; } } };
+        Application.logMessageReceived += h;
         m_manager = Tracks.TrackManager();
         Canvas canvas = Ui.Canvas("Canvas");
         Dialogs.Build(canvas.transform);
@@ -57,6 +59,12 @@ public class EditorTests : EngineTest
     }
 
     // A circle of 100 m starting at the origin heading right, at the default height.
+    // The tool bar's toggle for the current group's tool at that index.
+    private static GameObject ToolButton(int index)
+    {
+        return UnityEngine.Object.FindObjectsOfType<TrackEditorToolButton>()[index].gameObject;
+    }
+
     private static Vector3 Circle(float u)
     {
         float angle = u * 2.0f * Mathf.PI;
@@ -123,7 +131,8 @@ public class EditorTests : EngineTest
     // The pointed element is highlighted, and a click selects it; the camera moves onto it.
     private void Select(TrackEditorSelectable selectable)
     {
-        PointAt(selectable.transform.position);
+        TrackEditorSplineSection section = selectable as TrackEditorSplineSection;
+        PointAt(section != null ? m_spline.BezierSpline.GetPoint(section.FirstPointIndex, 0.5f) : selectable.transform.position);
         Click();
         WaitForCamera();
         Assert.True(selectable.Selected);
@@ -239,7 +248,6 @@ public class EditorTests : EngineTest
     public void ASelectedPointMovesRotatesCurvesTwistsAndWidens()
     {
         Load(Loop(Circle));
-        DumpSpline("loaded");
         TrackEditorSplinePoint point = m_spline.ControlPoints[2] as TrackEditorSplinePoint;
         Select(point);
         int joint = point.PointIndex / 2;
@@ -287,5 +295,93 @@ public class EditorTests : EngineTest
         for (int i = 0; i < 9; ++i)
             Hold(RewiredActions.Editor_DecreaseTrackWidth);
         Assert.Equal(4.0f, m_spline.BezierSpline.GetWidth(joint));
+    }
+
+    [Fact]
+    public void EditDeletesAPointOnceConfirmedSplitsASectionAndRedrawsACut()
+    {
+        Load(Loop(Circle));
+        UnityEngine.EventSystems.PointerHost.Click(ToolButton(4));
+        Assert.IsType<TrackEditorEditTool>(m_editor.CurrentTool);
+
+        // Deleting asks first; the point gives way to a helper of the curve through its neighbours.
+        TrackEditorSelectable deleted = m_spline.ControlPoints[4];
+        Vector3 deletedAt = deleted.transform.position;
+        Select(deleted);
+        Hold(RewiredActions.Editor_Delete);
+        Assert.Equal(5, MainPoints().Length);
+        Answer(RewiredActions.GenericDialog_Ok);
+        Assert.Equal(4, MainPoints().Length);
+        Assert.DoesNotContain(MainPoints(), p => Vector3.Distance(p, deletedAt) < 1.0f);
+        Assert.True(m_spline.Loop);
+    
+        // A section that ends on a helper is split there: the helper becomes a point.
+        TrackEditorSplineSection split = m_spline.Sections[2] as TrackEditorSplineSection;
+        Select(split);
+        Assert.True(split.RightNeighbour.Selected);
+        Hold(RewiredActions.Editor_SplitSection);
+        Assert.Equal(9, m_spline.CurveCount);
+        Assert.Contains(MainPoints(), p => Vector3.Distance(p, deletedAt) < 1.0f);
+    
+        // Cut, the section is drawn again from its start to its end point, through a new point.
+        Select(split);
+        Hold(RewiredActions.Editor_CutSection);
+        EngineHost.Step(2);
+        Assert.IsType<TrackEditorSectionSampleTool>(m_editor.CurrentTool);
+        WaitForCamera();
+        Vector3 through = new Vector3(75, 200, 125);
+        PointAt(through);
+        Click();
+        WaitForCamera();
+        PointAt(deletedAt);
+        Click();
+
+        EngineHost.Step(2);
+        Assert.IsType<TrackEditorMoveTool>(m_editor.CurrentTool);
+        Assert.True(m_spline.Loop);
+        Assert.Contains(MainPoints(), p => Vector3.Distance(p, through) < 0.5f);
+        }
+
+    [Fact]
+    public void BoostPadsAreAddedMovedAndDeletedAndAnOverlappingOneIsRefused()
+    {
+        Load(Loop(Circle));
+        UnityEngine.EventSystems.PointerHost.Click(ToolButton(5));
+        Assert.IsType<TrackEditorModifiersTool>(m_editor.CurrentTool);
+        TrackEditorSplineSection first = m_spline.Sections[0] as TrackEditorSplineSection;
+        TrackEditorSplineSection second = m_spline.Sections[1] as TrackEditorSplineSection;
+        Select(first);
+
+        // A pad goes at the end of the first of the two sections joined by a helper, in the middle.
+        Hold(RewiredActions.Editor_AddBoostPad, 20);
+        WaitForCamera();
+        TrackEditorTrackModifier pad = UnityEngine.Object.FindObjectOfType<TrackEditorTrackModifier>();
+        Assert.False(pad.Invalid);
+        Assert.Equal(new Vector2(1.0f, 0.5f), first.ModifierData.Single().m_coordinates);
+
+        // A 2 m step across a 16 m track, then along into the second section.
+        Hold(RewiredActions.Editor_MoveModifierRight);
+        Assert.Equal(new Vector2(1.0f, 0.625f), first.ModifierData.Single().m_coordinates);
+        Hold(RewiredActions.Editor_MoveModifierUp);
+        Assert.Empty(first.ModifierData);
+        Assert.Equal(new Vector2(0.0f, 0.625f), second.ModifierData.Single().m_coordinates);
+
+        // Deleting asks first.
+        Hold(RewiredActions.Editor_Delete, 20);
+        Assert.Single(second.ModifierData);
+        Answer(RewiredActions.GenericDialog_Ok);
+        Assert.Empty(second.ModifierData);
+        Assert.True(pad == null);
+
+        // A pad on another is invalid, and goes when the tool is left.
+        Hold(RewiredActions.Editor_AddBoostPad, 20);
+        WaitForCamera();
+        Hold(RewiredActions.Editor_AddBoostPad, 20);
+        WaitForCamera();
+        TrackEditorTrackModifier[] pads = UnityEngine.Object.FindObjectsOfType<TrackEditorTrackModifier>();
+        Assert.Equal(new[] { false, true }, pads.Select(p => p.Invalid).ToArray());
+        Assert.Equal(2, first.ModifierData.Count);
+        UnityEngine.EventSystems.PointerHost.Click(ToolButton(0));
+        Assert.Single(first.ModifierData);
     }
 }
