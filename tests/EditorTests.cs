@@ -59,6 +59,12 @@ public class EditorTests : EngineTest
     }
 
     // A circle of 100 m starting at the origin heading right, at the default height.
+    private static void ClickButton(string label)
+    {
+        UnityEngine.UI.Button button = UnityEngine.Object.FindObjectsOfType<UnityEngine.UI.Button>().Single(b => b.GetComponentInChildren<UnityEngine.UI.Text>() != null && b.GetComponentInChildren<UnityEngine.UI.Text>().text == label);
+        UnityEngine.EventSystems.PointerHost.Click(button.gameObject);
+    }
+
     // The tool bar's toggle for the current group's tool at that index.
     private static GameObject ToolButton(int index)
     {
@@ -383,5 +389,48 @@ public class EditorTests : EngineTest
         Assert.Equal(2, first.ModifierData.Count);
         UnityEngine.EventSystems.PointerHost.Click(ToolButton(0));
         Assert.Single(first.ModifierData);
+        }
+
+    [Fact]
+    public void PresetsChosenInTheBrowserAreAppendedAndTheLastIsUndone()
+    {
+        WaitForCamera();
+        PointAt(new Vector3(0, 200, 60));
+        Click();
+        WaitForCamera();
+        UnityEngine.EventSystems.PointerHost.Click(ToolButton(1));
+        Assert.IsType<TrackEditorPresetTool>(m_editor.CurrentTool);
+        Vector3 end = m_spline.LastPoint.transform.position;
+        Assert.Equal(4, m_spline.CurveCount);
+
+        // Chosen once, a preset is previewed at the end of the track; chosen again, it is appended,
+        // and the tool adds the point the next one starts from, 10 m on.
+        ClickButton("Straights");
+        ClickButton("Straight");
+        EngineHost.Step(2);
+        Assert.Equal(6, m_spline.CurveCount);
+        ClickButton("Straight");
+        EngineHost.Step();
+        WaitForCamera();
+        Assert.Equal(8, m_spline.CurveCount);
+        Near(end + new Vector3(0, 0, 40), m_spline.ControlPoints[6].transform.position);
+        Near(end + new Vector3(0, 0, 50), m_spline.LastPoint.transform.position);
+
+        // Back to the categories, a turn, validated.
+        Hold(RewiredActions.PresetBrowser_Back);
+        ClickButton("Turns");
+        ClickButton("Right turn");
+        EngineHost.Step(2);
+        Hold(RewiredActions.PresetBrowser_ValidatePreset);
+        EngineHost.Step();
+        WaitForCamera();
+        Assert.Equal(12, m_spline.CurveCount);
+        Near(end + new Vector3(40, 0, 90), m_spline.ControlPoints[10].transform.position);
+
+        // Undone, the turn and the point after it go.
+        Hold(RewiredActions.Editor_Undo);
+        WaitForCamera();
+        Assert.Equal(8, m_spline.CurveCount);
+        Near(end + new Vector3(0, 0, 50), m_spline.LastPoint.transform.position);
     }
 }
