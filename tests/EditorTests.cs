@@ -1,9 +1,9 @@
 using System;
+using System.IO;
 using System.Linq;
 using Rewired;
 using UnityEngine;
 using Xunit;
-using Xunit.Abstractions;
 
 /// <summary>
 /// The track editor as SceneDirector starts it, built through the host's Editor builder, driven the
@@ -11,18 +11,14 @@ using Xunit.Abstractions;
 /// </summary>
 public class EditorTests : EngineTest
 {
-    private readonly ITestOutputHelper m_out;
     private readonly TrackManager m_manager;
     private readonly TrackEditor m_editor;
     private readonly TrackEditorSpline m_spline;
     private readonly int m_system;
     private readonly Controller m_mouse;
 
-    public EditorTests(ITestOutputHelper output)
+    public EditorTests()
     {
-        m_out = output;
-        Application.LogCallback h = null; h = (c, st, t) => { if (t != LogType.Log) { try { m_out.WriteLine(t + ": " + c + "\n" + st); } catch { Application.logMessageReceived -= h; } } };
-        Application.logMessageReceived += h;
         m_manager = Tracks.TrackManager();
         Canvas canvas = Ui.Canvas("Canvas");
         Dialogs.Build(canvas.transform);
@@ -38,145 +34,12 @@ public class EditorTests : EngineTest
         m_editor = UnityEngine.Object.Instantiate(Editor.Prefab());
         m_editor.TrackManager = m_manager;
         m_spline = UnityEngine.Object.FindObjectOfType<TrackEditorSpline>();
-        EngineHost.Step();
-    }
-
-    //------------------------------------------------------------------------------------------------------------------
-    // A loop of the curve given for u from 0 to 1, in quadratic curves through points of it: four
-    // points, each with a helper after it.
-    private Bezier Loop(Func<float, Vector3> curve, int curves = 8)
-    {
-        Bezier spline = m_manager.TrackSplineCopy;
-        spline.Loop = false;
-        Func<int, Vector3> joint = k => curve((float)k / curves);
-        Func<int, Vector3> tangent = k => 2.0f * curve((k + 0.5f) / curves) - 0.5f * (joint(k) + joint(k + 1));
-        spline.SetInitialCurve(new[] { joint(0), tangent(0), joint(1) });
-        for (int k = 1; k < curves; ++k)
-            spline.AppendCurve(new[] { tangent(k), joint(k + 1) }, Vector3.up, 0.0f, 16.0f);
-        spline.Loop = true;
-        spline.SetControlPoint(spline.ControlPointCount - 1, joint(0));
-        return spline;
-    }
-
-    // A circle of 100 m starting at the origin heading right, at the default height.
-    private static void ClickButton(string label)
-    {
-        UnityEngine.UI.Button button = UnityEngine.Object.FindObjectsOfType<UnityEngine.UI.Button>().Single(b => b.GetComponentInChildren<UnityEngine.UI.Text>() != null && b.GetComponentInChildren<UnityEngine.UI.Text>().text == label);
-        UnityEngine.EventSystems.PointerHost.Click(button.gameObject);
-    }
-
-    // The tool bar's toggle for the current group's tool at that index.
-    private static GameObject ToolButton(int index)
-    {
-        return UnityEngine.Object.FindObjectsOfType<TrackEditorToolButton>()[index].gameObject;
-    }
-
-    private static Vector3 Circle(float u)
-    {
-        float angle = u * 2.0f * Mathf.PI;
-        return new Vector3(60.0f * Mathf.Sin(angle), 200.0f, 60.0f - 60.0f * Mathf.Cos(angle));
-    }
-
-    // As SceneDirector hands a spline back to the editor: the select group takes over.
-    private void Load(Bezier spline)
-    {
-        m_editor.LoadTrack(spline);
+        // The draw group starts the track at its first update, and the start's sections at the next.
         EngineHost.Step(2);
-        WaitForCamera();
-    }
 
-    // The mouse moves, and Rewired reports its move action.
-    private void MoveMouse(Vector3 screen)
-    {
-        EngineHost.SetMousePosition(new Vector3(screen.x, screen.y, 0.0f));
-        InputHost.SetAxis(m_system, RewiredActions.Editor_MouseMoveX, 1.0f, m_mouse);
-        EngineHost.Step();
-        InputHost.SetAxis(m_system, RewiredActions.Editor_MouseMoveX, 0.0f, m_mouse);
-    }
-
-    private Vector3 Screen(Vector3 world)
-    {
-        return m_editor.CurrentCamera.Camera.WorldToScreenPoint(world);
-    }
-
-    // The brush and the dragged points follow the mouse as it moves: it moves there from a little
-    // away.
-    private void PointAt(Vector3 world)
-    {
-        MoveMouse(Screen(world) + new Vector3(10, 0, 0));
-        MoveMouse(Screen(world));
-        EngineHost.Step();
-    }
-
-    // Pressed for the frames given, then released; the mouse's buttons by default, else the keyboard's.
-    private void Hold(int action, int frames = 1, bool mouse = false)
-    {
-        InputHost.SetButton(m_system, action, true, mouse ? m_mouse : null);
-        EngineHost.Step(frames);
-        InputHost.SetButton(m_system, action, false, mouse ? m_mouse : null);
-        EngineHost.Step();
-    }
-
-    private void Click()
-    {
-        Hold(RewiredActions.Editor_Select, 1, true);
-    }
-
-    // A camera move lasts a second, and the tool waits for it.
-    private static void WaitForCamera()
-    {
-        EngineHost.Step(62);
-    }
-
-    // A dialog's answer, by the keyboard.
-    private void Answer(int action)
-    {
-        Hold(action);
-    }
-
-    // The pointed element is highlighted, and a click selects it; the camera moves onto it.
-    private void Select(TrackEditorSelectable selectable)
-    {
-        TrackEditorSplineSection section = selectable as TrackEditorSplineSection;
-        PointAt(section != null ? m_spline.BezierSpline.GetPoint(section.FirstPointIndex, 0.5f) : selectable.transform.position);
-        Click();
-        WaitForCamera();
-        Assert.True(selectable.Selected);
-    }
-
-    // Pressed on the point, held, moved through the positions and let go.
-    private void Drag(Vector3 from, params Vector3[] through)
-    {
-        PointAt(from);
-        InputHost.SetButton(m_system, RewiredActions.Editor_Select, true, m_mouse);
-        EngineHost.Step(8);
-        foreach (Vector3 position in through)
-            PointAt(position);
-        InputHost.SetButton(m_system, RewiredActions.Editor_Select, false, m_mouse);
-        EngineHost.Step();
-        WaitForCamera();
-    }
-
-    private static void Near(Vector3 expected, Vector3 actual, float tolerance = 0.01f)
-    {
-        Assert.True(Vector3.Distance(expected, actual) <= tolerance, "expected " + expected + ", got " + actual);
-    }
-
-    private void Dump(string what)
-    {
-        m_out.WriteLine(what);
-    }
-
-    private void DumpSpline(string what)
-    {
-        m_out.WriteLine(what + ": curves " + m_spline.CurveCount + " loop " + m_spline.Loop + " tool " + m_editor.CurrentTool);
-        foreach (TrackEditorSelectable p in m_spline.ControlPoints)
-            m_out.WriteLine("  " + p.transform.position + (p.IsHelper ? " h" : ""));
-    }
-
-    private Vector3[] MainPoints()
-    {
-        return m_spline.ControlPoints.Where(point => !point.IsHelper).Select(point => point.transform.position).ToArray();
+        // The snap toggles are static, as the tools keep them between tool switches.
+        SetStatic(typeof(TrackEditorMoveTool), "m_snapToGrid", false);
+        SetStatic(typeof(TrackEditorBrushTool), "m_snapToGrid", false);
     }
 
     //------------------------------------------------------------------------------------------------------------------
@@ -196,20 +59,15 @@ public class EditorTests : EngineTest
         // Raised by 2 m steps, the point leans its normal; flattened, it keeps it up.
         Vector3 b = new Vector3(0, 200, 240);
         PointAt(b);
-        DumpSpline("at b");
         Hold(RewiredActions.Editor_ElevateUp, 40);
-        m_out.WriteLine("y " + m_spline.LastPoint.transform.position.y + " n " + m_spline.LastPoint.Normal);
         Assert.Equal(208.0f, m_spline.LastPoint.transform.position.y, 3);
         Assert.True(Vector3.Angle(Vector3.up, m_spline.LastPoint.Normal) > 1.0f);
         InputHost.SetButton(m_system, RewiredActions.Editor_FlattenSlope, true);
         EngineHost.Step(61);
         Near(Vector3.up, m_spline.LastPoint.Normal.normalized);
-        DumpSpline("pre");
         Click();
-        DumpSpline("clicked");
         InputHost.SetButton(m_system, RewiredActions.Editor_FlattenSlope, false);
         WaitForCamera();
-        DumpSpline("waited");
 
         // Undo takes the last point off again: the point before follows the brush.
         Vector3 c = new Vector3(120, 208, 240);
@@ -217,9 +75,7 @@ public class EditorTests : EngineTest
         Click();
         WaitForCamera();
         Assert.Equal(8, m_spline.CurveCount);
-        DumpSpline("pre undo");
         Hold(RewiredActions.Editor_Undo, 20);
-        DumpSpline("undone");
         Assert.Equal(6, m_spline.CurveCount);
         WaitForCamera();
         c = new Vector3(150, 208, 240);
@@ -320,7 +176,7 @@ public class EditorTests : EngineTest
         Assert.Equal(4, MainPoints().Length);
         Assert.DoesNotContain(MainPoints(), p => Vector3.Distance(p, deletedAt) < 1.0f);
         Assert.True(m_spline.Loop);
-    
+
         // A section that ends on a helper is split there: the helper becomes a point.
         TrackEditorSplineSection split = m_spline.Sections[2] as TrackEditorSplineSection;
         Select(split);
@@ -328,7 +184,7 @@ public class EditorTests : EngineTest
         Hold(RewiredActions.Editor_SplitSection);
         Assert.Equal(9, m_spline.CurveCount);
         Assert.Contains(MainPoints(), p => Vector3.Distance(p, deletedAt) < 1.0f);
-    
+
         // Cut, the section is drawn again from its start to its end point, through a new point.
         Select(split);
         Hold(RewiredActions.Editor_CutSection);
@@ -346,7 +202,7 @@ public class EditorTests : EngineTest
         Assert.IsType<TrackEditorMoveTool>(m_editor.CurrentTool);
         Assert.True(m_spline.Loop);
         Assert.Contains(MainPoints(), p => Vector3.Distance(p, through) < 0.5f);
-        }
+    }
 
     [Fact]
     public void BoostPadsAreAddedMovedAndDeletedAndAnOverlappingOneIsRefused()
@@ -389,7 +245,7 @@ public class EditorTests : EngineTest
         Assert.Equal(2, first.ModifierData.Count);
         UnityEngine.EventSystems.PointerHost.Click(ToolButton(0));
         Assert.Single(first.ModifierData);
-        }
+    }
 
     [Fact]
     public void PresetsChosenInTheBrowserAreAppendedAndTheLastIsUndone()
@@ -433,4 +289,309 @@ public class EditorTests : EngineTest
         Assert.Equal(8, m_spline.CurveCount);
         Near(end + new Vector3(0, 0, 50), m_spline.LastPoint.transform.position);
     }
+
+    [Fact]
+    public void ATrackIsSavedUnderANameAskingBeforeOverwritingLoadedBackClearedAndLeft()
+    {
+        Load(Loop(Circle));
+        Vector3[] saved = MainPoints();
+        UnityEngine.EventSystems.PointerHost.Click(ToolButton(7));
+        Assert.IsType<TrackEditorOptionsTool>(m_editor.CurrentTool);
+
+        // Saved once the environment is decorated; the same name again asks first.
+        Save("Ring");
+        Assert.Equal("Save successful!", DialogText());
+        Answer(RewiredActions.GenericDialog_Ok);
+        Assert.True(File.Exists(Path.Combine(DataPath, "Tracks", "Ring.trk")));
+        Save("Ring");
+        Assert.StartsWith("A track file with the same name already exists.", DialogText());
+        Answer(RewiredActions.GenericDialog_Ok);
+        WaitWhileLoading();
+        Assert.Equal("Save successful!", DialogText());
+        Answer(RewiredActions.GenericDialog_Ok);
+
+        // Cleared once confirmed: the track is drawn anew.
+        ClickButton("New");
+        Answer(RewiredActions.GenericDialog_Ok);
+        EngineHost.Step(2);
+        Assert.IsType<TrackEditorSplineSampleTool>(m_editor.CurrentTool);
+        Assert.Equal(2, m_spline.CurveCount);
+
+        // Loaded back over the new start, once confirmed.
+        UnityEngine.EventSystems.PointerHost.Click(ToolButton(2));
+        ClickButton("Load");
+        EngineHost.Step();
+        EngineHost.PressKey(KeyCode.Return);
+        EngineHost.Step();
+        Answer(RewiredActions.GenericDialog_Ok);
+        EngineHost.Step(2);
+        Assert.IsType<TrackEditorMoveTool>(m_editor.CurrentTool);
+        Assert.Equal(saved.Length, MainPoints().Length);
+        for (int i = 0; i < saved.Length; ++i)
+            Near(saved[i], MainPoints()[i]);
+
+        // Left once confirmed.
+        bool left = false;
+        m_editor.OnExit += () => left = true;
+        UnityEngine.EventSystems.PointerHost.Click(ToolButton(7));
+        ClickButton("Exit");
+        Answer(RewiredActions.GenericDialog_Ok);
+        Assert.True(left);
+    }
+
+    [Fact]
+    public void AnIntersectingTrackIsReportedAndPlayWarnsBeforeRacingIt()
+    {
+        Load(Loop(FigureOfEight));
+        SceneDirector();
+        UnityEngine.EventSystems.PointerHost.Click(ToolButton(6));
+        Assert.IsType<TrackEditorPlayTool>(m_editor.CurrentTool);
+
+        // The first invalid spot is where the track crosses itself.
+        Hold(RewiredActions.Editor_PlayTrack);
+        Assert.StartsWith("Some invalid turns or intersections have been detected", DialogText());
+        Vector3 invalid;
+        Assert.True(UnityEngine.Object.FindObjectOfType<TrackValidator>().GetFirstInvalidSectionPos(out invalid));
+        Assert.True(Vector3.Distance(new Vector3(0, 200, 0), invalid) < 16.0f, "first invalid at " + invalid);
+        Answer(RewiredActions.GenericDialog_Cancel);
+        Assert.False(m_manager.IsGeneratingTrack);
+
+        // Played anyway.
+        Hold(RewiredActions.Editor_PlayTrack);
+        Answer(RewiredActions.GenericDialog_Ok);
+        Assert.True(m_manager.IsGeneratingTrack);
+    }
+
+    [Fact]
+    public void AValidTrackIsPlayedWithoutAsking()
+    {
+        Load(Loop(Circle));
+        SceneDirector();
+        UnityEngine.EventSystems.PointerHost.Click(ToolButton(6));
+
+        Hold(RewiredActions.Editor_PlayTrack);
+        Assert.Empty(UnityEngine.Object.FindObjectsOfType<MessageBox>());
+        Assert.True(m_manager.IsGeneratingTrack);
+    }
+
+    [Fact]
+    public void TheCameraOrbitsPansAndZooms()
+    {
+        Load(Loop(Circle));
+        Transform camera = m_editor.CurrentCamera.transform;
+        float distance = m_editor.CurrentCamera.DistanceToTarget;
+        Vector3 forward = camera.forward;
+
+        // Dragged with its button down, the mouse orbits the camera around its target: 0.2 degree a
+        // pixel.
+        MoveMouse(new Vector3(900, 500, 0));
+        InputHost.SetButton(m_system, RewiredActions.Editor_RotateCameraWithMouse, true, m_mouse);
+        EngineHost.Step();
+        MoveMouse(new Vector3(1000, 500, 0));
+        InputHost.SetButton(m_system, RewiredActions.Editor_RotateCameraWithMouse, false, m_mouse);
+        EngineHost.Step();
+        Assert.Equal(20.0f, Vector3.Angle(Vector3.ProjectOnPlane(forward, Vector3.up), Vector3.ProjectOnPlane(camera.forward, Vector3.up)), 1);
+        Assert.Equal(distance, m_editor.CurrentCamera.DistanceToTarget, 2);
+
+        // Panned to the right at 50 m/s, held for half a second.
+        Vector3 position = camera.position;
+        Vector3 right = camera.right;
+        Hold(RewiredActions.Editor_PanCameraRight, 30);
+        Near(position + right * 25.0f, camera.position, 0.01f);
+        Assert.Equal(distance, m_editor.CurrentCamera.DistanceToTarget, 2);
+
+        // The wheel zooms 5 m a notch.
+        InputHost.SetAxis(m_system, RewiredActions.Editor_ZoomWithMouse, 2.0f, m_mouse);
+        EngineHost.Step();
+        InputHost.SetAxis(m_system, RewiredActions.Editor_ZoomWithMouse, 0.0f, m_mouse);
+        EngineHost.Step();
+        Assert.Equal(distance - 10.0f, m_editor.CurrentCamera.DistanceToTarget, 2);
+
+        // The camera stick switches to panning.
+        GameObject translationIcon = UnityEngine.Object.FindObjectOfType<TrackEditorCameraPanel>().transform.Find("Translation").gameObject;
+        Assert.False(translationIcon.activeSelf);
+        Hold(RewiredActions.Editor_ToggleCameraMode, 20);
+        Assert.True(translationIcon.activeSelf);
+    }
+
+    //------------------------------------------------------------------------------------------------------------------
+    #region Helpers
+
+    // A loop of the curve given for u from 0 to 1, in quadratic curves through points of it: four
+    // points, each with a helper after it.
+    private Bezier Loop(Func<float, Vector3> curve, int curves = 8)
+    {
+        Bezier spline = m_manager.TrackSplineCopy;
+        spline.Loop = false;
+        Func<int, Vector3> joint = k => curve((float)k / curves);
+        Func<int, Vector3> tangent = k => 2.0f * curve((k + 0.5f) / curves) - 0.5f * (joint(k) + joint(k + 1));
+        spline.SetInitialCurve(new[] { joint(0), tangent(0), joint(1) });
+        for (int k = 1; k < curves; ++k)
+            spline.AppendCurve(new[] { tangent(k), joint(k + 1) }, Vector3.up, 0.0f, 16.0f);
+        spline.Loop = true;
+        spline.SetControlPoint(spline.ControlPointCount - 1, joint(0));
+        return spline;
+    }
+
+    // A click on the active button labelled so.
+    private static void ClickButton(string label)
+    {
+        UnityEngine.UI.Button button = UnityEngine.Object.FindObjectsOfType<UnityEngine.UI.Button>().Single(b => b.GetComponentInChildren<UnityEngine.UI.Text>() != null && b.GetComponentInChildren<UnityEngine.UI.Text>().text == label);
+        UnityEngine.EventSystems.PointerHost.Click(button.gameObject);
+    }
+
+    // The name typed in the text box, then Ok; the loading screen shows while the environment is
+    // decorated for the save.
+    private void Save(string name)
+    {
+        ClickButton("Save");
+        UnityEngine.Object.FindObjectOfType<TextInputBox>().GetComponentInChildren<UnityEngine.UI.InputField>().text = name;
+        Answer(RewiredActions.GenericDialog_Ok);
+        WaitWhileLoading();
+    }
+
+    private static void WaitWhileLoading()
+    {
+        GameObject screen = UnityEngine.Object.FindObjectOfType<LoadingScreen>().transform.Find("Screen").gameObject;
+        for (int frames = 0; frames < 3000 && screen.activeSelf; ++frames)
+        {
+            EngineHost.Step();
+            System.Threading.Thread.Sleep(0);
+        }
+        Assert.False(screen.activeSelf);
+    }
+
+    // What the message box shows.
+    private static string DialogText()
+    {
+        return UnityEngine.Object.FindObjectOfType<MessageBox>().transform.Find("Panel/Text").GetComponent<UnityEngine.UI.Text>().text;
+    }
+
+    // The scene director's part the editor plays a track through: it starts generating the track.
+    // The race that follows is the scene's, out of the editor.
+    private void SceneDirector()
+    {
+        GameObject go = new GameObject("SceneDirector");
+        go.SetActive(false);
+        SceneDirector director = go.AddComponent<SceneDirector>();
+        Inspector.Set(director, "m_trackManager", m_manager);
+        m_editor.SceneDirector = director;
+    }
+
+    // The tool bar's toggle for the current group's tool at that index.
+    private static GameObject ToolButton(int index)
+    {
+        return UnityEngine.Object.FindObjectsOfType<TrackEditorToolButton>()[index].gameObject;
+    }
+
+    // A figure of eight that crosses itself, flat.
+    private static Vector3 FigureOfEight(float u)
+    {
+        float angle = (u + 1.0f / 16.0f) * 2.0f * Mathf.PI;
+        return new Vector3(120.0f * Mathf.Sin(angle), 200.0f, 60.0f * Mathf.Sin(2.0f * angle));
+    }
+
+    // A circle of 60 m radius starting at the origin heading right, at the default height.
+    private static Vector3 Circle(float u)
+    {
+        float angle = u * 2.0f * Mathf.PI;
+        return new Vector3(60.0f * Mathf.Sin(angle), 200.0f, 60.0f - 60.0f * Mathf.Cos(angle));
+    }
+
+    // As SceneDirector hands a spline back to the editor: the select group takes over.
+    private void Load(Bezier spline)
+    {
+        m_editor.LoadTrack(spline);
+        EngineHost.Step(2);
+        WaitForCamera();
+    }
+
+    // The mouse moves, and Rewired reports its move action.
+    private void MoveMouse(Vector3 screen)
+    {
+        EngineHost.SetMousePosition(new Vector3(screen.x, screen.y, 0.0f));
+        InputHost.SetAxis(m_system, RewiredActions.Editor_MouseMoveX, 1.0f, m_mouse);
+        EngineHost.Step();
+        InputHost.SetAxis(m_system, RewiredActions.Editor_MouseMoveX, 0.0f, m_mouse);
+    }
+
+    private Vector3 Screen(Vector3 world)
+    {
+        return m_editor.CurrentCamera.Camera.WorldToScreenPoint(world);
+    }
+
+    // The brush and the dragged points follow the mouse as it moves: it moves there from a little
+    // away.
+    private void PointAt(Vector3 world)
+    {
+        MoveMouse(Screen(world) + new Vector3(10, 0, 0));
+        MoveMouse(Screen(world));
+        EngineHost.Step();
+    }
+
+    // Pressed for the frames given, then released; the mouse's buttons by default, else the keyboard's.
+    private void Hold(int action, int frames = 1, bool mouse = false)
+    {
+        InputHost.SetButton(m_system, action, true, mouse ? m_mouse : null);
+        EngineHost.Step(frames);
+        InputHost.SetButton(m_system, action, false, mouse ? m_mouse : null);
+        EngineHost.Step();
+    }
+
+    private void Click()
+    {
+        Hold(RewiredActions.Editor_Select, 1, true);
+    }
+
+    // A camera move lasts a second, and the tool waits for it.
+    private static void WaitForCamera()
+    {
+        EngineHost.Step(62);
+    }
+
+    // A dialog's answer, by the keyboard.
+    private void Answer(int action)
+    {
+        Hold(action);
+    }
+
+    // The pointed element is highlighted, and a click selects it; the camera moves onto it.
+    private void Select(TrackEditorSelectable selectable)
+    {
+        TrackEditorSplineSection section = selectable as TrackEditorSplineSection;
+        PointAt(section != null ? m_spline.BezierSpline.GetPoint(section.FirstPointIndex, 0.5f) : selectable.transform.position);
+        Click();
+        WaitForCamera();
+        Assert.True(selectable.Selected);
+    }
+
+    // Pressed on the point, held, moved through the positions and let go.
+    private void Drag(Vector3 from, params Vector3[] through)
+    {
+        PointAt(from);
+        InputHost.SetButton(m_system, RewiredActions.Editor_Select, true, m_mouse);
+        EngineHost.Step(8);
+        foreach (Vector3 position in through)
+            PointAt(position);
+        InputHost.SetButton(m_system, RewiredActions.Editor_Select, false, m_mouse);
+        EngineHost.Step();
+        WaitForCamera();
+    }
+
+    private static void SetStatic(Type type, string name, object value)
+    {
+        type.GetField(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, value);
+    }
+
+    private static void Near(Vector3 expected, Vector3 actual, float tolerance = 0.01f)
+    {
+        Assert.True(Vector3.Distance(expected, actual) <= tolerance, "expected " + expected + ", got " + actual);
+    }
+
+    private Vector3[] MainPoints()
+    {
+        return m_spline.ControlPoints.Where(point => !point.IsHelper).Select(point => point.transform.position).ToArray();
+    }
+
+    #endregion
 }
