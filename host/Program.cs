@@ -12,7 +12,8 @@ using UnityEngine.UI;
 
 /// <summary>
 /// The start: does the engine's part. Loads the "Splash" scene, reads one command a line from the
-/// script file given, or from standard input, steps frames and prints the game's log.
+/// script file given, or from standard input, steps frames and prints the game's log. The options
+/// --marketing and --no-editor set the main scene's marketing mode and editor switch.
 /// </summary>
 public static class Program
 {
@@ -21,11 +22,15 @@ public static class Program
         Application.logMessageReceived += (condition, stackTrace, type) =>
             Console.WriteLine(type == LogType.Log ? condition : "[" + type + "] " + condition + (type == LogType.Exception ? "\n" + stackTrace : ""));
 
+        Scenes.EnableMarketingMode = args.Contains("--marketing");
+        Scenes.EnableEditor = !args.Contains("--no-editor");
+        string script = args.FirstOrDefault(arg => !arg.StartsWith("--"));
+
         // The scene is built at the first frame, so that what the script plugs in before is there.
         Scenes.RegisterAll();
         SceneManager.LoadScene(Scenes.Splash);
 
-        TextReader input = args.Length > 0 ? new StreamReader(args[0]) : Console.In;
+        TextReader input = script != null ? new StreamReader(script) : Console.In;
         string line;
         while ((line = input.ReadLine()) != null)
         {
@@ -51,7 +56,7 @@ public static class Program
         switch (words[0])
         {
             case "frames":
-                EngineHost.Step(int.Parse(words[1]));
+                StepFrames(int.Parse(words[1]));
                 break;
             case "press":
             case "release":
@@ -88,6 +93,20 @@ public static class Program
     }
 
     //------------------------------------------------------------------------------------------------------------------
+    // Frames run at the engine's pace, 60 a second, so that the game's worker threads (the track's
+    // heightmap, the terrain) have the time they have in the engine.
+    private static void StepFrames(int count)
+    {
+        System.Diagnostics.Stopwatch clock = System.Diagnostics.Stopwatch.StartNew();
+        for (int frame = 1; frame <= count; ++frame)
+        {
+            EngineHost.Step();
+            TimeSpan due = TimeSpan.FromSeconds(frame * EngineHost.FrameDeltaTime);
+            if (clock.Elapsed < due)
+                System.Threading.Thread.Sleep(due - clock.Elapsed);
+        }
+    }
+
     // An action by id or by its RewiredActions name.
     private static int ActionId(string word)
     {
@@ -101,13 +120,15 @@ public static class Program
     }
 
     // Without a player, the value comes from the first joystick, else the keyboard, and reaches every
-    // player that holds that controller, as a real press does.
+    // player that holds that controller, as a real press does. A player's press right after a mouse
+    // move is the mouse's.
     private static void SetAction(int actionId, float value, string playerWord)
     {
         if (playerWord != null)
         {
-            int playerId = playerWord == "system" ? ReInput.players.GetSystemPlayer().id : int.Parse(playerWord);
-            InputHost.SetAxis(playerId, actionId, value);
+            Player player = playerWord == "system" ? ReInput.players.GetSystemPlayer() : ReInput.players.GetPlayer(int.Parse(playerWord));
+            Controller last = ReInput.controllers.GetLastActiveController();
+            InputHost.SetAxis(player.id, actionId, value, last != null && last.type == ControllerType.Mouse ? last : null);
             return;
         }
         Controller source = ReInput.controllers.Joysticks.Count > 0 ? (Controller)ReInput.controllers.Joysticks[0] : ReInput.players.GetPlayer(0).controllers.Keyboard;

@@ -110,7 +110,8 @@ public static class Tracks
     //------------------------------------------------------------------------------------------------------------------
     #region Decoration
 
-    // Light ornaments along the whole track; heavy ones on straight lines, turns and zig-zags.
+    // Light ornaments along the whole track; heavy ones on straight lines, turns and zig-zags. Both rule
+    // sets run in every pass: each pass keeps the ornaments of its weight.
     private static TrackDecorator DecoratorPrefab()
     {
         TrackDecorator decorator = EngineHost.CreatePrefab("TrackDecorator").AddComponent<TrackDecorator>();
@@ -135,11 +136,11 @@ public static class Tracks
         Inspector.SetList(zigZag, "m_turnConditions", new object[] { "m_leftTurnCondition", leftTurn, "m_rightTurnCondition", rightTurn });
 
         Inspector.SetList(decorator, "m_ruleSet",
-            new object[] { "m_decorationPass", TrackDecorator.EDecorationPass.LightOrnaments, "m_ruleGroups", new List<TrackDecorationRuleGroup>
+            new object[] { "m_decorationPass", TrackDecorator.EDecorationPass.All, "m_ruleGroups", new List<TrackDecorationRuleGroup>
             {
                 RuleGroup(decorator, "WholeTrack", everyFewMetres, Child<TrackDecorationCondition_AllTrack>(decorator, "Conditions/AllTrack"), pylon),
             } },
-            new object[] { "m_decorationPass", TrackDecorator.EDecorationPass.HeavyOrnaments, "m_ruleGroups", new List<TrackDecorationRuleGroup>
+            new object[] { "m_decorationPass", TrackDecorator.EDecorationPass.All, "m_ruleGroups", new List<TrackDecorationRuleGroup>
             {
                 RuleGroup(decorator, "ZigZags", beforeRun, zigZag, tower),
                 RuleGroup(decorator, "Turns", middleOfRun, Turn(decorator, "Conditions/Turn", "Both"), billboard),

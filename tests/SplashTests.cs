@@ -7,8 +7,6 @@ using Xunit;
 
 public class SplashTests : EngineTest
 {
-    private const string MainNotLoaded = "Error: Scene 'Main' couldn't be loaded";
-
     [Fact]
     public void StartOnAPadFadesOutThenLoadsTheMainScene()
     {
@@ -24,15 +22,13 @@ public class SplashTests : EngineTest
         InputHost.SetButton(system, RewiredActions.Submit, true, pad);
         EngineHost.Step(40);
         Assert.Equal(1.0f, image.canvasRenderer.GetAlpha());
-        Assert.DoesNotContain(Log, line => line.StartsWith(MainNotLoaded));
-
         InputHost.SetButton(system, RewiredActions.Default_Start, true, pad);
         EngineHost.Step(15);
         Assert.InRange(image.canvasRenderer.GetAlpha(), 0.4f, 0.6f);
         EngineHost.Step(16);
         Assert.Equal(0.0f, image.canvasRenderer.GetAlpha());
-        Assert.DoesNotContain(Log, line => line.StartsWith(MainNotLoaded));
+        Assert.Empty(Object.FindObjectsOfType<SceneDirector>());
         EngineHost.Step(1);
-        Assert.Contains(Log, line => line.StartsWith(MainNotLoaded));
+        Assert.Single(Object.FindObjectsOfType<SceneDirector>());
     }
 }

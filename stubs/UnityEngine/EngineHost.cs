@@ -185,11 +185,13 @@ namespace UnityEngine
             }
         }
 
+        // A behaviour destroyed earlier in the frame gets no more messages, though it goes only at
+        // the frame's end.
         private static void CallAll(string message)
         {
             foreach (MonoBehaviour behaviour in s_behaviours.Values.ToArray())
             {
-                if (behaviour.m_started && behaviour.m_onEnableCalled && !behaviour.m_destroyed)
+                if (behaviour.m_started && behaviour.m_onEnableCalled && !behaviour.m_destroyed && !IsBeingDestroyed(behaviour))
                     SendMessage(behaviour, message, null);
             }
         }
@@ -418,6 +420,24 @@ namespace UnityEngine
         internal static void ScheduleDestroy(Object obj, float delay)
         {
             s_destroys.Add(new PendingCall { target = obj, time = s_time + delay });
+        }
+
+        private static bool IsBeingDestroyed(MonoBehaviour behaviour)
+        {
+            foreach (PendingCall call in s_destroys)
+            {
+                if (call.time > s_time + TimeEpsilon)
+                    continue;
+                if (call.target == (object)behaviour)
+                    return true;
+                GameObject go = call.target as GameObject;
+                for (Transform t = behaviour.transform; go != null && t != null; t = t.parent)
+                {
+                    if (t.gameObject == (object)go)
+                        return true;
+                }
+            }
+            return false;
         }
 
         private static void RunDestroys()

@@ -1,0 +1,195 @@
+using System;
+using System.IO;
+using System.Linq;
+using Rewired;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.SceneManagement;
+using UnityEngine.UI;
+using Xunit;
+using Object = UnityEngine.Object;
+
+/// <summary>
+/// The whole game from its start, as the host runs it: the splash screen, then the main scene that
+/// joins the menu, the editor and the race through the scene director.
+/// </summary>
+public class GameTests : EngineTest
+{
+    private readonly Joystick m_pad;
+    private readonly int m_system = ReInput.players.GetSystemPlayer().id;
+
+    public GameTests()
+    {
+        Scenes.RegisterAll();
+        m_pad = InputHost.PlugJoystick();
+    }
+
+    // From the splash screen, started with the pad, to the main menu's start page.
+    private void StartGame()
+    {
+        SceneManager.LoadScene(Scenes.Splash);
+        EngineHost.Step();
+        Tap(m_system, RewiredActions.Default_Start);
+        StepUntil(() => Find("Canvas/MainMenu/Start") != null);
+        EngineHost.Step(2);
+    }
+
+    // A press then a release, a frame each, on the pad or else the keyboard.
+    private void Tap(int playerId, int actionId, bool onPad = true)
+    {
+        InputHost.SetButton(playerId, actionId, true, onPad ? m_pad : null);
+        EngineHost.Step();
+        InputHost.SetButton(playerId, actionId, false, onPad ? m_pad : null);
+        EngineHost.Step();
+    }
+
+    // Frames run until the condition holds; the game's worker threads are given the time they need.
+    private static void StepUntil(Func<bool> condition, double seconds = 60.0)
+    {
+        System.Diagnostics.Stopwatch clock = System.Diagnostics.Stopwatch.StartNew();
+        while (!condition() && clock.Elapsed.TotalSeconds < seconds)
+        {
+            EngineHost.Step();
+            System.Threading.Thread.Sleep(0);
+        }
+        Assert.True(condition());
+    }
+
+    // An active object by its path of names from a root.
+    private static GameObject Find(string path)
+    {
+        string[] names = path.Split(new[] { '/' }, 2);
+        Transform root = Object.FindObjectsOfType<Transform>().FirstOrDefault(t => t.parent == null && t.name == names[0]);
+        Transform found = root != null ? root.Find(names[1]) : null;
+        return found != null && found.gameObject.activeInHierarchy ? found.gameObject : null;
+    }
+
+    private static string[] ItemsOf(ItemListBox box)
+    {
+        return box.GetComponentsInChildren<ItemListButton>().Select(item => item.GetComponentInChildren<Text>().text).ToArray();
+    }
+
+    // An item of the pause's list picked with the keyboard's Return.
+    private static void Pick(string label)
+    {
+        ItemListBox box = Object.FindObjectsOfType<ItemListBox>().Single();
+        ItemListButton item = box.GetComponentsInChildren<ItemListButton>().Single(button => button.GetComponentInChildren<Text>().text == label);
+        EventSystem.current.SetSelectedGameObject(item.gameObject);
+        EngineHost.PressKey(KeyCode.Return);
+        EngineHost.Step(2);
+    }
+
+    //------------------------------------------------------------------------------------------------------------------
+    [Fact]
+    public void FromTheSplashThroughTheMenuToARaceOnABundledTrackAndBackToTheMenu()
+    {
+        StartGame();
+        Assert.True(PointerHost.Click(Find("Canvas/MainMenu/Start/Play")));
+        EngineHost.Step();
+        Tap(0, RewiredActions.Submit);
+        Assert.NotNull(Find("Canvas/MainMenu/RaceSettings"));
+        Tap(0, RewiredActions.Submit);
+        Assert.NotNull(Find("Canvas/MainMenu/TrackSelection"));
+        Assert.Equal("oval", EventSystem.current.currentSelectedGameObject.name);
+        Tap(0, RewiredActions.Submit);
+
+        StepUntil(() => Object.FindObjectsOfType<RaceManager>().Length == 1);
+        Assert.Equal("Oval", Object.FindObjectOfType<TrackManager>().TrackName);
+        Assert.Null(Find("Canvas/MainMenu/TrackSelection"));
+        StepUntil(() => Object.FindObjectsOfType<ShipBehavior>().Length == 4);
+        StepUntil(() => Object.FindObjectsOfType<ShipBehavior>().All(ship => ship.IsState(ShipBehavior.EShipState.Racing)));
+
+        Tap(0, RewiredActions.Default_Start);
+        Assert.Equal(new[] { "BACK TO RACE", "MAIN MENU", "TRACK SELECTION", "PILOT SELECTION" }, ItemsOf(Object.FindObjectOfType<ItemListBox>()));
+        Pick("MAIN MENU");
+        EngineHost.Step();
+        Assert.Empty(Object.FindObjectsOfType<RaceManager>());
+        Assert.Empty(Object.FindObjectsOfType<ShipBehavior>());
+        Assert.NotNull(Find("Canvas/MainMenu/Start"));
+        Assert.DoesNotContain(Log, line => line.StartsWith("Exception") || line.StartsWith("Error"));
+    }
+
+    [Fact]
+    public void AFirstStartCreatesTheProfileAndTheNextLoadsIt()
+    {
+        string profile = Path.Combine(DataPath, "Profile", "Player.sav");
+        StartGame();
+        Assert.True(File.Exists(profile));
+        Assert.Contains("Log: Player profile saved.", Log);
+
+        // Saved with a view chosen, the profile comes back with it at the next start.
+        PlayerProfileManager profiles = Object.FindObjectOfType<PlayerProfileManager>();
+        profiles.PlayerProfile.CameraIndex[0] = 2;
+        profiles.SavePlayerProfile();
+        Log.Clear();
+        StartGame();
+        Assert.DoesNotContain("Log: Player profile saved.", Log);
+        Assert.Equal(2, Object.FindObjectOfType<PlayerProfileManager>().PlayerProfile.CameraIndex[0]);
+    }
+
+    [Fact]
+    public void FromTheMenuTheEditorDrawsSavesAndPlaysATrackThenGoesBackToTheMenuWithTheTrackSaved()
+    {
+        StartGame();
+        Assert.True(PointerHost.Click(Find("Canvas/MainMenu/Start/Create")));
+        EngineHost.Step(2);
+        TrackEditor editor = Object.FindObjectOfType<TrackEditor>();
+        Assert.Null(Find("Canvas/MainMenu/Start"));
+
+        // A loop of three points drawn with the mouse, closed on the first point.
+        InputHost.MouseMoved();
+        Controller mouse = ReInput.controllers.GetLastActiveController();
+        TrackEditorSpline spline = Object.FindObjectOfType<TrackEditorSpline>();
+        Vector3 start = spline.ControlPoints[0].transform.position;
+        foreach (Vector3 point in new[] { start + new Vector3(0, 0, 120), start + new Vector3(120, 0, 120), start + new Vector3(120, 0, 0), start })
+        {
+            Vector3 screen = editor.CurrentCamera.Camera.WorldToScreenPoint(point);
+            EngineHost.SetMousePosition(new Vector3(screen.x, screen.y, 0.0f));
+            InputHost.SetAxis(m_system, RewiredActions.Editor_MouseMoveX, 1.0f, mouse);
+            EngineHost.Step(2);
+            InputHost.SetAxis(m_system, RewiredActions.Editor_MouseMoveX, 0.0f, mouse);
+            InputHost.SetButton(m_system, RewiredActions.Editor_Select, true, mouse);
+            EngineHost.Step();
+            InputHost.SetButton(m_system, RewiredActions.Editor_Select, false, mouse);
+            EngineHost.Step(62);
+        }
+        Assert.True(spline.Loop);
+
+        // Saved under a name from the options, once the environment is decorated.
+        PointerHost.Click(Object.FindObjectsOfType<TrackEditorToolButton>()[7].gameObject);
+        ClickButton("Save");
+        Object.FindObjectOfType<TextInputBox>().GetComponentInChildren<InputField>().text = "Loop";
+        Tap(m_system, RewiredActions.GenericDialog_Ok, false);
+        StepUntil(() => Object.FindObjectsOfType<MessageBox>().Length == 1);
+        Tap(m_system, RewiredActions.GenericDialog_Ok, false);
+
+        // Played, then left for the editor from the pause.
+        PointerHost.Click(Object.FindObjectsOfType<TrackEditorToolButton>()[6].gameObject);
+        Tap(m_system, RewiredActions.Editor_PlayTrack, false);
+        StepUntil(() => Object.FindObjectsOfType<ShipBehavior>().Length == 1);
+        Tap(0, RewiredActions.Default_Start, false);
+        Pick("EDITOR");
+        EngineHost.Step(2);
+        Assert.Empty(Object.FindObjectsOfType<RaceManager>());
+
+        // Left for the menu once confirmed: the saved track is on the user's tab.
+        PointerHost.Click(Object.FindObjectsOfType<TrackEditorToolButton>()[7].gameObject);
+        ClickButton("Exit");
+        Tap(m_system, RewiredActions.GenericDialog_Ok, false);
+        EngineHost.Step(2);
+        Assert.Empty(Object.FindObjectsOfType<TrackEditor>());
+        Assert.True(PointerHost.Click(Find("Canvas/MainMenu/Start/Play")));
+        EngineHost.Step();
+        Tap(0, RewiredActions.Submit);
+        Tap(0, RewiredActions.Submit);
+        Tap(0, RewiredActions.Menu_Next);
+        Assert.Equal(new[] { "Loop" }, Find("Canvas/MainMenu/TrackSelection/ScrollView/List").transform.Cast<Transform>().Select(item => item.name));
+        Assert.DoesNotContain(Log, line => line.StartsWith("Exception") || line.StartsWith("Error"));
+    }
+
+    // A click on the active button labelled so.
+    private static void ClickButton(string label)
+    {
+        PointerHost.Click(Object.FindObjectsOfType<Button>().Single(button => button.GetComponentInChildren<Text>() != null && button.GetComponentInChildren<Text>().text == label).gameObject);
+    }
+}
