@@ -433,13 +433,6 @@ public class EditorTests : EngineTest
         return spline;
     }
 
-    // A click on the active button labelled so.
-    private static void ClickButton(string label)
-    {
-        UnityEngine.UI.Button button = UnityEngine.Object.FindObjectsOfType<UnityEngine.UI.Button>().Single(b => b.GetComponentInChildren<UnityEngine.UI.Text>() != null && b.GetComponentInChildren<UnityEngine.UI.Text>().text == label);
-        UnityEngine.EventSystems.PointerHost.Click(button.gameObject);
-    }
-
     // The name typed in the text box, then Ok; the loading screen shows while the environment is
     // decorated for the save.
     private void Save(string name)
@@ -453,12 +446,7 @@ public class EditorTests : EngineTest
     private static void WaitWhileLoading()
     {
         GameObject screen = UnityEngine.Object.FindObjectOfType<LoadingScreen>().transform.Find("Screen").gameObject;
-        for (int frames = 0; frames < 3000 && screen.activeSelf; ++frames)
-        {
-            EngineHost.Step();
-            System.Threading.Thread.Sleep(0);
-        }
-        Assert.False(screen.activeSelf);
+        WaitFor(() => !screen.activeSelf);
     }
 
     // What the message box shows.

@@ -30,7 +30,7 @@ public class GameTests : EngineTest
         SceneManager.LoadScene(Scenes.Splash);
         EngineHost.Step();
         Tap(m_system, RewiredActions.Default_Start);
-        StepUntil(() => Find("Canvas/MainMenu/Start") != null);
+        WaitFor(() => Find("Canvas/MainMenu/Start") != null);
         EngineHost.Step(2);
     }
 
@@ -41,18 +41,6 @@ public class GameTests : EngineTest
         EngineHost.Step();
         InputHost.SetButton(playerId, actionId, false, onPad ? m_pad : null);
         EngineHost.Step();
-    }
-
-    // Frames run until the condition holds; the game's worker threads are given the time they need.
-    private static void StepUntil(Func<bool> condition, double seconds = 60.0)
-    {
-        System.Diagnostics.Stopwatch clock = System.Diagnostics.Stopwatch.StartNew();
-        while (!condition() && clock.Elapsed.TotalSeconds < seconds)
-        {
-            EngineHost.Step();
-            System.Threading.Thread.Sleep(0);
-        }
-        Assert.True(condition());
     }
 
     // An active object by its path of names from a root.
@@ -69,16 +57,6 @@ public class GameTests : EngineTest
         return box.GetComponentsInChildren<ItemListButton>().Select(item => item.GetComponentInChildren<Text>().text).ToArray();
     }
 
-    // An item of the pause's list picked with the keyboard's Return.
-    private static void Pick(string label)
-    {
-        ItemListBox box = Object.FindObjectsOfType<ItemListBox>().Single();
-        ItemListButton item = box.GetComponentsInChildren<ItemListButton>().Single(button => button.GetComponentInChildren<Text>().text == label);
-        EventSystem.current.SetSelectedGameObject(item.gameObject);
-        EngineHost.PressKey(KeyCode.Return);
-        EngineHost.Step(2);
-    }
-
     //------------------------------------------------------------------------------------------------------------------
     [Fact]
     public void FromTheSplashThroughTheMenuToARaceOnABundledTrackAndBackToTheMenu()
@@ -93,11 +71,11 @@ public class GameTests : EngineTest
         Assert.Equal("oval", EventSystem.current.currentSelectedGameObject.name);
         Tap(0, RewiredActions.Submit);
 
-        StepUntil(() => Object.FindObjectsOfType<RaceManager>().Length == 1);
+        WaitFor(() => Object.FindObjectsOfType<RaceManager>().Length == 1);
         Assert.Equal("Oval", Object.FindObjectOfType<TrackManager>().TrackName);
         Assert.Null(Find("Canvas/MainMenu/TrackSelection"));
-        StepUntil(() => Object.FindObjectsOfType<ShipBehavior>().Length == 4);
-        StepUntil(() => Object.FindObjectsOfType<ShipBehavior>().All(ship => ship.IsState(ShipBehavior.EShipState.Racing)));
+        WaitFor(() => Object.FindObjectsOfType<ShipBehavior>().Length == 4);
+        WaitFor(() => Object.FindObjectsOfType<ShipBehavior>().All(ship => ship.IsState(ShipBehavior.EShipState.Racing)));
 
         Tap(0, RewiredActions.Default_Start);
         Assert.Equal(new[] { "BACK TO RACE", "MAIN MENU", "TRACK SELECTION", "PILOT SELECTION" }, ItemsOf(Object.FindObjectOfType<ItemListBox>()));
@@ -160,13 +138,13 @@ public class GameTests : EngineTest
         ClickButton("Save");
         Object.FindObjectOfType<TextInputBox>().GetComponentInChildren<InputField>().text = "Loop";
         Tap(m_system, RewiredActions.GenericDialog_Ok, false);
-        StepUntil(() => Object.FindObjectsOfType<MessageBox>().Length == 1);
+        WaitFor(() => Object.FindObjectsOfType<MessageBox>().Length == 1);
         Tap(m_system, RewiredActions.GenericDialog_Ok, false);
 
         // Played, then left for the editor from the pause.
         PointerHost.Click(Object.FindObjectsOfType<TrackEditorToolButton>()[6].gameObject);
         Tap(m_system, RewiredActions.Editor_PlayTrack, false);
-        StepUntil(() => Object.FindObjectsOfType<ShipBehavior>().Length == 1);
+        WaitFor(() => Object.FindObjectsOfType<ShipBehavior>().Length == 1);
         Tap(0, RewiredActions.Default_Start, false);
         Pick("EDITOR");
         EngineHost.Step(2);
@@ -185,11 +163,5 @@ public class GameTests : EngineTest
         Tap(0, RewiredActions.Menu_Next);
         Assert.Equal(new[] { "Loop" }, Find("Canvas/MainMenu/TrackSelection/ScrollView/List").transform.Cast<Transform>().Select(item => item.name));
         Assert.DoesNotContain(Log, line => line.StartsWith("Exception") || line.StartsWith("Error"));
-    }
-
-    // A click on the active button labelled so.
-    private static void ClickButton(string label)
-    {
-        PointerHost.Click(Object.FindObjectsOfType<Button>().Single(button => button.GetComponentInChildren<Text>() != null && button.GetComponentInChildren<Text>().text == label).gameObject);
     }
 }

@@ -446,15 +446,4 @@ public class RaceTests : EngineTest
         ItemListBox box = Object.FindObjectsOfType<ItemListBox>().Single();
         return box.GetComponentsInChildren<ItemListButton>().Select(item => item.GetComponentInChildren<Text>().text).ToArray();
     }
-
-    // Moves to the item, then presses Return.
-    private static void Pick(string label)
-    {
-        ItemListBox box = Object.FindObjectsOfType<ItemListBox>().Single();
-        ItemListButton item = box.GetComponentsInChildren<ItemListButton>().Single(button => button.GetComponentInChildren<Text>().text == label);
-        EventSystem.current.SetSelectedGameObject(item.gameObject);
-        EngineHost.PressKey(KeyCode.Return);
-        EngineHost.Step();
-        EngineHost.Step();
-    }
 }

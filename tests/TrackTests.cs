@@ -50,29 +50,17 @@ public class TrackTests : EngineTest
         return spline;
     }
 
-    // Frames run until the job is done; its worker threads are given the time they need.
-    private static void StepWhile(System.Func<bool> busy)
-    {
-        System.Diagnostics.Stopwatch watch = System.Diagnostics.Stopwatch.StartNew();
-        while (busy() && watch.Elapsed.TotalSeconds < 60.0)
-        {
-            EngineHost.Step();
-            System.Threading.Thread.Sleep(0);
-        }
-        Assert.False(busy());
-    }
-
     private void Generate(bool loop = true)
     {
         m_manager.TrackSpline = Spline(loop);
         m_manager.StartGenerateTrack(false);
-        StepWhile(() => m_manager.IsGeneratingTrack);
+        WaitFor(() => !m_manager.IsGeneratingTrack);
     }
 
     private void GenerateEnvironment()
     {
         m_manager.StartGenerateEnvironment(false);
-        StepWhile(() => m_manager.IsGeneratingEnvironment);
+        WaitFor(() => !m_manager.IsGeneratingEnvironment);
     }
 
     private TerrainObject[] TerrainObjects()
@@ -175,7 +163,7 @@ public class TrackTests : EngineTest
         Assert.Equal(points, m_manager.TrackSpline.ControlPoints);
         Assert.Equal(terrainObjects, TerrainObjects().Select(terrainObject => terrainObject.transform.position));
         m_manager.StartGenerateTrack(false);
-        StepWhile(() => m_manager.IsGeneratingTrack);
+        WaitFor(() => !m_manager.IsGeneratingTrack);
         TrackModifierBoostPad boostPad = Object.FindObjectsOfType<TrackModifierBoostPad>().Single();
         Assert.True(boostPad.GetComponent<MeshFilter>().sharedMesh.vertexCount > 0);
         Assert.Equal(1, m_manager.Track.Sections.IndexOf(boostPad.GetComponentInParent<TrackSection>()));
@@ -244,7 +232,7 @@ public class TrackTests : EngineTest
         Generate();
         GenerateEnvironment();
         m_manager.StartDecorateTrack(3, false);
-        StepWhile(() => m_manager.IsDecoratingTrack);
+        WaitFor(() => !m_manager.IsDecoratingTrack);
 
         ITrackOrnament[] ornaments = Object.FindObjectsOfType<ITrackOrnament>();
         foreach (string name in new[] { "Pylon", "Tower", "Billboard" })
