@@ -101,9 +101,9 @@ public static class Program
         for (int frame = 1; frame <= count; ++frame)
         {
             EngineHost.Step();
-            TimeSpan due = TimeSpan.FromSeconds(frame * EngineHost.FrameDeltaTime);
-            if (clock.Elapsed < due)
-                System.Threading.Thread.Sleep(due - clock.Elapsed);
+            TimeSpan wait = TimeSpan.FromSeconds(frame * EngineHost.FrameDeltaTime) - clock.Elapsed;
+            if (wait > TimeSpan.Zero)
+                System.Threading.Thread.Sleep(wait);
         }
     }
 

@@ -30,6 +30,7 @@ namespace UnityEngine
         private static readonly Dictionary<Type, Dictionary<string, MethodInfo>> s_messageCache = new Dictionary<Type, Dictionary<string, MethodInfo>>();
         private static readonly Dictionary<string, Action> s_sceneBuilders = new Dictionary<string, Action>();
         private static string s_requestedScene;
+        private static long s_enableCount;
 
         internal static double s_time;
         internal static double s_fixedTime;
@@ -186,12 +187,13 @@ namespace UnityEngine
         }
 
         // A behaviour destroyed earlier in the frame gets no more messages, though it goes only at
-        // the frame's end.
+        // the frame's end; one enabled during the pass joins the pass of the next frame.
         private static void CallAll(string message)
         {
+            long passStart = s_enableCount;
             foreach (MonoBehaviour behaviour in s_behaviours.Values.ToArray())
             {
-                if (behaviour.m_started && behaviour.m_onEnableCalled && !behaviour.m_destroyed && !IsBeingDestroyed(behaviour))
+                if (behaviour.m_started && behaviour.m_onEnableCalled && behaviour.m_enabledAt <= passStart && !behaviour.m_destroyed && !IsBeingDestroyed(behaviour))
                     SendMessage(behaviour, message, null);
             }
         }
@@ -264,6 +266,7 @@ namespace UnityEngine
                 if (shouldRun && !behaviour.m_onEnableCalled)
                 {
                     behaviour.m_onEnableCalled = true;
+                    behaviour.m_enabledAt = ++s_enableCount;
                     if (!behaviour.m_started)
                         s_pendingStarts.Add(behaviour);
                     SendMessage(behaviour, "OnEnable", null);

@@ -10,6 +10,7 @@ namespace UnityEngine
         [NonSerialized] internal bool m_awoken;
         [NonSerialized] internal bool m_started;
         [NonSerialized] internal bool m_onEnableCalled;
+        [NonSerialized] internal long m_enabledAt;
 
         public Coroutine StartCoroutine(IEnumerator routine)
         {
