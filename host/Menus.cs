@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Reflection;
 using UnityEngine;
 using UnityEngine.Events;
+using UnityEngine.EventSystems;
 using UnityEngine.UI;
 
 /// <summary>
@@ -133,7 +134,8 @@ public static class Menus
     //------------------------------------------------------------------------------------------------------------------
     #region Pages
 
-    // Play and Create reach the page's owner; the feedback button stays hidden (no feedback form).
+    // Play and Create reach the page's owner; Play has the pad's focus and the stick moves down the
+    // buttons. The feedback and company buttons open their pages.
     public static MenuStart StartPage(Transform parent, UnityAction onPlay, UnityAction onCreate)
     {
         GameObject page = Ui.InactiveRoot("Start", parent);
@@ -146,9 +148,14 @@ public static class Menus
         create.onClick.AddPersistentListener(onCreate);
         Button feedback = Ui.Button("Feedback", page.transform, "FEEDBACK");
         feedback.onClick.AddPersistentListener(start.DisplayFeedbackForm);
+        Ui.Button("Company", page.transform, "COMPANY").onClick.AddPersistentListener(start.DisplayCompanyPage);
         Inspector.Set(start, "m_createButton", create);
         Inspector.Set(start, "m_feedbackButton", feedback);
+        Inspector.Set(start, "m_enableFeedback", true);
+        Inspector.Set(start, "m_feedbackFormUrl", "https://example.com/feedback");
+        Inspector.Set(start, "m_companyUrl", "https://example.com/");
         Inspector.Set(start, "m_backgroundMovie", movie);
+        Inspector.Set(page.AddComponent<MenuInputHandler>(), "m_defaultItem", play);
         return start;
     }
 
@@ -169,12 +176,22 @@ public static class Menus
     {
         GameObject page = Ui.InactiveRoot("RaceSettings", parent);
         MenuRaceCustomization race = page.AddComponent<MenuRaceCustomization>();
-        MenuOptionList_Text laps = TextOption("Laps", page.transform, 1, new[] { 1, 3, 5 }, new[] { "1", "3", "5" });
-        Inspector.Set(race, "m_lapCountOption", laps);
-        Inspector.Set(race, "m_numberOfCPUOption", TextOption("Cpu", page.transform, 3, new[] { 0, 1, 2, 3 }, new[] { "0", "1", "2", "3" }));
-        Inspector.Set(race, "m_difficultyOption", TextOption("Difficulty", page.transform, 1, new[] { 0, 1, 2 }, new[] { "Easy", "Medium", "Hard" }));
-        Inspector.Set(race, "m_randomTrackOption", TextOption("RandomTrack", page.transform, 0, new[] { 0, 1 }, new[] { "No", "Yes" }));
-        Navigation(page, navigationPanel, "Race settings", race.OnValidate, onCancel, laps.transform.Find("Item").GetComponent<Selectable>());
+        Selectable[] items =
+        {
+            TextOption(race, "m_lapCountOption", "Laps", page.transform, 1, new[] { 1, 3, 5 }, new[] { "1", "3", "5" }),
+            TextOption(race, "m_numberOfCPUOption", "Cpu", page.transform, 3, new[] { 0, 1, 2, 3 }, new[] { "0", "1", "2", "3" }),
+            TextOption(race, "m_difficultyOption", "Difficulty", page.transform, 1, new[] { 0, 1, 2 }, new[] { "Easy", "Medium", "Hard" }),
+            TextOption(race, "m_randomTrackOption", "RandomTrack", page.transform, 0, new[] { 0, 1 }, new[] { "No", "Yes" }),
+        };
+        // The stick goes up and down the options.
+        for (int i = 0; i < items.Length; ++i)
+        {
+            UnityEngine.UI.Navigation navigation = items[i].navigation;
+            navigation.selectOnUp = i > 0 ? items[i - 1] : null;
+            navigation.selectOnDown = i + 1 < items.Length ? items[i + 1] : null;
+            items[i].navigation = navigation;
+        }
+        Navigation(page, navigationPanel, "Race settings", race.OnValidate, onCancel, items[0]);
         return race;
     }
 
@@ -240,10 +257,13 @@ public static class Menus
         return gauge;
     }
 
-    // The value shown, the item that takes the focus, and minus and plus buttons.
-    private static MenuOptionList_Text TextOption(string name, Transform parent, int defaultIndex, int[] values, string[] texts)
+    // The value shown, the item that takes the focus, and minus and plus buttons, set on the page's
+    // field; the item is returned. The stick moves the focus from the item to its minus or plus button,
+    // whose update while focused changes the value, and the option hands the focus back to the item.
+    private static Selectable TextOption(MenuRaceCustomization page, string field, string name, Transform parent, int defaultIndex, int[] values, string[] texts)
     {
         MenuOptionList_Text option = Ui.Object(name, parent).AddComponent<MenuOptionList_Text>();
+        Inspector.Set(page, field, option);
         Transform t = option.transform;
         object[][] entries = new object[values.Length][];
         for (int i = 0; i < values.Length; ++i)
@@ -251,14 +271,26 @@ public static class Menus
         Inspector.SetList(option, "m_options", entries);
         Inspector.Set(option, "m_defaultOptionIndex", defaultIndex);
         Inspector.Set(option, "m_valueText", Ui.Text("Value", t));
-        Inspector.Set(option, "m_selectableItem", Ui.Object("Item", t).AddComponent<Selectable>());
+        Selectable item = Ui.Object("Item", t).AddComponent<Selectable>();
+        Inspector.Set(option, "m_selectableItem", item);
         Button minus = Ui.Button("Minus", t, "-");
         minus.onClick.AddPersistentListener(option.Previous);
+        OnUpdateSelected(minus, option.Previous);
         Button plus = Ui.Button("Plus", t, "+");
         plus.onClick.AddPersistentListener(option.Next);
+        OnUpdateSelected(plus, option.Next);
         Inspector.Set(option, "m_minusButton", minus);
         Inspector.Set(option, "m_plusButton", plus);
-        return option;
+        item.navigation = new UnityEngine.UI.Navigation { mode = UnityEngine.UI.Navigation.Mode.Explicit, selectOnLeft = minus, selectOnRight = plus };
+        return item;
+    }
+
+    private static void OnUpdateSelected(Selectable selectable, UnityAction call)
+    {
+        EventTrigger.Entry entry = new EventTrigger.Entry();
+        entry.eventID = EventTriggerType.UpdateSelected;
+        entry.callback.AddPersistentListener(call);
+        selectable.gameObject.AddComponent<EventTrigger>().triggers.Add(entry);
     }
 
     #endregion

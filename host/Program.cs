@@ -139,19 +139,23 @@ public static class Program
         }
     }
 
-    // A path of object names from a root, e.g. "Canvas/Menu/Play".
+    // A path of object names from a root, e.g. "Canvas/Menu/Play"; NAME#N is the N-th (from 1) of the
+    // siblings of that name, e.g. "List/Item(Clone)#3".
     private static GameObject Find(string path)
     {
-        string[] parts = path.Split(new[] { '/' }, 2);
-        foreach (Transform root in Roots())
+        IEnumerable<Transform> found = null;
+        foreach (string part in path.Split('/'))
         {
-            if (root.name != parts[0])
-                continue;
-            Transform found = parts.Length > 1 ? root.Find(parts[1]) : root;
-            if (found != null)
-                return found.gameObject;
+            string[] nameAndIndex = part.Split('#');
+            int skip = nameAndIndex.Length > 1 ? int.Parse(nameAndIndex[1]) - 1 : 0;
+            int take = nameAndIndex.Length > 1 ? 1 : int.MaxValue;
+            Func<IEnumerable<Transform>, IEnumerable<Transform>> named = siblings => siblings.Where(t => t.name == nameAndIndex[0]).Skip(skip).Take(take);
+            found = found == null ? named(Roots()) : found.SelectMany(parent => named(parent.Cast<Transform>()));
         }
-        throw new ArgumentException("no object " + path);
+        Transform first = found.FirstOrDefault();
+        if (first == null)
+            throw new ArgumentException("no object " + path);
+        return first.gameObject;
     }
 
     private static IEnumerable<Transform> Roots()
@@ -167,8 +171,17 @@ public static class Program
         foreach (Transform root in Roots())
             Dump(root, 0, text);
         GameObject selected = EventSystem.current != null ? EventSystem.current.currentSelectedGameObject : null;
-        text.AppendLine("selected: " + (selected != null ? selected.name : "none"));
+        text.AppendLine("selected: " + (selected != null ? NameOf(selected.transform) : "none"));
         return text.ToString();
+    }
+
+    // NAME#N when siblings share the name, as click and select take it.
+    private static string NameOf(Transform transform)
+    {
+        if (transform.parent == null)
+            return transform.name;
+        Transform[] named = transform.parent.Cast<Transform>().Where(t => t.name == transform.name).ToArray();
+        return named.Length > 1 ? transform.name + "#" + (Array.IndexOf(named, transform) + 1) : transform.name;
     }
 
     private static void Dump(Transform transform, int depth, StringBuilder text)

@@ -65,8 +65,11 @@ public static class Ui
         return canvas;
     }
 
+    // With the input module that moves the selection and submits with the pad or the keyboard.
     public static EventSystem EventSystem()
     {
-        return new GameObject("EventSystem").AddComponent<EventSystem>();
+        EventSystem eventSystem = new GameObject("EventSystem").AddComponent<EventSystem>();
+        eventSystem.gameObject.AddComponent<Rewired.Integration.UnityUI.RewiredStandaloneInputModule>();
+        return eventSystem;
     }
 }

@@ -58,14 +58,27 @@ public class GameTests : EngineTest
     }
 
     //------------------------------------------------------------------------------------------------------------------
+    // The pad's stick pushed down, then let go.
+    private void StickDown()
+    {
+        InputHost.SetAxis(0, RewiredActions.Vertical, -1.0f, m_pad);
+        EngineHost.Step();
+        InputHost.SetAxis(0, RewiredActions.Vertical, 0.0f, m_pad);
+        EngineHost.Step();
+    }
+
     [Fact]
-    public void FromTheSplashThroughTheMenuToARaceOnABundledTrackAndBackToTheMenu()
+    public void FromTheSplashThroughTheMenuToARaceOnABundledTrackAndBackToTheTrackSelectionWithThePad()
     {
         StartGame();
-        Assert.True(PointerHost.Click(Find("Canvas/MainMenu/Start/Play")));
-        EngineHost.Step();
+        Assert.Equal("Play", EventSystem.current.currentSelectedGameObject.name);
+        Tap(m_system, RewiredActions.Submit);
         Tap(0, RewiredActions.Submit);
         Assert.NotNull(Find("Canvas/MainMenu/RaceSettings"));
+        Tap(0, RewiredActions.Submit);
+        Assert.NotNull(Find("Canvas/MainMenu/TrackSelection"));
+        // Back, and one press on the race settings shows the track page again, no more.
+        Tap(0, RewiredActions.Cancel);
         Tap(0, RewiredActions.Submit);
         Assert.NotNull(Find("Canvas/MainMenu/TrackSelection"));
         Assert.Equal("oval", EventSystem.current.currentSelectedGameObject.name);
@@ -77,13 +90,16 @@ public class GameTests : EngineTest
         WaitFor(() => Object.FindObjectsOfType<ShipBehavior>().Length == 4);
         WaitFor(() => Object.FindObjectsOfType<ShipBehavior>().All(ship => ship.IsState(ShipBehavior.EShipState.Racing)));
 
+        // The pause's third exit, moved to with the stick and picked with A.
         Tap(0, RewiredActions.Default_Start);
         Assert.Equal(new[] { "BACK TO RACE", "MAIN MENU", "TRACK SELECTION", "PILOT SELECTION" }, ItemsOf(Object.FindObjectOfType<ItemListBox>()));
-        Pick("MAIN MENU");
-        EngineHost.Step();
+        StickDown();
+        StickDown();
+        EngineHost.PressKey(KeyCode.JoystickButton0);
+        EngineHost.Step(2);
         Assert.Empty(Object.FindObjectsOfType<RaceManager>());
         Assert.Empty(Object.FindObjectsOfType<ShipBehavior>());
-        Assert.NotNull(Find("Canvas/MainMenu/Start"));
+        Assert.NotNull(Find("Canvas/MainMenu/TrackSelection"));
         Assert.DoesNotContain(Log, line => line.StartsWith("Exception") || line.StartsWith("Error"));
     }
 
@@ -109,6 +125,8 @@ public class GameTests : EngineTest
     public void FromTheMenuTheEditorDrawsSavesAndPlaysATrackThenGoesBackToTheMenuWithTheTrackSaved()
     {
         StartGame();
+        InputHost.MouseMoved();
+        EngineHost.Step();
         Assert.True(PointerHost.Click(Find("Canvas/MainMenu/Start/Create")));
         EngineHost.Step(2);
         TrackEditor editor = Object.FindObjectOfType<TrackEditor>();
@@ -156,8 +174,7 @@ public class GameTests : EngineTest
         Tap(m_system, RewiredActions.GenericDialog_Ok, false);
         EngineHost.Step(2);
         Assert.Empty(Object.FindObjectsOfType<TrackEditor>());
-        Assert.True(PointerHost.Click(Find("Canvas/MainMenu/Start/Play")));
-        EngineHost.Step();
+        Tap(m_system, RewiredActions.Submit);
         Tap(0, RewiredActions.Submit);
         Tap(0, RewiredActions.Submit);
         Tap(0, RewiredActions.Menu_Next);

@@ -130,8 +130,10 @@ public class MainMenuTests : EngineTest
         ChooseShip(2);
         Assert.Equal(new[] { "RaceSettings" }, ActivePages());
 
-        Transform settings = Page("RaceSettings");
-        Assert.True(Click(settings, "Laps/Plus"));
+        // The stick to the right moves to the laps' plus, which adds laps and hands the focus back.
+        Tap(RewiredActions.Horizontal);
+        EngineHost.Step();
+        Assert.Equal("Item", EventSystem.current.currentSelectedGameObject.name);
         Tap(RewiredActions.Submit);
         Assert.Equal(new[] { "TrackSelection" }, ActivePages());
         Assert.Empty(m_plays);
@@ -190,7 +192,8 @@ public class MainMenuTests : EngineTest
         Assert.Equal(new[] { "Canyon", "Dunes" }, ListedTracks());
         Assert.Equal("Canyon / Length: 2.3km", ShownTrack());
 
-        EventSystem.current.SetSelectedGameObject(Page("TrackSelection/ScrollView/List/Dunes").gameObject);
+        InputHost.SetAxis(0, RewiredActions.Vertical, -1.0f);
+        EngineHost.Step();
         Assert.Equal("Dunes / Length: 0.8km", ShownTrack());
     }
 }

@@ -1,7 +1,8 @@
 // Stand-in for UnityEngine.EventSystems.EventSystem (the engine can't be had here): the current
 // selection, with OnDeselect/OnSelect sent to the handlers of the old and new selected objects, and
-// RaycastAll reporting the object the host says the pointer is over (see PointerHost). There is no
-// input module: pointer events come from PointerHost, and the game reads its own input.
+// RaycastAll reporting the object the host says the pointer is over (see PointerHost). Pointer events
+// come from PointerHost; the pad's and the keyboard's moves, submit and cancel come from the input
+// module on the same object (Rewired.Integration.UnityUI.RewiredStandaloneInputModule).
 using System.Collections.Generic;
 
 namespace UnityEngine.EventSystems

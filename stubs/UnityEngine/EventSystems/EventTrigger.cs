@@ -1,14 +1,14 @@
 // Stand-in for UnityEngine.EventSystems.EventTrigger (the engine can't be had here): a list of entries,
 // each an event type and a callback; every event the component receives invokes the callbacks of the
-// entries of its type, in list order. It receives the pointer, selection and submit events; the
-// others (drag, scroll, move, cancel...) are never sent here.
+// entries of its type, in list order. It receives the pointer, selection, update-selected and submit
+// events; the others (drag, scroll, move, cancel...) are not handled here.
 using System;
 using System.Collections.Generic;
 using UnityEngine.Events;
 
 namespace UnityEngine.EventSystems
 {
-    public class EventTrigger : MonoBehaviour, IPointerEnterHandler, IPointerExitHandler, IPointerDownHandler, IPointerUpHandler, IPointerClickHandler, ISelectHandler, IDeselectHandler, ISubmitHandler
+    public class EventTrigger : MonoBehaviour, IPointerEnterHandler, IPointerExitHandler, IPointerDownHandler, IPointerUpHandler, IPointerClickHandler, ISelectHandler, IDeselectHandler, IUpdateSelectedHandler, ISubmitHandler
     {
         [Serializable]
         public class TriggerEvent : UnityEvent<BaseEventData>
@@ -79,6 +79,11 @@ namespace UnityEngine.EventSystems
         public virtual void OnDeselect(BaseEventData eventData)
         {
             Execute(EventTriggerType.Deselect, eventData);
+        }
+
+        public virtual void OnUpdateSelected(BaseEventData eventData)
+        {
+            Execute(EventTriggerType.UpdateSelected, eventData);
         }
 
         public virtual void OnSubmit(BaseEventData eventData)

@@ -1,6 +1,6 @@
 // Stand-in for UnityEngine.EventSystems.IEventSystemHandler and the handler interfaces derived from it
-// (the engine can't be had here): the events the EventSystem, PointerHost and the game send to
-// components that implement them.
+// (the engine can't be had here): the events the EventSystem, its input module, PointerHost and the
+// game send to components that implement them.
 namespace UnityEngine.EventSystems
 {
     public interface IEventSystemHandler
@@ -45,5 +45,20 @@ namespace UnityEngine.EventSystems
     public interface ISubmitHandler : IEventSystemHandler
     {
         void OnSubmit(BaseEventData eventData);
+    }
+
+    public interface ICancelHandler : IEventSystemHandler
+    {
+        void OnCancel(BaseEventData eventData);
+    }
+
+    public interface IMoveHandler : IEventSystemHandler
+    {
+        void OnMove(AxisEventData eventData);
+    }
+
+    public interface IUpdateSelectedHandler : IEventSystemHandler
+    {
+        void OnUpdateSelected(BaseEventData eventData);
     }
 }
