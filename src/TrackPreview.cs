@@ -97,6 +97,8 @@ public partial class TrackPreview : MonoBehaviour
 
     private float                   m_scaleRatio             = 1.0f;
 
+    private GameObject              m_finishLine             = null;
+
     [SerializeField ] [Range ( 0.0f  , 5.0f )] [Tooltip ( "Ratio to use to adjust track radius / tracking meshes scale according to camera orthognal size" ) ]
     private float                   m_orthogonalMeshScaleRatio = 1.0f;
 
@@ -173,6 +175,8 @@ public partial class TrackPreview : MonoBehaviour
             sampledDirections.Add  ( transform.InverseTransformDirection ( m_bezier.GetDirection ( ratio ) ) );
             sampledNormals.Add     ( transform.InverseTransformDirection ( m_bezier.GetNormal    ( ratio ) ) );
         }
+
+        float                                meshRadius             = m_meshRadius;
 
         /* Adjut the camera - only if not following the current player */
         if ( !m_trackingCameraFollow )
@@ -270,7 +274,7 @@ public partial class TrackPreview : MonoBehaviour
             m_scaleRatio    = m_trackingCamera.orthographicSize * m_orthogonalMeshScaleRatio;
 
             /* Apply to track radius */
-            m_meshRadius    *= m_scaleRatio;
+            meshRadius      = m_meshRadius * m_scaleRatio;
         } /* If not following the player */
 
         /****************** Preview mesh computation ********************/
@@ -286,7 +290,7 @@ public partial class TrackPreview : MonoBehaviour
             if ( meshFilter != null )
             {
                 m_mesh.Clear ();
-                ComputeVertices  ( ref m_vertices , m_sampledPositions, sampledDirections, sampledNormals, m_meshNumFaces, m_meshRadius );
+                ComputeVertices  ( ref m_vertices , m_sampledPositions, sampledDirections, sampledNormals, m_meshNumFaces, meshRadius );
                 m_mesh.vertices = m_vertices;
 
                 ComputeTriangles ( ref m_triangles, m_sampledPositions,   m_meshNumFaces );
@@ -304,9 +308,10 @@ public partial class TrackPreview : MonoBehaviour
         /* Place the finish line */
         if ( m_finishLinePrefab != null )
         {
-            // A new finish line is added on every call, and markers from earlier builds are not
-            // removed.
+            // The line of the track shown before goes.
+            Destroy ( m_finishLine );
             GameObject                          finishLine              = Instantiate ( m_finishLinePrefab ) as GameObject;
+            m_finishLine                        = finishLine;
             
             finishLine.transform.parent         = this.transform;
             finishLine.transform.position       = m_bezier.GetPoint     ( 0.0f );

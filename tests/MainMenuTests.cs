@@ -192,8 +192,17 @@ public class MainMenuTests : EngineTest
         Assert.Equal(new[] { "Canyon", "Dunes" }, ListedTracks());
         Assert.Equal("Canyon / Length: 2.3km", ShownTrack());
 
+        Bounds first = preview.bounds;
         InputHost.SetAxis(0, RewiredActions.Vertical, -1.0f);
         EngineHost.Step();
         Assert.Equal("Dunes / Length: 0.8km", ShownTrack());
+
+        // Back up the list: the preview as it was first, with one finish line.
+        InputHost.SetAxis(0, RewiredActions.Vertical, 0.0f);
+        EngineHost.Step();
+        Tap(RewiredActions.Vertical);
+        Assert.Equal("Canyon / Length: 2.3km", ShownTrack());
+        Assert.Equal(first, preview.bounds);
+        Assert.Single(Page("TrackSelection").GetComponentsInChildren<Transform>(), t => t.name == "FinishLineMarker(Clone)");
     }
 }
