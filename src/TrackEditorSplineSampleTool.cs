@@ -255,9 +255,10 @@ public class TrackEditorSplineSampleTool : TrackEditorBrushTool
 		// follows.
 		if(deltaMove.sqrMagnitude > 0.4f || m_isPositionDirty)
 		{
-			// More than two curves are needed before pointing at the first point closes the loop,
-			// so a short start cannot fold back on itself.
-			if(TrackSpline.CurveCount > 2 && IsPointingAtSplinePoint(TrackSpline.ControlPoints[0]))
+			// More than four curves (the start and two points, each followed by its helper) are
+			// needed before pointing at the first point closes the loop, so a short start cannot
+			// fold back on itself.
+			if(TrackSpline.CurveCount > 4 && IsPointingAtSplinePoint(TrackSpline.ControlPoints[0]))
 			{
 				// check if should close the loop because the mouse has reached the first loop point
 				if(!TrackSpline.Loop)

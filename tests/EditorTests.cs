@@ -56,6 +56,10 @@ public class EditorTests : EngineTest
         Click();
         WaitForCamera();
 
+        // Back on the first point so soon, the loop stays open.
+        PointAt(m_spline.ControlPoints[0].transform.position);
+        Assert.False(m_spline.Loop);
+
         // Raised by 2 m steps, the point leans its normal; flattened, it keeps it up.
         Vector3 b = new Vector3(0, 200, 240);
         PointAt(b);
