@@ -122,9 +122,9 @@ public class TrackEditorToolGroup : MonoBehaviour
 
 	void Update()
 	{
-		// Assumes a current tool exists, so the group must not be updated before OnEnter or after
-		// OnLeave has cleared the tool.
-		if (m_currentTool.IsDone)
+		// No tool yet in the frame between a tool instantiating this group and the editor entering
+		// it, nor after OnLeave has cleared the tool.
+		if (m_currentTool != null && m_currentTool.IsDone)
 		{
 			this.IsDone = true;
 			// The group's IsDone is set even when no next group is given, and a stale
