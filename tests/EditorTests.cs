@@ -249,6 +249,14 @@ public class EditorTests : EngineTest
         Assert.Equal(2, first.ModifierData.Count);
         UnityEngine.EventSystems.PointerHost.Click(ToolButton(0));
         Assert.Single(first.ModifierData);
+
+        // Back in the tool, the pad kept is selected and moved.
+        UnityEngine.EventSystems.PointerHost.Click(ToolButton(5));
+        PointAt(pads[0].transform.position);
+        Click();
+        WaitForCamera();
+        Hold(RewiredActions.Editor_MoveModifierLeft);
+        Assert.Equal(new Vector2(1.0f, 0.375f), first.ModifierData.Single().m_coordinates);
     }
 
     [Fact]
