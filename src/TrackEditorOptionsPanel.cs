@@ -232,9 +232,7 @@ public class TrackEditorOptionsPanel : MenuBase
 
     private void OnCancelOverwriteSave()
     {
-        // The reopened box is not stored in m_textInputBox, so a later save still reads the
-        // earlier box's Text.
-        UiManager.Instance.ShowTextInputBox(Player, "Enter a name for your track:", m_saveIcon, OnValidateSaveTrack, OnCancel, m_lastTextInput);
+        m_textInputBox = UiManager.Instance.ShowTextInputBox(Player, "Enter a name for your track:", m_saveIcon, OnValidateSaveTrack, OnCancel, m_lastTextInput);
     }
 
     private void OnCancel()

@@ -322,6 +322,13 @@ public class EditorTests : EngineTest
         Assert.Equal("Save successful!", DialogText());
         Answer(RewiredActions.GenericDialog_Ok);
 
+        // Not overwritten: the name box opens again, and the track is saved under the name typed.
+        Save("Ring");
+        Answer(RewiredActions.GenericDialog_Cancel);
+        Save("Oval", false);
+        Assert.True(File.Exists(Path.Combine(DataPath, "Tracks", "Oval.trk")));
+        Answer(RewiredActions.GenericDialog_Ok);
+
         // Cleared once confirmed: the track is drawn anew.
         ClickButton("New");
         Answer(RewiredActions.GenericDialog_Ok);
@@ -445,11 +452,12 @@ public class EditorTests : EngineTest
         return spline;
     }
 
-    // The name typed in the text box, then Ok; the loading screen shows while the environment is
-    // decorated for the save.
-    private void Save(string name)
+    // The save box opened, unless it is already, the name typed in it, then Ok; the loading screen
+    // shows while the environment is decorated for the save.
+    private void Save(string name, bool open = true)
     {
-        ClickButton("Save");
+        if (open)
+            ClickButton("Save");
         UnityEngine.Object.FindObjectOfType<TextInputBox>().GetComponentInChildren<UnityEngine.UI.InputField>().text = name;
         Answer(RewiredActions.GenericDialog_Ok);
         WaitWhileLoading();
