@@ -1,3 +1,6 @@
+using System.Linq;
+using System.Reflection;
+using Rewired.Dev;
 using UnityEngine;
 using UnityEngine.UI;
 
@@ -14,6 +17,19 @@ public static class Editor
     public const int SelectablesLayer = 9;
     public const int GridLayer = 10;
     public const int ModifiersLayer = 11;
+
+    // The actions of each tool of the select group, in its order: Move, Rotate, Distort, Width, Edit,
+    // Modifiers and Play.
+    private static readonly int[][] s_toolActions =
+    {
+        new[] { RewiredActions.Editor_MoveHorizontal, RewiredActions.Editor_ElevateUp, RewiredActions.Editor_ElevateDown, RewiredActions.Editor_SnapToGrid },
+        new[] { RewiredActions.Editor_RotateLeft, RewiredActions.Editor_RotateRight, RewiredActions.Editor_SlopeUp, RewiredActions.Editor_SlopeDown },
+        new[] { RewiredActions.Editor_CurveUp, RewiredActions.Editor_CurveDown, RewiredActions.Editor_TwistLeft, RewiredActions.Editor_TwistRight },
+        new[] { RewiredActions.Editor_IncreaseTrackWidth, RewiredActions.Editor_DecreaseTrackWidth },
+        new[] { RewiredActions.Editor_Delete, RewiredActions.Editor_SplitSection, RewiredActions.Editor_CutSection },
+        new[] { RewiredActions.Editor_AddBoostPad, RewiredActions.Editor_MoveModifierUp, RewiredActions.Editor_MoveModifierDown, RewiredActions.Editor_MoveModifierLeft, RewiredActions.Editor_MoveModifierRight, RewiredActions.Editor_Delete },
+        new[] { RewiredActions.Editor_PlayTrack, RewiredActions.Editor_PlayTrack_QuickTest },
+    };
 
     //------------------------------------------------------------------------------------------------------------------
     #region Track editor
@@ -104,6 +120,7 @@ public static class Editor
         prefab.AddComponent<MeshFilter>();
         prefab.AddComponent<MeshRenderer>().sharedMaterial = new Material("EditorPoint", "_Color");
         prefab.AddComponent<SphereCollider>().radius = 2.0f;
+        Legends(prefab);
         return prefab.AddComponent<TrackEditorSplinePoint>();
     }
 
@@ -116,6 +133,7 @@ public static class Editor
         prefab.AddComponent<MeshFilter>();
         prefab.AddComponent<MeshRenderer>().sharedMaterial = new Material("EditorSection", "_Color", "_Color2", "_LimitMin", "_LimitMax", "_Alpha");
         prefab.AddComponent<LineRenderer>();
+        Legends(prefab);
         TrackEditorSplineSection section = prefab.AddComponent<TrackEditorSplineSection>();
         Inspector.Set(section, "m_meshMaterial", new Material("Track"));
         Inspector.Set(section, "m_meshMaterialDisabled", new Material("TrackDisabled"));
@@ -135,6 +153,19 @@ public static class Editor
         prefab.AddComponent<MeshRenderer>().sharedMaterial = new Material("EditorBoostPad", "_Color");
         prefab.AddComponent<BoxCollider>().size = size;
         return prefab.AddComponent<TrackEditorTrackModifier>();
+    }
+
+    // A legend per tool of the select group, disabled until the selectable is selected in that tool: a
+    // row per action, by its friendly name.
+    private static void Legends(GameObject prefab)
+    {
+        foreach (int[] actions in s_toolActions)
+        {
+            TrackEditorGlobalLegend legend = prefab.AddComponent<TrackEditorGlobalLegend>();
+            legend.enabled = false;
+            Inspector.Set(legend, "m_items", actions.Select(action => new TrackEditorLegendBlock.SLegendItemData { m_text = typeof(RewiredActions).GetFields()
+                .First(field => (int)field.GetValue(null) == action).GetCustomAttribute<ActionIdFieldInfoAttribute>().friendlyName }).ToList());
+        }
     }
 
     #endregion
@@ -204,7 +235,9 @@ public static class Editor
         // Icons, the cursor and the tools' legends go in Panel/EditorPanel.
         GameObject editorPanel = Ui.Object("EditorPanel", Ui.Object("Panel", prefab.transform).transform);
         Inspector.Set(canvas, "m_editorPanel", editorPanel);
-        Inspector.Set(canvas, "m_legendPanel", Ui.Object("Legend", prefab.transform).AddComponent<TrackEditorLegendBlock>());
+        TrackEditorLegendBlock legend = Ui.Object("Legend", prefab.transform).AddComponent<TrackEditorLegendBlock>();
+        Inspector.Set(legend, "m_itemPrefab", LegendItemPrefab());
+        Inspector.Set(canvas, "m_legendPanel", legend);
         GameObject toolButtons = Ui.Object("ToolButtons", prefab.transform);
         toolButtons.AddComponent<HorizontalLayoutGroup>();
         toolButtons.AddComponent<ToggleGroup>();
@@ -217,6 +250,20 @@ public static class Editor
         Inspector.Set(canvas, "m_helpPanel", help);
         Inspector.Set(canvas, "m_tooltipText", Ui.Text("Tooltip", prefab.transform));
         return canvas;
+    }
+
+    // A row of the legend: its text, the mouse's and the pad's icons, a separator and alternate icons.
+    private static TrackEditorLegendItem LegendItemPrefab()
+    {
+        GameObject prefab = Ui.Prefab("LegendItem");
+        TrackEditorLegendItem item = prefab.AddComponent<TrackEditorLegendItem>();
+        Inspector.Set(item, "m_text", Ui.Text("Text", prefab.transform));
+        Inspector.Set(item, "m_mouseImage", Ui.Image("MouseIcon", prefab.transform));
+        Inspector.Set(item, "m_gamepadImage", Ui.Image("GamepadIcon", prefab.transform));
+        Inspector.Set(item, "m_separatorText", Ui.Text("Separator", prefab.transform));
+        Inspector.Set(item, "m_altMouseImage", Ui.Image("AltMouseIcon", prefab.transform));
+        Inspector.Set(item, "m_altGamepadImage", Ui.Image("AltGamepadIcon", prefab.transform));
+        return item;
     }
 
     // Hidden until the preset tool opens it; a button per category or preset goes in its list.
