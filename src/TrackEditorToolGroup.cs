@@ -175,6 +175,7 @@ public class TrackEditorToolGroup : MonoBehaviour
 		{
 			// Create player (current) tool adn assign the first button to it
 			SetCurrentTool(m_toolPrefabs[m_defaultPrefabIndex], isStartupTool, gridDesc, selectedItems);
+			m_toolButtons[m_defaultPrefabIndex].GetComponent<Toggle>().isOn = true;
 		}
 
 		// Register

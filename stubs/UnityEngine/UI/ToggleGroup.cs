@@ -1,6 +1,6 @@
 // Stand-in for UnityEngine.UI.ToggleGroup (the engine can't be had here): the toggles registered with
 // it (those active with it as their group), of which at most one is on; with allowSwitchOff off, the
-// last one on can't be turned off, and on Start the first is turned on if none is.
+// last one on can't be turned off.
 using System;
 using System.Collections.Generic;
 using UnityEngine.EventSystems;
@@ -17,13 +17,6 @@ namespace UnityEngine.UI
         {
             get { return m_AllowSwitchOff; }
             set { m_AllowSwitchOff = value; }
-        }
-
-        protected override void Start()
-        {
-            if (!m_AllowSwitchOff && !AnyTogglesOn() && m_Toggles.Count != 0)
-                m_Toggles[0].isOn = true;
-            base.Start();
         }
 
         // Turns every other registered toggle off.
