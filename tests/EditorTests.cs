@@ -56,6 +56,10 @@ public class EditorTests : EngineTest
         Click();
         WaitForCamera();
 
+        // Back on the first point so soon, the loop stays open.
+        PointAt(m_spline.ControlPoints[0].transform.position);
+        Assert.False(m_spline.Loop);
+
         // Raised by 2 m steps, the point leans its normal; flattened, it keeps it up.
         Vector3 b = new Vector3(0, 200, 240);
         PointAt(b);
@@ -245,6 +249,14 @@ public class EditorTests : EngineTest
         Assert.Equal(2, first.ModifierData.Count);
         UnityEngine.EventSystems.PointerHost.Click(ToolButton(0));
         Assert.Single(first.ModifierData);
+
+        // Back in the tool, the pad kept is selected and moved.
+        UnityEngine.EventSystems.PointerHost.Click(ToolButton(5));
+        PointAt(pads[0].transform.position);
+        Click();
+        WaitForCamera();
+        Hold(RewiredActions.Editor_MoveModifierLeft);
+        Assert.Equal(new Vector2(1.0f, 0.375f), first.ModifierData.Single().m_coordinates);
     }
 
     [Fact]
@@ -308,6 +320,13 @@ public class EditorTests : EngineTest
         Answer(RewiredActions.GenericDialog_Ok);
         WaitWhileLoading();
         Assert.Equal("Save successful!", DialogText());
+        Answer(RewiredActions.GenericDialog_Ok);
+
+        // Not overwritten: the name box opens again, and the track is saved under the name typed.
+        Save("Ring");
+        Answer(RewiredActions.GenericDialog_Cancel);
+        Save("Oval", false);
+        Assert.True(File.Exists(Path.Combine(DataPath, "Tracks", "Oval.trk")));
         Answer(RewiredActions.GenericDialog_Ok);
 
         // Cleared once confirmed: the track is drawn anew.
@@ -433,11 +452,12 @@ public class EditorTests : EngineTest
         return spline;
     }
 
-    // The name typed in the text box, then Ok; the loading screen shows while the environment is
-    // decorated for the save.
-    private void Save(string name)
+    // The save box opened, unless it is already, the name typed in it, then Ok; the loading screen
+    // shows while the environment is decorated for the save.
+    private void Save(string name, bool open = true)
     {
-        ClickButton("Save");
+        if (open)
+            ClickButton("Save");
         UnityEngine.Object.FindObjectOfType<TextInputBox>().GetComponentInChildren<UnityEngine.UI.InputField>().text = name;
         Answer(RewiredActions.GenericDialog_Ok);
         WaitWhileLoading();
