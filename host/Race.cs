@@ -161,10 +161,13 @@ public static class Race
         return manager;
     }
 
-    // Behind the ship, with three views to cycle through, the boost streaks and the radial blur.
+    // Behind the ship, with three views to cycle through and eased into, a field of view that widens
+    // with speed, the boost streaks and the radial blur.
     private static CameraGameplay GameplayCameraPrefab()
     {
         CameraGameplay gameplay = View<CameraGameplay>("CameraGameplay", 0.0f, 0.0f);
+        Inspector.Set(gameplay, "m_cameraSwitchSmoothing", 5.0f);
+        Inspector.Set(gameplay, "m_fovMax", 80.0f);
         Inspector.Set(gameplay, "m_cameras", new List<CameraGameplay.SCameraDefinition>
         {
             new CameraGameplay.SCameraDefinition(5.0f, 20.0f, new Vector3(0.0f, 2.5f, -7.0f), false),
@@ -226,11 +229,14 @@ public static class Race
         Inspector.Set(hud, "m_rankingPanel", ranking);
         Inspector.Set(hud, "m_rankingNumberText", Ui.Text("Number", ranking.transform));
         Inspector.Set(hud, "m_rankingTotalText", Ui.Text("Total", ranking.transform));
-        foreach (string field in new[] { "m_speedText", "m_speedUnitText", "m_lapNumberText", "m_raceTimeText", "m_lapTimeText", "m_bestLapTimeTitleText",
-            "m_bestLapTimeText", "m_prevTimeText1", "m_prevTimeText2", "m_prevTimeText3", "m_wrongWayText", "m_boostUnlockedText", "m_relativeTimeText" })
+        foreach (string field in new[] { "m_speedText", "m_speedUnitText", "m_lapNumberText", "m_raceTimeText", "m_lapTimeText",
+            "m_bestLapTimeText", "m_prevTimeText1", "m_prevTimeText2", "m_prevTimeText3", "m_relativeTimeText" })
         {
             Inspector.Set(hud, field, Ui.Text(field.Substring(2), gameplay.transform));
         }
+        Inspector.Set(hud, "m_bestLapTimeTitleText", Ui.Text("bestLapTimeTitleText", gameplay.transform, "BEST LAP"));
+        Inspector.Set(hud, "m_wrongWayText", Ui.Text("wrongWayText", gameplay.transform, "WRONG WAY"));
+        Inspector.Set(hud, "m_boostUnlockedText", Ui.Text("boostUnlockedText", gameplay.transform, "BOOST UNLOCKED"));
         Inspector.Set(hud, "m_displayPreviousLaps", true);
 
         EnergyGauge gauge = Ui.Object("EnergyGauge", gameplay.transform).AddComponent<EnergyGauge>();

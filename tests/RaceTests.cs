@@ -411,13 +411,18 @@ public class RaceTests : EngineTest
         CameraManager cameras = m_race.GetComponentInChildren<CameraManager>();
         Assert.Same(cameras.GameplayCamera, cameras.CurrentCamera);
 
+        // Each view moves the camera to its own place by the ship.
         List<int> views = new List<int> { cameras.GameplayCameraIndex };
+        List<Vector3> places = new List<Vector3> { cameras.GameplayCamera.transform.position };
         for (int i = 0; i < 3; ++i)
         {
             Tap(RewiredActions.Gameplay_Camera);
+            EngineHost.Step(60);
             views.Add(cameras.GameplayCameraIndex);
+            places.Add(cameras.GameplayCamera.transform.position);
         }
         Assert.Equal(new[] { 0, 1, 2, 0 }, views);
+        Assert.Equal(new[] { 4f, 12f, 8f }, places.Skip(1).Select((place, i) => Mathf.Round(Vector3.Distance(places[i], place))));
     }
 
     [Fact]
