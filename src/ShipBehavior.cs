@@ -265,7 +265,7 @@ public class ShipBehavior : StateMachine.StateBehaviour, GameObjectTracker.ITrac
 
 		// Instantiates a fresh animator under the pivot each time Init is entered.
 		m_animator = (ShipAnimator)Instantiate(m_animatorPrefab);
-		m_animator.transform.SetParent(m_pivot);
+		m_animator.transform.SetParent(m_pivot, false);
 		m_animator.HueRatio = HueRatio;
 		m_animator.IsProjectorEnabled = EnableProjector;
 		
