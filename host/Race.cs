@@ -152,6 +152,8 @@ public static class Race
         Inspector.Set(manager, "m_cameraIntroPrefab", intro);
         CameraMarketing marketing = View<CameraMarketing>("CameraMarketing", 0.0f, 0.0f);
         Inspector.Set(marketing, "m_hudCanvasPrefab", Ui.Prefab("MarketingCanvas").AddComponent<Canvas>());
+        Inspector.Set(marketing, "m_defaultOffset", new Vector3(0.0f, 3.0f, -8.0f));
+        Inspector.SetEnum(marketing, "m_updateType", "FixedUpdate");
         Inspector.Set(manager, "m_cameraMarketingPrefab", marketing);
         Inspector.Set(manager, "m_cinematicCameraRandomPool", new[]
         {

@@ -247,12 +247,12 @@ public class CameraMarketing : ICameraCustom
         Player input = ReInput.players.GetPlayer(0);
         input.AddInputEventDelegate(UpdateTimeScale, UpdateLoopType.Update, k_actionTimeScale);
         input.AddInputEventDelegate(UpdateFocal, UpdateLoopType.Update, k_actionFocal);
-        input.AddInputEventDelegate(ToggleBoost, UpdateLoopType.Update, InputActionEventType.ButtonPressed, k_actionToggleBoost);
-        input.AddInputEventDelegate(ShowHUD, UpdateLoopType.Update, InputActionEventType.ButtonPressed, k_actionToggleHUD);
-        input.AddInputEventDelegate(SwitchMode, UpdateLoopType.Update, InputActionEventType.ButtonPressed, k_actionToggleMode);
-        input.AddInputEventDelegate(Reset, UpdateLoopType.Update, InputActionEventType.ButtonPressed, k_actionReset);
-        input.AddInputEventDelegate(NextTarget, UpdateLoopType.Update, InputActionEventType.ButtonPressed, k_actionNextTarget);
-        input.AddInputEventDelegate(PrevTarget, UpdateLoopType.Update, InputActionEventType.ButtonPressed, k_actionPrevTarget);
+        input.AddInputEventDelegate(ToggleBoost, UpdateLoopType.Update, InputActionEventType.ButtonJustPressed, k_actionToggleBoost);
+        input.AddInputEventDelegate(ShowHUD, UpdateLoopType.Update, InputActionEventType.ButtonJustPressed, k_actionToggleHUD);
+        input.AddInputEventDelegate(SwitchMode, UpdateLoopType.Update, InputActionEventType.ButtonJustPressed, k_actionToggleMode);
+        input.AddInputEventDelegate(Reset, UpdateLoopType.Update, InputActionEventType.ButtonJustPressed, k_actionReset);
+        input.AddInputEventDelegate(NextTarget, UpdateLoopType.Update, InputActionEventType.ButtonJustPressed, k_actionNextTarget);
+        input.AddInputEventDelegate(PrevTarget, UpdateLoopType.Update, InputActionEventType.ButtonJustPressed, k_actionPrevTarget);
         input.AddInputEventDelegate(MoveX, UpdateLoopType.Update, k_actionMoveX);
         input.AddInputEventDelegate(MoveZ, UpdateLoopType.Update, k_actionMoveZ);
         input.AddInputEventDelegate(Roll, UpdateLoopType.Update, k_actionRoll);
@@ -285,12 +285,12 @@ public class CameraMarketing : ICameraCustom
         Player input = ReInput.players.GetPlayer(0);
         input.RemoveInputEventDelegate(UpdateTimeScale, UpdateLoopType.Update, k_actionTimeScale);
         input.RemoveInputEventDelegate(UpdateFocal, UpdateLoopType.Update, k_actionFocal);
-        input.RemoveInputEventDelegate(ToggleBoost, UpdateLoopType.Update, InputActionEventType.ButtonPressed, k_actionToggleBoost);
-        input.RemoveInputEventDelegate(ShowHUD, UpdateLoopType.Update, InputActionEventType.ButtonPressed, k_actionToggleHUD);
-        input.RemoveInputEventDelegate(SwitchMode, UpdateLoopType.Update, InputActionEventType.ButtonPressed, k_actionToggleMode);
-        input.RemoveInputEventDelegate(Reset, UpdateLoopType.Update, InputActionEventType.ButtonPressed, k_actionReset);
-        input.RemoveInputEventDelegate(NextTarget, UpdateLoopType.Update, InputActionEventType.ButtonPressed, k_actionNextTarget);
-        input.RemoveInputEventDelegate(PrevTarget, UpdateLoopType.Update, InputActionEventType.ButtonPressed, k_actionPrevTarget);
+        input.RemoveInputEventDelegate(ToggleBoost, UpdateLoopType.Update, InputActionEventType.ButtonJustPressed, k_actionToggleBoost);
+        input.RemoveInputEventDelegate(ShowHUD, UpdateLoopType.Update, InputActionEventType.ButtonJustPressed, k_actionToggleHUD);
+        input.RemoveInputEventDelegate(SwitchMode, UpdateLoopType.Update, InputActionEventType.ButtonJustPressed, k_actionToggleMode);
+        input.RemoveInputEventDelegate(Reset, UpdateLoopType.Update, InputActionEventType.ButtonJustPressed, k_actionReset);
+        input.RemoveInputEventDelegate(NextTarget, UpdateLoopType.Update, InputActionEventType.ButtonJustPressed, k_actionNextTarget);
+        input.RemoveInputEventDelegate(PrevTarget, UpdateLoopType.Update, InputActionEventType.ButtonJustPressed, k_actionPrevTarget);
         input.RemoveInputEventDelegate(MoveX, UpdateLoopType.Update, k_actionMoveX);
         input.RemoveInputEventDelegate(MoveZ, UpdateLoopType.Update, k_actionMoveZ);
         input.RemoveInputEventDelegate(Roll, UpdateLoopType.Update, k_actionRoll);
@@ -324,11 +324,12 @@ public class CameraMarketing : ICameraCustom
     }
 
     /// <summary>
-    /// Restores the serialized offset; AutoUpdate moves the camera there on its next pass.
+    /// Restores the serialized offset and puts the camera there, looking at the target.
     /// </summary>
     private void ResetPosition()
     {
         m_offset = m_defaultOffset;
+        transform.position = Target.TransformPoint(m_offset);
         transform.LookAt(Target);
     }
 }
