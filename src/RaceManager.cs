@@ -52,7 +52,7 @@ public class RaceManager : MonoBehaviour
     [SerializeField, Range(1, 10)] private int m_countdownSeconds = 3;
     [SerializeField, Range(0f, 50f)] private float m_gridFirstRowDistance = 4f;
     [SerializeField, Range(0f, 50f)] private float m_gridRowSpacing = 6f;
-    [SerializeField, Range(0f, 1f)] private float m_gridLaneRatio = 0.5f;
+    [SerializeField, Range(0f, 0.5f)] private float m_gridLaneRatio = 0.25f;
     [SerializeField, Range(0f, 30f)] private float m_raceOverMenuDelay = 3f;
 
     private List<Racer> m_racers = new List<Racer>();
@@ -188,7 +188,7 @@ public class RaceManager : MonoBehaviour
     {
         // Two ships a row, rows further back from the start line one after the other.
         float distance = (TrackManager.TrackSpline.Loop ? 0f : m_openTrackStartDistance) - m_gridFirstRowDistance - (gridIndex / 2) * rowSpacing;
-        float transversalRatio = gridIndex % 2 == 0 ? -m_gridLaneRatio : m_gridLaneRatio;
+        float transversalRatio = gridIndex % 2 == 0 ? 0.5f - m_gridLaneRatio : 0.5f + m_gridLaneRatio;
 
         Vector3 point = Vector3.zero, direction = Vector3.zero, normal = Vector3.zero;
         int sectionIndex = 0;

@@ -78,7 +78,7 @@ public abstract class TrackModifier : MonoBehaviour
 	/// <summary>
 	/// Section's coordinates on the spline.
 	/// x: baseline coordinate
-	/// y: transversal coordinate. (0: center, -1: left, 1: right)
+	/// y: transversal coordinate. (0.5: center, 0: left, 1: right)
 	/// </summary>
 	public Vector2 SectionCoordinates
 	{

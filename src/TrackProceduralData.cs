@@ -5,8 +5,9 @@ using UnityEngine;
 /// The track's samples, written section by section while the track is extracted: for each one the
 /// spline time, the distance from the start, the centre, direction and normal, the two borders and
 /// the curvature of the cross-section. Queries interpolate between samples, by spline time or by
-/// distance, and place points across the track by a transversal ratio: -1 on the left border, 0 on
-/// the centre, 1 on the right border. A track whose last sample comes back next to the first is a
+/// distance, and place points across the track by a transversal ratio: 0 on the left border, 0.5 on
+/// the centre, 1 on the right border. The TransversalRatio a point gives back runs from -1 on the
+/// left border to 1 on the right one. A track whose last sample comes back next to the first is a
 /// loop: its times and distances wrap around.
 /// </summary>
 public class TrackProceduralData
@@ -197,7 +198,7 @@ public class TrackProceduralData
 		int index;
 		float ratio;
 		if(FindAtDistance(distance, out index, out ratio)) {
-			Fill(index, ratio, transversalRatio, ref data);
+			Fill(index, ratio, transversalRatio * 2f - 1f, ref data);
 		}
 	}
 
@@ -218,15 +219,15 @@ public class TrackProceduralData
 		}
 
 		float width = Mathf.Lerp(m_data[index].Width, m_data[NextIndex(index)].Width, ratio);
-		float halfWidthRatio = width > 0f ? areaWidth / width : 0f;
+		float widthRatio = width > 0f ? areaWidth / width : 0f;
 		float averageStep = m_trackLength / m_data.Count;
 		numLongitudinalSubdivisions = Mathf.Max(1, Mathf.CeilToInt(areaLength / averageStep));
-		numTransversalSubdivisions = Mathf.Max(1, Mathf.CeilToInt(halfWidthRatio * m_numTransversalSubdivisions));
+		numTransversalSubdivisions = Mathf.Max(1, Mathf.CeilToInt(widthRatio * m_numTransversalSubdivisions));
 
 		for(int row = 0; row <= numLongitudinalSubdivisions; ++row) {
 			float rowDistance = distance + areaLength * row / numLongitudinalSubdivisions;
 			for(int column = 0; column <= numTransversalSubdivisions; ++column) {
-				float transversalRatio = centerTransversalRatio + halfWidthRatio * (2f * column / numTransversalSubdivisions - 1f);
+				float transversalRatio = centerTransversalRatio + widthRatio * ((float)column / numTransversalSubdivisions - 0.5f);
 				TrackData point = new TrackData();
 				GetData(rowDistance, transversalRatio, ref point);
 				data.Add(point);
@@ -245,15 +246,15 @@ public class TrackProceduralData
 		if(index < 0) {
 			index = indexOffset < 0 ? 0 : m_data.Count - 2;
 		}
-		Fill(index, 0f, transversalRatio, ref outData);
+		Fill(index, 0f, transversalRatio * 2f - 1f, ref outData);
 	}
 
 	public void GetCenterData_Time(float t, ref TrackData data) {
-		GetTransversalData_Time(t, 0f, ref data);
+		GetTransversalData_Time(t, 0.5f, ref data);
 	}
 
 	public void GetCenterData_Distance(float distance, ref TrackData data) {
-		GetData(distance, 0f, ref data);
+		GetData(distance, 0.5f, ref data);
 	}
 
 	public void GetBorderData_Time(float t, TrackSectionMesh.ETrackSide side, ref TrackData data) {
@@ -281,9 +282,9 @@ public class TrackProceduralData
 
 	private static float SideRatio(TrackSectionMesh.ETrackSide side) {
 		switch(side) {
-			case TrackSectionMesh.ETrackSide.Left: return -1f;
+			case TrackSectionMesh.ETrackSide.Left: return 0f;
 			case TrackSectionMesh.ETrackSide.Right: return 1f;
-			default: return 0f;
+			default: return 0.5f;
 		}
 	}
 
@@ -294,7 +295,7 @@ public class TrackProceduralData
 		int index;
 		float ratio;
 		FindAtTime(t, out index, out ratio);
-		Fill(index, ratio, transversalRatio, ref data);
+		Fill(index, ratio, transversalRatio * 2f - 1f, ref data);
 	}
 
 	private int NextIndex(int index) {
@@ -418,7 +419,7 @@ public class TrackProceduralData
 	}
 
 	/// <summary>
-	/// Fills a track point between a sample and the next one.
+	/// Fills a track point between a sample and the next one, at a transversal ratio from -1 to 1.
 	/// </summary>
 	private void Fill(int index, float ratio, float transversalRatio, ref TrackData data) {
 		if(data == null) {

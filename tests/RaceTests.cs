@@ -43,7 +43,7 @@ public class RaceTests : EngineTest
         spline.SetControlPoint(spline.ControlPointCount - 1, new Vector3(-60, 0, -60));
         m_track.TrackSpline = spline;
         Generate();
-        m_track.RegisterModifierSaveData(0, new[] { new TrackModifier.ModifierSaveData { m_type = TrackModifier.EModifierType.BoostPad, m_coordinates = new Vector2(0.5f, 0f) } });
+        m_track.RegisterModifierSaveData(0, new[] { new TrackModifier.ModifierSaveData { m_type = TrackModifier.EModifierType.BoostPad, m_coordinates = new Vector2(0.5f, 0.5f) } });
         Generate();
         // Saved as the editor does, so the race has a track name and a minimap.
         m_track.SaveTrack(TrackName, m_track.TrackLength);
@@ -147,7 +147,7 @@ public class RaceTests : EngineTest
     {
         Vector3 point = Vector3.zero, direction = Vector3.zero, normal = Vector3.zero;
         int section = 0;
-        m_track.FindTrackData(Tracking(ship).Distance + ahead, 0f, ref point, ref direction, ref normal, ref section);
+        m_track.FindTrackData(Tracking(ship).Distance + ahead, 0.5f, ref point, ref direction, ref normal, ref section);
         float angle = Utils.VectorHelper.SignedAngle(ship.transform.forward, point - ship.transform.position, ship.transform.up);
         InputHost.SetAxis(player, RewiredActions.Gameplay_Turn, Mathf.Clamp(angle / 20f, -1f, 1f));
         InputHost.SetButton(player, RewiredActions.Gameplay_Accelerate, true);

@@ -119,7 +119,7 @@ public class TrackTests : EngineTest
             Assert.Equal(distance, m_manager.GetDistance(byDistance.Time), 0.01f);
 
             TrackProceduralData.TrackData left = new TrackProceduralData.TrackData();
-            track.GetProceduralData(distance, -1.0f, ref left);
+            track.GetProceduralData(distance, 0.0f, ref left);
             TrackProceduralData.TrackData right = new TrackProceduralData.TrackData();
             track.GetProceduralData(distance, 1.0f, ref right);
             TrackProceduralData.TrackData leftBorder = new TrackProceduralData.TrackData();
@@ -197,7 +197,7 @@ public class TrackTests : EngineTest
 
         for (float distance = 0.0f; distance < m_manager.TrackLength; distance += 10.0f)
         {
-            for (float ratio = -1.0f; ratio <= 1.0f; ratio += 0.5f)
+            for (float ratio = 0.0f; ratio <= 1.0f; ratio += 0.25f)
             {
                 TrackProceduralData.TrackData data = new TrackProceduralData.TrackData();
                 m_manager.Track.GetProceduralData(distance, ratio, ref data);

@@ -77,8 +77,8 @@ public class TrackerTests : EngineTest
     {
         BuildTrack();
         float length = m_manager.TrackLength;
-        Probe front = AddProbe("Front", length - 20, -0.5f);
-        Probe back = AddProbe("Back", length - 30, 0.5f);
+        Probe front = AddProbe("Front", length - 20, 0.25f);
+        Probe back = AddProbe("Back", length - 30, 0.75f);
         EngineHost.Step();
 
         Assert.Equal(length - 20, Data(front.gameObject).Distance, 1);
@@ -89,7 +89,7 @@ public class TrackerTests : EngineTest
         // Front drives over the start line and 100 units on; back stays behind.
         for (float d = length - 20; d < length + 100; d += 1.5f)
         {
-            Place(front.gameObject, d, -0.5f, 1.0f);
+            Place(front.gameObject, d, 0.25f, 1.0f);
             EngineHost.Step();
         }
         Assert.Equal(1, m_tracker.GetLineCrossings(front.gameObject));
@@ -100,7 +100,7 @@ public class TrackerTests : EngineTest
         // Back overtakes: past the line and past front.
         for (float d = length - 30; d < length + 110; d += 1.5f)
         {
-            Place(back.gameObject, d, 0.5f, 1.0f);
+            Place(back.gameObject, d, 0.75f, 1.0f);
             EngineHost.Step();
         }
         Assert.Equal(1, m_tracker.GetRank(back.gameObject));
@@ -109,7 +109,7 @@ public class TrackerTests : EngineTest
         // Front reverses over the line: the crossing is taken back.
         for (float d = 100; d > -10; d -= 1.5f)
         {
-            Place(front.gameObject, d, -0.5f, 1.0f);
+            Place(front.gameObject, d, 0.25f, 1.0f);
             EngineHost.Step();
         }
         Assert.Equal(0, m_tracker.GetLineCrossings(front.gameObject));
@@ -117,7 +117,7 @@ public class TrackerTests : EngineTest
 
         // The AI's look-ahead point lies further on.
         TrackProceduralData.TrackData ahead;
-        Assert.True(m_tracker.GetOffsetTrackingData(back.gameObject, 20, 0f, out ahead));
+        Assert.True(m_tracker.GetOffsetTrackingData(back.gameObject, 20, 0.5f, out ahead));
         Assert.True(ahead.Distance > Data(back.gameObject).Distance);
     }
 
@@ -125,12 +125,12 @@ public class TrackerTests : EngineTest
     public void BorderAndObjectCollisions()
     {
         BuildTrack();
-        Probe probe = AddProbe("Probe", 100, 0.0f);
+        Probe probe = AddProbe("Probe", 100, 0.5f);
         EngineHost.Step();
         Assert.Empty(probe.Borders);
 
         // 0.95 of the half width (8) from the centre: 0.4 from the right border, radius 1.
-        Place(probe.gameObject, 100, 0.95f, 1.0f);
+        Place(probe.gameObject, 100, 0.975f, 1.0f);
         EngineHost.Step();
         EngineHost.Step();
         TrackProceduralData.TrackData data = Data(probe.gameObject);
@@ -144,14 +144,14 @@ public class TrackerTests : EngineTest
         // Put back inside, touching the border.
         Assert.Equal(8.0f - 1.0f, Vector3.Dot(probe.transform.position - data.CenterPosition, -probe.Borders[0].normal), 1);
 
-        Place(probe.gameObject, 100, 0.0f, 1.0f);
+        Place(probe.gameObject, 100, 0.5f, 1.0f);
         EngineHost.Step();
         Assert.Equal(GameObjectTracker.ECollisionState.Exit, probe.Borders[2].state);
 
         // A second object overlapping the first: both hear of the other, Enter then Stay.
-        Probe other = AddProbe("Other", 101, 0.0f);
+        Probe other = AddProbe("Other", 101, 0.5f);
         EngineHost.Step();
-        Place(other.gameObject, 101, 0.0f, 1.0f);
+        Place(other.gameObject, 101, 0.5f, 1.0f);
         EngineHost.Step();
         Assert.Equal(new[] { GameObjectTracker.ECollisionState.Enter, GameObjectTracker.ECollisionState.Stay }, probe.Objects.ConvertAll(o => o.state));
         Assert.Equal(other.gameObject.GetInstanceID(), probe.Objects[0].id);
@@ -175,7 +175,7 @@ public class TrackerTests : EngineTest
 
         // On the climb, 3 units too high and tilted 20 degrees about its right.
         float distance = 250;
-        Place(ship, distance, 0.3f, 4.0f);
+        Place(ship, distance, 0.65f, 4.0f);
         ship.transform.rotation = Quaternion.AngleAxis(20, ship.transform.right) * ship.transform.rotation;
         Vector3 heading = ship.transform.forward;
         EngineHost.Step();
