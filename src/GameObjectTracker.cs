@@ -158,13 +158,14 @@ public class GameObjectTracker : MonoBehaviour
 		UpdateRanks();
 
 		// The modifiers forget the ships they hold, take back those still on them, then drop the
-		// others: a boost pad boosts a ship once each time it runs over it.
+		// others: a boost pad boosts a ship once each time it runs over it. Every section's pads are
+		// tried, as a pad runs on from its place into the sections after its own.
 		TrackManager.InvalidateModifiersTracking();
 		for (int i = 0; i < m_entries.Count; ++i)
 		{
-			if (m_entries[i].HasTrackData && m_entries[i].Ship != null)
+			for (int section = 0; m_entries[i].HasTrackData && m_entries[i].Ship != null && section < TrackManager.Track.Sections.Count; ++section)
 			{
-				TrackManager.ApplyTrackModifiers(m_entries[i].TrackData, m_entries[i].Ship, m_entries[i].TrackData.SectionIndex);
+				TrackManager.ApplyTrackModifiers(m_entries[i].TrackData, m_entries[i].Ship, section);
 			}
 		}
 		TrackManager.CleanupModifiersTracking();

@@ -118,7 +118,6 @@ public class TrackEditorDecorator : MonoBehaviour
 		if (m_decorationCoroutine == null)
 		{
 			DecorationPasses = decorationPasses;
-			m_extractProcedural = true;
 			m_requestStopDecorate = false;
 			m_decorationCoroutine = Decorate(m_track);
 			StartCoroutine(m_decorationCoroutine);
@@ -158,6 +157,9 @@ public class TrackEditorDecorator : MonoBehaviour
 		{
 			return;
 		}
+		// Set before a restart: the restarted run can reach the extraction before this returns, and an
+		// extraction stopped half way leaves the track's data with only its first sections.
+		m_extractProcedural = extractProcedural;
 		m_finalizationPasses = 0;
 		if (!immediate)
 		{
@@ -179,7 +181,6 @@ public class TrackEditorDecorator : MonoBehaviour
 			// finish before the stop.
 			m_requestStopDecorate = true;
 			m_finalizeOnStop = enableObjects;
-			m_extractProcedural = extractProcedural;
 			if (!m_extractProcedural && m_extractProceduralCoroutine != null)
 			{
 				StopCoroutine(m_extractProceduralCoroutine);

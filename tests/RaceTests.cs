@@ -34,7 +34,7 @@ public class RaceTests : EngineTest
         EngineHost.Step();
 
         // A loop of about 390 units, 16 wide, of four quarter turns, the far one over a rise; a boost
-        // pad in the middle of the first turn.
+        // pad where the editor puts it, on the centre at the end of the first turn, so in the second's.
         Bezier spline = m_track.TrackSplineCopy;
         spline.SetInitialCurve(new[] { new Vector3(0, 0, -60), new Vector3(60, 0, -60), new Vector3(60, 0, 0) });
         spline.AppendCurve(new[] { new Vector3(60, 0, 60), new Vector3(0, 10, 60) }, Vector3.up, 0f, 16f);
@@ -43,7 +43,7 @@ public class RaceTests : EngineTest
         spline.SetControlPoint(spline.ControlPointCount - 1, new Vector3(-60, 0, -60));
         m_track.TrackSpline = spline;
         Generate();
-        m_track.RegisterModifierSaveData(0, new[] { new TrackModifier.ModifierSaveData { m_type = TrackModifier.EModifierType.BoostPad, m_coordinates = new Vector2(0.5f, 0.5f) } });
+        m_track.RegisterModifierSaveData(0, new[] { new TrackModifier.ModifierSaveData { m_type = TrackModifier.EModifierType.BoostPad, m_coordinates = new Vector2(1f, 0.5f) } });
         Generate();
         // Saved as the editor does, so the race has a track name and a minimap.
         m_track.SaveTrack(TrackName, m_track.TrackLength);
@@ -266,9 +266,9 @@ public class RaceTests : EngineTest
         ShipHUD hud = HUDs().Single();
         StepUntilRacing(ship);
 
-        // The pad, half way round the first turn, boosts the ship driving over it.
+        // The pad, at the end of the first turn, boosts the ship driving over it.
         bool boostedOnPad = false;
-        StepUntil(() => ship.LapCount == 1 && Tracking(ship).Distance > 60, 10, () => { Steer(ship); boostedOnPad |= ship.IsBoosting; });
+        StepUntil(() => ship.LapCount == 1 && Tracking(ship).Distance > 100, 10, () => { Steer(ship); boostedOnPad |= ship.IsBoosting; });
         Assert.True(boostedOnPad);
         Assert.Equal(1f, ship.Energy);
 
