@@ -139,11 +139,12 @@ public class MainMenuManager : MonoBehaviour
     private void PlayTrack(string trackName, AssetBundle tracksBundle)
     {
         // The scene director hides the loading screen once the race is ready, or if the track fails to
-        // load. The race can come back to the track or pilot selection, since the choices are kept.
+        // load. The race can come back to the track or pilot selection, since the choices are kept. A
+        // single player races with the ghost.
         LoadingScreen.Show("LOADING", false);
         if (OnPlayTrack != null)
         {
-            OnPlayTrack(trackName, tracksBundle, m_playerShipDefinitionIndex, m_lapNumber, m_cpuNumber, m_difficultyIndex, false, true);
+            OnPlayTrack(trackName, tracksBundle, m_playerShipDefinitionIndex, m_lapNumber, m_cpuNumber, m_difficultyIndex, m_playerShipDefinitionIndex.Count == 1, true);
         }
     }
 

@@ -138,7 +138,7 @@ public class MainMenuTests : EngineTest
 
         Tap(RewiredActions.Menu_Next);
         Tap(RewiredActions.Submit);
-        Assert.Equal(new[] { "Canyon user 2 5 3 1 False True loading" }, m_plays);
+        Assert.Equal(new[] { "Canyon user 2 5 3 1 True True loading" }, m_plays);
     }
 
     [Fact]
@@ -151,7 +151,7 @@ public class MainMenuTests : EngineTest
 
         Assert.Equal(new[] { "RaceSettings" }, ActivePages());
         string[] play = Assert.Single(m_plays).Split(' ');
-        Assert.Equal(new[] { "0", "3", "3", "1", "False", "True", "loading" }, play.Skip(2));
+        Assert.Equal(new[] { "0", "3", "3", "1", "True", "True", "loading" }, play.Skip(2));
         AssetBundle bundle = play[1] == "bundle" ? m_bundle : null;
         Assert.Equal(SaveFileObject.EResultCode.Success, m_trackManager.LoadTrack(play[0], bundle));
     }
