@@ -34,7 +34,7 @@ public class RaceTests : EngineTest
         EngineHost.Step();
 
         // A loop of about 390 units, 16 wide, of four quarter turns, the far one over a rise; a boost
-        // pad in the middle of the first turn.
+        // pad where the editor puts it, on the centre at the end of the first turn, so in the second's.
         Bezier spline = m_track.TrackSplineCopy;
         spline.SetInitialCurve(new[] { new Vector3(0, 0, -60), new Vector3(60, 0, -60), new Vector3(60, 0, 0) });
         spline.AppendCurve(new[] { new Vector3(60, 0, 60), new Vector3(0, 10, 60) }, Vector3.up, 0f, 16f);
@@ -43,7 +43,7 @@ public class RaceTests : EngineTest
         spline.SetControlPoint(spline.ControlPointCount - 1, new Vector3(-60, 0, -60));
         m_track.TrackSpline = spline;
         Generate();
-        m_track.RegisterModifierSaveData(0, new[] { new TrackModifier.ModifierSaveData { m_type = TrackModifier.EModifierType.BoostPad, m_coordinates = new Vector2(0.5f, 0f) } });
+        m_track.RegisterModifierSaveData(0, new[] { new TrackModifier.ModifierSaveData { m_type = TrackModifier.EModifierType.BoostPad, m_coordinates = new Vector2(1f, 0.5f) } });
         Generate();
         // Saved as the editor does, so the race has a track name and a minimap.
         m_track.SaveTrack(TrackName, m_track.TrackLength);
@@ -147,7 +147,7 @@ public class RaceTests : EngineTest
     {
         Vector3 point = Vector3.zero, direction = Vector3.zero, normal = Vector3.zero;
         int section = 0;
-        m_track.FindTrackData(Tracking(ship).Distance + ahead, 0f, ref point, ref direction, ref normal, ref section);
+        m_track.FindTrackData(Tracking(ship).Distance + ahead, 0.5f, ref point, ref direction, ref normal, ref section);
         float angle = Utils.VectorHelper.SignedAngle(ship.transform.forward, point - ship.transform.position, ship.transform.up);
         InputHost.SetAxis(player, RewiredActions.Gameplay_Turn, Mathf.Clamp(angle / 20f, -1f, 1f));
         InputHost.SetButton(player, RewiredActions.Gameplay_Accelerate, true);
@@ -266,9 +266,9 @@ public class RaceTests : EngineTest
         ShipHUD hud = HUDs().Single();
         StepUntilRacing(ship);
 
-        // The pad, half way round the first turn, boosts the ship driving over it.
+        // The pad, at the end of the first turn, boosts the ship driving over it.
         bool boostedOnPad = false;
-        StepUntil(() => ship.LapCount == 1 && Tracking(ship).Distance > 60, 10, () => { Steer(ship); boostedOnPad |= ship.IsBoosting; });
+        StepUntil(() => ship.LapCount == 1 && Tracking(ship).Distance > 100, 10, () => { Steer(ship); boostedOnPad |= ship.IsBoosting; });
         Assert.True(boostedOnPad);
         Assert.Equal(1f, ship.Energy);
 
@@ -411,13 +411,18 @@ public class RaceTests : EngineTest
         CameraManager cameras = m_race.GetComponentInChildren<CameraManager>();
         Assert.Same(cameras.GameplayCamera, cameras.CurrentCamera);
 
+        // Each view moves the camera to its own place by the ship.
         List<int> views = new List<int> { cameras.GameplayCameraIndex };
+        List<Vector3> places = new List<Vector3> { cameras.GameplayCamera.transform.position };
         for (int i = 0; i < 3; ++i)
         {
             Tap(RewiredActions.Gameplay_Camera);
+            EngineHost.Step(60);
             views.Add(cameras.GameplayCameraIndex);
+            places.Add(cameras.GameplayCamera.transform.position);
         }
         Assert.Equal(new[] { 0, 1, 2, 0 }, views);
+        Assert.Equal(new[] { 4f, 12f, 8f }, places.Skip(1).Select((place, i) => Mathf.Round(Vector3.Distance(places[i], place))));
     }
 
     [Fact]
