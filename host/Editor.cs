@@ -325,14 +325,18 @@ public static class Editor
     //------------------------------------------------------------------------------------------------------------------
     #region Presets
 
-    // Two categories of two-curve pieces, each a helper point then a point, 16 wide and flat.
+    // Two categories of two-curve pieces, each a helper point then a point, 16 wide. Mirroring turns
+    // a preset's local height over, so the climb mirrors to a descent and the flat pieces keep their
+    // names.
     private static TrackEditorPresetDatabase PresetDatabase()
     {
         TrackEditorPresetDatabase database = EngineHost.CreatePrefab("PresetDatabase").AddComponent<TrackEditorPresetDatabase>();
         TrackEditorPresetCategory straights = Category(database, "Straights",
-            Preset("Straight", "Straight", new Vector3(0, 0, 10), new Vector3(0, 0, 20), new Vector3(0, 0, 30), new Vector3(0, 0, 40)));
+            Preset("Straight", "Straight", new Vector3(0, 0, 10), new Vector3(0, 0, 20), new Vector3(0, 0, 30), new Vector3(0, 0, 40)),
+            Preset("Climb", "Descent", new Vector3(0, 0, 10), new Vector3(0, 2.5f, 20), new Vector3(0, 5, 30), new Vector3(0, 5, 40)));
         TrackEditorPresetCategory turns = Category(database, "Turns",
-            Preset("Right turn", "Left turn", new Vector3(0, 0, 16.57f), new Vector3(11.72f, 0, 28.28f), new Vector3(23.43f, 0, 40), new Vector3(40, 0, 40)));
+            Preset("Right turn", "Right turn", new Vector3(0, 0, 16.57f), new Vector3(11.72f, 0, 28.28f), new Vector3(23.43f, 0, 40), new Vector3(40, 0, 40)),
+            Preset("Left turn", "Left turn", new Vector3(0, 0, 16.57f), new Vector3(-11.72f, 0, 28.28f), new Vector3(-23.43f, 0, 40), new Vector3(-40, 0, 40)));
         Inspector.Set(database, "m_repository", new[] { straights, turns });
         return database;
     }

@@ -283,6 +283,7 @@ public class TrackEditorModifiersTool : TrackEditorSplinePointSelectTool
             bool isValid = !Physics.CheckBox( modifierPosition, m_modifierEditorPrefab.GetComponent<Renderer>().bounds.extents, modifierRotation, m_modifiersLayerMask);
 
             TrackEditorTrackModifier modifier = Instantiate(m_modifierEditorPrefab);
+            modifier.transform.parent = TrackSpline.transform;
 
             modifier.TrackSpline = TrackSpline;
             modifier.Section = section;

@@ -819,6 +819,7 @@ public class TrackEditorSplineSection : TrackEditorSelectable
             for (int i = 0; i < saveData.m_modifiers.Length; ++i)
             {
                 TrackEditorTrackModifier newModifier = (TrackEditorTrackModifier)Instantiate(m_modifierEditorPrefab);
+                newModifier.transform.parent = TrackEditorSpline.transform;
                 newModifier.TrackSpline = TrackEditorSpline;
 
                 RefreshModifierPosition(newModifier, saveData.m_modifiers[i].m_coordinates.x, saveData.m_modifiers[i].m_coordinates.y);

@@ -206,6 +206,7 @@ public class EditorTests : EngineTest
         Assert.IsType<TrackEditorMoveTool>(m_editor.CurrentTool);
         Assert.True(m_spline.Loop);
         Assert.Contains(MainPoints(), p => Vector3.Distance(p, through) < 0.5f);
+        Assert.DoesNotContain(Log, line => line.StartsWith("Exception"));
     }
 
     [Fact]
@@ -300,6 +301,17 @@ public class EditorTests : EngineTest
         WaitForCamera();
         Assert.Equal(8, m_spline.CurveCount);
         Near(end + new Vector3(0, 0, 50), m_spline.LastPoint.transform.position);
+
+        // Mirrored, the climb is listed as a descent, and goes down.
+        Hold(RewiredActions.PresetBrowser_Back);
+        ClickButton("Straights");
+        ClickButton("Climb");
+        EngineHost.Step(2);
+        Hold(RewiredActions.PresetBrowser_MirrorPreset);
+        ClickButton("Descent");
+        EngineHost.Step();
+        WaitForCamera();
+        Near(end + new Vector3(0, -5, 90), m_spline.ControlPoints[10].transform.position);
     }
 
     [Fact]

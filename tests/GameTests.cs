@@ -137,7 +137,7 @@ public class GameTests : EngineTest
         Controller mouse = ReInput.controllers.GetLastActiveController();
         TrackEditorSpline spline = Object.FindObjectOfType<TrackEditorSpline>();
         Vector3 start = spline.ControlPoints[0].transform.position;
-        foreach (Vector3 point in new[] { start + new Vector3(0, 0, 120), start + new Vector3(120, 0, 120), start + new Vector3(120, 0, 0), start })
+        Action<Vector3> clickAt = point =>
         {
             Vector3 screen = editor.CurrentCamera.Camera.WorldToScreenPoint(point);
             EngineHost.SetMousePosition(new Vector3(screen.x, screen.y, 0.0f));
@@ -148,8 +148,19 @@ public class GameTests : EngineTest
             EngineHost.Step();
             InputHost.SetButton(m_system, RewiredActions.Editor_Select, false, mouse);
             EngineHost.Step(62);
-        }
+        };
+        foreach (Vector3 point in new[] { start + new Vector3(0, 0, 120), start + new Vector3(120, 0, 120), start + new Vector3(120, 0, 0), start })
+            clickAt(point);
         Assert.True(spline.Loop);
+
+        // A boost pad on the first section, from the modifiers tool.
+        PointerHost.Click(Object.FindObjectsOfType<TrackEditorToolButton>()[5].gameObject);
+        clickAt(spline.BezierSpline.GetPoint(((TrackEditorSplineSection)spline.Sections[0]).FirstPointIndex, 0.5f));
+        InputHost.SetButton(m_system, RewiredActions.Editor_AddBoostPad, true);
+        EngineHost.Step(20);
+        InputHost.SetButton(m_system, RewiredActions.Editor_AddBoostPad, false);
+        EngineHost.Step(62);
+        Assert.Single(Object.FindObjectsOfType<TrackEditorTrackModifier>());
 
         // Saved under a name from the options, once the environment is decorated.
         PointerHost.Click(Object.FindObjectsOfType<TrackEditorToolButton>()[7].gameObject);
@@ -163,10 +174,14 @@ public class GameTests : EngineTest
         PointerHost.Click(Object.FindObjectsOfType<TrackEditorToolButton>()[6].gameObject);
         Tap(m_system, RewiredActions.Editor_PlayTrack, false);
         WaitFor(() => Object.FindObjectsOfType<ShipBehavior>().Length == 1);
+        // The race has the pad, and the editor's pad is gone with the editor until it is back.
+        Assert.Single(Object.FindObjectsOfType<TrackModifierBoostPad>());
+        Assert.Empty(Object.FindObjectsOfType<TrackEditorTrackModifier>());
         Tap(0, RewiredActions.Default_Start, false);
         Pick("EDITOR");
         EngineHost.Step(2);
         Assert.Empty(Object.FindObjectsOfType<RaceManager>());
+        Assert.Single(Object.FindObjectsOfType<TrackEditorTrackModifier>());
 
         // Left for the menu once confirmed: the saved track is on the user's tab.
         PointerHost.Click(Object.FindObjectsOfType<TrackEditorToolButton>()[7].gameObject);

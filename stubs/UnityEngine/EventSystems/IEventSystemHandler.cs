@@ -47,11 +47,6 @@ namespace UnityEngine.EventSystems
         void OnSubmit(BaseEventData eventData);
     }
 
-    public interface ICancelHandler : IEventSystemHandler
-    {
-        void OnCancel(BaseEventData eventData);
-    }
-
     public interface IMoveHandler : IEventSystemHandler
     {
         void OnMove(AxisEventData eventData);

@@ -1,7 +1,7 @@
 // Stand-in for the Rewired plug-in's UI input module (the plug-in can't be had here), put on the
 // EventSystem's object. Each frame, for players 0-3 and the system player, it sends the selected object
 // its update, then a move when a player's Horizontal or Vertical action passes half way (once per
-// push, like a button), then submit or cancel when that action has just been pressed. The pointer's
+// push, like a button), then submit when that action has just been pressed. The pointer's
 // events come from the host (PointerHost).
 using System.Collections.Generic;
 using UnityEngine;
@@ -17,7 +17,6 @@ namespace Rewired.Integration.UnityUI
         [SerializeField] private int m_horizontalAction = 10;
         [SerializeField] private int m_verticalAction = 9;
         [SerializeField] private int m_submitAction = 11;
-        [SerializeField] private int m_cancelAction = 12;
 
         private readonly Dictionary<int, Vector2> m_lastMoves = new Dictionary<int, Vector2>();
 
@@ -27,7 +26,6 @@ namespace Rewired.Integration.UnityUI
             HandlerDispatch.Execute<IUpdateSelectedHandler>(eventSystem.currentSelectedGameObject, handler => handler.OnUpdateSelected(new BaseEventData(eventSystem)));
 
             bool submit = false;
-            bool cancel = false;
             foreach (Player player in ReInput.players.GetPlayers(true))
             {
                 Vector2 move = player.GetAxis2D(m_horizontalAction, m_verticalAction);
@@ -45,13 +43,10 @@ namespace Rewired.Integration.UnityUI
                     HandlerDispatch.Execute<IMoveHandler>(eventSystem.currentSelectedGameObject, handler => handler.OnMove(axisData));
 
                 submit |= player.GetButtonDown(m_submitAction);
-                cancel |= player.GetButtonDown(m_cancelAction);
             }
 
             if (submit)
                 HandlerDispatch.Execute<ISubmitHandler>(eventSystem.currentSelectedGameObject, handler => handler.OnSubmit(new BaseEventData(eventSystem)));
-            else if (cancel)
-                HandlerDispatch.Execute<ICancelHandler>(eventSystem.currentSelectedGameObject, handler => handler.OnCancel(new BaseEventData(eventSystem)));
         }
     }
 }
