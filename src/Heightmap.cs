@@ -232,11 +232,10 @@ public class Heightmap
 
         // A set cell is replaced only by a sample nearer its corner and lower than its current
         // height, so overlapping track pieces keep the lowest surface.
-        if (!cell.m_isSet || Vector2.Distance(pos, StartPoint + cell.m_gridPos) < cell.m_sampleDistance && cell.m_height > pos.y + YOffset)
+        // Distances are taken on the ground plane (x, z), to the cell's corner in world space.
+        if (!cell.m_isSet || Vector2.Distance(new Vector2(pos.x, pos.z), StartPoint + cell.m_gridPos) < cell.m_sampleDistance && cell.m_height > pos.y + YOffset)
         {
-            // The stored distance is measured to the cell's grid position without StartPoint,
-            // unlike the comparison above.
-            m_cells[nx, ny].Set(true, pos.y + YOffset, Vector2.Distance(pos, cell.m_gridPos));
+            m_cells[nx, ny].Set(true, pos.y + YOffset, Vector2.Distance(new Vector2(pos.x, pos.z), StartPoint + cell.m_gridPos));
         }
     }
 
@@ -305,12 +304,12 @@ public class Heightmap
 
         bool isValid = false;
 
-        // The loops do not clamp x and y, so pos must be at least maxDist cells from every border.
+        // The squares are clipped to the grid, so a pos near a border searches only inside it.
         for (int i = 0; i <= maxDist && !isValid; i++)
         {
-            for (int x = nx - i; x <= nx + i && !isValid; x++)
+            for (int x = Mathf.Max(nx - i, 0); x <= Mathf.Min(nx + i, NumCellsX - 1) && !isValid; x++)
             {
-                for (int y = ny - i; y <= ny + i && !isValid; y++)
+                for (int y = Mathf.Max(ny - i, 0); y <= Mathf.Min(ny + i, NumCellsY - 1) && !isValid; y++)
                 {
                     if (!m_cells[x, y].m_isSet)
                     {

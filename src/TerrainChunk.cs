@@ -283,9 +283,9 @@ public class TerrainChunk
         try
         {
             // Recomputation is skipped only when the last pass found the chunk wholly outside the
-            // track and the shared buffer already has the right size. The buffer then keeps
-            // whatever it last held.
-            if (!m_isOutsideTrackMask
+            // track, the chunk's terrain data already holds its heights (it is not new, so nothing
+            // is uploaded), and the shared buffer already has the right size.
+            if (!m_isOutsideTrackMask || m_isNew
                 || (m_heightMap == null) || (m_heightMap.Length != m_chunkSettings.m_heightmapResolution * m_chunkSettings.m_heightmapResolution))
             {
                 // Alloc height-map buffer

@@ -346,7 +346,7 @@ public class Track : SaveDataContainer<Track.TrackSaveData> {
 		// sections before the next pass begins. Stitching runs last and needs the final vertices
 		// of the neighbouring sections.
 		for(int i = 0; i < m_trackSections.Count; ++i) {
-			m_trackSections[i].BeginGenerate();
+			allValid &= m_trackSections[i].BeginGenerate();
 			yield return null;
 		}
 

@@ -49,12 +49,18 @@ public class TrackDecorationCondition_IsZigZag : ITrackDecorationCondition {
 	
 	public override bool Evaluate(Track track, int startSectionIndex, ref List<TrackSection> sections)
 	{
-		// Tries a zig-zag that starts left, then one that starts right; a failed left try may
-		// already have appended sections to the list.
+		// Tries a zig-zag that starts left, then one that starts right; the sections a failed try
+		// appended are removed, so a failure leaves the list as it was.
+		int count = sections.Count;
 		bool success = IsZigZag(track, startSectionIndex, ref sections, EDirection.Left);
 		if (!success)
 		{
+			sections.RemoveRange(count, sections.Count - count);
 			success = IsZigZag(track, startSectionIndex, ref sections, EDirection.Right);
+		}
+		if (!success)
+		{
+			sections.RemoveRange(count, sections.Count - count);
 		}
 
 		return success;

@@ -469,8 +469,8 @@ public class TrackDecorator : SaveDataContainer<TrackDecorator.TrackSaveData>
 
     /// <summary>
     /// Stops every coroutine started on this component, including the ornament coroutines started
-    /// through the decorator. It then clears the busy flags on the track and its sections and tells
-    /// every rule group to stop spawning.
+    /// through the decorator. It then clears the busy flags on the track and its sections, ends a
+    /// decoration it stopped, and tells every rule group to stop spawning.
     /// </summary>
     public void TerminateDecoration()
     {
@@ -488,6 +488,13 @@ public class TrackDecorator : SaveDataContainer<TrackDecorator.TrackSaveData>
 
             m_track.IsExtracting = false;
             m_track.IsComputingIntersection = false;
+        }
+
+        // A decoration stopped half way still closes the track it opened.
+        if (IsDecorating)
+        {
+            m_track.EndDecorate();
+            IsDecorating = false;
         }
 
         for (int i = 0; i < m_ruleSet.Count; i++)

@@ -198,9 +198,8 @@ public class TrackOrnament_Simple : ITrackOrnament
                     }
                 }
 
-                // Invalid whenever curDistance has passed 40, which happens once the fourth step
-                // has been taken.
-                if (curDistance > 40.0f)
+                // Invalid when the ornament still overlaps the track after the last step.
+                if (track.LastIntersectResult)
                 {
                     hasValidPosition = false;
                 }

@@ -413,7 +413,12 @@ public class TrackSection : MonoBehaviour
 
         bool success = true;
 
-        // Create trigger now that mesh has been generated
+        // Create trigger now that mesh has been generated; a trigger from an earlier pass goes,
+        // with the handler it holds.
+        if (m_triggerInstance != null)
+        {
+            Destroy(m_triggerInstance.gameObject);
+        }
         m_triggerInstance = Instantiate(m_triggerPrefab);
         m_triggerInstance.transform.parent = transform;
         m_triggerInstance.SectionMesh = m_meshInstance;
@@ -679,11 +684,12 @@ public class TrackSection : MonoBehaviour
                         break;
                     }
                 }
-                // If no prefab matches the type, the slot stays null while the array was still
-                // sized to include it.
+                // If no prefab matches the type, no slot is filled; the array is cut down to the
+                // spawned modifiers below.
                 tracker.Add(modifiersData[currentModifierIndex].m_coordinates);
             }
         }
+        System.Array.Resize(ref m_modifiers, currentRealIndex);
     }
 
     public void ApplyModifiers(TrackProceduralData.TrackData trackData, ShipBehavior ship)
@@ -695,8 +701,7 @@ public class TrackSection : MonoBehaviour
 
         for (int i = 0; i < m_modifiers.Length; ++i)
         {
-            // Every slot is called without a null test, so this needs a prefab found for each
-            // distinct coordinate.
+            // Every slot holds a spawned modifier, so none needs a null test.
             m_modifiers[i].Apply(trackData, ship);
         }
     }

@@ -747,6 +747,7 @@ public class TrackSectionGeometry : MonoBehaviour
 	private void IntersectsBoundingMesh_Job()
 	{
 		m_isIntersectionThreadRunning		= true;
+		m_intersectionThreadResult			= false;
 		try
 		{
 			// Every loop also checks the result flag, so the job stops as soon as one hit is
@@ -782,7 +783,6 @@ public class TrackSectionGeometry : MonoBehaviour
 		}
 		finally
 		{
-			m_intersectionThreadResult		= false;
 			m_isIntersectionThreadRunning	= false;
 		}
 	}
@@ -826,15 +826,15 @@ public class TrackSectionGeometry : MonoBehaviour
 
 	private void GenerateBoundingSubdivision(List<TrackSectionMesh.VertexGenerationInfo> generationInfo, Vector3[] srcVertices, int srcIndex, int dstIndex)
 	{
-		// The info index is the slice number of srcIndex, that is, the vertex index divided by the
-		// ring size.
-		TrackSectionMesh.VertexGenerationInfo info	= generationInfo[srcIndex / this.NumVertexPerSubdivision];
+		// Slice k was generated from info k times the longitudinal ratio, and the closing slice from
+		// the last info.
+		TrackSectionMesh.VertexGenerationInfo info	= generationInfo[Mathf.Min(srcIndex / this.NumVertexPerSubdivision * m_longitudinalSimplificationRatio, generationInfo.Count - 1)];
 		if (info.CurvatureAngle == 0.0f)
 		{
 			m_boundingVertices[dstIndex]			= srcVertices[srcIndex];												// top corner left
 			m_boundingVertices[dstIndex + 1]		= srcVertices[srcIndex + this.NumTransversalSubdivisions];				// top corner right
 			m_boundingVertices[dstIndex + 2]		= srcVertices[srcIndex + this.NumTransversalSubdivisions + 1];			// bot corner right
-			m_boundingVertices[dstIndex + 3]		= srcVertices[srcIndex + this.NumTransversalSubdivisions * 2];			// bot corner left
+			m_boundingVertices[dstIndex + 3]		= srcVertices[srcIndex + this.NumTransversalSubdivisions * 2 + 1];		// bot corner left
 		}
 		else if (Mathf.Abs(info.CurvatureAngle) <= 90.0f)
 		{

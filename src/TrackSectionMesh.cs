@@ -65,9 +65,9 @@ public class TrackSectionMesh : MonoBehaviour {
 				}
 
 				// Tiny angles are clamped to plus or minus 0.1 degrees so the radius below never
-				// divides by a sine of nearly zero; the local curvature keeps the unclamped value.
+				// divides by a sine of nearly zero.
 				if(Mathf.Abs(curvature) < 0.1f)
-					CurvatureAngle = 0.1f * Mathf.Sign(curvature);
+					CurvatureAngle = curvature = 0.1f * Mathf.Sign(curvature);
 
 				// Above 90 degrees the supplementary angle is used, so the sine stays on the
 				// rising side of the curve.
@@ -940,10 +940,11 @@ public class TrackSectionMesh : MonoBehaviour {
 		WritingHeightmap = true;
 		Vector3[] refVertices = useMesh ? m_geomLODs[0].MeshVertices : m_geomLODs[0].Vertices;
 
-		// Waiting until the source vertices exist; since the array reference is never re-read, an
-		// empty array keeps this loop going forever.
+		// Waiting until the source vertices exist; the array is read again each frame, as the
+		// geometry replaces it when it generates.
 		while(refVertices.Length == 0) {
 			yield return null;
+			refVertices = useMesh ? m_geomLODs[0].MeshVertices : m_geomLODs[0].Vertices;
 		}
 		
 		while (m_isHeightmapThreadRunning && m_heightmapThread.IsAlive) {

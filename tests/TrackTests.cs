@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -252,6 +253,115 @@ public class TrackTests : EngineTest
             foreach (TerrainObject terrainObject in TerrainObjects())
                 Assert.False(Utils.GeomHelper.PointInOABB(terrainObject.transform.position, heavy.GetComponent<BoxCollider>()));
         }
+    }
+
+    [Fact]
+    public void ARegeneratedTrackKeepsOneTriggerPerSectionAndAHeightmapWriteWaitsForItsMesh()
+    {
+        Generate();
+        Track track = m_manager.Track;
+        m_manager.StartGenerateTrack(true);
+        WaitFor(() => !m_manager.IsGeneratingTrack);
+        Assert.Equal(20, Object.FindObjectsOfType<TrackSectionTrigger>().Length);
+
+        // A heightmap write asked for while the section's mesh is still empty.
+        TrackSection section = track.Sections[0];
+        section.BeginGenerate();
+        Heightmap heightmap = new Heightmap(1200.0f, 1200.0f, 600, 600, 0.0f);
+        section.WriteToHeightmap(ref heightmap, false, true);
+        EngineHost.Step();
+        section.GenerateVertices();
+        WaitFor(() => !section.WritingHeightmap);
+    }
+
+    [Fact]
+    public void ASectionsBoundingBoxHasItsBottomCornersUnderItsTopOnes()
+    {
+        Generate();
+        TrackSection section = m_manager.Track.Sections[2];
+        section.BeginDecorate();
+        Vector3[] box = section.SectionMesh.LODs[0].BoundingVertices;
+        for (int i = 0; i < box.Length; i += 4)
+        {
+            Assert.Equal(box[i].z, box[i + 3].z, 3);
+            Assert.Equal(box[i + 1].z, box[i + 2].z, 3);
+        }
+    }
+
+    [Fact]
+    public void AnOrnamentClearOfTheTrackAfterItsLastStepIsPlaced()
+    {
+        Generate();
+        m_manager.Track.BeginDecorate();
+        // On the left border of a straight line, a box that the steps away (10, 30, 60, then 100)
+        // clear only at the last.
+        TrackOrnament_Simple ornament = new GameObject("Ornament").AddComponent<TrackOrnament_Simple>();
+        ornament.gameObject.AddComponent<BoxCollider>().size = new Vector3(160.0f, 10.0f, 40.0f);
+        SetField(ornament, "m_placeWithColliders", true);
+        SetField(ornament, "m_adjustIfMisplaced", true);
+
+        m_manager.TrackDecorator.StartCoroutine(ornament.ComputeTransformAtDistance(m_manager.TrackDecorator, m_manager.Track, m_manager.Track.Sections[5], 0.0f, TrackSectionMesh.ETrackSide.Left, m_manager.EnvironmentManager));
+        WaitFor(() => !ornament.IsComputingTransform());
+        Assert.Equal(108.0f, ornament.transform.position.z, 1);
+        Assert.True(ornament.HasValidPosition());
+    }
+
+    [Fact]
+    public void AModifierOfAnUnknownTypeIsLeftOutOfItsSection()
+    {
+        Generate();
+        m_manager.RegisterModifierSaveData(1, new[] { new TrackModifier.ModifierSaveData { m_type = (TrackModifier.EModifierType)1, m_coordinates = new Vector2(0.5f, 0.25f) } });
+        Generate();
+
+        m_manager.InvalidateModifiersTracking();
+        m_manager.CleanupModifiersTracking();
+    }
+
+    [Fact]
+    public void AFailedZigZagLeavesNoSections()
+    {
+        Generate();
+        TrackDecorationCondition_IsZigZag zigZag = m_manager.TrackDecorator.GetComponentInChildren<TrackDecorationCondition_IsZigZag>();
+        List<TrackSection> sections = new List<TrackSection>();
+
+        // A single left turn, then a straight line and another left turn.
+        Assert.False(zigZag.Evaluate(m_manager.Track, 17, ref sections));
+        Assert.Empty(sections);
+    }
+
+    [Fact]
+    public void AChunkOutsideTheTrackGetsItsOwnHeightsWhenBegunAgain()
+    {
+        EnvironmentManager environment = m_manager.EnvironmentManager;
+        SetField(environment.TerrainGenerator, "m_numChunksAroundOrigin", 3);
+        Generate();
+        GenerateEnvironment();
+        float height = environment.GetTerrainHeight(-1250.0f, -1250.0f);
+
+        environment.TerrainGenerator.BeginGenerate();
+        GenerateEnvironment();
+        Assert.Equal(height, environment.GetTerrainHeight(-1250.0f, -1250.0f));
+    }
+
+    [Fact]
+    public void TheHeightmapTakesALowerSampleOnlyNearerACellsCornerAndSearchesInsideItsGrid()
+    {
+        // Cells of 2 by 2: a sample near a cell's corner, then a lower one farther; and the other
+        // way round in the next cell.
+        Heightmap heightmap = new Heightmap(20.0f, 20.0f, 10, 10, 0.0f);
+        heightmap.AddPosition(new Vector3(0.2f, 5.0f, 0.2f));
+        heightmap.AddPosition(new Vector3(1.5f, 3.0f, 1.5f));
+        heightmap.AddPosition(new Vector3(3.5f, 5.0f, 3.5f));
+        heightmap.AddPosition(new Vector3(2.2f, -3.0f, 2.2f));
+        bool outside = false;
+        Assert.Equal(5.0f, heightmap.GetHeight(new Vector2(1.0f, 1.0f), ref outside));
+        Assert.Equal(-3.0f, heightmap.GetHeight(new Vector2(3.0f, 3.0f), ref outside));
+
+        // The corner cell taken: the free cell found is next to it.
+        heightmap.AddPosition(new Vector3(-9.0f, 0.0f, -9.0f));
+        Vector2 position = new Vector2(-9.0f, -9.0f);
+        Assert.True(heightmap.GetClosestInoccupiedPos(ref position, 3, false, Vector2.zero));
+        Assert.False(heightmap.IsOccupied(position));
     }
 
     [Fact]
