@@ -401,12 +401,14 @@ public class TrackEditor : MonoBehaviour
 		m_terrainDecorator.StopDecoration();
 		m_splineInstance.ClearSpline();
 		SaveFileObject.EResultCode eResultCode = TrackManager.LoadTrack(trackName);
-		// The grid below is built from control points 0 and 1 even when loading fails, so
-		// TrackSpline must still hold at least two points in that case.
-		if (eResultCode == SaveFileObject.EResultCode.Success)
+		// A failed load leaves the editor's spline cleared, with no points to build the grid from:
+		// decoration starts again and the error is returned.
+		if (eResultCode != SaveFileObject.EResultCode.Success)
 		{
-			LoadTrack(TrackManager.TrackSpline);
+			m_terrainDecorator.StartDecoration(3);
+			return eResultCode;
 		}
+		LoadTrack(TrackManager.TrackSpline);
 		TrackEditorTool.GridDescription gridDescription = new TrackEditorTool.GridDescription();
 		gridDescription.Origin = TrackManager.TrackSpline.GetControlPoint(0);
 		gridDescription.Direction = TrackManager.TrackSpline.GetControlPoint(1) - TrackManager.TrackSpline.GetControlPoint(0);

@@ -247,11 +247,9 @@ public class TrackEditorCamera : MonoBehaviour
 				// The height above the centre is taken from the source offset on world up and
 				// added back, so the elevation stays the same during the swing.
 				m_viewDir = -(a + Vector3.up * (m_srcViewPos - m_srcRotationCenter).y).normalized;
+				m_distance = Mathf.Lerp(m_srcDistance, m_targetDistance, t2);
 				m_viewPos = m_viewTarget - m_viewDir * m_distance;
 				m_upDir = Vector3.Lerp(m_srcUpDir, m_targetUpDir, t2);
-				// Distance is updated after the position, so each frame places the camera with the
-				// previous frame's distance.
-				m_distance = Mathf.Lerp(m_srcDistance, m_targetDistance, t2);
 				RefreshView();
 				if (m_moveToEvent != null)
 				{

@@ -61,14 +61,15 @@ public abstract class TrackEditorCursorTool : TrackEditorTool
         m_cursor.transform.position = new Vector3(Screen.width * 0.5f, Screen.height * 0.5f);
         m_cursor.gameObject.SetActive(Player.controllers.GetLastActiveController().type == Rewired.ControllerType.Joystick);
 
-        // Subscribed on each enter but not unsubscribed on leave, so entering several times stacks
-        // handlers.
+        // Subscribed on each enter and unsubscribed on leave.
         m_inputHandler.OnSwitchToJoystick += OnSwitchToGamepadInput;
         m_inputHandler.OnSwitchToMouse += OnSwitchToMouseInput;
     }
 
     protected override void DoOnLeave()
     {
+        m_inputHandler.OnSwitchToJoystick -= OnSwitchToGamepadInput;
+        m_inputHandler.OnSwitchToMouse -= OnSwitchToMouseInput;
         Destroy(m_cursor);
         m_cursor = null;
     }

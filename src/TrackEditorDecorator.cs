@@ -243,10 +243,10 @@ public class TrackEditorDecorator : MonoBehaviour
 			{
 				yield return new WaitForSeconds(1f);
 			}
-			// With no sections this continues without yielding, and the coroutine spins within a
-			// single frame.
+			// With no sections yet it waits a frame and looks again.
 			if (m_track.Sections == null)
 			{
+				yield return null;
 				continue;
 			}
 			bool hasTrackChanged = false;

@@ -92,9 +92,15 @@ public class TrackEditorLegendItem : MenuBase
     /// </summary>
     public void Setup(Sprite mouseIcon, Sprite gamepadIcon, string separatorText, Sprite altMouseIcon, Sprite altGamepadIcon, string text)
     {
-        m_mouseImage.sprite = mouseIcon;
+        if (m_mouseImage != null)
+        {
+            m_mouseImage.sprite = mouseIcon;
+        }
         m_gamepadImage.sprite = gamepadIcon;
-        m_separatorText.text = separatorText;
+        if (m_separatorText != null)
+        {
+            m_separatorText.text = separatorText;
+        }
         m_altMouseImage.sprite = altMouseIcon;
         m_altGamepadImage.sprite = altGamepadIcon;
         m_text.text = text;
@@ -147,7 +153,7 @@ public class TrackEditorLegendItem : MenuBase
 
             // Tests the arguments rather than the image sprites, which after the assignments above
             // hold the same values.
-            if (!string.IsNullOrEmpty(separatorText))
+            if (m_separatorText != null && !string.IsNullOrEmpty(separatorText))
             {
                 if (altMouseIcon == null && altGamepadIcon != null)
                 {

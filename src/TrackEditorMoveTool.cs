@@ -263,14 +263,15 @@ public class TrackEditorMoveTool : TrackEditorSplinePointSelectTool
             Vector2 elevateWorldDirection = Vector2.up * move;
 
             Vector3 elevateWorldDir3D = (Vector3)elevateWorldDirection;
-            for (int i = 0; i < SelectedItems.Count; ++i)
+            List<TrackEditorSelectable> itemsList = OperateOnSelected ? SelectedItems : HighlightedItems;
+            for (int i = 0; i < itemsList.Count; ++i)
             {
-                SelectedItems[i].ApplyDirGlobalLimitsConstraints(ref elevateWorldDir3D);
+                itemsList[i].ApplyDirGlobalLimitsConstraints(ref elevateWorldDir3D);
             }
 
-            for (int i = 0; i < SelectedItems.Count; ++i)
+            for (int i = 0; i < itemsList.Count; ++i)
             {
-                SelectedItems[i].Move(elevateWorldDir3D);
+                itemsList[i].Move(elevateWorldDir3D);
             }
         }
     }
@@ -375,10 +376,9 @@ public class TrackEditorMoveTool : TrackEditorSplinePointSelectTool
             section.RefreshRenderPoints(false, true, false, false);
         }
 
-        if (Player.controllers.GetLastActiveController().type == ControllerType.Joystick)
+        if (Player.controllers.GetLastActiveController().type == ControllerType.Joystick && HighlightedItems.Count > 0)
         {
-            // This reads HighlightedItems[0] with no count check. In a multi-item move, the cursor
-            // goes to a helper end of a selected section.
+            // In a multi-item move, the cursor goes to a helper end of a selected section.
             Vector3 cursorPos = HighlightedItems[0].transform.position;
             if (HighlightedItems.Count > 1)
             {
@@ -445,9 +445,9 @@ public class TrackEditorMoveTool : TrackEditorSplinePointSelectTool
         m_isElevating = false;
         m_moveDirection = TrackEditorSelectable.EMoveDirection.All2D;
 
-        // The stop handler only handles SelectedItems, even when the start handler moved
-        // HighlightedItems.
-        foreach (TrackEditorSelectable selectable in SelectedItems)
+        List<TrackEditorSelectable> itemsList = OperateOnSelected ? SelectedItems : HighlightedItems;
+
+        foreach (TrackEditorSelectable selectable in itemsList)
         {
             selectable.RefreshRenderPointsAround(false, true, false);
             selectable.StopMove();

@@ -498,7 +498,7 @@ public abstract class TrackEditorSelectable : MonoBehaviour
 		}
 		else
 		{
-			pos = (n-(int)n > 0.5f) ? snapOrigin - ((int)n+1)*snapGridCellSize : snapOrigin - ((int)n)*snapGridCellSize;
+			pos = (n-(int)n >= 0.5f) ? snapOrigin - ((int)n+1)*snapGridCellSize : snapOrigin - ((int)n)*snapGridCellSize;
 		}
 
 		return pos;

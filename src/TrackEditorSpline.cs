@@ -392,7 +392,7 @@ public class TrackEditorSpline : MonoBehaviour
         {
             if(i % 2 > 0)
             {
-                UpdateHelperPoint((sectionStartIndex + numSections) * (ControlPointsPerCurveCount - 1), false);
+                UpdateHelperPoint((sectionStartIndex + i) * (ControlPointsPerCurveCount - 1), false);
             }
         }
     }
@@ -747,9 +747,8 @@ public class TrackEditorSpline : MonoBehaviour
         RemoveControlPoint(pointIndex);
         middleControlPoint = InsertControlPoint(pointIndex, middleControlPoint.transform.position, m_controlPointPrefab, null);
 
-        // The last section of an open track has no section to its right to take this joint as
-        // FirstPoint.
-        if (pointIndex < m_sections.Count - 1 || Loop)
+        // The last joint of an open track is no section's FirstPoint.
+        if (pointIndex < m_sections.Count || Loop)
         {
             (m_sections[pointIndex] as TrackEditorSplineSection).FirstPoint = middleControlPoint;
         }

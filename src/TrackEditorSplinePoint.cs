@@ -338,8 +338,8 @@ public class TrackEditorSplinePoint : TrackEditorSelectable
 
 		if (!isTrackEnd) { // inner point
 			// store neighbour points
-			int leftMainPointIndex = (LeftNeighbour.LeftNeighbour as TrackEditorSplinePoint).PointIndex;
-			int rightMainPointIndex = (RightNeighbour.RightNeighbour as TrackEditorSplinePoint).PointIndex;
+			int leftMainPointIndex = ((LeftNeighbour.IsHelper ? LeftNeighbour.LeftNeighbour : LeftNeighbour) as TrackEditorSplinePoint).PointIndex;
+			int rightMainPointIndex = ((RightNeighbour.IsHelper ? RightNeighbour.RightNeighbour : RightNeighbour) as TrackEditorSplinePoint).PointIndex;
 			leftMainPoint = TrackSpline.GetControlPoint(leftMainPointIndex);
 			leftMainPointNext = TrackSpline.GetControlPoint(leftMainPointIndex + 1);
 			leftTangentNext = leftMainPointNext - leftMainPoint;

@@ -713,8 +713,8 @@ public class TrackEditorSplineSampleTool : TrackEditorBrushTool
 		m_isElevating = false;
 		m_moveDirection = TrackEditorSelectable.EMoveDirection.All2D;
 		
-		// Only selected items are stopped, even when the move was started on highlighted items.
-		foreach (TrackEditorSelectable selectable in SelectedItems)
+		// The items the start handlers started are stopped.
+		foreach (TrackEditorSelectable selectable in OperateOnSelected ? SelectedItems : HighlightedItems)
 		{
 			selectable.RefreshRenderPointsAround(false, true, false);
 			selectable.StopMove();

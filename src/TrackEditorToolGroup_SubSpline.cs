@@ -162,9 +162,10 @@ public class TrackEditorToolGroup_SubSpline : TrackEditorToolGroup
 			if (currSection != null && currSection.SectionIndex == focusSectionIndex)
 			{
 				TrackEditorSelectable cp = currSection.FirstPoint;
-				// Expects the focus section to have two left neighbours; the grid is oriented from
-				// that point toward the focus point.
-				TrackEditorSelectable backCP = (currSection.LeftNeighbour.LeftNeighbour as TrackEditorSplineSection).FirstPoint;
+				// The grid is oriented from the point two sections back toward the focus point; an
+				// open track's first two sections have none, and the focus point stands in.
+				TrackEditorSelectable backSection = currSection.LeftNeighbour != null ? currSection.LeftNeighbour.LeftNeighbour : null;
+				TrackEditorSelectable backCP = backSection != null ? (backSection as TrackEditorSplineSection).FirstPoint : cp;
 				m_currentTool.RefreshGridParameters(cp.transform.position, backCP.transform.position, (backCP as TrackEditorSplinePoint).Normal);
 				m_currentTool.AddItemToSelection(currSection.FirstPoint);
 				break;

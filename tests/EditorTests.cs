@@ -445,6 +445,75 @@ public class EditorTests : EngineTest
         Assert.True(translationIcon.activeSelf);
     }
 
+    [Fact]
+    public void AFileThatFailsToLoadIsReportedAndTheTrackIsDrawnAnew()
+    {
+        Load(Loop(Circle));
+        Directory.CreateDirectory(Path.Combine(DataPath, "Tracks"));
+        File.WriteAllBytes(Path.Combine(DataPath, "Tracks", "Bad.trk"), new byte[] { 1, 2, 3 });
+        UnityEngine.EventSystems.PointerHost.Click(ToolButton(7));
+        ClickButton("Load");
+        EngineHost.Step();
+        EngineHost.PressKey(KeyCode.Return);
+        EngineHost.Step();
+        Answer(RewiredActions.GenericDialog_Ok);
+        Assert.Equal("Track file has been corrupted and cannot be loaded.", DialogText());
+        Answer(RewiredActions.GenericDialog_Ok);
+
+        // The decoration waits for the sections of a track drawn anew, frame after frame.
+        Assert.True(System.Threading.Tasks.Task.Run(() => EngineHost.Step(200)).Wait(TimeSpan.FromSeconds(60)), "the frames stopped");
+        UnityEngine.EventSystems.PointerHost.Click(ToolButton(0));
+        EngineHost.Step(4);
+        Assert.IsType<TrackEditorSplineSampleTool>(m_editor.CurrentTool);
+        Assert.Equal(2, m_spline.CurveCount);
+    }
+
+    [Fact]
+    public void APointBeforeAnotherPointIsDeletedAndTheCurveStaysSmoothThroughTheOther()
+    {
+        Load(Loop(Circle));
+        UnityEngine.EventSystems.PointerHost.Click(ToolButton(4));
+        // The loop's last point has no helper before it.
+        TrackEditorSplinePoint next = m_spline.ControlPoints[7] as TrackEditorSplinePoint;
+        Assert.False(next.IsHelper);
+        Select(m_spline.ControlPoints[6]);
+        Hold(RewiredActions.Editor_Delete);
+        Answer(RewiredActions.GenericDialog_Ok);
+
+        Bezier spline = m_spline.BezierSpline;
+        int i = next.PointIndex;
+        Assert.Equal(0.0f, Vector3.Angle(spline.GetControlPoint(i) - spline.GetControlPoint(i - 1), spline.GetControlPoint(i + 1) - spline.GetControlPoint(i)), 1);
+    }
+
+    [Fact]
+    public void ThePadsSelectHeldAndLetGoOverNothingMovesNothing()
+    {
+        Load(Loop(Circle));
+        Joystick pad = InputHost.PlugJoystick();
+        ReInput.players.GetSystemPlayer().controllers.AddController<Joystick>(pad.id, false);
+        Vector3[] points = MainPoints();
+        PointAt(new Vector3(200, 200, 200));
+        InputHost.SetButton(m_system, RewiredActions.Editor_Select, true, pad);
+        EngineHost.Step(20);
+        InputHost.SetButton(m_system, RewiredActions.Editor_Select, false, pad);
+        EngineHost.Step(2);
+
+        Assert.DoesNotContain(Log, line => line.StartsWith("Exception"));
+        Assert.Equal(points, MainPoints());
+    }
+
+    [Fact]
+    public void ALegendRowWithoutMouseIconOrSeparatorIsFilled()
+    {
+        TrackEditorLegendItem row = Ui.Object("Row", null).AddComponent<TrackEditorLegendItem>();
+        foreach (string image in new[] { "m_gamepadImage", "m_altMouseImage", "m_altGamepadImage" })
+            SetField(row, image, Ui.Image(image, row.transform));
+        SetField(row, "m_text", Ui.Text("Text", row.transform));
+
+        row.Setup(null, null, "/", null, null, "Select");
+        Assert.Equal("Select", row.GetComponentInChildren<UnityEngine.UI.Text>().text);
+    }
+
     //------------------------------------------------------------------------------------------------------------------
     #region Helpers
 
