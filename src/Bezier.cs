@@ -284,7 +284,7 @@ public abstract class Bezier : SaveDataContainer<Bezier.BezierSaveData>
         Bezier bezier = this;
         bezier.GlobalToLocalT(out index, ref t);
 
-        return bezier.GetPoint(index, t);
+        return bezier.GetPoint_ThreadSafe(index, t);
     }
 
     public Vector3 GetVelocity(float t) 
@@ -570,13 +570,12 @@ public abstract class Bezier : SaveDataContainer<Bezier.BezierSaveData>
                 Vector3 delta = point - m_points[index];
                 if (m_loop) 
                 {
-                    // In a loop, the first and last points are the same joint, so both ends and
-                    // their tangents move together.
+                    // In a loop, no duplicate end point is stored, so joint 0's left tangent is the
+                    // last point and moves with it.
                     if (index == 0) 
                     {
                         m_points[1] += delta;
-                        m_points[m_points.Length - 2] += delta;
-                        m_points[m_points.Length - 1] = point;
+                        m_points[m_points.Length - 1] += delta;
                     }
                     else if (index == m_points.Length - 1)
                     {
@@ -971,7 +970,7 @@ public abstract class Bezier : SaveDataContainer<Bezier.BezierSaveData>
         m_normals = normals.Clone() as Vector3[];
 
         // Preview data assigns a mode to every joint, all set to Aligned.
-        m_modes = new ControlPointMode[m_points.Length / (m_controlPointsPerCurveCount - 1)];
+        m_modes = new ControlPointMode[(m_points.Length - 1) / (m_controlPointsPerCurveCount - 1) + 1];
         for(int i = 0; i < m_modes.Length; ++i)
             m_modes[i] = ControlPointMode.Aligned;
 
@@ -1295,14 +1294,16 @@ public abstract class Bezier : SaveDataContainer<Bezier.BezierSaveData>
         }
         else 
         {
+            // The spline's first joint is the current last point, so each curve appends the
+            // points and joint data after its start joint.
             for(int i = 0; i <= spline.ControlPointCount - ControlPointsPerCurveCount; i += ControlPointsPerCurveCount - 1)
             {
                 int j = i / (ControlPointsPerCurveCount - 1);
 
-                AppendCurve(new Vector3[] { spline.m_points[i], spline.m_points[i + 1] },
-                            spline.m_normals[j],
-                            spline.m_curvatures[j],
-                            spline.m_widths[j]);
+                AppendCurve(new Vector3[] { spline.m_points[i + 1], spline.m_points[i + 2] },
+                            spline.m_normals[j + 1],
+                            spline.m_curvatures[j + 1],
+                            spline.m_widths[j + 1]);
 
                 curveIndex++;
             }
@@ -1433,7 +1434,7 @@ public abstract class Bezier : SaveDataContainer<Bezier.BezierSaveData>
         RemoveNormal(index + 1);
         RemoveCurvature(index + 1);
         RemoveWidth(index + 1);
-        RemoveMode(index);
+        RemoveMode(index + 1);
     }
 
     public void ShiftCurvesLeft()

@@ -120,7 +120,7 @@ public class QuadraticBezier : Bezier
                 cache.Time = 1.0f;
             }
         }
-        else if (cache.RefIndex == 0 ||
+        else if (cache.RefIndex < 0 ||
                  cache.RefIndex == ControlPointCount - 1)
         {
             return cache.Time;
@@ -159,9 +159,9 @@ public class QuadraticBezier : Bezier
             // Segment i starts at control point i*2, since neighbouring quadratic segments share
             // an end point.
             int controlStartIndex = i * (m_controlPointsPerCurveCount - 1);
-            Vector3 controlPoint0 = GetControlPoint(controlStartIndex);
-            Vector3 controlPoint2 = GetControlPoint(controlStartIndex + 1);
-            Vector3 controlPoint4 = GetControlPoint(controlStartIndex + 2);
+            Vector3 controlPoint0 = transform.TransformPoint(GetControlPoint(controlStartIndex));
+            Vector3 controlPoint2 = transform.TransformPoint(GetControlPoint(controlStartIndex + 1));
+            Vector3 controlPoint4 = transform.TransformPoint(GetControlPoint(controlStartIndex + 2));
 
             // Cheap rejection: the point is projected onto the two control-polygon lines before
             // any cubic is solved.
@@ -340,7 +340,7 @@ public class QuadraticBezier : Bezier
                 cache.Time = 1.0f;
             }
         }
-        else if (cache.RefIndex == 0 ||
+        else if (cache.RefIndex < 0 ||
                  cache.RefIndex == ControlPointCount - 1)
         {
             return cache.Time;
@@ -383,9 +383,11 @@ public class QuadraticBezier : Bezier
                 startIndex = ComputePointIndex(startIndex - (m_controlPointsPerCurveCount - 1));
             }
 
-            // Stops at the ends of an open spline, where no further segment exists.
+            // Stops at the ends of an open spline, where no further segment exists; the result
+            // stays on the end segment just searched.
             if (ComputePointIndex(startIndex) < 0 || ComputePointIndex(startIndex) >= ControlPointCount - 1)
             {
+                refIndex = dir ? ControlPointCount - m_controlPointsPerCurveCount : 0;
                 break;
             }
 
@@ -440,6 +442,7 @@ public class QuadraticBezier : Bezier
 
             if (ComputePointIndex(startIndex) < 0 || ComputePointIndex(startIndex) >= ControlPointCount - 1)
             {
+                refIndex = dir ? ControlPointCount - m_controlPointsPerCurveCount : 0;
                 break;
             }
 

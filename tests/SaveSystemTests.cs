@@ -164,4 +164,62 @@ public class SaveSystemTests : EngineTest
         Assert.InRange(t, 0.01f, 0.99f);
         Assert.Equal(best, Vector3.Distance(point, spline.GetPoint(0, t)), 3);
     }
+
+    [Fact]
+    public void ClosestDataOnAMovedOpenSplineIsSearchedAndStaysOnIt()
+    {
+        QuadraticBezier spline = new GameObject("spline").AddComponent<QuadraticBezier>();
+        spline.SetInitialCurve(new[] { new Vector3(0, 0, 0), new Vector3(10, 0, 20), new Vector3(20, 0, 0) });
+        spline.AppendCurve(new[] { new Vector3(30, 0, -20), new Vector3(40, 0, 0) }, Vector3.up, 0.0f, 16.0f);
+        spline.PrepareThreadSafeData();
+        spline.transform.position = new Vector3(0, 500, 0);
+        Vector3 point = Vector3.zero, direction = Vector3.zero, normal = Vector3.zero;
+        float curvature = 0.0f, width = 0.0f;
+
+        // An object's first search through the cache runs.
+        GameObject ship = new GameObject("ship");
+        ship.transform.position = new Vector3(10, 500, 12);
+        Assert.Equal(0.25f, spline.FindClosestSplineData_Cache(ship, ref point, ref direction, ref normal, ref curvature, ref width), 3);
+        Assert.True(Vector3.Distance(new Vector3(10, 500, 10), point) < 0.01f);
+        Assert.Equal(0.5f, spline.FindClosestTime_Cache(ship, 0), 3);
+
+        // The global search keeps the sections near the point on the moved spline.
+        int index = -1;
+        Assert.Equal(0.75f, spline.FindClosestSplineData_Global(new Vector3(30, 500, -12), ref index, ref point, ref direction, ref normal, ref curvature, ref width, 5.0f), 3);
+        Assert.Equal(2, index);
+
+        // Past the end, the walk stays on the last curve.
+        int section = 1;
+        Assert.Equal(1.0f, spline.FindClosestTime(new Vector3(50, 500, 0), ref section, 1), 3);
+        Assert.Equal(1, section);
+
+        // The worker's distance reads the snapshot, not the points being edited.
+        float before = spline.ComputeCurveDistance_ThreadSafe(Vector3.zero, 0, 0.0f, new Vector3(10, 0, 12), 0, -1.0f);
+        spline.SetControlPoint(1, new Vector3(10, 0, 60));
+        Assert.Equal(before, spline.ComputeCurveDistance_ThreadSafe(Vector3.zero, 0, 0.0f, new Vector3(10, 0, 12), 0, -1.0f));
+    }
+
+    [Fact]
+    public void SplineEditsKeepEachJointWithItsTangentsAndModes()
+    {
+        // Dragging joint 0 of a loop drags its tangents: point 1 and the last point.
+        QuadraticBezier loop = EditedSpline();
+        Vector3[] before = loop.ControlPoints.ToArray();
+        loop.SetControlPoint(0, before[0] + Vector3.up, true);
+        Assert.Equal(new[] { before[1] + Vector3.up, before[6], before[7] + Vector3.up },
+            new[] { loop.ControlPoints[1], loop.ControlPoints[6], loop.ControlPoints[7] });
+
+        // A spline appended after the last curve starts at the joint they share.
+        QuadraticBezier spline = new GameObject("spline").AddComponent<QuadraticBezier>();
+        QuadraticBezier tail = new GameObject("tail").AddComponent<QuadraticBezier>();
+        tail.SetInitialCurve(new[] { new Vector3(21, 0, 0), new Vector3(31, 0, 5), new Vector3(41, 0, 0) });
+        tail.SetWidth(1, 12.0f);
+        spline.InsertSpline(1, tail);
+        Assert.Equal(new[] { new Vector3(1, 0, 0), new Vector3(11, 0, 0), new Vector3(21, 0, 0), new Vector3(31, 0, 5), new Vector3(41, 0, 0) }, spline.ControlPoints);
+        Assert.Equal(12.0f, spline.GetWidth(2));
+
+        // The preview of an open track has a mode for each joint.
+        spline.SetPreviewData(spline.ControlPoints, spline.Normals);
+        Assert.Equal(Bezier.ControlPointMode.Aligned, spline.GetControlPointMode(3));
+    }
 }
