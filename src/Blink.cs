@@ -61,8 +61,7 @@ public class Blink : MonoBehaviour
     }
 
     /// <summary>
-    /// Also runs from StopBlinking and OnDisable, so OnFinished can fire even when blinking never
-    /// started or already finished.
+    /// Also runs from StopBlinking and OnDisable, but only while a blink is running.
     /// </summary>
     void DoFinish()
     {
@@ -103,7 +102,8 @@ public class Blink : MonoBehaviour
     public void StopBlinking()
     {
         // Finishing first lets OnFinished and the final Show run before the coroutine is dropped.
-        DoFinish();
+        if (m_isBlinking)
+            DoFinish();
         StopAllCoroutines();
     }
 }

@@ -17,8 +17,7 @@ public class MenuPilotSelection : MonoBehaviour
 
 #pragma warning disable 0414
     /// <summary>
-    /// Counts joined players and also hands out the next Rewired player id, so ids are assigned 0,
-    /// 1, 2 in join order.
+    /// Counts joined players; a join takes the lowest Rewired player id no playing player holds.
     /// </summary>
     private int m_rewiredPlayerIdCounter;
     /// <summary>
@@ -181,7 +180,7 @@ public class MenuPilotSelection : MonoBehaviour
             foreach (Player player in ReInput.players.GetPlayers(false))
             {
                 // Only a playing player holding the lost pad is released, and the counter drops by
-                // one. Later ids are not shifted, so a later join can reuse an id still in use.
+                // one. Later ids are not shifted; the next join takes the freed id.
                 if (player.controllers.ContainsController(controllerStatusChanged.controllerType, controllerStatusChanged.controllerId) && player.isPlaying)
                 {
                     player.RemoveInputEventDelegate(this.OnPlayerReady);
@@ -292,8 +291,12 @@ public class MenuPilotSelection : MonoBehaviour
 
     private int GetNextGamePlayerId()
     {
-        // Post-increment: returns the current count, then raises it; first call returns 0.
-        return this.m_rewiredPlayerIdCounter++;
+        // The lowest id no playing player holds, and the count of joined players goes up by one.
+        int playerId = 0;
+        while (ReInput.players.GetPlayer(playerId).isPlaying)
+            ++playerId;
+        this.m_rewiredPlayerIdCounter++;
+        return playerId;
     }
 
     private void RefreshContent()
@@ -337,11 +340,11 @@ public class MenuPilotSelection : MonoBehaviour
             ReInput.players.GetSystemPlayer().controllers.ClearAllControllers();
 
             int[] shipIndices = new int[m_playerReadyId.Count];
+            // Ready players in player id order, each read from its own panel.
+            m_playerReadyId.Sort();
             for(int i=0;i< m_playerReadyId.Count;++i)
             {
-                // Reads panels 0..n-1, which match the joined players only while ids stayed
-                // contiguous.
-                shipIndices[i] = m_playerPanel[i].ShipDefinitionIndex;
+                shipIndices[i] = m_playerPanel[m_playerReadyId[i]].ShipDefinitionIndex;
             }
             this.OnComplete(shipIndices);
         }

@@ -45,6 +45,8 @@ public class SplashScreen : MonoBehaviour
 
     private void OnStart(InputActionEventData inputData)
     {
+        // One press starts the load; a second one during the fade is not heard.
+        ReInput.players.GetSystemPlayer().RemoveInputEventDelegate(OnStart);
         StartCoroutine(StartLoad());
     }
 

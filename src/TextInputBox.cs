@@ -44,14 +44,15 @@ public class TextInputBox : MenuBase
     {
         base.Update();
 
-        // Reacts to return for OK and esc for Cancel
+        // Reacts to return for OK and esc for Cancel; the pad's buttons only while the on-screen
+        // keyboard is closed, as they are its own while it is open.
         if (Input.anyKeyDown)
         {
-            if (Input.GetKeyDown(KeyCode.Return) || Input.GetKeyDown(KeyCode.JoystickButton0))
+            if (Input.GetKeyDown(KeyCode.Return) || (Input.GetKeyDown(KeyCode.JoystickButton0) && m_virtualKeyboard == null))
             {
                 m_okButton.OnSubmit(null);
             }
-            else if (Input.GetKeyDown(KeyCode.Escape) || Input.GetKeyDown(KeyCode.JoystickButton1))
+            else if (Input.GetKeyDown(KeyCode.Escape) || (Input.GetKeyDown(KeyCode.JoystickButton1) && m_virtualKeyboard == null))
             {
                 m_cancelButton.OnSubmit(null);
             }
@@ -85,13 +86,15 @@ public class TextInputBox : MenuBase
         // OnTextChanged.
         m_okButton.interactable = defaultText.Length > 0;
         m_okButton.onClick.RemoveAllListeners();
-        // AddListener is called even when the event is null.
-        m_okButton.onClick.AddListener(okButtonEvent);
+        // A null event adds no listener.
+        if (okButtonEvent != null)
+            m_okButton.onClick.AddListener(okButtonEvent);
         m_okButton.onClick.AddListener(Close);
         
         m_cancelEvent = cancelButtonEvent;
         m_cancelButton.onClick.RemoveAllListeners();
-        m_cancelButton.onClick.AddListener(cancelButtonEvent);
+        if (cancelButtonEvent != null)
+            m_cancelButton.onClick.AddListener(cancelButtonEvent);
         m_cancelButton.onClick.AddListener(Close);
 
         // The listener is replaced before the text is assigned below, so the default text also

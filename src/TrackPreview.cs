@@ -469,7 +469,7 @@ public partial class TrackPreview : MonoBehaviour
                     }
 
                     /* Update distance on track */
-                    if ( trackingData.Renderer.material.HasProperty ( "_RefTrackDistance" ) )
+                    if ( m_renderer.material.HasProperty ( "_RefTrackDistance" ) )
                     {
                         m_renderer.material.SetFloat    ( "_RefTrackDistance", trackDistance * m_previewScale );
                     }

@@ -118,6 +118,21 @@ public class DialogTests : EngineTest
         Assert.False(InputHost.IsMapEnabled(0, ControllerType.Keyboard, RewiredMaps.VirtualKeyboard));
     }
 
+    [Fact]
+    public void PadButtonsPressedOnTheKeyboardLeaveTheTextInputBoxOpen()
+    {
+        int answers = 0;
+        TextInputBox box = UiManager.Instance.ShowTextInputBox(m_player, "Name?", null, () => ++answers, () => ++answers, "Old");
+        Tap(X);
+        foreach (KeyCode button in new[] { KeyCode.JoystickButton0, KeyCode.JoystickButton1 })
+        {
+            EngineHost.PressKey(button);
+            EngineHost.Step();
+        }
+        Assert.Equal(0, answers);
+        Assert.True(box != null);
+    }
+
     //------------------------------------------------------------------------------------------------------------------
     // Opens a box, answers it with the action, presses the action again, and gives the callbacks called.
     private string Answer(MessageBox.EButtonMode mode, int action)

@@ -108,6 +108,28 @@ public class MenuTests : EngineTest
     }
 
     [Fact]
+    public void AnUnpluggedPlayersIdGoesToTheNextPadAndTheOthersKeepTheirShips()
+    {
+        MenuPilotSelection page = ShowPilotSelection(m_keyboard);
+        int[] chosen = null;
+        page.OnComplete = ships => chosen = ships;
+        Joystick[] pads = { InputHost.PlugJoystick(), InputHost.PlugJoystick(), InputHost.PlugJoystick() };
+        Tap(m_system, RewiredActions.Assignment_JoinGame, pads[0]);
+        Tap(m_system, RewiredActions.Assignment_JoinGame, pads[1]);
+        InputHost.UnplugJoystick(pads[0].id);
+        EngineHost.Step();
+        Tap(m_system, RewiredActions.Assignment_JoinGame, pads[2]);
+        Assert.True(ReInput.players.GetPlayer(1).controllers.Joysticks.Contains(pads[2]));
+        Assert.True(ReInput.players.GetPlayer(2).controllers.Joysticks.Contains(pads[1]));
+
+        InputHost.UnplugJoystick(pads[2].id);
+        Tap(2, RewiredActions.Horizontal, pads[1]);
+        Tap(2, RewiredActions.Submit, pads[1]);
+        Tap(0, RewiredActions.Submit);
+        Assert.Equal(new[] { 0, 1 }, chosen);
+    }
+
+    [Fact]
     public void UnpluggingPlayerZerosPadGoesBack()
     {
         Joystick pad = InputHost.PlugJoystick();
@@ -117,6 +139,24 @@ public class MenuTests : EngineTest
 
         InputHost.UnplugJoystick(pad.id);
         Assert.True(back);
+    }
+
+    [Fact]
+    public void ABlinkFinishesOnceAndNotWhenItIsNotBlinking()
+    {
+        GameObject label = Ui.Text("Label", m_canvas).gameObject;
+        Blink blink = label.AddComponent<Blink>();
+        int finished = 0;
+        blink.OnFinished = () => ++finished;
+        SetField(blink, "m_blinkNumber", 1);
+        SetField(blink, "m_showDuration", 0.1f);
+        SetField(blink, "m_hideDuration", 0.1f);
+        label.SetActive(false);
+        label.SetActive(true);
+        blink.StartBlinking();
+        EngineHost.Step(20);
+        label.SetActive(false);
+        Assert.Equal(1, finished);
     }
 
     //------------------------------------------------------------------------------------------------------------------
@@ -144,6 +184,14 @@ public class MenuTests : EngineTest
         Assert.True(PointerHost.Click(page.transform.Find("RandomTrack/Minus").gameObject));
         EngineHost.Step();
         Assert.Equal("OK", bar.SubmitText.text);
+    }
+
+    [Fact]
+    public void APageShownBeforeAnyDeviceIsUsedThrowsNothing()
+    {
+        Menus.RaceSettingsPage(m_canvas, Menus.NavigationPanelPrefab(m_glyphs), m_owner.Cancel).gameObject.SetActive(true);
+        EngineHost.Step();
+        Assert.DoesNotContain(Log, line => line.StartsWith("Exception"));
     }
 
     //------------------------------------------------------------------------------------------------------------------

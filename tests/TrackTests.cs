@@ -275,5 +275,13 @@ public class TrackTests : EngineTest
             Assert.Equal(Vector3.Distance(vertices[ring + 1], centre), Vector3.Distance(vertices[ring], centre), 3);
             Assert.True(camera.pixelRect.Contains(camera.WorldToScreenPoint(preview.transform.TransformPoint(centre))));
         }
+
+        // The player's marker, whose material has no such property, moves the track's distance on.
+        MeshRenderer tube = preview.GetComponent<MeshRenderer>();
+        tube.material = new Material("TrackPreview", "_RefTrackDistance");
+        GameObject ship = new GameObject("ship");
+        preview.RegisterTrackingObject(ship, TrackPreview.ETrackingObjectType.PlayerOwner);
+        preview.UpdateTrackingObject(ship, 0.5f, 200.0f, 1);
+        Assert.Equal(2.0f, tube.material.GetFloat("_RefTrackDistance"), 3);
     }
 }
