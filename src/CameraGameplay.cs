@@ -50,7 +50,7 @@ public class CameraGameplay : ICameraCustom
 
 	[Header("FOV Control")]
 	[SerializeField, Range(0.0f, 180.0f)] private float m_fovMin = 50.0f;
-	[SerializeField, Range(0.0f, 180.0f)] private float m_fovMax = 600.0f;
+	[SerializeField, Range(0.0f, 180.0f)] private float m_fovMax = 80.0f;
 	[SerializeField, Range(0.0f, 180.0f)] private float m_fovBoostMin = 90.0f;
 	[SerializeField, Range(0.0f, 180.0f)] private float m_fovBoostMax = 100.0f;
 	[SerializeField] private AnimationCurve m_fovBoostInCurve = AnimationCurve.Linear(0.0f, 0.0f, 1.0f, 1.0f);

@@ -52,7 +52,7 @@ public class CameraHelicopter : ICameraCustom
 		if(Target != null)
 		{
 			Vector3 positionTarget = Target.transform.TransformPoint(Vector3.up * m_altitude);
-			transform.position = Vector3.LerpUnclamped(transform.position, positionTarget, m_positionSmoothing * dt);
+			transform.position = Vector3.Lerp(transform.position, positionTarget, m_positionSmoothing * dt);
 
 			Quaternion rotationTarget = Quaternion.LookRotation(Target.position - transform.position);
 			// The arguments are ordered current-to-target reversed, so a larger smoothing times dt

@@ -17,19 +17,20 @@ public class CameraIntro : ICameraCustom
 
 	protected override bool Init()
 	{
-		if(m_localWaypoints.Count == 0)
+		// A copy, so each activation ends on the gameplay offset of its own without growing the
+		// serialized list.
+		List<Vector3> waypoints = new List<Vector3>(m_localWaypoints);
+		if(waypoints.Count == 0)
 		{
-			m_localWaypoints.Add(transform.position);
+			waypoints.Add(Target.InverseTransformPoint(transform.position));
 		}
 
-		// Appended on every Init, so each activation adds one more copy of the gameplay offset to
-		// the serialized list.
-		m_localWaypoints.Add(GameplayCameraDefinition.Offset);
+		waypoints.Add(GameplayCameraDefinition.Offset);
 
-		Vector3[] path = new Vector3[m_localWaypoints.Count];
+		Vector3[] path = new Vector3[waypoints.Count];
 		for(int i = 0; i < path.Length; ++i)
 		{
-			path[i] = Target.TransformPoint(m_localWaypoints[i]);
+			path[i] = Target.TransformPoint(waypoints[i]);
 		}
 		m_path = Utils.VectorHelper.SmoothPath(path);
 

@@ -88,8 +88,8 @@ public class GhostPlayer : MonoBehaviour
             GhostData.SGhostSnapshot prevSnapshot = m_ghostData.PlayerSnapshots[m_tickCounter];
             GhostData.SGhostSnapshot nextSnapshot = m_ghostData.PlayerSnapshots[(m_tickCounter + 1) % m_ghostData.PlayerSnapshots.Count];
             // The fraction of the way from prev to next; e.g. prev 1.0s, next 1.1s, timer 1.05s
-            // gives 0.5. With a single snapshot both times match and the divisor is zero.
-            float timerBt = (m_timer - prevSnapshot.time) / (nextSnapshot.time - prevSnapshot.time);
+            // gives 0.5. With a single snapshot both times match, and the ghost stays on it.
+            float timerBt = (nextSnapshot.time > prevSnapshot.time) ? (m_timer - prevSnapshot.time) / (nextSnapshot.time - prevSnapshot.time) : 0f;
             transform.position = Vector3.Lerp(prevSnapshot.position, nextSnapshot.position, timerBt);
             transform.rotation = Quaternion.Lerp(Quaternion.Euler(prevSnapshot.eulerAngles), Quaternion.Euler(nextSnapshot.eulerAngles), timerBt);
             m_pivot.rotation = Quaternion.Lerp(Quaternion.Euler(prevSnapshot.pivotEulerAngles), Quaternion.Euler(nextSnapshot.pivotEulerAngles), timerBt);

@@ -100,12 +100,11 @@ public class GhostRecorder : MonoBehaviour
             for (int i = 0; i < m_ghostData.RecorderSnapshots.Count - 1; i++)
             {
                 int adjacentsCounter = 0;
-                // Vector3.Angle compares Euler triples as direction vectors, not as rotations.
                 for (int j = 1; j < m_ghostData.RecorderSnapshots.Count - i; j++)
                 {
                     if (Vector3.Distance(m_ghostData.RecorderSnapshots[i].position, m_ghostData.RecorderSnapshots[i + j].position) < m_moveDeltaMin &&
-                    Vector3.Angle(m_ghostData.RecorderSnapshots[i].eulerAngles, m_ghostData.RecorderSnapshots[i + j].eulerAngles) < m_rotationDeltaMin &&
-                    Vector3.Angle(m_ghostData.RecorderSnapshots[i].pivotEulerAngles, m_ghostData.RecorderSnapshots[i + j].pivotEulerAngles) < m_rotationDeltaMin)
+                    Quaternion.Angle(Quaternion.Euler(m_ghostData.RecorderSnapshots[i].eulerAngles), Quaternion.Euler(m_ghostData.RecorderSnapshots[i + j].eulerAngles)) < m_rotationDeltaMin &&
+                    Quaternion.Angle(Quaternion.Euler(m_ghostData.RecorderSnapshots[i].pivotEulerAngles), Quaternion.Euler(m_ghostData.RecorderSnapshots[i + j].pivotEulerAngles)) < m_rotationDeltaMin)
                     {
                         ++adjacentsCounter;
                         if (i + j == m_ghostData.RecorderSnapshots.Count - 1)

@@ -128,6 +128,10 @@ public abstract class ICameraCustom : MonoBehaviour
 
 		gameObject.SetActive(true);
 		
+		AudioListener listener = m_camera.GetComponent<AudioListener>();
+		if(listener != null)
+			listener.enabled = enableAudioListener;
+		
 		return Init();
 	}
 	

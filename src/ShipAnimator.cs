@@ -245,12 +245,10 @@ public class ShipAnimator : MonoBehaviour
                 if (m_drift.isStopped) {
                     m_drift.Play();
                 }
-                // Alpha is 1 - grip/(1 - threshold), not a 0..1 ratio across the drift range. With
-                // threshold 0.5: grip 0 gives 1, grip 0.25 gives 0.5, grip just under 0.5 gives
-                // about 0. Other thresholds do not map [0, threshold) onto [0, 1]. With threshold
-                // 0.8, grip 0.3 gives -0.5. A threshold of 0 never reaches this branch because
-                // grip cannot be below 0 here.
-                float alpha = (m_gripRatioForDrift > 0) ? (1f - GripRatio / (1f - m_gripRatioForDrift)) : 1;
+                // Alpha is 1 - grip/threshold, a 0..1 ratio across the drift range: with threshold
+                // 0.5, grip 0 gives 1, grip 0.25 gives 0.5, grip just under 0.5 gives about 0. A
+                // threshold of 0 never reaches this branch because grip cannot be below 0 here.
+                float alpha = (m_gripRatioForDrift > 0) ? (1f - GripRatio / m_gripRatioForDrift) : 1;
                 m_drift.startColor = new Color(m_drift.startColor.r, m_drift.startColor.g, m_drift.startColor.b, alpha);
                 m_driftOriginTransform.transform.localRotation = Quaternion.Euler(0f, alpha * TurnRateRatio * 90, 0f);
             } else if (m_drift.isPlaying) { // Stop drifting.
@@ -403,10 +401,12 @@ public class ShipAnimator : MonoBehaviour
         }
     }
     /// <summary>
-    /// This assumes the smoke was created in Awake. Without a smoke prefab or origin, this throws
-    /// every frame.
+    /// Without a smoke prefab or origin, Awake creates no smoke and there is nothing to update.
     /// </summary>
     private void UpdateSmoke() {
+        if (m_smoke == null) {
+            return;
+        }
         if (Energy <= m_energyAlarmThreshold) {         // Activate smoke when alarm is on.
             if (!m_smoke.isPlaying) {
                 m_smoke.Play();

@@ -83,14 +83,16 @@ public class ShipReactor : MonoBehaviour {
 					// The trails and flame swap only when a boost trail is assigned, but the
 					// gradient offset always changes.
 					if (m_TrailBoostComponent) {
-						m_TrailDefaultComponent.SetActive (false);
+						if (m_TrailDefaultComponent)
+							m_TrailDefaultComponent.SetActive (false);
 						m_TrailBoostComponent.SetActive (true);
 						m_FlameComponent.SetActive (false);
 					}
 				} else {
 					m_FlameMaterial.SetFloat ("_GradientOffsetY", 0.75f);
 					if (m_TrailBoostComponent) {
-						m_TrailDefaultComponent.SetActive (true);
+						if (m_TrailDefaultComponent)
+							m_TrailDefaultComponent.SetActive (true);
 						m_TrailBoostComponent.SetActive (false);
 						m_FlameComponent.SetActive (true);
 					}

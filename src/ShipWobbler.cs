@@ -26,6 +26,13 @@ public class ShipWobbler : MonoBehaviour
     private Vector3 m_force = Vector3.zero;
     private Vector3 m_torque = Vector3.zero;
 
+    private void Start()
+    {
+        // The first step compares against where the model starts, not the world origin.
+        m_prevPosition = transform.position;
+        m_prevUp = transform.up;
+    }
+
     private void FixedUpdate()
     {
         Solve(Time.fixedDeltaTime);

@@ -445,6 +445,28 @@ public class RaceTests : EngineTest
         Assert.Equal(new[] { 0, 1 }, ships.Select(ship => ship.LapCount));
     }
 
+    [Fact]
+    public void AShipModelWithoutSmokeAnimatesAndAWobblerAwayFromTheOriginKeepsItsModelInPlace()
+    {
+        // No smoke prefab nor origin, which the animator takes as optional.
+        new GameObject("Animator").AddComponent<ShipAnimator>();
+        // A model with a linear spring, on a ship far from the world origin.
+        GameObject ship = new GameObject("Ship");
+        ship.transform.position = new Vector3(100f, 0f, 50f);
+        GameObject model = new GameObject("Model");
+        model.transform.SetParent(ship.transform, false);
+        ShipWobbler wobbler = model.AddComponent<ShipWobbler>();
+        SetField(wobbler, "m_linearAxisMultiplier", Vector3.one);
+        SetField(wobbler, "m_linearSpringConstant", 1f);
+
+        for (int frame = 0; frame < 10; ++frame)
+        {
+            EngineHost.Step();
+            Assert.True(model.transform.localPosition.magnitude < 0.01f);
+        }
+        Assert.Empty(Log.Where(l => l.StartsWith("Exception")));
+    }
+
     //------------------------------------------------------------------------------------------------------------------
     private static string[] Items()
     {
