@@ -47,8 +47,9 @@ public class MenuInputHandler : MonoBehaviour
 
 		// Recorded after the dirty flag, so the first Update passes this type as the previous one
 		// to the switch events; before any device is used, the type is kept.
-		if (ReInput.controllers.GetLastActiveController() != null)
-			m_controllerType = ReInput.controllers.GetLastActiveController().type;
+		Controller lastActiveController = ReInput.controllers.GetLastActiveController();
+		if (lastActiveController != null)
+			m_controllerType = lastActiveController.type;
 	}
 
 	private void Start()
