@@ -152,23 +152,23 @@ public abstract class TrackModifier : MonoBehaviour
 			// row has no row after it, so it starts no quads.
 			while( row < vertexCount - stride )
 			{
-				int something = 0;
+				int offsetInRow = 0;
 				int currentVertex = row;
-				while( something < widthSegmentsCount * 3 * 2 )
+				while( offsetInRow < widthSegmentsCount * 3 * 2 )
 				{
 					// first triangle
-					m_triangles[trianglesArrayIndex + something + 0] = currentVertex;
-					m_triangles[trianglesArrayIndex + something + 1] = currentVertex + stride;
+					m_triangles[trianglesArrayIndex + offsetInRow + 0] = currentVertex;
+					m_triangles[trianglesArrayIndex + offsetInRow + 1] = currentVertex + stride;
 					// The fallback to the row start only triggers when currentVertex is the last
 					// vertex of the row, which the loop never reaches with widthSegmentsCount =
 					// stride - 1 quads.
-					m_triangles[trianglesArrayIndex + something + 2] = currentVertex < row + stride - 1 ? currentVertex + 1 : row + 0;
+					m_triangles[trianglesArrayIndex + offsetInRow + 2] = currentVertex < row + stride - 1 ? currentVertex + 1 : row + 0;
 					// second triangle
-					m_triangles[trianglesArrayIndex + something + 3] = m_triangles[trianglesArrayIndex + something + 1];
-					m_triangles[trianglesArrayIndex + something + 4] = currentVertex < row + stride - 1 ? currentVertex + stride + 1 : row + stride + 0;
-					m_triangles[trianglesArrayIndex + something + 5] = currentVertex < row + stride - 1 ? m_triangles[trianglesArrayIndex + something + 2] : row + 0;
+					m_triangles[trianglesArrayIndex + offsetInRow + 3] = m_triangles[trianglesArrayIndex + offsetInRow + 1];
+					m_triangles[trianglesArrayIndex + offsetInRow + 4] = currentVertex < row + stride - 1 ? currentVertex + stride + 1 : row + stride + 0;
+					m_triangles[trianglesArrayIndex + offsetInRow + 5] = currentVertex < row + stride - 1 ? m_triangles[trianglesArrayIndex + offsetInRow + 2] : row + 0;
 
-					something += 3 * 2;
+					offsetInRow += 3 * 2;
 					currentVertex += 1;; // next width quad
 				}
 				row += stride; // next length quad

@@ -568,18 +568,18 @@ public class TrackSection : MonoBehaviour
 
     public float LocalToGlobalDistance(float dist)
     {
-        float left = 0f;
+        float precedingLength = 0f;
 
         TrackSection section = this;
         // Sums the lengths of all earlier sections; the index test stops the walk at section 0 so
         // a looped track does not wrap around forever.
         while (section.PreviousSection != null && section.SectionIndex > 0)
         {
-            left += section.PreviousSection.Length;
+            precedingLength += section.PreviousSection.Length;
             section = section.PreviousSection;
         }
 
-        return left + dist;
+        return precedingLength + dist;
     }
 
     public bool WritingHeightmap
@@ -630,19 +630,17 @@ public class TrackSection : MonoBehaviour
         int numModifiers = 0;
         for (int i = 0; i < modifiersData.Length; ++i)
         {
-            bool canSpawn = false;
+            bool alreadySeen = false;
             for (int j = 0; j < tracker.Count; ++j)
             {
-                // canSpawn being true here means the coordinates were already seen, so that entry
-                // is skipped.
                 if (modifiersData[i].m_coordinates == tracker[j])
                 {
-                    canSpawn = true;
+                    alreadySeen = true;
                     break;
                 }
             }
 
-            if (canSpawn == false)
+            if (alreadySeen == false)
             {
                 ++numModifiers;
                 tracker.Add(modifiersData[i].m_coordinates);
@@ -658,17 +656,17 @@ public class TrackSection : MonoBehaviour
         // matches.
         for (; currentModifierIndex < modifiersData.Length; ++currentModifierIndex)
         {
-            bool canSpawn = false;
+            bool alreadySeen = false;
             for (int i = 0; i < tracker.Count; ++i)
             {
                 if (modifiersData[currentModifierIndex].m_coordinates == tracker[i])
                 {
-                    canSpawn = true;
+                    alreadySeen = true;
                     break;
                 }
             }
 
-            if (canSpawn == false)
+            if (alreadySeen == false)
             {
                 for (int i = 0; i < modifierPrefabs.Length; ++i)
                 {

@@ -220,7 +220,7 @@ public class TrackSectionGeometry : MonoBehaviour
 	 */
 	public void GenerateVertices(List<TrackSectionMesh.VertexGenerationInfo> generationInfo)
 	{
-		this.Generatevertices(ref m_vertices, generationInfo);
+		this.GenerateVertices(ref m_vertices, generationInfo);
 		m_mesh.vertices		= m_vertices;
 
 		this.GenerateTriangles(ref m_triangles, m_vertices, this.NumTransversalSubdivisions);
@@ -240,14 +240,14 @@ public class TrackSectionGeometry : MonoBehaviour
 				// Overwrites this section's last ring with the first ring of the next section at
 				// the same LOD, so the two meshes share exact positions.
 				int myIndex		= m_vertices.Length - this.NumVertexPerSubdivision;
-				int prevIndex	= 0;
+				int nextIndex	= 0;
 
 				while (myIndex < m_vertices.Length)
 				{
-					m_vertices[myIndex]		= nextSectionVertices[prevIndex];
+					m_vertices[myIndex]		= nextSectionVertices[nextIndex];
 
 					++myIndex;
-					++prevIndex;
+					++nextIndex;
 				}
 
 				m_mesh.vertices	= m_vertices;
@@ -267,7 +267,7 @@ public class TrackSectionGeometry : MonoBehaviour
 		m_mesh.RecalculateNormals();
 	}
 
-	private void Generatevertices(ref Vector3[] vertices, List<TrackSectionMesh.VertexGenerationInfo> generationInfo)
+	private void GenerateVertices(ref Vector3[] vertices, List<TrackSectionMesh.VertexGenerationInfo> generationInfo)
 	{
 		int numSubdivisions	= generationInfo.Count;
 		// Slice count: one per ratio step, one more when the ratio is above 1, one more when the
@@ -309,7 +309,7 @@ public class TrackSectionGeometry : MonoBehaviour
 		Vector3	right		= Vector3.Cross(info.Direction, info.Normal).normalized;
 		int numSections		= this.NumTransversalSubdivisions;
 		int numHemisphere	= this.NumTopVertexPerSubdivision;
-		float deltaWidth	= info.Width / (float)numSections;
+		float deltaWidth	= info.Width / numSections;
 
 		// The centre vertex sits at N/2 of the top row. This relies on BeginGenerate rejecting an
 		// odd subdivision count. With an odd count the two halves would be uneven and one edge
@@ -338,7 +338,7 @@ public class TrackSectionGeometry : MonoBehaviour
 			// The angle is split over half the row, so both outer top vertices end at +/-
 			// CurvatureAngle from the centre. Example: angle 60 and N = 4 give steps of 30
 			// degrees.
-			float deltaAngle		= info.CurvatureAngle / (float)(numSections >> 1);
+			float deltaAngle		= info.CurvatureAngle / (numSections >> 1);
 
 			vertices[centerVertexIndex]	= info.CurvatureCenter -
 											info.Normal *
@@ -485,7 +485,7 @@ public class TrackSectionGeometry : MonoBehaviour
 		if (currentVertexIndex < numVertices)
 		{
 			// The closing slice measures from the last sampled info to the final info, which
-			// matches the extra slice made in Generatevertices.
+			// matches the extra slice made in GenerateVertices.
 			int prevInfoIndex	= currentInfoIndex - m_longitudinalSimplificationRatio;
 			currentInfoIndex	= generationInfo.Count - 1;
 			currentDistance		+= (generationInfo[currentInfoIndex].Position - generationInfo[prevInfoIndex].Position).magnitude;

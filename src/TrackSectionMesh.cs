@@ -71,18 +71,18 @@ public class TrackSectionMesh : MonoBehaviour {
 
 				// Above 90 degrees the supplementary angle is used, so the sine stays on the
 				// rising side of the curve.
-				float thetaOppositeHolder = (curvature > 90f) ? Mathf.PI - (curvature * Mathf.Deg2Rad) : curvature * Mathf.Deg2Rad;
+				float angleRadians = (curvature > 90f) ? Mathf.PI - (curvature * Mathf.Deg2Rad) : curvature * Mathf.Deg2Rad;
 				// The radius is half the width over the sine of the angle; at 30 degrees with
 				// width 10 it is 5 / 0.5 = 10. From 90 degrees upward it is half the width.
-				float radius = Mathf.Abs(curvature) < 90f ? Mathf.Abs(width * 0.5f / Mathf.Sin(thetaOppositeHolder)) : width * 0.5f;
+				float radius = Mathf.Abs(curvature) < 90f ? Mathf.Abs(width * 0.5f / Mathf.Sin(angleRadians)) : width * 0.5f;
 
 				float perimeter = radius * curvature * Mathf.Deg2Rad * 2f;
 				float stepRotation = curvature * samplingRatio * 2f;
 				float stepSize = perimeter * samplingRatio;
 				// The signed radius puts the curve centre on the side of the normal that matches
 				// the turn direction.
-				float holderForRadius = radius * Mathf.Sign(curvature);
-				CurvatureCenter = Position + Normal.normalized * holderForRadius;
+				float signedRadius = radius * Mathf.Sign(curvature);
+				CurvatureCenter = Position + Normal.normalized * signedRadius;
 				CurvatureOffset = 0f;
 				// The stored radius is measured again from the centre, so it is always
 				// non-negative whatever the sign of the angle.
@@ -437,8 +437,7 @@ public class TrackSectionMesh : MonoBehaviour {
 
 		// One step per sub-section; for example 10 sections give times 0, 0.1 ... 0.9, and time 1
 		// is left for the next section to start on.
-		float timeStep = 1f / (float)(numSections);
-		int vertIdx = 0;
+		float timeStep = 1f / numSections;
         
         for(float time = 0.0f; time < 1.0f; )
 		{
@@ -451,8 +450,6 @@ public class TrackSectionMesh : MonoBehaviour {
 			
 			generationInfo.Add(new VertexGenerationInfo(TrackSpline.LocalToGlobalT(firstPointIndex, time), pos, dir.normalized, normal.normalized, curvature, width, 0f, SamplingRatio, m_curvatureSmoothCurve, false, true));
 			time += timeStep;
-			// vertIdx is incremented but never read.
-			vertIdx += m_numTransversalSubdivisions + 1;
 		}
 	}
 
@@ -522,7 +519,7 @@ public class TrackSectionMesh : MonoBehaviour {
 
 			// Nine extra points a tenth of a step apart cover most of the next full step, which is
 			// where the curvature changes.
-			float timeStep = m_stepSizeForPositionBased / 10f;
+			float subStepSize = m_stepSizeForPositionBased / 10f;
 			Vector3 curPos = prevInfo.Position;
 			Vector3 curDir = prevInfo.Direction;
 			Vector3 curNormal = prevInfo.Normal;
@@ -532,7 +529,7 @@ public class TrackSectionMesh : MonoBehaviour {
 			float curTime = prevInfo.Time;
 			
 			for(int iSub=0; iSub<9; ++iSub){
-				curTime = TrackSpline.FindClosestSplineData(transform.TransformPoint(curPos + curDir * timeStep), ref tmpPointIndex, ref curPos, ref curDir, ref curNormal, ref curCurvature, ref curWidth);
+				curTime = TrackSpline.FindClosestSplineData(transform.TransformPoint(curPos + curDir * subStepSize), ref tmpPointIndex, ref curPos, ref curDir, ref curNormal, ref curCurvature, ref curWidth);
 				curPos = transform.InverseTransformPoint(curPos);
 				curDir = transform.InverseTransformDirection(curDir);
 
@@ -563,7 +560,7 @@ public class TrackSectionMesh : MonoBehaviour {
 
 		// This stays true only while every entry was reused; if anything was appended there are no
 		// leftovers to trim.
-		bool lastNeedsAppend = true;
+		bool hasLeftovers = true;
 
 		// already computing first point spline info since we will need it anyway for the next point
 		if(curGenInfoCount >= generationInfo.Count) {
@@ -572,7 +569,7 @@ public class TrackSectionMesh : MonoBehaviour {
 			SubdividePreviousGenerationInfo(prevInfo, curvature, pos, outputInRawInfo);
 			
 			generationInfo.Add(new VertexGenerationInfo(TrackSpline.LocalToGlobalT(firstPointIndex, 0f), pos, dir, prevNormal, curvature, width, 0f, SamplingRatio, m_curvatureSmoothCurve, false, true));
-			lastNeedsAppend = false;
+			hasLeftovers = false;
 			curGenInfoCount++;
 		}
 		else	 {
@@ -584,7 +581,7 @@ public class TrackSectionMesh : MonoBehaviour {
 			curGenInfoCount++;
 		}
 
-		bool done = true;
+		bool keepStepping = true;
 
 		int curPointIndex = firstPointIndex;
 		Vector3 curPos = pos;
@@ -596,7 +593,7 @@ public class TrackSectionMesh : MonoBehaviour {
 
 		// Stepping goes on while the closest spline point stays on this section's curve, and stops
 		// once it passes to the next curve or comes back near a point already placed.
-		while(curPointIndex == firstPointIndex && done)
+		while(curPointIndex == firstPointIndex && keepStepping)
 		{
 			Vector3 prevPos = curPos;
 			float curTime = TrackSpline.FindClosestSplineData(transform.TransformPoint(curPos + curDir * m_stepSizeForPositionBased), ref curPointIndex, ref curPos, ref curDir, ref curNormal, ref curCurvature, ref curWidth);
@@ -608,13 +605,13 @@ public class TrackSectionMesh : MonoBehaviour {
 					// A new point closer than 1% of the step to an earlier one means the walk has
 					// looped back, so generation stops after this point.
 					if(Vector3.Distance(generationInfo[i].Position, curPos) < m_stepSizeForPositionBased * 0.01f) {
-						done = false;
+						keepStepping = false;
 					}
 				}
 				SubdivideGenerationInfo(generationInfo[curGenInfoCount-1], curPointIndex, curCurvature, ref curGenInfoCount, ref generationInfo, outputInRawInfo);
 				if(curGenInfoCount >= generationInfo.Count) {
 					generationInfo.Add(new VertexGenerationInfo(curTime, curPos, curDir.normalized, curNormal.normalized, curCurvature, curWidth, 0f, SamplingRatio, m_curvatureSmoothCurve, false, true));
-					lastNeedsAppend = false;
+					hasLeftovers = false;
 					curGenInfoCount++;
 				}
 				else {
@@ -626,9 +623,9 @@ public class TrackSectionMesh : MonoBehaviour {
 
 		// Entries left over from an earlier, longer pass are removed so the list holds only this
 		// pass's points.
-		lastNeedsAppend &= (curGenInfoCount < generationInfo.Count);
+		hasLeftovers &= (curGenInfoCount < generationInfo.Count);
 
-		if(lastNeedsAppend) {
+		if(hasLeftovers) {
 			generationInfo.RemoveRange(curGenInfoCount, generationInfo.Count - curGenInfoCount);
 		}
 	}
@@ -680,7 +677,7 @@ public class TrackSectionMesh : MonoBehaviour {
 			m_lods = new LOD[m_geomPrefabLOD.Length + 1];
 			for(int iLOD=0; iLOD<m_geomPrefabLOD.Length; ++iLOD) {
 				m_geomLODs[iLOD].gameObject.SetActive(true);
-				m_lods[iLOD] = new LOD(1f / (float)(iLOD + 1), new Renderer[]{ m_geomLODs[iLOD].GetComponent<MeshRenderer>()});
+				m_lods[iLOD] = new LOD(1f / (iLOD + 1), new Renderer[]{ m_geomLODs[iLOD].GetComponent<MeshRenderer>()});
 			}
 			m_lods[m_lods.Length-1] = new LOD(0f, new Renderer[]{ m_geomLODs[m_geomPrefabLOD.Length-1].GetComponent<MeshRenderer>()});
 
@@ -713,11 +710,11 @@ public class TrackSectionMesh : MonoBehaviour {
 
 		
 			Vector3 curPos = curInfo.Position + curInfo.YOffset * curInfo.Normal;
-			Vector3 verticalDir = Vector3.Cross(curInfo.Direction, curInfo.Normal).normalized;
+			Vector3 sideDir = Vector3.Cross(curInfo.Direction, curInfo.Normal).normalized;
 
 			if(curInfo.CurvatureAngle == 0) {
-				m_borderPos[0] = transform.TransformPoint(curPos + verticalDir * curInfo.Width * 0.5f);
-				m_borderPos[1] = transform.TransformPoint(curPos - verticalDir * curInfo.Width * 0.5f);
+				m_borderPos[0] = transform.TransformPoint(curPos + sideDir * curInfo.Width * 0.5f);
+				m_borderPos[1] = transform.TransformPoint(curPos - sideDir * curInfo.Width * 0.5f);
 				m_borderNormals[0] = (m_borderPos[1] - m_borderPos[0]).normalized;
 				m_borderNormals[1] = (m_borderPos[0] - m_borderPos[1]).normalized;
 
@@ -874,9 +871,9 @@ public class TrackSectionMesh : MonoBehaviour {
 	{
 		int firstPointIndex = FirstPointIndex;
 		Vector3 pos = Vector3.zero;
-		float curveRatio = 0f;
-		bool curvature = false;
-		float globalRatio = TrackSpline.FindClosestSplineData_Global_ThreadSafe(globalPoint, ref firstPointIndex, ref pos, ref curveRatio, ref curvature, 40f);
+		float closestWidth = 0f;
+		bool multipleSections = false;
+		float globalRatio = TrackSpline.FindClosestSplineData_Global_ThreadSafe(globalPoint, ref firstPointIndex, ref pos, ref closestWidth, ref multipleSections, 40f);
 		
 		if(!TrackSpline.Loop) {
 			// On an open spline, points that fall on the last curve or outside the spline always
@@ -886,9 +883,9 @@ public class TrackSectionMesh : MonoBehaviour {
 			}
 		}
 
-        // A point is valid only if it is not flagged as on a curve and lies less than 5 units from
-        // the curve distance check.
-        return !curvature && TrackSpline.ComputeCurveDistance_ThreadSafe(pos, firstPointIndex / (TrackSpline.ControlPointsPerCurveCount - 1), globalRatio, middlePoint, SectionIndex, curveRatio) < 5f;
+        // A point is valid only if no other, non-adjacent section is about as close and it lies
+        // less than 5 units from the curve distance check.
+        return !multipleSections && TrackSpline.ComputeCurveDistance_ThreadSafe(pos, firstPointIndex / (TrackSpline.ControlPointsPerCurveCount - 1), globalRatio, middlePoint, SectionIndex, closestWidth) < 5f;
 	}
 
 	public void GetAllBorderPoints(ref List<Vector3> borderPoints)
