@@ -316,15 +316,15 @@ public class Track : SaveDataContainer<Track.TrackSaveData> {
 					{
 						// The state stays in WriteToHeightmap until no section reports
 						// WritingHeightmap.
-						bool ok = false;
+						bool stillWriting = false;
 						for (int i = 0; i < m_trackSections.Count; ++i) {
 							if (m_trackSections[i].WritingHeightmap == true) {
-								ok = true;
+								stillWriting = true;
 								break;
 							}
 						}
 
-						if (ok == false) {
+						if (stillWriting == false) {
 							m_generationState = EGenerationState.Idle;
 						}
 					}
@@ -423,7 +423,7 @@ public class Track : SaveDataContainer<Track.TrackSaveData> {
 			trackSections[i].ExtractProceduralData(ref m_trackData);
 			// Progress rises by 1/Count for each section and is set to exactly 1 at the end to
 			// absorb rounding.
-			m_extractProceduralProgress += 1f / (float)trackSections.Count;
+			m_extractProceduralProgress += 1f / trackSections.Count;
 			yield return null;
 		}
 
@@ -633,12 +633,12 @@ public class Track : SaveDataContainer<Track.TrackSaveData> {
 			}
 		}
 		if(!modified) {
-			int countCopy = m_sectionsPendingRefresh.Count;
+			int placeholderIndex = m_sectionsPendingRefresh.Count;
 			// The list is padded with placeholder entries up to sectionIndex so the insert below
 			// puts the entry at its own index.
 			while (m_sectionsPendingRefresh.Count < sectionIndex) {
-				m_sectionsPendingRefresh.Add(new SSectionEditorInfo(countCopy, meshMaterial));
-				countCopy++;
+				m_sectionsPendingRefresh.Add(new SSectionEditorInfo(placeholderIndex, meshMaterial));
+				placeholderIndex++;
 			}
 			m_sectionsPendingRefresh.Insert(sectionIndex, new SSectionEditorInfo(sectionIndex, meshMaterial));
 			if(prioritize && m_refreshPriorityIndex == -1) {
@@ -865,7 +865,7 @@ public class Track : SaveDataContainer<Track.TrackSaveData> {
 	private bool GenerateEditorPreview(List<SSectionEditorInfo> sections, int maxCount) {
 		m_editorPreviewsList.Clear();
 
-		int valid = 0;
+		int handledCount = 0;
 		// The sections to rebuild are collected in SectionIndex order. The insert position counts
 		// smaller indices that are already in the list, and duplicates are skipped.
 		for (int i = (m_refreshPriorityIndex >= 0 ? m_refreshPriorityIndex : 0); i < sections.Count; ++i) {
@@ -873,7 +873,7 @@ public class Track : SaveDataContainer<Track.TrackSaveData> {
 			if(info.m_processed == false) {
 				if (info.m_sectionIndex >= 0 && info.m_sectionIndex < m_trackSections.Count) {
 
-					int numBreakers = 0;
+					int insertIndex = 0;
 					bool found = false;
 					for (int j = 0; j < m_editorPreviewsList.Count; ++j) {
 						if (m_editorPreviewsList[j].SectionIndex == info.m_sectionIndex) {
@@ -881,17 +881,17 @@ public class Track : SaveDataContainer<Track.TrackSaveData> {
 							break;
 						}
 						if (m_editorPreviewsList[j].SectionIndex < info.m_sectionIndex) {
-							++numBreakers;
+							++insertIndex;
 						}
 					}
 
 					if (!found) {
-						m_editorPreviewsList.Insert(numBreakers, m_trackSections[info.m_sectionIndex]);
+						m_editorPreviewsList.Insert(insertIndex, m_trackSections[info.m_sectionIndex]);
 					}
 				}
-				++valid;
+				++handledCount;
 			}
-			if (valid >= maxCount || valid >= sections.Count) {
+			if (handledCount >= maxCount || handledCount >= sections.Count) {
 				break;
 			}
 			if (m_refreshPriorityIndex > 0 && i == sections.Count - 1) {
@@ -905,16 +905,16 @@ public class Track : SaveDataContainer<Track.TrackSaveData> {
 	
 		if (generated) {
 
-			valid = 0;
+			handledCount = 0;
 			for (int i = (m_refreshPriorityIndex >= 0 ? m_refreshPriorityIndex : 0); i < sections.Count; ++i) {
 				SSectionEditorInfo info = sections[i];
 				if (info.m_processed == false) {
 					if (info.m_sectionIndex >= 0 && info.m_sectionIndex < m_trackSections.Count) {
 						m_trackSections[info.m_sectionIndex].GenerateEditorUV(info.m_meshMaterial);
 					}
-					++valid;
+					++handledCount;
 				}
-				if (valid >= maxCount || valid >= sections.Count) {
+				if (handledCount >= maxCount || handledCount >= sections.Count) {
 					break;
 				}
 				if (m_refreshPriorityIndex > 0 && i == sections.Count - 1) {
@@ -981,7 +981,7 @@ public class Track : SaveDataContainer<Track.TrackSaveData> {
 		}
 
 		bool continuousRun = true;
-		float startAngle = 0f;
+		float prevTwistAngle = 0f;
 		for (int j = 0; j < rawGenerationInfo.Length; ++j) {
 			// On an open track, vertex 0 has no previous vertex and keeps its normal. On a loop,
 			// vertex 0 is compared with the last vertex.
@@ -1012,8 +1012,8 @@ public class Track : SaveDataContainer<Track.TrackSaveData> {
 
 				// The twist may change by at most 5° from the previous vertex. A jump from 0° to
 				// 12° is clamped to 5°.
-				if(Mathf.Abs(twistAngle - startAngle) > 5f) {
-					twistAngle = startAngle + Mathf.Sign(twistAngle - startAngle) * 5f;
+				if(Mathf.Abs(twistAngle - prevTwistAngle) > 5f) {
+					twistAngle = prevTwistAngle + Mathf.Sign(twistAngle - prevTwistAngle) * 5f;
 				}
 			}
 
@@ -1024,10 +1024,10 @@ public class Track : SaveDataContainer<Track.TrackSaveData> {
 			float yOffset = Mathf.Abs(currVertexGenerationInfo.Width * Mathf.Sin(twistAngle * Mathf.Deg2Rad) * 0.5f);
 			generationInfo[j].SetNormal(newNormal);
 			generationInfo[j].SetYOffset(m_applyTwistOffset ? yOffset : 0f);
-			startAngle = twistAngle;
+			prevTwistAngle = twistAngle;
 
 			// On the first pass, the loop restarts once from index 0 so that early vertices see
-			// the startAngle left by the last vertex.
+			// the prevTwistAngle left by the last vertex.
 			if(continuousRun && j == rawGenerationInfo.Length - 1) {
 				j = -1;
 				continuousRun = false;
@@ -1047,11 +1047,11 @@ public class Track : SaveDataContainer<Track.TrackSaveData> {
 		}
 		
 		if (m_rawGenerationInfoCache.Count < generationInfo.Count) {
-			List<SGenerationInfo> tmp = new List<SGenerationInfo>(generationInfo.Count - m_rawGenerationInfoCache.Count);
-			for(int k = 0; k < tmp.Capacity; ++k) {
-				tmp.Add(new SGenerationInfo());
+			List<SGenerationInfo> newEntries = new List<SGenerationInfo>(generationInfo.Count - m_rawGenerationInfoCache.Count);
+			for(int k = 0; k < newEntries.Capacity; ++k) {
+				newEntries.Add(new SGenerationInfo());
 			}
-			m_rawGenerationInfoCache.AddRange(tmp);
+			m_rawGenerationInfoCache.AddRange(newEntries);
 		}
 		else if (m_rawGenerationInfoCache.Count > generationInfo.Count) {
 			// Shrinking the cache keeps its count in step with generationInfo, because the copy
@@ -1121,20 +1121,20 @@ public class Track : SaveDataContainer<Track.TrackSaveData> {
 			float totalCoefs = 1f;
 			float totalCurvature = vertexInfo.CurvatureAngle;
 			float totalCurvatureCoefs = 1f;
-			float currTime = 0f;
-			float nextTime = 0f;
-			SGenerationInfo tmpLeft = smoothedVertex;
-			SGenerationInfo tmpRight = smoothedVertex;
+			float leftDistance = 0f;
+			float rightDistance = 0f;
+			SGenerationInfo farthestLeft = smoothedVertex;
+			SGenerationInfo farthestRight = smoothedVertex;
 			// Neighbours are weighted by the distance walked along the track rather than by their
 			// count. coef = |weight - distance| / weight, so with weight 16 a neighbour 4 units
 			// away gets 0.75. Once the walked distance goes past weight, the coef grows again.
 			for (int j = 1; j < smoothDepthPlusMe; ++j) {
-				SGenerationInfo left = tmpLeft.LeftNeighbour;
+				SGenerationInfo left = farthestLeft.LeftNeighbour;
 				// LeftNeighbour is null at the open ends of a track. In that case this side adds
-				// nothing and tmpLeft stays where it is.
-				if (left != null && tmpLeft != null) {
-					currTime += Vector3.Distance(tmpLeft.Info.Position, left.Info.Position);
-					float coef = Mathf.Abs(weight - currTime) / weight;
+				// nothing and farthestLeft stays where it is.
+				if (left != null && farthestLeft != null) {
+					leftDistance += Vector3.Distance(farthestLeft.Info.Position, left.Info.Position);
+					float coef = Mathf.Abs(weight - leftDistance) / weight;
 					newNormal += left.Info.Normal * coef;
 					newYOffset += left.Info.YOffset * coef;
 					newWidth += left.Info.Width * coef;
@@ -1142,13 +1142,13 @@ public class Track : SaveDataContainer<Track.TrackSaveData> {
 
 					totalCurvature += left.Info.CurvatureAngle * coef;
 					totalCurvatureCoefs += coef;
-					tmpLeft = left;
+					farthestLeft = left;
 				}
 
-				SGenerationInfo right = tmpRight.RightNeighbour;
-				if (right != null && tmpRight != null) {
-					nextTime += Vector3.Distance(tmpRight.Info.Position, right.Info.Position);
-					float coef = Mathf.Abs(weight - nextTime) / weight;
+				SGenerationInfo right = farthestRight.RightNeighbour;
+				if (right != null && farthestRight != null) {
+					rightDistance += Vector3.Distance(farthestRight.Info.Position, right.Info.Position);
+					float coef = Mathf.Abs(weight - rightDistance) / weight;
 					newNormal += right.Info.Normal * coef;
 					newYOffset += right.Info.YOffset * coef;
 					newWidth += right.Info.Width * coef;
@@ -1156,7 +1156,7 @@ public class Track : SaveDataContainer<Track.TrackSaveData> {
 					
 					totalCurvature += right.Info.CurvatureAngle * coef;
 					totalCurvatureCoefs += coef;
-					tmpRight = right;
+					farthestRight = right;
 				}
 			}
 			// The result is projected onto the plane perpendicular to Direction, so the averaged
@@ -1293,11 +1293,11 @@ public class Track : SaveDataContainer<Track.TrackSaveData> {
 
 		// Resize cache
 		if(m_generationInfoCache.Count < numVertexInTrack) {
-			List<SGenerationInfo> tmp = new List<SGenerationInfo>(numVertexInTrack - m_generationInfoCache.Count);
-			for (int i = 0; i < tmp.Capacity; ++i) {
-				tmp.Add(new SGenerationInfo());
+			List<SGenerationInfo> newEntries = new List<SGenerationInfo>(numVertexInTrack - m_generationInfoCache.Count);
+			for (int i = 0; i < newEntries.Capacity; ++i) {
+				newEntries.Add(new SGenerationInfo());
 			}
-			m_generationInfoCache.AddRange(tmp);
+			m_generationInfoCache.AddRange(newEntries);
 		}
 		else if (m_generationInfoCache.Count > numVertexInTrack) {
 			m_generationInfoCache.RemoveRange(numVertexInTrack - 1, m_generationInfoCache.Count - numVertexInTrack);
@@ -1335,16 +1335,16 @@ public class Track : SaveDataContainer<Track.TrackSaveData> {
 		// Smoothing covers 16 vertices on each side, applied only to the requested range.
 		SmoothTrackNormals(ref m_generationInfoCache, 16, verticesStartIndex, verticesTotal);
 
-		TrackSection tmpSection = null;
+		TrackSection currentSection = null;
 		for (int i = 0; i < m_generationInfoCache.Count; ++i) {
 			SGenerationInfo info = m_generationInfoCache[i];
 			// The cache is grouped by section in list order. Each section's list is cleared when
 			// its first vertex is met, then refilled with the smoothed infos.
-			if (tmpSection != info.Section) {
-				tmpSection = info.Section;
-				tmpSection.VerticesGenerationInfo.Clear();
+			if (currentSection != info.Section) {
+				currentSection = info.Section;
+				currentSection.VerticesGenerationInfo.Clear();
 			}
-			tmpSection.VerticesGenerationInfo.Add(info.Info);
+			currentSection.VerticesGenerationInfo.Add(info.Info);
 		}
 	}
 	
