@@ -261,10 +261,10 @@ public class TrackDecorator : SaveDataContainer<TrackDecorator.TrackSaveData>
                     int i = 0;
                     while (i < trackSections.Count)
                     {
-                        int previ = i;
+                        int startIndex = i;
                         TrackSection section = trackSections[i];
 
-                        bool pass = false;
+                        bool matched = false;
                         // Groups are tried in order; the first group whose Apply succeeds claims
                         // the section, and the rest are skipped for it.
                         for (int iGroup = 0; iGroup < ruleSet.m_ruleGroups.Count; ++iGroup)
@@ -322,15 +322,15 @@ public class TrackDecorator : SaveDataContainer<TrackDecorator.TrackSaveData>
                                 // Merge sections results.
                                 validSections.AddRange(sections);
 
-                                pass = true;
+                                matched = true;
                                 break;
                             }
 
                             // Progress only advances for groups that fail on this section.
-                            m_decorationProgress += 0.9f / (float)numProgressSteps;
+                            m_decorationProgress += 0.9f / numProgressSteps;
                         }
 
-                        if (!pass)
+                        if (!matched)
                         {
                             ++i;
                         }
@@ -342,7 +342,7 @@ public class TrackDecorator : SaveDataContainer<TrackDecorator.TrackSaveData>
                             // would not move forward, scanning of this rule set stops so it can't
                             // loop.
                             i = validSections[validSections.Count - 1].SectionIndex + 1;
-                            if (i <= previ)
+                            if (i <= startIndex)
                             {
                                 break;
                             }
@@ -392,10 +392,10 @@ public class TrackDecorator : SaveDataContainer<TrackDecorator.TrackSaveData>
                     {
                         for (int j = 0; j < batchList.Count; j++)
                         {
-                            ITrackOrnament ocomparingObjAsTrackOrnament = batchList[j].transform.parent.gameObject.GetComponentInChildren<ITrackOrnament>();
-                            if (ocomparingObjAsTrackOrnament != placedOrnament && ocomparingObjAsTrackOrnament != null)
+                            ITrackOrnament otherOrnament = batchList[j].transform.parent.gameObject.GetComponentInChildren<ITrackOrnament>();
+                            if (otherOrnament != placedOrnament && otherOrnament != null)
                             {
-                                StartCoroutine(placedOrnament.Intersects(ocomparingObjAsTrackOrnament));
+                                StartCoroutine(placedOrnament.Intersects(otherOrnament));
 
                                 while (placedOrnament.IsComputingIntersection)
                                 {
@@ -404,7 +404,7 @@ public class TrackDecorator : SaveDataContainer<TrackDecorator.TrackSaveData>
 
                                 if (placedOrnament.LastOrnamentIntersects)
                                 {
-                                    toRemove.Add(ocomparingObjAsTrackOrnament.gameObject);
+                                    toRemove.Add(otherOrnament.gameObject);
                                 }
                             }
                         }
@@ -414,7 +414,7 @@ public class TrackDecorator : SaveDataContainer<TrackDecorator.TrackSaveData>
 
                     // The last 0.1 is split across batchList entries. Example: 20 entries add
                     // 0.005 each.
-                    m_decorationProgress += (1.0f - 0.9f) / (float)batchList.Count;
+                    m_decorationProgress += (1.0f - 0.9f) / batchList.Count;
                 }
 
                 for (int i = 0; i < toRemove.Count; i++)
@@ -460,7 +460,6 @@ public class TrackDecorator : SaveDataContainer<TrackDecorator.TrackSaveData>
 
     public void ShowOrnaments(bool show)
     {
-        List<GameObject> toDelete = new List<GameObject>();
         foreach (Transform child in transform)
         {
             child.gameObject.SetActive(show);

@@ -171,8 +171,7 @@ public class TrackOrnament_Simple : ITrackOrnament
 
                 while (track.LastIntersectResult && curDistance <= 40.0f)
                 {
-                    Vector3 newPos = transform.position - (transform.right * curDistance);
-                    transform.position = newPos;
+                    transform.position = transform.position - (transform.right * curDistance);
 
                     curDistance += 10.0f;
 
@@ -252,18 +251,18 @@ public class TrackOrnament_Simple : ITrackOrnament
 
         if (m_placeWithColliders && ornament.PlaceWithColliders)
         {
-            BoxCollider[] colliders1 = GetComponentsInChildren<BoxCollider>();
-            BoxCollider[] colliders2 = ornament.GetComponentsInChildren<BoxCollider>();
+            BoxCollider[] ownBoxes = GetComponentsInChildren<BoxCollider>();
+            BoxCollider[] otherBoxes = ornament.GetComponentsInChildren<BoxCollider>();
 
-            for (int i = 0; i < colliders1.Length && !LastOrnamentIntersects; ++i)
+            for (int i = 0; i < ownBoxes.Length && !LastOrnamentIntersects; ++i)
             {
-                for (int j = 0; j < colliders2.Length && !LastOrnamentIntersects; ++j)
+                for (int j = 0; j < otherBoxes.Length && !LastOrnamentIntersects; ++j)
                 {
-                    GeomHelper.BuildVerticesFromBoxCollider(colliders2[j], ref m_intersectionVertices);
+                    GeomHelper.BuildVerticesFromBoxCollider(otherBoxes[j], ref m_intersectionVertices);
 
                     for (int k = 0; k < m_intersectionVertices.Length && !LastOrnamentIntersects; ++k)
                     {
-                        if (GeomHelper.PointInOABB(m_intersectionVertices[k], colliders1[i]))
+                        if (GeomHelper.PointInOABB(m_intersectionVertices[k], ownBoxes[i]))
                         {
                             LastOrnamentIntersects = true;
                         }
