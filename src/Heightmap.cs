@@ -472,13 +472,13 @@ public class Heightmap
     private void BoxBlurHorizontal(int blurDepth)
     {
         int offset = blurDepth / 2;
-        int m, nx, ny, i;
+        int m, row, ny, i;
 
         for (ny = 0, m = 0; ny < NumCellsY; ny++, m += NumCellsX)
         {
-            // fv counts the samples currently in the window, so edge cells average fewer values.
-            int fv = 0;
-            float val = 0.0f;
+            // Fewer samples fit in the window near the edges, so edge cells average fewer values.
+            int windowCount = 0;
+            float windowSum = 0.0f;
 
             for (int x = -offset; x < NumCellsX; x++)
             {
@@ -486,38 +486,34 @@ public class Heightmap
 
                 if (i >= 0)
                 {
-                    nx = (m + i) / NumCellsX;
-                    float refValue = m_cells[m + i - nx * NumCellsX, nx].m_height;
-                    val -= refValue;
-                    fv--;
+                    row = (m + i) / NumCellsX;
+                    windowSum -= m_cells[m + i - row * NumCellsX, row].m_height;
+                    windowCount--;
                 }
 
                 i = x + offset;
 
                 if (i < NumCellsX)
                 {
-                    nx = (m + i) / NumCellsX;
-                    float refValue = m_cells[m + i - nx * NumCellsX, nx].m_height;
-                    val += refValue;
-                    fv++;
+                    row = (m + i) / NumCellsX;
+                    windowSum += m_cells[m + i - row * NumCellsX, row].m_height;
+                    windowCount++;
                 }
 
                 if (x >= 0)
                 {
-                    nx = (m + x) / NumCellsX;
-                    m_cells[m + x - nx * NumCellsX, nx].m_heightTmp = val / fv;
+                    row = (m + x) / NumCellsX;
+                    m_cells[m + x - row * NumCellsX, row].m_heightTmp = windowSum / windowCount;
                 }
             }
         }
 
-        // Loop names are swapped but y walks the first array index up to NumCellsX, so the bounds
-        // match.
-        for (int y = 0; y < NumCellsX; y++)
+        for (int x = 0; x < NumCellsX; x++)
         {
-            for (int x = 0; x < NumCellsY; x++)
+            for (int y = 0; y < NumCellsY; y++)
             {
-                if (m_cells[y, x].m_heightTmp < m_cells[y, x].m_height)
-                    m_cells[y, x].m_height = m_cells[y, x].m_heightTmp;
+                if (m_cells[x, y].m_heightTmp < m_cells[x, y].m_height)
+                    m_cells[x, y].m_height = m_cells[x, y].m_heightTmp;
             }
         }
     }
@@ -529,12 +525,12 @@ public class Heightmap
     public void BoxBlurVertical(int blurDepth)
     {
         int offset = blurDepth / 2;
-        int i, nx, ny, tmp1 = -(offset + 1) * NumCellsX, tmp2 = offset * NumCellsX;
+        int i, nx, ny, leavingOffset = -(offset + 1) * NumCellsX, enteringOffset = offset * NumCellsX;
 
         for (nx = 0; nx < NumCellsX; nx++)
         {
-            int fv = 0;
-            float val = 0.0f;
+            int windowCount = 0;
+            float windowSum = 0.0f;
             int m1 = -offset * NumCellsX + nx;	// find first value for y=-offset
 
             for (int y = -offset; y < NumCellsY; y++)
@@ -543,38 +539,36 @@ public class Heightmap
 
                 if (i >= 0)
                 {
-                    ny = (m1 + tmp1) / NumCellsX;
-                    float refValue = m_cells[m1 + tmp1 - ny * NumCellsX, ny].m_height;
-                    val -= refValue;
-                    fv--;
+                    ny = (m1 + leavingOffset) / NumCellsX;
+                    windowSum -= m_cells[m1 + leavingOffset - ny * NumCellsX, ny].m_height;
+                    windowCount--;
                 }
 
                 i = y + offset;
 
                 if (i < NumCellsY)
                 {
-                    ny = (m1 + tmp2) / NumCellsX;
-                    float refValue = m_cells[m1 + tmp2 - ny * NumCellsX, ny].m_height;
-                    val += refValue;
-                    fv++;
+                    ny = (m1 + enteringOffset) / NumCellsX;
+                    windowSum += m_cells[m1 + enteringOffset - ny * NumCellsX, ny].m_height;
+                    windowCount++;
                 }
 
                 if (y >= 0)
                 {
                     ny = m1 / NumCellsX;
-                    m_cells[m1 - ny * NumCellsX, ny].m_heightTmp = val / fv;
+                    m_cells[m1 - ny * NumCellsX, ny].m_heightTmp = windowSum / windowCount;
                 }
 
                 m1 += NumCellsX;
             }
         }
 
-        for (int y = 0; y < NumCellsX; y++)
+        for (int x = 0; x < NumCellsX; x++)
         {
-            for (int x = 0; x < NumCellsY; x++)
+            for (int y = 0; y < NumCellsY; y++)
             {
-                if (m_cells[y, x].m_heightTmp < m_cells[y, x].m_height)
-                    m_cells[y, x].m_height = m_cells[y, x].m_heightTmp;
+                if (m_cells[x, y].m_heightTmp < m_cells[x, y].m_height)
+                    m_cells[x, y].m_height = m_cells[x, y].m_heightTmp;
             }
         }
     }

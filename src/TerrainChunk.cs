@@ -219,7 +219,7 @@ public class TerrainChunk
         {
             // Heightmap
             m_terrainData.SetHeights(0, 0, m_heightMap);
-            m_terrainData.size = new Vector3((float)m_chunkSettings.m_sideLength, (float)m_chunkSettings.m_height, (float)m_chunkSettings.m_sideLength);
+            m_terrainData.size = new Vector3(m_chunkSettings.m_sideLength, m_chunkSettings.m_height, m_chunkSettings.m_sideLength);
             // This is the resolution of the composite base map used at distance.
             m_terrainData.baseMapResolution = 33;
 
@@ -302,23 +302,23 @@ public class TerrainChunk
                         // X and Z are in chunk units, so i running from 0 to resolution-1 spans X
                         // to X+1. With resolution 33, i = 32 gives X + 1, the same sample the next
                         // chunk takes at i = 0, so edges line up.
-                        float x = (float)X + (float)i / (float)(m_chunkSettings.m_heightmapResolution - 1);
-                        float z = (float)Z + (float)j / (float)(m_chunkSettings.m_heightmapResolution - 1);
+                        float x = X + (float)i / (m_chunkSettings.m_heightmapResolution - 1);
+                        float z = Z + (float)j / (m_chunkSettings.m_heightmapResolution - 1);
 
                         float noise = m_noiseProvider.GetValue(m_chunkSettings.m_noiseScale * x, m_chunkSettings.m_noiseScale * z);
 
-                        bool isOutsideTrackArea_temp = false;
+                        bool isSampleOutside = false;
                         // Track height is dropped 0.1 below the surface, offset by the base
                         // altitude and normalised by the chunk height. For example, a track at
                         // 12.1 with base 2 and height 100 gives (12.1 - 0.1 - 2) / 100 = 0.1.
-                        float trackHeight = (m_chunkSettings.m_trackMask.GetHeight(new Vector2(x * m_chunkSettings.m_sideLength, z * m_chunkSettings.m_sideLength), ref isOutsideTrackArea_temp) - 0.1f - m_chunkSettings.m_baseAltitude) / m_chunkSettings.m_height;
+                        float trackHeight = (m_chunkSettings.m_trackMask.GetHeight(new Vector2(x * m_chunkSettings.m_sideLength, z * m_chunkSettings.m_sideLength), ref isSampleOutside) - 0.1f - m_chunkSettings.m_baseAltitude) / m_chunkSettings.m_height;
 
                         // Taking the minimum keeps the ground at or below the track. The index is
                         // [j, i] because SetHeights expects rows along Z and columns along X.
                         m_heightMap[j, i] = Mathf.Min(trackHeight, noise);
 
                         // The chunk counts as outside the track only if every sample is outside.
-                        isOutsideTrackArea &= isOutsideTrackArea_temp;
+                        isOutsideTrackArea &= isSampleOutside;
                     }
                 }
 
@@ -355,9 +355,6 @@ public class TerrainChunk
             {
                 for (int j = 0; j < m_chunkSettings.m_alphamapResolution; ++j)
                 {
-                    float x = (float)i / (float)(m_chunkSettings.m_alphamapResolution - 1);
-                    float z = (float)j / (float)(m_chunkSettings.m_alphamapResolution - 1);
-
                     // There is a single splat layer, so every texel gets full weight.
                     m_splatMap[j, i, 0] = 1.0f;
                 }
@@ -388,9 +385,6 @@ public class TerrainChunk
         {
             for (int j = 0; j < alphamapHeight; ++j)
             {
-                float x = (float)i / (float)(alphamapWidth - 1);
-                float z = (float)j / (float)(alphamapHeight - 1);
-
                 m_splatMap[j, i, 0] = 1.0f;
             }
         }

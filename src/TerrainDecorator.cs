@@ -278,7 +278,7 @@ public class TerrainDecorator : MonoBehaviour
                 m_terrainObjects.Add(terrainObject);
             }
 
-            m_decorationProgress = (float)(i + 1) / (float)m_numTerrainObjects;
+            m_decorationProgress = (float)(i + 1) / m_numTerrainObjects;
 
             if (m_deepYield)
             {
