@@ -1095,22 +1095,22 @@ public class Track : SaveDataContainer<Track.TrackSaveData> {
 			// On an open track, the depth shrinks near each end so the walk never crosses the
 			// first or last vertex. With depth 16, vertex 3 uses depth 3 and the end vertices use
 			// depth 0, so they are skipped.
-			float smoothDepthPlusMe = smoothDepth;
+			float effectiveDepth = smoothDepth;
 			if(!TrackSpline.Loop) {
 				if(i < smoothDepth || generationInfo.Count - 1 - i < smoothDepth) {
 					if(i < smoothDepth) {
-						smoothDepthPlusMe = i;
+						effectiveDepth = i;
 					}
 					else if (generationInfo.Count - 1 - i < smoothDepth) {
-						smoothDepthPlusMe = generationInfo.Count - 1 - i;
+						effectiveDepth = generationInfo.Count - 1 - i;
 					}
 				}
 			}
-			if(smoothDepthPlusMe == 0f) {
+			if(effectiveDepth == 0f) {
 				continue;
 			}
 
-			float weight = smoothDepthPlusMe * 1.0f;
+			float weight = effectiveDepth;
 
 			Vector3 normal = vertexInfo.Normal;
 			float yOffset = vertexInfo.YOffset;
@@ -1128,7 +1128,7 @@ public class Track : SaveDataContainer<Track.TrackSaveData> {
 			// Neighbours are weighted by the distance walked along the track rather than by their
 			// count. coef = |weight - distance| / weight, so with weight 16 a neighbour 4 units
 			// away gets 0.75. Once the walked distance goes past weight, the coef grows again.
-			for (int j = 1; j < smoothDepthPlusMe; ++j) {
+			for (int j = 1; j < effectiveDepth; ++j) {
 				SGenerationInfo left = farthestLeft.LeftNeighbour;
 				// LeftNeighbour is null at the open ends of a track. In that case this side adds
 				// nothing and farthestLeft stays where it is.

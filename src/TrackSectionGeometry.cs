@@ -542,7 +542,7 @@ public class TrackSectionGeometry : MonoBehaviour
 		int numSectionVertices		= generatedVertices.Length;
 		int numQuads				= (numSectionVertices / this.NumVertexPerSubdivision) - 1;	// remove last dummy section
 		// Gives a sideways shift of -sin(borderAngle) for the top edge of the border.
-		float yOffset				= -Mathf.Sin((borderAngle) * Mathf.Deg2Rad);				// for inverted road
+		float topSideShift				= -Mathf.Sin((borderAngle) * Mathf.Deg2Rad);				// for inverted road
 
 		// Four vertices per slice, including the closing slice.
 		vertices					= new Vector3[(numQuads + 1) * 4];							// At each subdivision, we create 4 new verts
@@ -590,8 +590,8 @@ public class TrackSectionGeometry : MonoBehaviour
 					float width						= borderWidth;
 
 					vertices[targetVertexIndex + 0]	= position + side * edgeOffset;
-					vertices[targetVertexIndex + 1]	= position + inverseNormal * borderHeight + side * (yOffset + edgeOffset);
-					vertices[targetVertexIndex + 2]	= position + inverseNormal * borderHeight + side * (width + yOffset + edgeOffset);
+					vertices[targetVertexIndex + 1]	= position + inverseNormal * borderHeight + side * (topSideShift + edgeOffset);
+					vertices[targetVertexIndex + 2]	= position + inverseNormal * borderHeight + side * (width + topSideShift + edgeOffset);
 					vertices[targetVertexIndex + 3]	= position + side * (width + edgeOffset) - inverseNormal * borderHeight * borderWidth;
 					break;
 
@@ -602,8 +602,8 @@ public class TrackSectionGeometry : MonoBehaviour
 					// Vertices are listed in the opposite order to the left side, so the two
 					// mirrored borders keep the same winding.
 					vertices[targetVertexIndex + 0]	= position + side * (width + edgeOffset) - inverseNormal * borderHeight * borderWidth;
-					vertices[targetVertexIndex + 1]	= position + inverseNormal * borderHeight + side * (width + yOffset + edgeOffset);
-					vertices[targetVertexIndex + 2]	= position + inverseNormal * borderHeight + side * (yOffset + edgeOffset);
+					vertices[targetVertexIndex + 1]	= position + inverseNormal * borderHeight + side * (width + topSideShift + edgeOffset);
+					vertices[targetVertexIndex + 2]	= position + inverseNormal * borderHeight + side * (topSideShift + edgeOffset);
 					vertices[targetVertexIndex + 3]	= position + side * edgeOffset;
 					break;
 			}
@@ -632,8 +632,8 @@ public class TrackSectionGeometry : MonoBehaviour
 					float width						= borderWidth;
 
 					vertices[targetVertexIndex + 0]	= position + side * edgeOffset;
-					vertices[targetVertexIndex + 1]	= position + inverseNormal * borderHeight + side * (yOffset + edgeOffset);
-					vertices[targetVertexIndex + 2]	= position + inverseNormal * borderHeight + side * (width + yOffset + edgeOffset);
+					vertices[targetVertexIndex + 1]	= position + inverseNormal * borderHeight + side * (topSideShift + edgeOffset);
+					vertices[targetVertexIndex + 2]	= position + inverseNormal * borderHeight + side * (width + topSideShift + edgeOffset);
 					vertices[targetVertexIndex + 3]	= position + side * (width + edgeOffset) - inverseNormal * borderHeight * borderWidth;
 					break;
 
@@ -642,8 +642,8 @@ public class TrackSectionGeometry : MonoBehaviour
 					width							= borderWidth;
 
 					vertices[targetVertexIndex + 0]	= position + side * (width + edgeOffset) - inverseNormal * borderHeight * borderWidth;
-					vertices[targetVertexIndex + 1]	= position + inverseNormal * borderHeight + side * (width + yOffset + edgeOffset);
-					vertices[targetVertexIndex + 2]	= position + inverseNormal * borderHeight + side * (yOffset + edgeOffset);
+					vertices[targetVertexIndex + 1]	= position + inverseNormal * borderHeight + side * (width + topSideShift + edgeOffset);
+					vertices[targetVertexIndex + 2]	= position + inverseNormal * borderHeight + side * (topSideShift + edgeOffset);
 					vertices[targetVertexIndex + 3]	= position + side * edgeOffset;
 					break;
 			}
