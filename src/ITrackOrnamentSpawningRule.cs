@@ -64,20 +64,20 @@ public abstract class ITrackOrnamentSpawningRule : MonoBehaviour {
 			SSpawnInfo spawnInfo = spawnInfoList[i];
 
 			// spawn ornament
-			List<ITrackOrnament> refOrnaments = ornaments;
+			List<ITrackOrnament> candidateOrnaments = ornaments;
             // Side lists override the shared list only when non-empty, so an empty side list falls
             // back to the general ornaments.
             if (leftSideOrnaments.Count > 0 && spawnInfo.m_trackSide == TrackSectionMesh.ETrackSide.Left)
 			{
-				refOrnaments = leftSideOrnaments;
+				candidateOrnaments = leftSideOrnaments;
 			}
             if (rightSideOrnaments.Count > 0 && spawnInfo.m_trackSide == TrackSectionMesh.ETrackSide.Right)
             {
-                refOrnaments = rightSideOrnaments;
+                candidateOrnaments = rightSideOrnaments;
 			}
 
 			// With an empty chosen list this index is out of range.
-			ITrackOrnament prefab = refOrnaments[Random.Range(0, refOrnaments.Count)];
+			ITrackOrnament prefab = candidateOrnaments[Random.Range(0, candidateOrnaments.Count)];
 			ITrackOrnament newOrnament = GameObject.Instantiate(prefab) as ITrackOrnament;
 			// Kept inactive while its transform is computed so it does not appear at a wrong
 			// place.

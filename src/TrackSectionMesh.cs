@@ -935,27 +935,27 @@ public class TrackSectionMesh : MonoBehaviour {
 	public System.Collections.IEnumerator WriteToHeightmap(Heightmap heightmap, bool deepYield, bool useMesh)
 	{
 		WritingHeightmap = true;
-		Vector3[] refVertices = useMesh ? m_geomLODs[0].MeshVertices : m_geomLODs[0].Vertices;
+		Vector3[] sourceVertices = useMesh ? m_geomLODs[0].MeshVertices : m_geomLODs[0].Vertices;
 
 		// Waiting until the source vertices exist; the array is read again each frame, as the
 		// geometry replaces it when it generates.
-		while(refVertices.Length == 0) {
+		while(sourceVertices.Length == 0) {
 			yield return null;
-			refVertices = useMesh ? m_geomLODs[0].MeshVertices : m_geomLODs[0].Vertices;
+			sourceVertices = useMesh ? m_geomLODs[0].MeshVertices : m_geomLODs[0].Vertices;
 		}
 		
 		while (m_isHeightmapThreadRunning && m_heightmapThread.IsAlive) {
 			yield return null;
 		}
 
-		if (m_jobVertices == null || m_jobVertices.Length != refVertices.Length) {
+		if (m_jobVertices == null || m_jobVertices.Length != sourceVertices.Length) {
 			m_jobVerticesPool.FreeArray(m_jobVertices);
-			m_jobVertices = m_jobVerticesPool.GetOrCreateArray(refVertices.Length);
+			m_jobVertices = m_jobVerticesPool.GetOrCreateArray(sourceVertices.Length);
 		}
 
 		// The worker gets world-space copies, because the thread can't use the Transform.
 		for(int i = 0; i < m_jobVertices.Length; i++) {
-			m_jobVertices[i] = transform.TransformPoint(refVertices[i]);
+			m_jobVertices[i] = transform.TransformPoint(sourceVertices[i]);
 		}
 		
 		m_jobHeightmap = heightmap;
