@@ -203,10 +203,10 @@ public class TrackEditorCamera : MonoBehaviour
 		{
 			// Elapsed time is measured on Time.fixedTime, matching the stamp taken when the
 			// transition starts, so both ends use one clock.
-			float num = Time.fixedTime - m_moveToTime;
-			if (num < m_viewTransitionLength)
+			float elapsed = Time.fixedTime - m_moveToTime;
+			if (elapsed < m_viewTransitionLength)
 			{
-				float t = m_viewTransitionCurve.Evaluate(num / m_viewTransitionLength);
+				float t = m_viewTransitionCurve.Evaluate(elapsed / m_viewTransitionLength);
 				m_viewPos = Vector3.Lerp(m_srcViewPos, m_targetViewPos, t);
 				m_viewDir = ((m_defaultDirection != Vector3.zero) ? m_defaultDirection : (m_defaultTarget - m_defaultPosition));
 				m_upDir = Vector3.Lerp(m_srcUpDir, m_targetUpDir, t);
@@ -234,10 +234,10 @@ public class TrackEditorCamera : MonoBehaviour
 		}
 		if (m_rotateToRequested)
 		{
-			float num2 = Time.fixedTime - m_rotateToTime;
-			if (num2 < m_viewTransitionLength)
+			float elapsed = Time.fixedTime - m_rotateToTime;
+			if (elapsed < m_viewTransitionLength)
 			{
-				float t2 = m_viewTransitionCurve.Evaluate(num2 / m_viewTransitionLength);
+				float t2 = m_viewTransitionCurve.Evaluate(elapsed / m_viewTransitionLength);
 				// Both offsets are flattened onto the plane of the current up vector, so the Slerp
 				// swings the camera horizontally around the moving centre.
 				Vector3 from = Vector3.ProjectOnPlane(m_srcViewPos - m_srcRotationCenter, m_upDir);
@@ -318,16 +318,16 @@ public class TrackEditorCamera : MonoBehaviour
 		GL.Begin(1);
 		// The grid is centred on the world origin: with a side of 64, lines run from -32 to 32 on
 		// both X and Z.
-		float num = (float)(-(m_gridSide >> 1));
-		float num2 = num;
+		float gridMinX = -(m_gridSide >> 1);
+		float gridMinZ = gridMinX;
 		// Each step emits two line segments, one along Z and one along X. A step of zero or less
 		// would never finish this loop.
-		for (float num3 = 0f; num3 <= (float)m_gridSide; num3 += m_gridStep)
+		for (float offset = 0f; offset <= m_gridSide; offset += m_gridStep)
 		{
-			GL.Vertex3(num + num3, m_yOffset, num2);
-			GL.Vertex3(num + num3, m_yOffset, num2 + (float)m_gridSide);
-			GL.Vertex3(num, m_yOffset, num2 + num3);
-			GL.Vertex3(num + (float)m_gridSide, m_yOffset, num2 + num3);
+			GL.Vertex3(gridMinX + offset, m_yOffset, gridMinZ);
+			GL.Vertex3(gridMinX + offset, m_yOffset, gridMinZ + m_gridSide);
+			GL.Vertex3(gridMinX, m_yOffset, gridMinZ + offset);
+			GL.Vertex3(gridMinX + m_gridSide, m_yOffset, gridMinZ + offset);
 		}
 		GL.End();
 	}
@@ -403,13 +403,13 @@ public class TrackEditorCamera : MonoBehaviour
 
 	public void RotateAroundTarget_Vertical(float angle)
 	{
-		Vector3 vector = Quaternion.AngleAxis(angle, Camera.transform.right) * m_viewDir;
-		float num = Mathf.Abs(Vector3.Dot(vector.normalized, m_upDir.normalized));
+		Vector3 rotatedDir = Quaternion.AngleAxis(angle, Camera.transform.right) * m_viewDir;
+		float upAlignment = Mathf.Abs(Vector3.Dot(rotatedDir.normalized, m_upDir.normalized));
 		// Rotations that would bring the view within about 8 degrees of the up axis are refused.
 		// Past that point LookRotation flips the view.
-		if (!(num > 0.99f))
+		if (!(upAlignment > 0.99f))
 		{
-			RotateTo(m_viewTarget, vector);
+			RotateTo(m_viewTarget, rotatedDir);
 		}
 	}
 
@@ -424,21 +424,21 @@ public class TrackEditorCamera : MonoBehaviour
 
 	public void MoveTo(Vector3 newTarget, Vector3 newDir, bool preserveOffset)
 	{
-		Vector3 vector = m_defaultPosition - m_defaultTarget;
+		Vector3 offset = m_defaultPosition - m_defaultTarget;
 		if (newDir != Vector3.zero)
 		{
 			if (preserveOffset)
 			{
 				// With the offset kept, the default X offset is applied along the new direction
 				// and the default Y offset along up.
-				vector = newDir.normalized * vector.x + m_upDir.normalized * vector.y;
+				offset = newDir.normalized * offset.x + m_upDir.normalized * offset.y;
 			}
 			else
 			{
-				vector = -newDir.normalized * vector.magnitude;
+				offset = -newDir.normalized * offset.magnitude;
 			}
 		}
-		Transform(newTarget + vector, (newDir != Vector3.zero) ? newDir.normalized : m_viewDir, m_upDir);
+		Transform(newTarget + offset, (newDir != Vector3.zero) ? newDir.normalized : m_viewDir, m_upDir);
 		m_viewTarget = newTarget;
 	}
 

@@ -78,13 +78,7 @@ public class TrackEditorGrid : MonoBehaviour
 		m_lines = new VectorLine[LinesCount];
 		for (int i = 0; i < LinesCount; i++)
 		{
-			VectorLine[] lines = m_lines;
-			int num = i;
-			string name = "GridLine";
-			List<Vector3> obj = new List<Vector3>();
-			obj.Add(Vector3.zero);
-			obj.Add(Vector3.zero);
-			lines[num] = new VectorLine(name, obj, 1f);
+			m_lines[i] = new VectorLine("GridLine", new List<Vector3> { Vector3.zero, Vector3.zero }, 1f);
 			m_lines[i].color = m_color;
 			m_lines[i].Draw3DAuto();
 		}
@@ -148,7 +142,7 @@ public class TrackEditorGrid : MonoBehaviour
 			m_curAlpha = m_lines[0].color.a;
 			// The step per fixed tick is cast to byte. Long durations round it down to zero, and
 			// then no fade starts.
-			m_fadeStep = (byte)((float)(255 - m_curAlpha) * Time.fixedDeltaTime / duration);
+			m_fadeStep = (byte)((byte.MaxValue - m_curAlpha) * Time.fixedDeltaTime / duration);
 			m_fadeIn = m_fadeStep > 0;
 		}
 		m_fadeOut = false;
@@ -159,7 +153,7 @@ public class TrackEditorGrid : MonoBehaviour
 		if (!m_fadeOut && !(duration <= 0f) && m_lines[0].color.a > 0)
 		{
 			m_curAlpha = m_lines[0].color.a;
-			m_fadeStep = (byte)((float)m_curAlpha * Time.fixedDeltaTime / duration);
+			m_fadeStep = (byte)(m_curAlpha * Time.fixedDeltaTime / duration);
 			m_fadeOut = m_fadeStep > 0;
 		}
 		m_fadeIn = false;
@@ -167,30 +161,29 @@ public class TrackEditorGrid : MonoBehaviour
 
 	private void RefreshLines()
 	{
-		Vector3 vector = Origin;
 		// The corner sits half the total size back along forward and along right from the renderer
 		// bounds centre. Lines are laid out in the grid's own orientation.
-		Vector3 vector2 = vector - (float)(m_totalSize >> 1) * base.transform.forward - (float)(m_totalSize >> 1) * base.transform.right;
-		int num = 0;
+		Vector3 corner = Origin - (m_totalSize >> 1) * base.transform.forward - (m_totalSize >> 1) * base.transform.right;
+		int lineIndex = 0;
 		// The first half of the array holds the lines along right, and the second half the lines
 		// along forward.
-		for (float num2 = 0f; num2 <= (float)m_totalSize; num2 += m_cellSize)
+		for (float offset = 0f; offset <= m_totalSize; offset += m_cellSize)
 		{
-			VectorLine vectorLine = m_lines[num];
+			VectorLine vectorLine = m_lines[lineIndex];
 			List<Vector3> list = new List<Vector3>();
-			list.Add(vector2 + base.transform.forward * num2);
-			list.Add(vector2 + base.transform.forward * num2 + base.transform.right * m_totalSize);
+			list.Add(corner + base.transform.forward * offset);
+			list.Add(corner + base.transform.forward * offset + base.transform.right * m_totalSize);
 			vectorLine.points3 = list;
-			num++;
+			lineIndex++;
 		}
-		for (float num3 = 0f; num3 <= (float)m_totalSize; num3 += m_cellSize)
+		for (float offset = 0f; offset <= m_totalSize; offset += m_cellSize)
 		{
-			VectorLine vectorLine2 = m_lines[num];
-			List<Vector3> list2 = new List<Vector3>();
-			list2.Add(vector2 + base.transform.right * num3);
-			list2.Add(vector2 + base.transform.right * num3 + base.transform.forward * m_totalSize);
-			vectorLine2.points3 = list2;
-			num++;
+			VectorLine vectorLine = m_lines[lineIndex];
+			List<Vector3> list = new List<Vector3>();
+			list.Add(corner + base.transform.right * offset);
+			list.Add(corner + base.transform.right * offset + base.transform.forward * m_totalSize);
+			vectorLine.points3 = list;
+			lineIndex++;
 		}
 	}
 
