@@ -97,7 +97,7 @@ public class TrackEditor : MonoBehaviour
 	{
 		get
 		{
-			if (m_currentToolGroup ? true : false)
+			if (m_currentToolGroup)
 			{
 				return m_currentToolGroup.CurrentTool;
 			}
@@ -109,7 +109,7 @@ public class TrackEditor : MonoBehaviour
 	{
 		get
 		{
-			if (m_currentToolGroup ? true : false)
+			if (m_currentToolGroup)
 			{
 				return m_currentToolGroup.CurrentToolIndex;
 			}
@@ -162,7 +162,7 @@ public class TrackEditor : MonoBehaviour
 		// The system player drives the editor; map category 4 is enabled here and disabled again
 		// in Destroy and Enable(false).
 		m_player = ReInput.players.GetSystemPlayer();
-		m_player.controllers.maps.SetMapsEnabled(enabled: true, 4);
+		m_player.controllers.maps.SetMapsEnabled(enabled: true, RewiredMaps.Editor);
 		m_gridPlaneInstance = UnityEngine.Object.Instantiate(m_gridPlanePrefab);
 		m_gridPlaneInstance.transform.parent = base.transform;
 		m_gridPlaneInstance.transform.position = Vector3.up * m_defaultTrackHeight;
@@ -176,11 +176,10 @@ public class TrackEditor : MonoBehaviour
 		}
 		m_canvas = UnityEngine.Object.Instantiate(m_canvasPrefab);
 		m_canvas.Player = Player;
-		TrackEditorToolButton[] componentsInChildren = m_canvas.GetComponentsInChildren<TrackEditorToolButton>(includeInactive: true);
-		foreach (TrackEditorToolButton trackEditorToolButton in componentsInChildren)
+		foreach (TrackEditorToolButton toolButton in m_canvas.GetComponentsInChildren<TrackEditorToolButton>(includeInactive: true))
 		{
-			trackEditorToolButton.TrackEditor = this;
-			trackEditorToolButton.Player = m_player;
+			toolButton.TrackEditor = this;
+			toolButton.Player = m_player;
 		}
 		m_splineInstance = UnityEngine.Object.Instantiate(m_splinePrefab);
 		m_splineInstance.CreateTrackSpline();
@@ -212,20 +211,20 @@ public class TrackEditor : MonoBehaviour
 		// m_currentCamera is already set when passed to Setup.
 		if (m_currentToolGroup == null)
 		{
-			TrackEditorToolGroup trackEditorToolGroup = UnityEngine.Object.Instantiate(m_drawToolGroupPrefab);
-			if (trackEditorToolGroup != null)
+			TrackEditorToolGroup drawToolGroup = UnityEngine.Object.Instantiate(m_drawToolGroupPrefab);
+			if (drawToolGroup != null)
 			{
-				trackEditorToolGroup.Setup(m_player, m_splineInstance, m_currentCamera, m_gridPlaneInstance, m_defaultTrackHeight, m_editorSelectablesLayerMask, m_gridPlaneLayerMask, m_canvas, m_presetDatabase, this);
-				SetCurrentToolGroup(trackEditorToolGroup);
+				drawToolGroup.Setup(m_player, m_splineInstance, m_currentCamera, m_gridPlaneInstance, m_defaultTrackHeight, m_editorSelectablesLayerMask, m_gridPlaneLayerMask, m_canvas, m_presetDatabase, this);
+				SetCurrentToolGroup(drawToolGroup);
 			}
 		}
 		else if (m_currentToolGroup.IsDone)
 		{
 			// A finished group may hand over an existing instance; only when it has none is its
 			// NextToolGroupPrefab instantiated.
-			TrackEditorToolGroup trackEditorToolGroup2 = ((!(m_currentToolGroup.NextToolGroupInstance != null)) ? UnityEngine.Object.Instantiate(m_currentToolGroup.NextToolGroupPrefab) : m_currentToolGroup.NextToolGroupInstance);
-			trackEditorToolGroup2.Setup(m_player, m_splineInstance, m_currentCamera, m_gridPlaneInstance, m_defaultTrackHeight, m_editorSelectablesLayerMask, m_gridPlaneLayerMask, m_canvas, m_presetDatabase, this);
-			SetCurrentToolGroup(trackEditorToolGroup2);
+			TrackEditorToolGroup nextToolGroup = ((!(m_currentToolGroup.NextToolGroupInstance != null)) ? UnityEngine.Object.Instantiate(m_currentToolGroup.NextToolGroupPrefab) : m_currentToolGroup.NextToolGroupInstance);
+			nextToolGroup.Setup(m_player, m_splineInstance, m_currentCamera, m_gridPlaneInstance, m_defaultTrackHeight, m_editorSelectablesLayerMask, m_gridPlaneLayerMask, m_canvas, m_presetDatabase, this);
+			SetCurrentToolGroup(nextToolGroup);
 		}
 		// Control point and section icons sit in screen space, so they are repositioned every
 		// frame while the camera moves between views.
@@ -244,7 +243,7 @@ public class TrackEditor : MonoBehaviour
 
 	public void Destroy()
 	{
-		m_player.controllers.maps.SetMapsEnabled(enabled: false, 4);
+		m_player.controllers.maps.SetMapsEnabled(enabled: false, RewiredMaps.Editor);
 		if (m_canvas != null)
 		{
 			UnityEngine.Object.Destroy(m_canvas.gameObject);
@@ -274,13 +273,13 @@ public class TrackEditor : MonoBehaviour
 		// into a startup group; moving between later groups keeps the view.
 		bool hasCameraTransition = m_currentToolGroup == null || (toolGroup != null && toolGroup.IsStartupGroup);
 		TrackEditorTool.GridDescription gridDescription = null;
-		List<TrackEditorSelectable> list = null;
+		List<TrackEditorSelectable> selectedItems = null;
 		// Grid and selection are read from the outgoing group before it is destroyed so the
 		// incoming group can continue from the same state in OnEnter.
 		if (m_currentToolGroup != null)
 		{
 			gridDescription = m_currentToolGroup.GridDesc;
-			list = m_currentToolGroup.SelectedItems;
+			selectedItems = m_currentToolGroup.SelectedItems;
 			m_currentToolGroup.OnLeave();
 			UnityEngine.Object.Destroy(m_currentToolGroup.gameObject);
 			m_currentToolGroup = null;
@@ -289,7 +288,7 @@ public class TrackEditor : MonoBehaviour
 		if (m_currentToolGroup != null)
 		{
 			m_currentToolGroup.transform.parent = base.transform;
-			m_currentToolGroup.OnEnter(hasCameraTransition, gridDescription, list);
+			m_currentToolGroup.OnEnter(hasCameraTransition, gridDescription, selectedItems);
 		}
 	}
 
@@ -331,8 +330,7 @@ public class TrackEditor : MonoBehaviour
 		{
 			// Entering the editor takes controllers from every playing player and gives all
 			// joysticks to the system player, so any pad can drive the editor.
-			IList<Player> players = ReInput.players.GetPlayers(false);
-			foreach (Player player in players)
+			foreach (Player player in ReInput.players.GetPlayers(false))
 			{
 				if (player.isPlaying)
 				{
@@ -346,13 +344,12 @@ public class TrackEditor : MonoBehaviour
 				m_player.controllers.AddController<Joystick>(joystick.id, removeFromOtherPlayers: false);
 			}
 		}
-		m_player.controllers.maps.SetMapsEnabled(enable, 4);
+		m_player.controllers.maps.SetMapsEnabled(enable, RewiredMaps.Editor);
 		// All cameras are deactivated first; SetCurrentCamera then reactivates only the stored
 		// one, which also covers re-enabling the same index.
-		TrackEditorCamera[] cameraInstances = m_cameraInstances;
-		foreach (TrackEditorCamera trackEditorCamera in cameraInstances)
+		foreach (TrackEditorCamera cameraInstance in m_cameraInstances)
 		{
-			trackEditorCamera.gameObject.SetActive(value: false);
+			cameraInstance.gameObject.SetActive(value: false);
 		}
 		if (enable)
 		{
@@ -400,13 +397,13 @@ public class TrackEditor : MonoBehaviour
 	{
 		m_terrainDecorator.StopDecoration();
 		m_splineInstance.ClearSpline();
-		SaveFileObject.EResultCode eResultCode = TrackManager.LoadTrack(trackName);
+		SaveFileObject.EResultCode result = TrackManager.LoadTrack(trackName);
 		// A failed load leaves the editor's spline cleared, with no points to build the grid from:
 		// decoration starts again and the error is returned.
-		if (eResultCode != SaveFileObject.EResultCode.Success)
+		if (result != SaveFileObject.EResultCode.Success)
 		{
 			m_terrainDecorator.StartDecoration(3);
-			return eResultCode;
+			return result;
 		}
 		LoadTrack(TrackManager.TrackSpline);
 		TrackEditorTool.GridDescription gridDescription = new TrackEditorTool.GridDescription();
@@ -417,7 +414,7 @@ public class TrackEditor : MonoBehaviour
 		// The cast yields null if control point 0 is not a TrackEditorSplinePoint.
 		m_currentToolGroup.CameraTarget = m_splineInstance.ControlPoints[0] as TrackEditorSplinePoint;
 		m_terrainDecorator.StartDecoration(3);
-		return eResultCode;
+		return result;
 	}
 
 	public void LoadTrack(Bezier trackSpline)
@@ -433,9 +430,9 @@ public class TrackEditor : MonoBehaviour
 		}
 		else if (m_currentToolGroup == null)
 		{
-			TrackEditorToolGroup trackEditorToolGroup = UnityEngine.Object.Instantiate(m_selectToolGroupPrefab);
-			trackEditorToolGroup.Setup(m_player, m_splineInstance, m_currentCamera, m_gridPlaneInstance, m_defaultTrackHeight, m_editorSelectablesLayerMask, m_gridPlaneLayerMask, m_canvas, m_presetDatabase, this);
-			SetCurrentToolGroup(trackEditorToolGroup);
+			TrackEditorToolGroup selectToolGroup = UnityEngine.Object.Instantiate(m_selectToolGroupPrefab);
+			selectToolGroup.Setup(m_player, m_splineInstance, m_currentCamera, m_gridPlaneInstance, m_defaultTrackHeight, m_editorSelectablesLayerMask, m_gridPlaneLayerMask, m_canvas, m_presetDatabase, this);
+			SetCurrentToolGroup(selectToolGroup);
 		}
 		m_trackManager.ForceEditorPreviews_Async();
 	}

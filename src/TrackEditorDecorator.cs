@@ -163,11 +163,11 @@ public class TrackEditorDecorator : MonoBehaviour
 		m_finalizationPasses = 0;
 		if (!immediate)
 		{
-			int num = m_decorationPasses;
+			int runningPasses = m_decorationPasses;
 			// Only passes not yet run are queued for after the stop. Example: running 0x3 and
 			// asking for 0xF queues 0xC.
-			int num2 = decorationPasses & ~m_decorationPasses;
-			m_finalizationPasses = ((num != num2) ? num2 : 0);
+			int missingPasses = decorationPasses & ~m_decorationPasses;
+			m_finalizationPasses = ((runningPasses != missingPasses) ? missingPasses : 0);
 		}
 		else if (m_decorationPasses != decorationPasses)
 		{
@@ -267,18 +267,18 @@ public class TrackEditorDecorator : MonoBehaviour
 				m_trackSections.Clear();
 				m_trackSections.AddRange(m_track.Sections);
 				m_trackHeightmap.Clear();
-				for (int x = 0; x < m_trackSections.Count; x++)
+				for (int i = 0; i < m_trackSections.Count; i++)
 				{
-					TrackSection trackSection2 = m_trackSections[x];
+					TrackSection trackSection = m_trackSections[i];
 					// The third argument is true only while no stop is requested, which ties it to
 					// the finalization state.
-					trackSection2.WriteToHeightmap(ref m_trackHeightmap, !m_requestStopDecorate, false);
-					while (trackSection2.WritingHeightmap)
+					trackSection.WriteToHeightmap(ref m_trackHeightmap, !m_requestStopDecorate, false);
+					while (trackSection.WritingHeightmap)
 					{
 						yield return null;
 					}
-					trackSection2.HasHeightmapChanged = false;
-					m_finalizationProgress += heightmapProgressRatio / (float)m_trackSections.Count;
+					trackSection.HasHeightmapChanged = false;
+					m_finalizationProgress += heightmapProgressRatio / m_trackSections.Count;
 				}
 				// Snaps progress to the checkpoint to remove float drift from the summed
 				// per-section shares.
