@@ -67,11 +67,11 @@ public class TrackEditorSplineSampleTool : TrackEditorBrushTool
 	{
 		base.RegisterInputs();
 		RegisterButtonInput(RewiredActions.Editor_Select, InputActionEventType.ButtonJustPressed, OnAddPoint);
-		RegisterButtonInput(RewiredActions.Editor_Snap, (InputActionEventType)14, OnSnapToStartPlane);
-		RegisterButtonInput(RewiredActions.Editor_Snap, (InputActionEventType)15, OnUnsnapFromStartPlane);
-		RegisterButtonInput(RewiredActions.Editor_FlattenSlope, (InputActionEventType)14, OnFlattenSlope);
-		RegisterButtonInput(RewiredActions.Editor_FlattenSlope, (InputActionEventType)15, OnUnflattenSlope);
-		RegisterButtonInput(RewiredActions.Editor_Undo, (InputActionEventType)12, OnUndo);
+		RegisterButtonInput(RewiredActions.Editor_Snap, InputActionEventType.ButtonJustLongPressed, OnSnapToStartPlane);
+		RegisterButtonInput(RewiredActions.Editor_Snap, InputActionEventType.ButtonLongPressJustReleased, OnUnsnapFromStartPlane);
+		RegisterButtonInput(RewiredActions.Editor_FlattenSlope, InputActionEventType.ButtonJustLongPressed, OnFlattenSlope);
+		RegisterButtonInput(RewiredActions.Editor_FlattenSlope, InputActionEventType.ButtonLongPressJustReleased, OnUnflattenSlope);
+		RegisterButtonInput(RewiredActions.Editor_Undo, InputActionEventType.ButtonJustShortPressed, OnUndo);
 		RegisterButtonInput(RewiredActions.Editor_ElevateUp, InputActionEventType.ButtonJustPressed, OnStartElevateUp);
 		RegisterButtonInput(RewiredActions.Editor_ElevateUp, InputActionEventType.ButtonJustReleased, OnStopElevate);
 		RegisterButtonInput(RewiredActions.Editor_ElevateDown, InputActionEventType.ButtonJustPressed, OnStartElevateDown);

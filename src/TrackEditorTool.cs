@@ -126,7 +126,7 @@ public abstract class TrackEditorTool : MonoBehaviour
 		RegisterButtonInput(RewiredActions.Editor_ZoomIn, InputActionEventType.AxisActive, OnZoomIn);
 		RegisterButtonInput(RewiredActions.Editor_ZoomOut, InputActionEventType.AxisActive, OnZoomOut);
 		RegisterButtonInput(RewiredActions.Editor_ZoomWithMouse, InputActionEventType.AxisActive, OnZoomWithMouse);
-		RegisterButtonInput(RewiredActions.Editor_ToggleCameraMode, (InputActionEventType)12, OnToggleCameraMode);
+		RegisterButtonInput(RewiredActions.Editor_ToggleCameraMode, InputActionEventType.ButtonJustShortPressed, OnToggleCameraMode);
 		RegisterButtonInput(RewiredActions.Editor_HighPrecision, InputActionEventType.ButtonJustPressed, OnEnableHighPrecision);
 		RegisterButtonInput(RewiredActions.Editor_HighPrecision, InputActionEventType.ButtonJustReleased, OnDisableHighPrecision);
 	}
