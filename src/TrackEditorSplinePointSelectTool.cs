@@ -166,7 +166,7 @@ public class TrackEditorSplinePointSelectTool : TrackEditorCursorTool
 				int numPoints = 0;
 				Vector3 pos = Vector3.zero;
                 Vector3 npos = Vector3.up;
-				TrackEditorSplinePoint rightmostSelectedPoint = null;
+				TrackEditorSplinePoint firstSelectedPoint = null;
 
 				// Averages the positions of the selected points, counting both ends of each
 				// section; the last selected point or section start becomes the grid origin.
@@ -178,9 +178,9 @@ public class TrackEditorSplinePointSelectTool : TrackEditorCursorTool
 						numPoints++;
 						int pointIndex = (item as TrackEditorSplinePoint).PointIndex;
 						m_gridPlaneOrigin = item.transform.position;
-						if (rightmostSelectedPoint == null)
+						if (firstSelectedPoint == null)
 						{
-							rightmostSelectedPoint = item as TrackEditorSplinePoint;
+							firstSelectedPoint = item as TrackEditorSplinePoint;
 	                    }
 					}
 					else if (item is TrackEditorSplineSection)
@@ -192,21 +192,21 @@ public class TrackEditorSplinePointSelectTool : TrackEditorCursorTool
                         {
 							int pointIndex = ((item as TrackEditorSplineSection).FirstPoint as TrackEditorSplinePoint).PointIndex;
 							m_gridPlaneOrigin = (item as TrackEditorSplineSection).FirstPoint.transform.position;
-							if (rightmostSelectedPoint == null)
+							if (firstSelectedPoint == null)
 							{
-								rightmostSelectedPoint = (item as TrackEditorSplineSection).FirstPoint as TrackEditorSplinePoint;
+								firstSelectedPoint = (item as TrackEditorSplineSection).FirstPoint as TrackEditorSplinePoint;
 							}
 	                    }
 					}
 				}
 				// Example: one point at (0,0,0) and one section from (2,0,0) to (4,0,0) average to
 				// (2,0,0).
-				pos /= (float)numPoints;
+				pos /= numPoints;
 
 				TrackEditorSplinePoint target = (Camera.ViewType == TrackEditorCamera.EViewType.TrackFollow) ? m_currentCameraTarget.RightNeighbour.RightNeighbour as TrackEditorSplinePoint : m_currentCameraTarget;
 				// The camera moves only when the selection's first point differs from its current
 				// target.
-				if (rightmostSelectedPoint != target)
+				if (firstSelectedPoint != target)
 				{
 					if (Player.controllers.GetLastActiveController().type == Rewired.ControllerType.Joystick)
 					{
@@ -233,13 +233,13 @@ public class TrackEditorSplinePointSelectTool : TrackEditorCursorTool
 							// from the current target up to the selected point.
 							TrackSpline.BezierSpline.CopyTo(ref m_cameraSpline, 
 								TrackSpline.BezierSpline.ComputePointIndex(m_currentCameraTarget.PointIndex), 
-								TrackSpline.BezierSpline.ComputePointIndex(rightmostSelectedPoint.PointIndex - (TrackSpline.ControlPointsPerCurveCount - 1) * 2));
+								TrackSpline.BezierSpline.ComputePointIndex(firstSelectedPoint.PointIndex - (TrackSpline.ControlPointsPerCurveCount - 1) * 2));
 							Camera.StartMoveAlong(m_cameraSpline, OnCameraTransitionBegin, OnCameraTransition, OnCameraTransitionEnd);
 							break;
 					}
 					m_currentCameraTarget = (Camera.ViewType == TrackEditorCamera.EViewType.TrackFollow) ? 
-						rightmostSelectedPoint.LeftNeighbour.LeftNeighbour as TrackEditorSplinePoint : 
-						rightmostSelectedPoint;
+						firstSelectedPoint.LeftNeighbour.LeftNeighbour as TrackEditorSplinePoint : 
+						firstSelectedPoint;
 				}
 			}
 			else
