@@ -87,8 +87,8 @@ public abstract class TrackEditorBrushTool : TrackEditorTool
     {
         base.RegisterInputs();
 
-        RegisterButtonInput(105, Rewired.InputActionEventType.ButtonJustPressed, OnToggleBrushSpeed);
-        RegisterButtonInput(106, Rewired.InputActionEventType.ButtonJustPressed, OnSnapToGrid);
+        RegisterButtonInput(RewiredActions.Editor_ToggleCursorSpeed, Rewired.InputActionEventType.ButtonJustPressed, OnToggleBrushSpeed);
+        RegisterButtonInput(RewiredActions.Editor_SnapToGrid, Rewired.InputActionEventType.ButtonJustPressed, OnSnapToGrid);
     }
 
     protected override void UnregisterInputs()
@@ -106,7 +106,7 @@ public abstract class TrackEditorBrushTool : TrackEditorTool
         // Speed is taken from the timed value, so holding the stick changes the step per frame.
         if (!Suspended && GetTimedValue(0f, m_gamepadWorldSpeed * m_snapSpeedMultiplier, false, out speed))
         {
-            Vector2 inputDir = Player.GetAxis2D(39, 28);
+            Vector2 inputDir = Player.GetAxis2D(RewiredActions.Editor_MoveHorizontal, RewiredActions.Editor_MoveVertical);
             Vector3 cameraForwardXZ = Camera.transform.TransformDirection(Vector3.forward);
             cameraForwardXZ.y = 0.0f;
             cameraForwardXZ = cameraForwardXZ.normalized;

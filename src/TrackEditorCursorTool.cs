@@ -85,7 +85,7 @@ public abstract class TrackEditorCursorTool : TrackEditorTool
         float speed;
         if (!Suspended && GetTimedValue(0f, m_gamepadWorldSpeed, false, out speed))
         {
-            Vector2 inputDir = Player.GetAxis2D(39, 28);
+            Vector2 inputDir = Player.GetAxis2D(RewiredActions.Editor_MoveHorizontal, RewiredActions.Editor_MoveVertical);
             Vector3 cameraForwardXZ = Camera.transform.TransformDirection(Vector3.forward);
             cameraForwardXZ.y = 0.0f;
             cameraForwardXZ = cameraForwardXZ.normalized;
@@ -99,9 +99,9 @@ public abstract class TrackEditorCursorTool : TrackEditorTool
     {
         base.RegisterInputs();
 
-        RegisterButtonInput(28, Rewired.InputActionEventType.Axis, OnGamepadMoveVertical);
-        RegisterButtonInput(39, Rewired.InputActionEventType.Axis, OnGamepadMoveHorizontal);
-        RegisterButtonInput(105, Rewired.InputActionEventType.ButtonJustPressed, OnToggleCursorSpeed);
+        RegisterButtonInput(RewiredActions.Editor_MoveVertical, Rewired.InputActionEventType.Axis, OnGamepadMoveVertical);
+        RegisterButtonInput(RewiredActions.Editor_MoveHorizontal, Rewired.InputActionEventType.Axis, OnGamepadMoveHorizontal);
+        RegisterButtonInput(RewiredActions.Editor_ToggleCursorSpeed, Rewired.InputActionEventType.ButtonJustPressed, OnToggleCursorSpeed);
     }
 
     protected override void UnregisterInputs()

@@ -24,16 +24,16 @@ public class TrackEditorDistortTool : TrackEditorSplinePointSelectTool
     {
         base.RegisterInputs();
 
-        RegisterButtonInput(84, Rewired.InputActionEventType.ButtonJustPressed, OnStartCurveUp);
-        RegisterButtonInput(85, Rewired.InputActionEventType.ButtonJustPressed, OnStartCurveDown);
-        RegisterButtonInput(84, Rewired.InputActionEventType.ButtonJustReleased, OnStopCurve);
-        RegisterButtonInput(85, Rewired.InputActionEventType.ButtonJustReleased, OnStopCurve);
+        RegisterButtonInput(RewiredActions.Editor_CurveUp, Rewired.InputActionEventType.ButtonJustPressed, OnStartCurveUp);
+        RegisterButtonInput(RewiredActions.Editor_CurveDown, Rewired.InputActionEventType.ButtonJustPressed, OnStartCurveDown);
+        RegisterButtonInput(RewiredActions.Editor_CurveUp, Rewired.InputActionEventType.ButtonJustReleased, OnStopCurve);
+        RegisterButtonInput(RewiredActions.Editor_CurveDown, Rewired.InputActionEventType.ButtonJustReleased, OnStopCurve);
 
-        RegisterButtonInput(34, Rewired.InputActionEventType.ButtonJustPressed, OnStartTwistLeft);
-        RegisterButtonInput(34, Rewired.InputActionEventType.ButtonJustReleased, OnStopTwist);
+        RegisterButtonInput(RewiredActions.Editor_TwistLeft, Rewired.InputActionEventType.ButtonJustPressed, OnStartTwistLeft);
+        RegisterButtonInput(RewiredActions.Editor_TwistLeft, Rewired.InputActionEventType.ButtonJustReleased, OnStopTwist);
 
-        RegisterButtonInput(35, Rewired.InputActionEventType.ButtonJustPressed, OnStartTwistRight);
-        RegisterButtonInput(35, Rewired.InputActionEventType.ButtonJustReleased, OnStopTwist);
+        RegisterButtonInput(RewiredActions.Editor_TwistRight, Rewired.InputActionEventType.ButtonJustPressed, OnStartTwistRight);
+        RegisterButtonInput(RewiredActions.Editor_TwistRight, Rewired.InputActionEventType.ButtonJustReleased, OnStopTwist);
     }
 
     protected override void UnregisterInputs()

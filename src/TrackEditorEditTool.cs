@@ -13,9 +13,9 @@ public class TrackEditorEditTool : TrackEditorSplinePointSelectTool
     {
         base.RegisterInputs();
 
-        RegisterButtonInput(43, Rewired.InputActionEventType.ButtonJustPressed, OnDeletePoint);
-        RegisterButtonInput(44, Rewired.InputActionEventType.ButtonJustPressed, OnSplitSection);
-        RegisterButtonInput(45, Rewired.InputActionEventType.ButtonJustPressed, OnBreakSection);
+        RegisterButtonInput(RewiredActions.Editor_Delete, Rewired.InputActionEventType.ButtonJustPressed, OnDeletePoint);
+        RegisterButtonInput(RewiredActions.Editor_SplitSection, Rewired.InputActionEventType.ButtonJustPressed, OnSplitSection);
+        RegisterButtonInput(RewiredActions.Editor_CutSection, Rewired.InputActionEventType.ButtonJustPressed, OnBreakSection);
     }
 
     protected override void UnregisterInputs()

@@ -179,10 +179,10 @@ public class TrackEditorToolGroup : MonoBehaviour
 		}
 
 		// Register
-		m_player.AddInputEventDelegate(OnToolLeft, UpdateLoopType.Update, InputActionEventType.ButtonJustPressed, 51);
+		m_player.AddInputEventDelegate(OnToolLeft, UpdateLoopType.Update, InputActionEventType.ButtonJustPressed, RewiredActions.Editor_ToolMenuLeft);
 		// The same handler pair cycles through tools left and right; OnLeave must remove both, or
 		// the handlers keep firing on a group whose buttons are destroyed.
-		m_player.AddInputEventDelegate(OnToolRight, UpdateLoopType.Update, InputActionEventType.ButtonJustPressed, 52);
+		m_player.AddInputEventDelegate(OnToolRight, UpdateLoopType.Update, InputActionEventType.ButtonJustPressed, RewiredActions.Editor_ToolMenuRight);
 
 		// flags
 		this.IsDone = false;

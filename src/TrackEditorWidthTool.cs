@@ -19,12 +19,12 @@ public class TrackEditorWidthTool : TrackEditorSplinePointSelectTool
 	{
 		base.RegisterInputs();
 		
-		RegisterButtonInput(93, InputActionEventType.ButtonJustPressed, OnStartIncreaseWidth);
-		RegisterButtonInput(94, InputActionEventType.ButtonJustPressed, OnStartDecreaseWidth);
+		RegisterButtonInput(RewiredActions.Editor_IncreaseTrackWidth, InputActionEventType.ButtonJustPressed, OnStartIncreaseWidth);
+		RegisterButtonInput(RewiredActions.Editor_DecreaseTrackWidth, InputActionEventType.ButtonJustPressed, OnStartDecreaseWidth);
 		// Releasing either button stops both directions, and a second press while one is held is
 		// ignored by the start handlers.
-		RegisterButtonInput(93, InputActionEventType.ButtonJustReleased, OnStopChangingWidth);
-		RegisterButtonInput(94, InputActionEventType.ButtonJustReleased, OnStopChangingWidth);
+		RegisterButtonInput(RewiredActions.Editor_IncreaseTrackWidth, InputActionEventType.ButtonJustReleased, OnStopChangingWidth);
+		RegisterButtonInput(RewiredActions.Editor_DecreaseTrackWidth, InputActionEventType.ButtonJustReleased, OnStopChangingWidth);
 	}
 	
 	protected override void UnregisterInputs()
