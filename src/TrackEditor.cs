@@ -306,11 +306,11 @@ public class TrackEditor : MonoBehaviour
 			// skipping a costly refresh for unchanged tracks.
 			m_trackManager.TrackDecorator.NeedRefresh = m_terrainDecorator.HasTrackChangedSinceLastPlay;
 			m_trackManager.TrackDecorator.ShowOrnaments(show: true);
-			m_terrainDecorator.FinalizeDecoration(false, true, false, 15);
+			m_terrainDecorator.FinalizeDecoration(false, true, false, (int)TrackEditorDecorator.EDecorationPass.All);
 		}
 		else
 		{
-			m_terrainDecorator.FinalizeDecoration(false, false, false, 4);
+			m_terrainDecorator.FinalizeDecoration(false, false, false, (int)TrackEditorDecorator.EDecorationPass.TrackOrnaments_Light);
 		}
 		SceneDirector.PlayTrack(m_splineInstance.BezierSpline, fromEditor: true, generateEnvironment);
 	}

@@ -208,20 +208,20 @@ public class TrackEditorDecorator : MonoBehaviour
 		// Progress checkpoints depend on whether ornaments run. Without them the heightmap,
 		// terrain and objects fill 0.3, 0.6 and 0.9. With them they fill 0, 0.2 and 0.3, then
 		// extraction reaches 0.4 and ornaments 1.
-		float heightmapProgressRatio = (((m_decorationPasses & 0xC) <= 0) ? 0.3f : 0f);
-		float terrainProgressRatio = (((m_decorationPasses & 0xC) <= 0) ? 0.6f : 0.2f);
-		float terrainObjectsProgressRatio = (((m_decorationPasses & 0xC) <= 0) ? 0.9f : 0.3f);
+		float heightmapProgressRatio = (((m_decorationPasses & (int)EDecorationPass.TrackOrnaments) <= 0) ? 0.3f : 0f);
+		float terrainProgressRatio = (((m_decorationPasses & (int)EDecorationPass.TrackOrnaments) <= 0) ? 0.6f : 0.2f);
+		float terrainObjectsProgressRatio = (((m_decorationPasses & (int)EDecorationPass.TrackOrnaments) <= 0) ? 0.9f : 0.3f);
 		float extractProceduralProgressRatio = 0.4f;
 		float trackOrnamentsProgressRatio = 1f;
 		m_finalizationProgress = 0f;
 		IsDecorating = true;
-		if ((m_decorationPasses & 1) > 0)
+		if ((m_decorationPasses & (int)EDecorationPass.Terrain) > 0)
 		{
 			m_terrainGenerator.Continuous = true;
 			m_terrainGenerator.DeepYield = true;
 			m_terrainGenerator.BeginGenerate();
 		}
-		if ((m_decorationPasses & 2) > 0)
+		if ((m_decorationPasses & (int)EDecorationPass.TerrainObjects) > 0)
 		{
 			m_terrainDecorator.Continuous = true;
 			m_terrainDecorator.DeepYield = true;
@@ -233,7 +233,7 @@ public class TrackEditorDecorator : MonoBehaviour
 				yield return null;
 			}
 		}
-		if ((m_decorationPasses & 0xC) > 0)
+		if ((m_decorationPasses & (int)EDecorationPass.TrackOrnaments) > 0)
 		{
 			m_trackDecorator.DeepYield = true;
 		}
@@ -283,7 +283,7 @@ public class TrackEditorDecorator : MonoBehaviour
 				// Snaps progress to the checkpoint to remove float drift from the summed
 				// per-section shares.
 				m_finalizationProgress = heightmapProgressRatio;
-				if ((m_decorationPasses & 1) > 0)
+				if ((m_decorationPasses & (int)EDecorationPass.Terrain) > 0)
 				{
 					m_terrainGenerator.StartGenerate(m_trackHeightmap);
 					while (m_terrainGenerator.IsGenerating())
@@ -293,7 +293,7 @@ public class TrackEditorDecorator : MonoBehaviour
 					}
 				}
 				m_finalizationProgress = terrainProgressRatio;
-				if ((m_decorationPasses & 2) > 0)
+				if ((m_decorationPasses & (int)EDecorationPass.TerrainObjects) > 0)
 				{
 					m_terrainDecorator.StartDecorate(m_trackHeightmap);
 					while (m_terrainDecorator.IsDecorating())
@@ -303,7 +303,7 @@ public class TrackEditorDecorator : MonoBehaviour
 					}
 				}
 				m_finalizationProgress = terrainObjectsProgressRatio;
-				if ((m_decorationPasses & 0xC) > 0)
+				if ((m_decorationPasses & (int)EDecorationPass.TrackOrnaments) > 0)
 				{
 					if (m_extractProcedural)
 					{
@@ -325,7 +325,7 @@ public class TrackEditorDecorator : MonoBehaviour
 					m_trackDecorator.Clear();
 					// Maps editor flags to decorator flags: Light (4) becomes 1 and Heavy (8)
 					// becomes 2.
-					m_trackDecorator.StartDecorate(m_track, m_environmentManager, (((m_decorationPasses & 4) > 0) ? 1 : 0) | (((m_decorationPasses & 8) > 0) ? 2 : 0), false, null);
+					m_trackDecorator.StartDecorate(m_track, m_environmentManager, (((m_decorationPasses & (int)EDecorationPass.TrackOrnaments_Light) > 0) ? (int)TrackDecorator.EDecorationPass.LightOrnaments : 0) | (((m_decorationPasses & (int)EDecorationPass.TrackOrnaments_Heavy) > 0) ? (int)TrackDecorator.EDecorationPass.HeavyOrnaments : 0), false, null);
 					while (m_trackDecorator.IsDecorating)
 					{
 						m_finalizationProgress = extractProceduralProgressRatio + (trackOrnamentsProgressRatio - extractProceduralProgressRatio) * m_trackDecorator.DecorationProgress;
@@ -344,7 +344,7 @@ public class TrackEditorDecorator : MonoBehaviour
 			}
 			yield return new WaitForSeconds(1f);
 		}
-		if ((m_decorationPasses & 1) > 0)
+		if ((m_decorationPasses & (int)EDecorationPass.Terrain) > 0)
 		{
 			if (m_finalizeOnStop)
 			{
@@ -353,7 +353,7 @@ public class TrackEditorDecorator : MonoBehaviour
 			m_terrainGenerator.Continuous = false;
 			m_terrainGenerator.DeepYield = false;
 		}
-		if ((m_decorationPasses & 2) > 0)
+		if ((m_decorationPasses & (int)EDecorationPass.TerrainObjects) > 0)
 		{
 			if (m_finalizeOnStop)
 			{
@@ -362,7 +362,7 @@ public class TrackEditorDecorator : MonoBehaviour
 			m_terrainDecorator.Continuous = false;
 			m_terrainDecorator.DeepYield = false;
 		}
-		if ((m_decorationPasses & 0xC) > 0)
+		if ((m_decorationPasses & (int)EDecorationPass.TrackOrnaments) > 0)
 		{
 			m_trackDecorator.DeepYield = false;
 		}

@@ -203,7 +203,7 @@ public class TrackEditorOptionsPanel : MenuBase
         {
             // If finalization completes at once, IsDecorating is false and the save happens
             // immediately; otherwise Update finishes it.
-            TrackEditor.Decorator.FinalizeDecoration(true, false, true, 11);
+            TrackEditor.Decorator.FinalizeDecoration(true, false, true, (int)TrackEditorDecorator.EDecorationPass.AllForSave);
             if(TrackEditor.Decorator.IsDecorating)
             {
                 m_waitingForDecoration = true;
@@ -218,7 +218,7 @@ public class TrackEditorOptionsPanel : MenuBase
 
     private void OnOverwriteSave()
     {
-        TrackEditor.Decorator.FinalizeDecoration(true, false, true, 11);
+        TrackEditor.Decorator.FinalizeDecoration(true, false, true, (int)TrackEditorDecorator.EDecorationPass.AllForSave);
         if (TrackEditor.Decorator.IsDecorating)
         {
             m_waitingForDecoration = true;
