@@ -315,7 +315,7 @@ public class TrackEditorCamera : MonoBehaviour
 	private void OnPostRender()
 	{
 		m_gridMaterial.SetPass(0);
-		GL.Begin(1);
+		GL.Begin(GL.LINES);
 		// The grid is centred on the world origin: with a side of 64, lines run from -32 to 32 on
 		// both X and Z.
 		float gridMinX = -(m_gridSide >> 1);

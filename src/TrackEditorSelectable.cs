@@ -417,7 +417,7 @@ public abstract class TrackEditorSelectable : MonoBehaviour
 
 		if(show && icon == null)
 		{
-			icon = (Image)Instantiate(iconPrefab);
+			icon = Instantiate(iconPrefab);
 			icon.rectTransform.SetParent(Canvas.transform.Find("Panel/EditorPanel"));
 			RefreshIconsPos();
 		}

@@ -818,7 +818,7 @@ public class TrackEditorSplineSection : TrackEditorSelectable
         {
             for (int i = 0; i < saveData.m_modifiers.Length; ++i)
             {
-                TrackEditorTrackModifier newModifier = (TrackEditorTrackModifier)Instantiate(m_modifierEditorPrefab);
+                TrackEditorTrackModifier newModifier = Instantiate(m_modifierEditorPrefab);
                 newModifier.transform.parent = TrackEditorSpline.transform;
                 newModifier.TrackSpline = TrackEditorSpline;
 

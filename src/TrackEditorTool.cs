@@ -522,7 +522,7 @@ public abstract class TrackEditorTool : MonoBehaviour
 	{
 		if (show && m_legendPrefab != null)
 		{
-			m_legend = GameObject.Instantiate(m_legendPrefab) as TrackEditorLegendBlock;
+			m_legend = GameObject.Instantiate(m_legendPrefab);
 			m_legend.gameObject.GetComponent<RectTransform>().SetParent(Canvas.transform.Find("Panel/EditorPanel"));
 		}
 		else if (!show && m_legend != null)
