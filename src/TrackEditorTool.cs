@@ -126,7 +126,7 @@ public abstract class TrackEditorTool : MonoBehaviour
 		RegisterButtonInput(RewiredActions.Editor_ZoomIn, InputActionEventType.AxisActive, OnZoomIn);
 		RegisterButtonInput(RewiredActions.Editor_ZoomOut, InputActionEventType.AxisActive, OnZoomOut);
 		RegisterButtonInput(RewiredActions.Editor_ZoomWithMouse, InputActionEventType.AxisActive, OnZoomWithMouse);
-		RegisterButtonInput(RewiredActions.Editor_ToggleCameraMode, (InputActionEventType)12, OnToggleCameraMode);
+		RegisterButtonInput(RewiredActions.Editor_ToggleCameraMode, InputActionEventType.ButtonJustShortPressed, OnToggleCameraMode);
 		RegisterButtonInput(RewiredActions.Editor_HighPrecision, InputActionEventType.ButtonJustPressed, OnEnableHighPrecision);
 		RegisterButtonInput(RewiredActions.Editor_HighPrecision, InputActionEventType.ButtonJustReleased, OnDisableHighPrecision);
 	}
@@ -522,7 +522,7 @@ public abstract class TrackEditorTool : MonoBehaviour
 	{
 		if (show && m_legendPrefab != null)
 		{
-			m_legend = GameObject.Instantiate(m_legendPrefab) as TrackEditorLegendBlock;
+			m_legend = GameObject.Instantiate(m_legendPrefab);
 			m_legend.gameObject.GetComponent<RectTransform>().SetParent(Canvas.transform.Find("Panel/EditorPanel"));
 		}
 		else if (!show && m_legend != null)
