@@ -111,15 +111,12 @@ public abstract class Bezier : SaveDataContainer<Bezier.BezierSaveData>
                     m_widths[m_widths.Length - 1] = m_widths[0];
                 }
 
-                Vector3 point = m_points[m_points.Length - 1];
                 // Closing the loop adds k-2 handle points between the old last point and point 0.
                 // Each one is placed at the midpoint of point 0 and the old last joint.
                 Array.Resize(ref m_points, m_points.Length + m_controlPointsPerCurveCount - 2);                    
 
                 for(int i = m_controlPointsPerCurveCount - 2; i > 0; --i)
                 {
-                    point.x += 10f;
-
                     m_points[m_points.Length - i] 
                                 = (m_points[0] + m_points[m_points.Length - (m_controlPointsPerCurveCount - 1)]) * 0.5f;
                 }
@@ -230,7 +227,7 @@ public abstract class Bezier : SaveDataContainer<Bezier.BezierSaveData>
             Vector3[] points = new Vector3[m_controlPointsPerCurveCount];
             for(int i = 0; i < m_controlPointsPerCurveCount; ++i)
             {
-                points[i] =  new Vector3((float)(i * 10 + 1), 0f, 0f);      
+                points[i] =  new Vector3(i * 10 + 1, 0f, 0f);      
             }
             SetInitialCurve(points);
         }  
@@ -250,7 +247,7 @@ public abstract class Bezier : SaveDataContainer<Bezier.BezierSaveData>
         m_points = new Vector3[m_controlPointsPerCurveCount];
         for(int i = 0; i < m_controlPointsPerCurveCount; ++i)
         {
-            m_points[i] =  new Vector3((float)(i * 10 + 1), 0f, 0f);            
+            m_points[i] =  new Vector3(i * 10 + 1, 0f, 0f);            
         }
 
         m_normals = new Vector3[] { Vector3.up, Vector3.up };
@@ -281,10 +278,9 @@ public abstract class Bezier : SaveDataContainer<Bezier.BezierSaveData>
     public Vector3 GetPoint_ThreadSafe(float t) 
     {
         int index;
-        Bezier bezier = this;
-        bezier.GlobalToLocalT(out index, ref t);
+        GlobalToLocalT(out index, ref t);
 
-        return bezier.GetPoint_ThreadSafe(index, t);
+        return GetPoint_ThreadSafe(index, t);
     }
 
     public Vector3 GetVelocity(float t) 
@@ -1180,7 +1176,7 @@ public abstract class Bezier : SaveDataContainer<Bezier.BezierSaveData>
             curDir = transform.InverseTransformDirection(curDir);
 
             //if the searching algorithm is caught in an infinite loop, get out
-            if(curSplineIndex == startIndex && Vector3.Distance(lastPos, curPos) < 0.049999997f) break;
+            if(curSplineIndex == startIndex && Vector3.Distance(lastPos, curPos) < 0.05f) break;
 
             length += Vector3.Distance(distancePoints[distancePoints.Count - 1], curPos);
             distancePoints.Add(curPos);

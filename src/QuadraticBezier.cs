@@ -160,18 +160,18 @@ public class QuadraticBezier : Bezier
             // an end point.
             int controlStartIndex = i * (m_controlPointsPerCurveCount - 1);
             Vector3 controlPoint0 = transform.TransformPoint(GetControlPoint(controlStartIndex));
-            Vector3 controlPoint2 = transform.TransformPoint(GetControlPoint(controlStartIndex + 1));
-            Vector3 controlPoint4 = transform.TransformPoint(GetControlPoint(controlStartIndex + 2));
+            Vector3 controlPoint1 = transform.TransformPoint(GetControlPoint(controlStartIndex + 1));
+            Vector3 controlPoint2 = transform.TransformPoint(GetControlPoint(controlStartIndex + 2));
 
             // Cheap rejection: the point is projected onto the two control-polygon lines before
             // any cubic is solved.
-            Vector3 nearestCandidate0 = controlPoint0 + Vector3.Project(point - controlPoint0, controlPoint2 - controlPoint0);               // Closest point on left segment
-            Vector3 nearestCandidate2 = controlPoint2 + Vector3.Project(point - controlPoint2, controlPoint4 - controlPoint2);               // Closest point on right segment
+            Vector3 nearestCandidate0 = controlPoint0 + Vector3.Project(point - controlPoint0, controlPoint1 - controlPoint0);               // Closest point on left segment
+            Vector3 nearestCandidate1 = controlPoint1 + Vector3.Project(point - controlPoint1, controlPoint2 - controlPoint1);               // Closest point on right segment
 
             // A segment is skipped only when both projections are beyond maxDistance.
             if ((nearestCandidate0 - point).sqrMagnitude > sqrMaxDistance)                  // If the left projection candidate is too far away from the point
             {
-                if ((nearestCandidate2 - point).sqrMagnitude > sqrMaxDistance)              // If the right projection candidate is too far away, go to next section !
+                if ((nearestCandidate1 - point).sqrMagnitude > sqrMaxDistance)              // If the right projection candidate is too far away, go to next section !
                 {
                     continue;
                 }
@@ -226,15 +226,15 @@ public class QuadraticBezier : Bezier
         {
             int controlStartIndex = i * (m_controlPointsPerCurveCount - 1);
             Vector3 controlPoint0 = GetControlPoint_ThreadSafe(controlStartIndex);
-            Vector3 controlPoint2 = GetControlPoint_ThreadSafe(controlStartIndex + 1);
-            Vector3 controlPoint4 = GetControlPoint_ThreadSafe(controlStartIndex + 2);
+            Vector3 controlPoint1 = GetControlPoint_ThreadSafe(controlStartIndex + 1);
+            Vector3 controlPoint2 = GetControlPoint_ThreadSafe(controlStartIndex + 2);
 
-            Vector3 nearestCandidate0 = controlPoint0 + Vector3.Project(point - controlPoint0, controlPoint2 - controlPoint0);               // Closest point on left segment
-            Vector3 nearestCandidate2 = controlPoint2 + Vector3.Project(point - controlPoint2, controlPoint4 - controlPoint2);               // Closest point on right segment
+            Vector3 nearestCandidate0 = controlPoint0 + Vector3.Project(point - controlPoint0, controlPoint1 - controlPoint0);               // Closest point on left segment
+            Vector3 nearestCandidate1 = controlPoint1 + Vector3.Project(point - controlPoint1, controlPoint2 - controlPoint1);               // Closest point on right segment
 
             if ((nearestCandidate0 - point).sqrMagnitude > sqrMaxDistance)                  // If the left projection candidate is too far away from the point
             {
-                if ((nearestCandidate2 - point).sqrMagnitude > sqrMaxDistance)              // If the right projection candidate is too far away, go to next section !
+                if ((nearestCandidate1 - point).sqrMagnitude > sqrMaxDistance)              // If the right projection candidate is too far away, go to next section !
                 {
                     candidates[i] = -1.0f;
                     continue;
@@ -480,14 +480,14 @@ public class QuadraticBezier : Bezier
         Vector3 a = P0 - point;
         Vector3 b = P1 - P0;
         Vector3 c = P2 - P1 - b;
-        float I = Vector3.Dot(c, c);
-        float S = 3.0f * Vector3.Dot(b, c);
-        float O = 2.0f * Vector3.Dot(b, b) + Vector3.Dot(a, c);
-        float I_ = Vector3.Dot(a, b);
+        float cubicCoefficient = Vector3.Dot(c, c);
+        float quadraticCoefficient = 3.0f * Vector3.Dot(b, c);
+        float linearCoefficient = 2.0f * Vector3.Dot(b, b) + Vector3.Dot(a, c);
+        float constantCoefficient = Vector3.Dot(a, b);
         
         // Solve  the polynom, factorize it to the form:
-        // t^3 + rt^2 + st + o = 0 where  r = S / I, s = O / I and o = I_ / I
-        MathHelper.SolveThirdDegreeEquation(I, S, O, I_, ref m_solutions);
+        // t^3 + rt^2 + st + o = 0 where r, s and o are the coefficients divided by the cubic one
+        MathHelper.SolveThirdDegreeEquation(cubicCoefficient, quadraticCoefficient, linearCoefficient, constantCoefficient, ref m_solutions);
         
         // Start doing some computations
         float sqrStartDist = Vector3.SqrMagnitude(point - P0);
@@ -560,14 +560,14 @@ public class QuadraticBezier : Bezier
         Vector3 a = P0 - point;
         Vector3 b = P1 - P0;
         Vector3 c = P2 - P1 - b;
-        float I = Vector3.Dot(c, c);
-        float S = 3.0f * Vector3.Dot(b, c);
-        float O = 2.0f * Vector3.Dot(b, b) + Vector3.Dot(a, c);
-        float I_ = Vector3.Dot(a, b);
+        float cubicCoefficient = Vector3.Dot(c, c);
+        float quadraticCoefficient = 3.0f * Vector3.Dot(b, c);
+        float linearCoefficient = 2.0f * Vector3.Dot(b, b) + Vector3.Dot(a, c);
+        float constantCoefficient = Vector3.Dot(a, b);
 
         // Solve  the polynom, factorize it to the form:
-        // t^3 + rt^2 + st + o = 0 where  r = S / I, s = O / I and o = I_ / I
-        MathHelper.SolveThirdDegreeEquation(I, S, O, I_, ref m_threadSafeSolutions);
+        // t^3 + rt^2 + st + o = 0 where r, s and o are the coefficients divided by the cubic one
+        MathHelper.SolveThirdDegreeEquation(cubicCoefficient, quadraticCoefficient, linearCoefficient, constantCoefficient, ref m_threadSafeSolutions);
 
         // Start doing some computations
         float sqrStartDist = Vector3.SqrMagnitude(point - P0);
