@@ -21,7 +21,7 @@ public class MenuGlyph : MonoBehaviour
 	private Text m_text;
 
 	[SerializeField, ActionIdProperty(typeof(RewiredActions))]
-	private int m_action = 11;
+	private int m_action = RewiredActions.Submit;
 
 	private void ApplySubmitButtonGlyph(ActionGlyphMap.GlyphDefinition glyph)
 	{

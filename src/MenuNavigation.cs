@@ -36,14 +36,14 @@ public class MenuNavigation : MonoBehaviour
 	private string m_submitTextAlt = "GO!";
 
 	[SerializeField, ActionIdProperty(typeof(RewiredActions))]
-	private int m_submitAction = 11;
+	private int m_submitAction = RewiredActions.Submit;
 
 	[Header("Cancel Button Setup")]
 	[SerializeField]
 	private string m_cancelText = "BACK";
 
 	[SerializeField, ActionIdProperty(typeof(RewiredActions))]
-	private int m_cancelAction = 12;
+	private int m_cancelAction = RewiredActions.Cancel;
 
 	[Header("Others")]
 	[SerializeField]

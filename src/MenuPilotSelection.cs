@@ -91,8 +91,8 @@ public class MenuPilotSelection : MonoBehaviour
 
         // Add join game inputs to system player
         ReInput.players.GetSystemPlayer().controllers.maps.SetAllMapsEnabled(false);
-        ReInput.players.GetSystemPlayer().controllers.maps.SetMapsEnabled(true, 10);
-        ReInput.players.GetSystemPlayer().AddInputEventDelegate(OnJoinGameRequest, UpdateLoopType.Update, (InputActionEventType)3, 57);
+        ReInput.players.GetSystemPlayer().controllers.maps.SetMapsEnabled(true, RewiredMaps.Assignment);
+        ReInput.players.GetSystemPlayer().AddInputEventDelegate(OnJoinGameRequest, UpdateLoopType.Update, InputActionEventType.ButtonJustReleased, RewiredActions.Assignment_JoinGame);
 
         // Initialize panels
         for (int i = 0; i < this.m_playerPanel.Count; ++i)
@@ -216,7 +216,7 @@ public class MenuPilotSelection : MonoBehaviour
     {
         // Every source that raised join this frame is assigned, so two devices pressing together
         // both join.
-        foreach (InputActionSourceData actionData in ReInput.players.GetSystemPlayer().GetCurrentInputSources(57))
+        foreach (InputActionSourceData actionData in ReInput.players.GetSystemPlayer().GetCurrentInputSources(RewiredActions.Assignment_JoinGame))
         {
             this.AssignNextPlayer(actionData.controller);
         }
@@ -240,7 +240,7 @@ public class MenuPilotSelection : MonoBehaviour
             nextPlayer.controllers.hasMouse = true;
             // The keyboard stops producing join requests once taken, so it cannot join a second
             // player.
-            ReInput.players.GetSystemPlayer().controllers.maps.SetMapsEnabled(false, ControllerType.Keyboard, 10);
+            ReInput.players.GetSystemPlayer().controllers.maps.SetMapsEnabled(false, ControllerType.Keyboard, RewiredMaps.Assignment);
         }
         else if (controller.type == ControllerType.Joystick)
         {
@@ -252,9 +252,9 @@ public class MenuPilotSelection : MonoBehaviour
             throw new NotSupportedException("Unsupported controller type: " + controller.type);
         }
 
-        nextPlayer.controllers.maps.SetMapsEnabled(true, controller.type, 1);
-        nextPlayer.AddInputEventDelegate(this.OnPlayerReady, UpdateLoopType.Update, (InputActionEventType)3, 11);
-        nextPlayer.AddInputEventDelegate(this.OnPlayerAbort, UpdateLoopType.Update, (InputActionEventType)3, 12);
+        nextPlayer.controllers.maps.SetMapsEnabled(true, controller.type, RewiredMaps.Menu);
+        nextPlayer.AddInputEventDelegate(this.OnPlayerReady, UpdateLoopType.Update, InputActionEventType.ButtonJustReleased, RewiredActions.Submit);
+        nextPlayer.AddInputEventDelegate(this.OnPlayerAbort, UpdateLoopType.Update, InputActionEventType.ButtonJustReleased, RewiredActions.Cancel);
         this.SetupPlayerShipSelection(nextPlayer, true);
 
         // Marked playing last, after handlers are attached, so RefreshContent shows the ship
@@ -365,8 +365,8 @@ public class MenuPilotSelection : MonoBehaviour
             }
             ReInput.players.GetSystemPlayer().controllers.maps.SetAllMapsEnabled(false);
             // Restores the system player's regular menu maps in place of the join map.
-            ReInput.players.GetSystemPlayer().controllers.maps.SetMapsEnabled(true, 1);
-            ReInput.players.GetSystemPlayer().controllers.maps.SetMapsEnabled(true, 0);
+            ReInput.players.GetSystemPlayer().controllers.maps.SetMapsEnabled(true, RewiredMaps.Menu);
+            ReInput.players.GetSystemPlayer().controllers.maps.SetMapsEnabled(true, RewiredMaps.Default);
 
 
             ReInput.controllers.keyboardEnabled = true;
@@ -416,16 +416,16 @@ public class MenuPilotSelection : MonoBehaviour
     {
         if (activate)
         {
-            player.AddInputEventDelegate(this.OnPlayerNextShip, UpdateLoopType.Update, (InputActionEventType)3, 10);
+            player.AddInputEventDelegate(this.OnPlayerNextShip, UpdateLoopType.Update, InputActionEventType.ButtonJustReleased, RewiredActions.Horizontal);
             // Same action for next and previous; the event type value picks the direction.
-            player.AddInputEventDelegate(this.OnPlayerPreviousShip, UpdateLoopType.Update, (InputActionEventType)18, 10);
+            player.AddInputEventDelegate(this.OnPlayerPreviousShip, UpdateLoopType.Update, InputActionEventType.NegativeButtonJustReleased, RewiredActions.Horizontal);
         }
         else
         {
             // Removal must name the same action, update loop and event type the handlers were
             // added with.
-            player.RemoveInputEventDelegate(new Action<InputActionEventData>(this.OnPlayerNextShip), UpdateLoopType.Update, (InputActionEventType)3, 10);
-            player.RemoveInputEventDelegate(new Action<InputActionEventData>(this.OnPlayerPreviousShip), UpdateLoopType.Update, (InputActionEventType)18, 10);
+            player.RemoveInputEventDelegate(new Action<InputActionEventData>(this.OnPlayerNextShip), UpdateLoopType.Update, InputActionEventType.ButtonJustReleased, RewiredActions.Horizontal);
+            player.RemoveInputEventDelegate(new Action<InputActionEventData>(this.OnPlayerPreviousShip), UpdateLoopType.Update, InputActionEventType.NegativeButtonJustReleased, RewiredActions.Horizontal);
         }
     }
 }

@@ -37,11 +37,11 @@ public class MenuTabs : MonoBehaviour
         // it.
         foreach (Player player in ReInput.players.GetPlayers(true))
         {
-            if (player.GetButtonDown(59))
+            if (player.GetButtonDown(RewiredActions.Menu_Previous))
             {
                 this.Previous();
             }
-            if (player.GetButtonDown(60))
+            if (player.GetButtonDown(RewiredActions.Menu_Next))
             {
                 this.Next();
             }

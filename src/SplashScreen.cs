@@ -22,7 +22,7 @@ public class SplashScreen : MonoBehaviour
         }
 
         // Listens on action id 6 for a press through the system player.
-        ReInput.players.GetSystemPlayer().AddInputEventDelegate(OnStart, UpdateLoopType.Update, InputActionEventType.ButtonJustPressed, 6);
+        ReInput.players.GetSystemPlayer().AddInputEventDelegate(OnStart, UpdateLoopType.Update, InputActionEventType.ButtonJustPressed, RewiredActions.Default_Start);
         m_splashImage.canvasRenderer.SetAlpha(0f);
         FadeIn();
     }
