@@ -201,68 +201,68 @@ public partial class TrackPreview : MonoBehaviour
             m_trackingCamera.orthographicSize           = 0.1f;
 
             /* First make sure we can fit everything in that weird screen rectangle */
-            Vector2 fullScreenMin   = Vector2.zero;
-            Vector2 fullScreenMax   = Vector2.zero;
+            Vector2 screenExtent    = Vector2.zero;
+            Vector2 screenOrigin    = Vector2.zero;
             Vector2 fullScreenLandmark = Vector2.zero;
 
-            ComputeScreenBounds ( ref fullScreenMin, ref fullScreenMax, ref fullScreenLandmark );
+            ComputeScreenBounds ( ref screenExtent, ref screenOrigin, ref fullScreenLandmark );
             // Grows the orthographic size in 0.1 steps until the bounds fit the camera's pixel
             // size. It never ends if the bounds never fit.
-            while ( ( fullScreenMin.x > m_trackingCamera.pixelWidth ) || ( fullScreenMin.y > m_trackingCamera.pixelHeight ) )
+            while ( ( screenExtent.x > m_trackingCamera.pixelWidth ) || ( screenExtent.y > m_trackingCamera.pixelHeight ) )
             {
                 m_trackingCamera.orthographicSize += 0.1f;
-                ComputeScreenBounds ( ref fullScreenMin, ref fullScreenMax, ref fullScreenLandmark );
+                ComputeScreenBounds ( ref screenExtent, ref screenOrigin, ref fullScreenLandmark );
             }
 
             // Adds 10% margin after the fit.
             m_trackingCamera.orthographicSize *= 1.1f;
 
-            fullScreenMin   = Vector3.zero;
-            fullScreenMax   = Vector3.zero;
+            screenExtent    = Vector3.zero;
+            screenOrigin    = Vector3.zero;
             fullScreenLandmark = Vector3.zero;
 
-            ComputeScreenBounds ( ref fullScreenMin, ref fullScreenMax, ref fullScreenLandmark );
+            ComputeScreenBounds ( ref screenExtent, ref screenOrigin, ref fullScreenLandmark );
 
-            // Steps the camera sideways in 0.1 units until the right edge of the screen bounds
+            // Steps the camera sideways in 0.1 units until the left edge of the screen bounds
             // crosses 10 pixels. The else branch steps back one increment after overshooting.
-            if ( fullScreenMax.x < 10.0f )
+            if ( screenOrigin.x < 10.0f )
             {
-                while ( fullScreenMax.x < 10.0f )
+                while ( screenOrigin.x < 10.0f )
                 {
                     m_trackingCamera.transform.Translate ( Vector3.left * 0.1f, Space.Self );
 
-                    ComputeScreenBounds ( ref fullScreenMin, ref fullScreenMax, ref fullScreenLandmark );
+                    ComputeScreenBounds ( ref screenExtent, ref screenOrigin, ref fullScreenLandmark );
                 }
             }
             else
             {
-                while ( fullScreenMax.x > 10.0f )
+                while ( screenOrigin.x > 10.0f )
                 {
                     m_trackingCamera.transform.Translate ( -Vector3.left * 0.1f, Space.Self );
 
-                    ComputeScreenBounds ( ref fullScreenMin, ref fullScreenMax, ref fullScreenLandmark );
+                    ComputeScreenBounds ( ref screenExtent, ref screenOrigin, ref fullScreenLandmark );
                 }
 
                 m_trackingCamera.transform.Translate ( Vector3.left * 0.1f, Space.Self );
             }
 
             // Same stepping on the vertical axis.
-            if ( fullScreenMax.y < 10.0f )
+            if ( screenOrigin.y < 10.0f )
             {
-                while ( fullScreenMax.y < 10.0f )
+                while ( screenOrigin.y < 10.0f )
                 {
                     m_trackingCamera.transform.Translate ( -Vector3.up * 0.1f, Space.Self );
 
-                    ComputeScreenBounds ( ref fullScreenMin, ref fullScreenMax, ref fullScreenLandmark );
+                    ComputeScreenBounds ( ref screenExtent, ref screenOrigin, ref fullScreenLandmark );
                 }
             }
             else
             {
-                while ( fullScreenMax.y > 10.0f )
+                while ( screenOrigin.y > 10.0f )
                 {
                     m_trackingCamera.transform.Translate ( Vector3.up * 0.1f, Space.Self );
 
-                    ComputeScreenBounds ( ref fullScreenMin, ref fullScreenMax, ref fullScreenLandmark );
+                    ComputeScreenBounds ( ref screenExtent, ref screenOrigin, ref fullScreenLandmark );
                 }
 
                 m_trackingCamera.transform.Translate ( -Vector3.up * 0.1f, Space.Self );
