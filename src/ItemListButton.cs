@@ -13,11 +13,11 @@ public class ItemListButton: MonoBehaviour, IPointerDownHandler, ISelectHandler
 
     public delegate void OnSelectedAction(ItemListButton item);
 
-    public delegate void OnHighlighteddAction(ItemListButton item);
+    public delegate void OnHighlightedAction(ItemListButton item);
 
     public delegate void OnValidatedAction(ItemListButton item);
 
-    public OnSelectedAction OnHighlighted { get; set; }
+    public OnHighlightedAction OnHighlighted { get; set; }
 
     public OnSelectedAction OnSelected { get; set; }
 

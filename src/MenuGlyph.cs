@@ -23,7 +23,7 @@ public class MenuGlyph : MonoBehaviour
 	[SerializeField, ActionIdProperty(typeof(RewiredActions))]
 	private int m_action = RewiredActions.Submit;
 
-	private void ApplySubmitButtonGlyph(ActionGlyphMap.GlyphDefinition glyph)
+	private void ApplyGlyph(ActionGlyphMap.GlyphDefinition glyph)
 	{
 		m_frame.sprite = glyph.frame;
 		m_frame.color = glyph.color1;
@@ -42,11 +42,11 @@ public class MenuGlyph : MonoBehaviour
 	
 	public void DisplayJoystick()
 	{
-		ApplySubmitButtonGlyph(m_actionGlyphMapAsset.GetJoystickGlyph(m_action));
+		ApplyGlyph(m_actionGlyphMapAsset.GetJoystickGlyph(m_action));
 	}
 
 	public void DisplayKeyboard()
 	{
-		ApplySubmitButtonGlyph(m_actionGlyphMapAsset.GetKeyboardGlyph(m_action));
+		ApplyGlyph(m_actionGlyphMapAsset.GetKeyboardGlyph(m_action));
 	}
 }

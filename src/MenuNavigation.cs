@@ -54,7 +54,7 @@ public class MenuNavigation : MonoBehaviour
 	/// <summary>
 	/// True shows m_submitText and false shows m_submitTextAlt.
 	/// </summary>
-	public bool SubmitTextAlternative { set { if (m_navigationPanel.SubmitText != null) { m_navigationPanel.SubmitText.text = value ? m_submitText : m_submitTextAlt; } } }
+	public bool ShowMainSubmitText { set { if (m_navigationPanel.SubmitText != null) { m_navigationPanel.SubmitText.text = value ? m_submitText : m_submitTextAlt; } } }
 
 	private void Awake()
 	{

@@ -19,7 +19,7 @@ public class MenuPilotSelection : MonoBehaviour
     /// <summary>
     /// Counts joined players; a join takes the lowest Rewired player id no playing player holds.
     /// </summary>
-    private int m_rewiredPlayerIdCounter;
+    private int m_joinedPlayerCount;
     /// <summary>
     /// Joystick ids owned by a joined player; connect and disconnect events for these are handled
     /// differently from unowned pads.
@@ -60,7 +60,7 @@ public class MenuPilotSelection : MonoBehaviour
         {
             this.m_playerReadyId.Clear();
         }
-        this.m_rewiredPlayerIdCounter = 0;
+        this.m_joinedPlayerCount = 0;
         this.m_requestRefreshContentNextUpdate = false;
         this.m_isKeyboardAssigned = false;
 
@@ -132,11 +132,11 @@ public class MenuPilotSelection : MonoBehaviour
     {
         // With nobody joined, the last active keyboard or joystick joins automatically, so the
         // first player never has to press join.
-        if (this.m_rewiredPlayerIdCounter == 0)
+        if (this.m_joinedPlayerCount == 0)
         {
             this.AssignLastUsedController();
         }
-        else if (this.m_playerReadyId.Count == this.m_rewiredPlayerIdCounter)
+        else if (this.m_playerReadyId.Count == this.m_joinedPlayerCount)
         {
             // Completes as soon as every joined player is ready; the counter check in OnValidate
             // blocks completion with zero players.
@@ -197,7 +197,7 @@ public class MenuPilotSelection : MonoBehaviour
 
                     player.isPlaying = false;
                     player.controllers.maps.SetAllMapsEnabled(false);
-                    this.m_rewiredPlayerIdCounter--;
+                    this.m_joinedPlayerCount--;
 
                     // Player 0 losing its pad cancels the whole screen.
                     if (player.id == 0) // player ID 0 is Leader, disconnection signifies back to menu
@@ -225,7 +225,7 @@ public class MenuPilotSelection : MonoBehaviour
     private void AssignNextPlayer(Controller controller)
     {
         // Joins past the limit are ignored with a log, not an error.
-        if (this.m_rewiredPlayerIdCounter >= this.m_playerNumberMax)
+        if (this.m_joinedPlayerCount >= this.m_playerNumberMax)
         {
             Debug.Log("Max player limit already reached!");
             return;
@@ -295,7 +295,7 @@ public class MenuPilotSelection : MonoBehaviour
         int playerId = 0;
         while (ReInput.players.GetPlayer(playerId).isPlaying)
             ++playerId;
-        this.m_rewiredPlayerIdCounter++;
+        this.m_joinedPlayerCount++;
         return playerId;
     }
 
@@ -333,7 +333,7 @@ public class MenuPilotSelection : MonoBehaviour
 
     public void OnValidate()
     {
-        if (this.OnComplete != null && this.m_rewiredPlayerIdCounter > 0 && this.m_playerReadyId.Count == this.m_rewiredPlayerIdCounter)
+        if (this.OnComplete != null && this.m_joinedPlayerCount > 0 && this.m_playerReadyId.Count == this.m_joinedPlayerCount)
         {
             // Pads are taken from the system player before handing off so it raises no more menu
             // input.

@@ -30,13 +30,13 @@ public class MenuRaceCustomization : MonoBehaviour
         if (this.m_randomTrackOption.Value == 0 && this.m_randomTrackSelected)
         {
             this.m_randomTrackSelected = false;
-            // Option value 0 means no random track; the alternative submit text applies only then.
-            this.m_menuNavigation.SubmitTextAlternative = true;
+            // Option value 0 means no random track, which shows the main submit text.
+            this.m_menuNavigation.ShowMainSubmitText = true;
         }
         else if (this.m_randomTrackOption.Value == 1 && !this.m_randomTrackSelected)
         {
             this.m_randomTrackSelected = true;
-            this.m_menuNavigation.SubmitTextAlternative = false;
+            this.m_menuNavigation.ShowMainSubmitText = false;
         }
     }
 

@@ -110,7 +110,7 @@ public class MenuTrackSelection : MonoBehaviour
         if (EventSystem.current.currentSelectedGameObject != null)
         {
             // True when focus moved to a later item, which is further down the list.
-            bool isUp = this.m_selectedItemIndex < this.m_currentListItems.IndexOf(EventSystem.current.currentSelectedGameObject);
+            bool isMovingDown = this.m_selectedItemIndex < this.m_currentListItems.IndexOf(EventSystem.current.currentSelectedGameObject);
             this.m_selectedItemIndex = this.m_currentListItems.IndexOf(EventSystem.current.currentSelectedGameObject);
 
             if (EventSystem.current.currentSelectedGameObject != null)
@@ -123,7 +123,7 @@ public class MenuTrackSelection : MonoBehaviour
                 // Whole items visible at once; e.g. view 400, item 60 plus spacing 20 gives 5.
                 int pageItems = Mathf.FloorToInt(scrollPanel.sizeDelta.y / itemHeightUnitPixel);
 
-                if (isUp)
+                if (isMovingDown)
                 {
                     if (Mathf.Abs(rt.anchoredPosition.y + panel.anchoredPosition.y) > scrollPanel.sizeDelta.y)
                     {
