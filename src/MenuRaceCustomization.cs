@@ -45,7 +45,7 @@ public class MenuRaceCustomization : MonoBehaviour
         if (this.OnComplete != null)
         {
             // Any random track value other than 0 counts as selected.
-            this.OnComplete(this.m_lapCountOption.Value, this.m_numberOfCPUOption.Value, this.m_difficultyOption.Value, (this.m_randomTrackOption.Value == 0 ? false : true));
+            this.OnComplete(this.m_lapCountOption.Value, this.m_numberOfCPUOption.Value, this.m_difficultyOption.Value, this.m_randomTrackOption.Value != 0);
         }
     }
 }

@@ -142,7 +142,7 @@ public class MenuTrackSelection : MonoBehaviour
                 }
             }
 
-            SaveFileObject.EResultCode loaded = this.TrackManager.LoadTrackMetadata(this.m_currentListItems[this.m_selectedItemIndex].name, this.m_isSelectedTrackBundled ? this.DefaultTracksBundle : null);
+            this.TrackManager.LoadTrackMetadata(this.m_currentListItems[this.m_selectedItemIndex].name, this.m_isSelectedTrackBundled ? this.DefaultTracksBundle : null);
             this.m_previewObject.BuildPreview(this.TrackManager.TrackMetadata);
             // Scaled length in thousands, truncated to tenths, e.g. scaled 12345 gives 12.3.
             float length = (int)(this.TrackManager.TrackMetadata.TrackLength * m_textUnitsAsset.WorldScaleFactor / 100.0f) / 10.0f;

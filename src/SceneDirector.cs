@@ -162,7 +162,7 @@ public class SceneDirector : StateBehaviour
         // creation.
         if (m_trackEditorInstance == null)
         {
-            m_trackEditorInstance = Instantiate(m_trackEditorPrefab) as TrackEditor;
+            m_trackEditorInstance = Instantiate(m_trackEditorPrefab);
             m_trackEditorInstance.TrackManager = m_trackManager;
             m_trackEditorInstance.SceneDirector = this;
             // Order matters: the editor is destroyed before the menu is shown.

@@ -167,7 +167,7 @@ public partial class TrackPreview : MonoBehaviour
         {
             // If numPoints is 0, 0 / 0 yields NaN and Mathf.Min returns 1, so the one sample lands
             // at the curve's end.
-            float                                ratio                  = Mathf.Min ( ( float ) i / ( float ) numPoints, 1.0f );
+            float                                ratio                  = Mathf.Min ( ( float ) i / numPoints, 1.0f );
 
             // Samples are stored in local space because the mesh vertices are relative to this
             // transform.
@@ -310,7 +310,7 @@ public partial class TrackPreview : MonoBehaviour
         {
             // The line of the track shown before goes.
             Destroy ( m_finishLine );
-            GameObject                          finishLine              = Instantiate ( m_finishLinePrefab ) as GameObject;
+            GameObject                          finishLine              = Instantiate ( m_finishLinePrefab );
             m_finishLine                        = finishLine;
             
             finishLine.transform.parent         = this.transform;
@@ -362,7 +362,7 @@ public partial class TrackPreview : MonoBehaviour
                 break;
             }
 
-            GameObject                                      instance            = Instantiate ( prefab ) as GameObject;
+            GameObject                                      instance            = Instantiate ( prefab );
             instance.transform.parent                       = this.transform;
             instance.transform.position                     = m_bezier.GetPoint     ( 0.0f );
             instance.transform.LookAt                       ( instance.transform.position + m_bezier.GetDirection ( 0.0f ), m_bezier.GetNormal ( 0.0f ) );
@@ -434,7 +434,7 @@ public partial class TrackPreview : MonoBehaviour
                 /* Update rank */
                 if ( trackingData.Renderer.material.HasProperty ( "_ElementRank" ) )
                 {
-                    trackingData.Renderer.material.SetFloat ( "_ElementRank", ( float ) rank );
+                    trackingData.Renderer.material.SetFloat ( "_ElementRank", rank );
                 }
 
                 /* If tracking the player, also update the tracking camera */
@@ -515,7 +515,7 @@ public partial class TrackPreview : MonoBehaviour
         {
             center          += previewPoints [ i ];
         }
-        center              /= ( float ) previewPoints.Length;
+        center              /= previewPoints.Length;
 
         /* Do the trick */
         for ( int i = 0; i < previewPoints.Length; ++ i )
@@ -637,7 +637,7 @@ public partial class TrackPreview : MonoBehaviour
         int                                 numVertices         = numSampledPositions * numSectionVertices;
         float                               distance            = 0.0f;
         // V spans 0 to 1 around the ring: f = numFaces on the seam vertex gives exactly 1.
-        float                               verticalSize        = 1.0f / ( float ) numFaces;
+        float                               verticalSize        = 1.0f / numFaces;
 
         if ( numVertices == 0 )
         {
