@@ -301,32 +301,32 @@ public class MenuPilotSelection : MonoBehaviour
 
     private void RefreshContent()
     {
-        foreach (Player p in ReInput.players.GetPlayers(false))
+        foreach (Player player in ReInput.players.GetPlayers(false))
         {
             string controllerDescription = "NONE";
-            if (p.isPlaying)
+            if (player.isPlaying)
             {
-                if (!this.m_playerReadyId.Contains(p.id))
+                if (!this.m_playerReadyId.Contains(player.id))
                 {
-                    if (p.controllers.joystickCount > 0)
+                    if (player.controllers.joystickCount > 0)
                     {
-                        controllerDescription = p.controllers.Joysticks[0].name;
+                        controllerDescription = player.controllers.Joysticks[0].name;
                     }
-                    else if (p.isPlaying)
+                    else if (player.isPlaying)
                     {
-                        controllerDescription = p.controllers.Keyboard.name;
+                        controllerDescription = player.controllers.Keyboard.name;
                     }
                     // Panel index equals player id, so ids must stay below the panel count.
-                    this.m_playerPanel[p.id].DisplayShipSelection(p.descriptiveName, controllerDescription);
+                    this.m_playerPanel[player.id].DisplayShipSelection(player.descriptiveName, controllerDescription);
                 }
                 else
                 {
-                    this.m_playerPanel[p.id].DisplayReady();
+                    this.m_playerPanel[player.id].DisplayReady();
                 }
             }
             else
             {
-                this.m_playerPanel[p.id].DisplayPressStart();
+                this.m_playerPanel[player.id].DisplayPressStart();
             }
         }
     }

@@ -25,12 +25,12 @@ public class MenuSharedColor : MonoBehaviour
 
     private void Start()
     {
-        foreach (GraphicsColor gc in m_graphics)
+        foreach (GraphicsColor graphicsColor in m_graphics)
         {
-            foreach (GraphicOpacity go in gc.graphics)
+            foreach (GraphicOpacity graphicOpacity in graphicsColor.graphics)
             {
                 // Opacity scales only alpha; e.g. colour alpha 0.8 with opacity 0.5 gives 0.4.
-                go.graphic.color = new Color(gc.color.r, gc.color.g, gc.color.b, gc.color.a * go.opacity);
+                graphicOpacity.graphic.color = new Color(graphicsColor.color.r, graphicsColor.color.g, graphicsColor.color.b, graphicsColor.color.a * graphicOpacity.opacity);
             }
         }
     }

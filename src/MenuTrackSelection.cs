@@ -115,17 +115,17 @@ public class MenuTrackSelection : MonoBehaviour
 
             if (EventSystem.current.currentSelectedGameObject != null)
             {
-                RectTransform rt = EventSystem.current.currentSelectedGameObject.GetComponent<RectTransform>();
+                RectTransform itemRect = EventSystem.current.currentSelectedGameObject.GetComponent<RectTransform>();
                 RectTransform scrollPanel = this.m_scrollView.GetComponent<RectTransform>();
                 RectTransform panel = this.m_listPanel.GetComponent<RectTransform>();
 
-                float itemHeightUnitPixel = rt.sizeDelta.y + this.m_listPanel.GetComponent<VerticalLayoutGroup>().spacing;
+                float itemHeightUnitPixel = itemRect.sizeDelta.y + this.m_listPanel.GetComponent<VerticalLayoutGroup>().spacing;
                 // Whole items visible at once; e.g. view 400, item 60 plus spacing 20 gives 5.
                 int pageItems = Mathf.FloorToInt(scrollPanel.sizeDelta.y / itemHeightUnitPixel);
 
                 if (isMovingDown)
                 {
-                    if (Mathf.Abs(rt.anchoredPosition.y + panel.anchoredPosition.y) > scrollPanel.sizeDelta.y)
+                    if (Mathf.Abs(itemRect.anchoredPosition.y + panel.anchoredPosition.y) > scrollPanel.sizeDelta.y)
                     {
                         int newIndex = m_selectedItemIndex - pageItems;
                         // Scrolls so the focused item ends up on the last visible row.
@@ -134,7 +134,7 @@ public class MenuTrackSelection : MonoBehaviour
                 }
                 else
                 {
-                    if (rt.anchoredPosition.y + panel.anchoredPosition.y >= 0.0f)
+                    if (itemRect.anchoredPosition.y + panel.anchoredPosition.y >= 0.0f)
                     {
                         // Moving toward the top puts the focused item on the first visible row.
                         panel.anchoredPosition = new Vector2(panel.anchoredPosition.x, (this.m_selectedItemIndex) * itemHeightUnitPixel);
