@@ -36,14 +36,14 @@ public class MenuNavigation : MonoBehaviour
 	private string m_submitTextAlt = "GO!";
 
 	[SerializeField, ActionIdProperty(typeof(RewiredActions))]
-	private int m_submitAction = 11;
+	private int m_submitAction = RewiredActions.Submit;
 
 	[Header("Cancel Button Setup")]
 	[SerializeField]
 	private string m_cancelText = "BACK";
 
 	[SerializeField, ActionIdProperty(typeof(RewiredActions))]
-	private int m_cancelAction = 12;
+	private int m_cancelAction = RewiredActions.Cancel;
 
 	[Header("Others")]
 	[SerializeField]
@@ -54,7 +54,7 @@ public class MenuNavigation : MonoBehaviour
 	/// <summary>
 	/// True shows m_submitText and false shows m_submitTextAlt.
 	/// </summary>
-	public bool SubmitTextAlternative { set { if (m_navigationPanel.SubmitText != null) { m_navigationPanel.SubmitText.text = value ? m_submitText : m_submitTextAlt; } } }
+	public bool ShowMainSubmitText { set { if (m_navigationPanel.SubmitText != null) { m_navigationPanel.SubmitText.text = value ? m_submitText : m_submitTextAlt; } } }
 
 	private void Awake()
 	{

@@ -19,7 +19,7 @@ public class MenuPilotSelection : MonoBehaviour
     /// <summary>
     /// Counts joined players; a join takes the lowest Rewired player id no playing player holds.
     /// </summary>
-    private int m_rewiredPlayerIdCounter;
+    private int m_joinedPlayerCount;
     /// <summary>
     /// Joystick ids owned by a joined player; connect and disconnect events for these are handled
     /// differently from unowned pads.
@@ -60,7 +60,7 @@ public class MenuPilotSelection : MonoBehaviour
         {
             this.m_playerReadyId.Clear();
         }
-        this.m_rewiredPlayerIdCounter = 0;
+        this.m_joinedPlayerCount = 0;
         this.m_requestRefreshContentNextUpdate = false;
         this.m_isKeyboardAssigned = false;
 
@@ -91,8 +91,8 @@ public class MenuPilotSelection : MonoBehaviour
 
         // Add join game inputs to system player
         ReInput.players.GetSystemPlayer().controllers.maps.SetAllMapsEnabled(false);
-        ReInput.players.GetSystemPlayer().controllers.maps.SetMapsEnabled(true, 10);
-        ReInput.players.GetSystemPlayer().AddInputEventDelegate(OnJoinGameRequest, UpdateLoopType.Update, (InputActionEventType)3, 57);
+        ReInput.players.GetSystemPlayer().controllers.maps.SetMapsEnabled(true, RewiredMaps.Assignment);
+        ReInput.players.GetSystemPlayer().AddInputEventDelegate(OnJoinGameRequest, UpdateLoopType.Update, InputActionEventType.ButtonJustReleased, RewiredActions.Assignment_JoinGame);
 
         // Initialize panels
         for (int i = 0; i < this.m_playerPanel.Count; ++i)
@@ -132,11 +132,11 @@ public class MenuPilotSelection : MonoBehaviour
     {
         // With nobody joined, the last active keyboard or joystick joins automatically, so the
         // first player never has to press join.
-        if (this.m_rewiredPlayerIdCounter == 0)
+        if (this.m_joinedPlayerCount == 0)
         {
             this.AssignLastUsedController();
         }
-        else if (this.m_playerReadyId.Count == this.m_rewiredPlayerIdCounter)
+        else if (this.m_playerReadyId.Count == this.m_joinedPlayerCount)
         {
             // Completes as soon as every joined player is ready; the counter check in OnValidate
             // blocks completion with zero players.
@@ -197,7 +197,7 @@ public class MenuPilotSelection : MonoBehaviour
 
                     player.isPlaying = false;
                     player.controllers.maps.SetAllMapsEnabled(false);
-                    this.m_rewiredPlayerIdCounter--;
+                    this.m_joinedPlayerCount--;
 
                     // Player 0 losing its pad cancels the whole screen.
                     if (player.id == 0) // player ID 0 is Leader, disconnection signifies back to menu
@@ -216,7 +216,7 @@ public class MenuPilotSelection : MonoBehaviour
     {
         // Every source that raised join this frame is assigned, so two devices pressing together
         // both join.
-        foreach (InputActionSourceData actionData in ReInput.players.GetSystemPlayer().GetCurrentInputSources(57))
+        foreach (InputActionSourceData actionData in ReInput.players.GetSystemPlayer().GetCurrentInputSources(RewiredActions.Assignment_JoinGame))
         {
             this.AssignNextPlayer(actionData.controller);
         }
@@ -225,7 +225,7 @@ public class MenuPilotSelection : MonoBehaviour
     private void AssignNextPlayer(Controller controller)
     {
         // Joins past the limit are ignored with a log, not an error.
-        if (this.m_rewiredPlayerIdCounter >= this.m_playerNumberMax)
+        if (this.m_joinedPlayerCount >= this.m_playerNumberMax)
         {
             Debug.Log("Max player limit already reached!");
             return;
@@ -240,7 +240,7 @@ public class MenuPilotSelection : MonoBehaviour
             nextPlayer.controllers.hasMouse = true;
             // The keyboard stops producing join requests once taken, so it cannot join a second
             // player.
-            ReInput.players.GetSystemPlayer().controllers.maps.SetMapsEnabled(false, ControllerType.Keyboard, 10);
+            ReInput.players.GetSystemPlayer().controllers.maps.SetMapsEnabled(false, ControllerType.Keyboard, RewiredMaps.Assignment);
         }
         else if (controller.type == ControllerType.Joystick)
         {
@@ -252,9 +252,9 @@ public class MenuPilotSelection : MonoBehaviour
             throw new NotSupportedException("Unsupported controller type: " + controller.type);
         }
 
-        nextPlayer.controllers.maps.SetMapsEnabled(true, controller.type, 1);
-        nextPlayer.AddInputEventDelegate(this.OnPlayerReady, UpdateLoopType.Update, (InputActionEventType)3, 11);
-        nextPlayer.AddInputEventDelegate(this.OnPlayerAbort, UpdateLoopType.Update, (InputActionEventType)3, 12);
+        nextPlayer.controllers.maps.SetMapsEnabled(true, controller.type, RewiredMaps.Menu);
+        nextPlayer.AddInputEventDelegate(this.OnPlayerReady, UpdateLoopType.Update, InputActionEventType.ButtonJustReleased, RewiredActions.Submit);
+        nextPlayer.AddInputEventDelegate(this.OnPlayerAbort, UpdateLoopType.Update, InputActionEventType.ButtonJustReleased, RewiredActions.Cancel);
         this.SetupPlayerShipSelection(nextPlayer, true);
 
         // Marked playing last, after handlers are attached, so RefreshContent shows the ship
@@ -295,45 +295,45 @@ public class MenuPilotSelection : MonoBehaviour
         int playerId = 0;
         while (ReInput.players.GetPlayer(playerId).isPlaying)
             ++playerId;
-        this.m_rewiredPlayerIdCounter++;
+        this.m_joinedPlayerCount++;
         return playerId;
     }
 
     private void RefreshContent()
     {
-        foreach (Player p in ReInput.players.GetPlayers(false))
+        foreach (Player player in ReInput.players.GetPlayers(false))
         {
             string controllerDescription = "NONE";
-            if (p.isPlaying)
+            if (player.isPlaying)
             {
-                if (!this.m_playerReadyId.Contains(p.id))
+                if (!this.m_playerReadyId.Contains(player.id))
                 {
-                    if (p.controllers.joystickCount > 0)
+                    if (player.controllers.joystickCount > 0)
                     {
-                        controllerDescription = p.controllers.Joysticks[0].name;
+                        controllerDescription = player.controllers.Joysticks[0].name;
                     }
-                    else if (p.isPlaying)
+                    else if (player.isPlaying)
                     {
-                        controllerDescription = p.controllers.Keyboard.name;
+                        controllerDescription = player.controllers.Keyboard.name;
                     }
                     // Panel index equals player id, so ids must stay below the panel count.
-                    this.m_playerPanel[p.id].DisplayShipSelection(p.descriptiveName, controllerDescription);
+                    this.m_playerPanel[player.id].DisplayShipSelection(player.descriptiveName, controllerDescription);
                 }
                 else
                 {
-                    this.m_playerPanel[p.id].DisplayReady();
+                    this.m_playerPanel[player.id].DisplayReady();
                 }
             }
             else
             {
-                this.m_playerPanel[p.id].DisplayPressStart();
+                this.m_playerPanel[player.id].DisplayPressStart();
             }
         }
     }
 
     public void OnValidate()
     {
-        if (this.OnComplete != null && this.m_rewiredPlayerIdCounter > 0 && this.m_playerReadyId.Count == this.m_rewiredPlayerIdCounter)
+        if (this.OnComplete != null && this.m_joinedPlayerCount > 0 && this.m_playerReadyId.Count == this.m_joinedPlayerCount)
         {
             // Pads are taken from the system player before handing off so it raises no more menu
             // input.
@@ -365,8 +365,8 @@ public class MenuPilotSelection : MonoBehaviour
             }
             ReInput.players.GetSystemPlayer().controllers.maps.SetAllMapsEnabled(false);
             // Restores the system player's regular menu maps in place of the join map.
-            ReInput.players.GetSystemPlayer().controllers.maps.SetMapsEnabled(true, 1);
-            ReInput.players.GetSystemPlayer().controllers.maps.SetMapsEnabled(true, 0);
+            ReInput.players.GetSystemPlayer().controllers.maps.SetMapsEnabled(true, RewiredMaps.Menu);
+            ReInput.players.GetSystemPlayer().controllers.maps.SetMapsEnabled(true, RewiredMaps.Default);
 
 
             ReInput.controllers.keyboardEnabled = true;
@@ -416,16 +416,16 @@ public class MenuPilotSelection : MonoBehaviour
     {
         if (activate)
         {
-            player.AddInputEventDelegate(this.OnPlayerNextShip, UpdateLoopType.Update, (InputActionEventType)3, 10);
+            player.AddInputEventDelegate(this.OnPlayerNextShip, UpdateLoopType.Update, InputActionEventType.ButtonJustReleased, RewiredActions.Horizontal);
             // Same action for next and previous; the event type value picks the direction.
-            player.AddInputEventDelegate(this.OnPlayerPreviousShip, UpdateLoopType.Update, (InputActionEventType)18, 10);
+            player.AddInputEventDelegate(this.OnPlayerPreviousShip, UpdateLoopType.Update, InputActionEventType.NegativeButtonJustReleased, RewiredActions.Horizontal);
         }
         else
         {
             // Removal must name the same action, update loop and event type the handlers were
             // added with.
-            player.RemoveInputEventDelegate(new Action<InputActionEventData>(this.OnPlayerNextShip), UpdateLoopType.Update, (InputActionEventType)3, 10);
-            player.RemoveInputEventDelegate(new Action<InputActionEventData>(this.OnPlayerPreviousShip), UpdateLoopType.Update, (InputActionEventType)18, 10);
+            player.RemoveInputEventDelegate(new Action<InputActionEventData>(this.OnPlayerNextShip), UpdateLoopType.Update, InputActionEventType.ButtonJustReleased, RewiredActions.Horizontal);
+            player.RemoveInputEventDelegate(new Action<InputActionEventData>(this.OnPlayerPreviousShip), UpdateLoopType.Update, InputActionEventType.NegativeButtonJustReleased, RewiredActions.Horizontal);
         }
     }
 }

@@ -30,13 +30,13 @@ public class MenuRaceCustomization : MonoBehaviour
         if (this.m_randomTrackOption.Value == 0 && this.m_randomTrackSelected)
         {
             this.m_randomTrackSelected = false;
-            // Option value 0 means no random track; the alternative submit text applies only then.
-            this.m_menuNavigation.SubmitTextAlternative = true;
+            // Option value 0 means no random track, which shows the main submit text.
+            this.m_menuNavigation.ShowMainSubmitText = true;
         }
         else if (this.m_randomTrackOption.Value == 1 && !this.m_randomTrackSelected)
         {
             this.m_randomTrackSelected = true;
-            this.m_menuNavigation.SubmitTextAlternative = false;
+            this.m_menuNavigation.ShowMainSubmitText = false;
         }
     }
 
@@ -45,7 +45,7 @@ public class MenuRaceCustomization : MonoBehaviour
         if (this.OnComplete != null)
         {
             // Any random track value other than 0 counts as selected.
-            this.OnComplete(this.m_lapCountOption.Value, this.m_numberOfCPUOption.Value, this.m_difficultyOption.Value, (this.m_randomTrackOption.Value == 0 ? false : true));
+            this.OnComplete(this.m_lapCountOption.Value, this.m_numberOfCPUOption.Value, this.m_difficultyOption.Value, this.m_randomTrackOption.Value != 0);
         }
     }
 }

@@ -110,22 +110,22 @@ public class MenuTrackSelection : MonoBehaviour
         if (EventSystem.current.currentSelectedGameObject != null)
         {
             // True when focus moved to a later item, which is further down the list.
-            bool isUp = this.m_selectedItemIndex < this.m_currentListItems.IndexOf(EventSystem.current.currentSelectedGameObject);
+            bool isMovingDown = this.m_selectedItemIndex < this.m_currentListItems.IndexOf(EventSystem.current.currentSelectedGameObject);
             this.m_selectedItemIndex = this.m_currentListItems.IndexOf(EventSystem.current.currentSelectedGameObject);
 
             if (EventSystem.current.currentSelectedGameObject != null)
             {
-                RectTransform rt = EventSystem.current.currentSelectedGameObject.GetComponent<RectTransform>();
+                RectTransform itemRect = EventSystem.current.currentSelectedGameObject.GetComponent<RectTransform>();
                 RectTransform scrollPanel = this.m_scrollView.GetComponent<RectTransform>();
                 RectTransform panel = this.m_listPanel.GetComponent<RectTransform>();
 
-                float itemHeightUnitPixel = rt.sizeDelta.y + this.m_listPanel.GetComponent<VerticalLayoutGroup>().spacing;
+                float itemHeightUnitPixel = itemRect.sizeDelta.y + this.m_listPanel.GetComponent<VerticalLayoutGroup>().spacing;
                 // Whole items visible at once; e.g. view 400, item 60 plus spacing 20 gives 5.
                 int pageItems = Mathf.FloorToInt(scrollPanel.sizeDelta.y / itemHeightUnitPixel);
 
-                if (isUp)
+                if (isMovingDown)
                 {
-                    if (Mathf.Abs(rt.anchoredPosition.y + panel.anchoredPosition.y) > scrollPanel.sizeDelta.y)
+                    if (Mathf.Abs(itemRect.anchoredPosition.y + panel.anchoredPosition.y) > scrollPanel.sizeDelta.y)
                     {
                         int newIndex = m_selectedItemIndex - pageItems;
                         // Scrolls so the focused item ends up on the last visible row.
@@ -134,7 +134,7 @@ public class MenuTrackSelection : MonoBehaviour
                 }
                 else
                 {
-                    if (rt.anchoredPosition.y + panel.anchoredPosition.y >= 0.0f)
+                    if (itemRect.anchoredPosition.y + panel.anchoredPosition.y >= 0.0f)
                     {
                         // Moving toward the top puts the focused item on the first visible row.
                         panel.anchoredPosition = new Vector2(panel.anchoredPosition.x, (this.m_selectedItemIndex) * itemHeightUnitPixel);
@@ -142,7 +142,7 @@ public class MenuTrackSelection : MonoBehaviour
                 }
             }
 
-            SaveFileObject.EResultCode loaded = this.TrackManager.LoadTrackMetadata(this.m_currentListItems[this.m_selectedItemIndex].name, this.m_isSelectedTrackBundled ? this.DefaultTracksBundle : null);
+            this.TrackManager.LoadTrackMetadata(this.m_currentListItems[this.m_selectedItemIndex].name, this.m_isSelectedTrackBundled ? this.DefaultTracksBundle : null);
             this.m_previewObject.BuildPreview(this.TrackManager.TrackMetadata);
             // Scaled length in thousands, truncated to tenths, e.g. scaled 12345 gives 12.3.
             float length = (int)(this.TrackManager.TrackMetadata.TrackLength * m_textUnitsAsset.WorldScaleFactor / 100.0f) / 10.0f;

@@ -167,7 +167,7 @@ public partial class TrackPreview : MonoBehaviour
         {
             // If numPoints is 0, 0 / 0 yields NaN and Mathf.Min returns 1, so the one sample lands
             // at the curve's end.
-            float                                ratio                  = Mathf.Min ( ( float ) i / ( float ) numPoints, 1.0f );
+            float                                ratio                  = Mathf.Min ( ( float ) i / numPoints, 1.0f );
 
             // Samples are stored in local space because the mesh vertices are relative to this
             // transform.
@@ -201,68 +201,68 @@ public partial class TrackPreview : MonoBehaviour
             m_trackingCamera.orthographicSize           = 0.1f;
 
             /* First make sure we can fit everything in that weird screen rectangle */
-            Vector2 fullScreenMin   = Vector2.zero;
-            Vector2 fullScreenMax   = Vector2.zero;
+            Vector2 screenExtent    = Vector2.zero;
+            Vector2 screenOrigin    = Vector2.zero;
             Vector2 fullScreenLandmark = Vector2.zero;
 
-            ComputeScreenBounds ( ref fullScreenMin, ref fullScreenMax, ref fullScreenLandmark );
+            ComputeScreenBounds ( ref screenExtent, ref screenOrigin, ref fullScreenLandmark );
             // Grows the orthographic size in 0.1 steps until the bounds fit the camera's pixel
             // size. It never ends if the bounds never fit.
-            while ( ( fullScreenMin.x > m_trackingCamera.pixelWidth ) || ( fullScreenMin.y > m_trackingCamera.pixelHeight ) )
+            while ( ( screenExtent.x > m_trackingCamera.pixelWidth ) || ( screenExtent.y > m_trackingCamera.pixelHeight ) )
             {
                 m_trackingCamera.orthographicSize += 0.1f;
-                ComputeScreenBounds ( ref fullScreenMin, ref fullScreenMax, ref fullScreenLandmark );
+                ComputeScreenBounds ( ref screenExtent, ref screenOrigin, ref fullScreenLandmark );
             }
 
             // Adds 10% margin after the fit.
             m_trackingCamera.orthographicSize *= 1.1f;
 
-            fullScreenMin   = Vector3.zero;
-            fullScreenMax   = Vector3.zero;
+            screenExtent    = Vector3.zero;
+            screenOrigin    = Vector3.zero;
             fullScreenLandmark = Vector3.zero;
 
-            ComputeScreenBounds ( ref fullScreenMin, ref fullScreenMax, ref fullScreenLandmark );
+            ComputeScreenBounds ( ref screenExtent, ref screenOrigin, ref fullScreenLandmark );
 
-            // Steps the camera sideways in 0.1 units until the right edge of the screen bounds
+            // Steps the camera sideways in 0.1 units until the left edge of the screen bounds
             // crosses 10 pixels. The else branch steps back one increment after overshooting.
-            if ( fullScreenMax.x < 10.0f )
+            if ( screenOrigin.x < 10.0f )
             {
-                while ( fullScreenMax.x < 10.0f )
+                while ( screenOrigin.x < 10.0f )
                 {
                     m_trackingCamera.transform.Translate ( Vector3.left * 0.1f, Space.Self );
 
-                    ComputeScreenBounds ( ref fullScreenMin, ref fullScreenMax, ref fullScreenLandmark );
+                    ComputeScreenBounds ( ref screenExtent, ref screenOrigin, ref fullScreenLandmark );
                 }
             }
             else
             {
-                while ( fullScreenMax.x > 10.0f )
+                while ( screenOrigin.x > 10.0f )
                 {
                     m_trackingCamera.transform.Translate ( -Vector3.left * 0.1f, Space.Self );
 
-                    ComputeScreenBounds ( ref fullScreenMin, ref fullScreenMax, ref fullScreenLandmark );
+                    ComputeScreenBounds ( ref screenExtent, ref screenOrigin, ref fullScreenLandmark );
                 }
 
                 m_trackingCamera.transform.Translate ( Vector3.left * 0.1f, Space.Self );
             }
 
             // Same stepping on the vertical axis.
-            if ( fullScreenMax.y < 10.0f )
+            if ( screenOrigin.y < 10.0f )
             {
-                while ( fullScreenMax.y < 10.0f )
+                while ( screenOrigin.y < 10.0f )
                 {
                     m_trackingCamera.transform.Translate ( -Vector3.up * 0.1f, Space.Self );
 
-                    ComputeScreenBounds ( ref fullScreenMin, ref fullScreenMax, ref fullScreenLandmark );
+                    ComputeScreenBounds ( ref screenExtent, ref screenOrigin, ref fullScreenLandmark );
                 }
             }
             else
             {
-                while ( fullScreenMax.y > 10.0f )
+                while ( screenOrigin.y > 10.0f )
                 {
                     m_trackingCamera.transform.Translate ( Vector3.up * 0.1f, Space.Self );
 
-                    ComputeScreenBounds ( ref fullScreenMin, ref fullScreenMax, ref fullScreenLandmark );
+                    ComputeScreenBounds ( ref screenExtent, ref screenOrigin, ref fullScreenLandmark );
                 }
 
                 m_trackingCamera.transform.Translate ( -Vector3.up * 0.1f, Space.Self );
@@ -310,7 +310,7 @@ public partial class TrackPreview : MonoBehaviour
         {
             // The line of the track shown before goes.
             Destroy ( m_finishLine );
-            GameObject                          finishLine              = Instantiate ( m_finishLinePrefab ) as GameObject;
+            GameObject                          finishLine              = Instantiate ( m_finishLinePrefab );
             m_finishLine                        = finishLine;
             
             finishLine.transform.parent         = this.transform;
@@ -362,7 +362,7 @@ public partial class TrackPreview : MonoBehaviour
                 break;
             }
 
-            GameObject                                      instance            = Instantiate ( prefab ) as GameObject;
+            GameObject                                      instance            = Instantiate ( prefab );
             instance.transform.parent                       = this.transform;
             instance.transform.position                     = m_bezier.GetPoint     ( 0.0f );
             instance.transform.LookAt                       ( instance.transform.position + m_bezier.GetDirection ( 0.0f ), m_bezier.GetNormal ( 0.0f ) );
@@ -434,7 +434,7 @@ public partial class TrackPreview : MonoBehaviour
                 /* Update rank */
                 if ( trackingData.Renderer.material.HasProperty ( "_ElementRank" ) )
                 {
-                    trackingData.Renderer.material.SetFloat ( "_ElementRank", ( float ) rank );
+                    trackingData.Renderer.material.SetFloat ( "_ElementRank", rank );
                 }
 
                 /* If tracking the player, also update the tracking camera */
@@ -515,7 +515,7 @@ public partial class TrackPreview : MonoBehaviour
         {
             center          += previewPoints [ i ];
         }
-        center              /= ( float ) previewPoints.Length;
+        center              /= previewPoints.Length;
 
         /* Do the trick */
         for ( int i = 0; i < previewPoints.Length; ++ i )
@@ -637,7 +637,7 @@ public partial class TrackPreview : MonoBehaviour
         int                                 numVertices         = numSampledPositions * numSectionVertices;
         float                               distance            = 0.0f;
         // V spans 0 to 1 around the ring: f = numFaces on the seam vertex gives exactly 1.
-        float                               verticalSize        = 1.0f / ( float ) numFaces;
+        float                               verticalSize        = 1.0f / numFaces;
 
         if ( numVertices == 0 )
         {
