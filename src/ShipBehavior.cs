@@ -205,7 +205,7 @@ public class ShipBehavior : StateMachine.StateBehaviour, GameObjectTracker.ITrac
 	/// Holds the direction of the last finish-line crossing: 1 forward, -1 backward, 0 not yet
 	/// crossed.
 	/// </summary>
-	private int m_startLineFlag = 0;
+	private int m_lastCrossingDirection = 0;
 	private int m_lapCount = 0;
 	public bool IsBoostUnlocked { get; set; }
 	private int m_boostCount = 0;
@@ -254,7 +254,7 @@ public class ShipBehavior : StateMachine.StateBehaviour, GameObjectTracker.ITrac
 	{
 		m_localVelocity		= Vector2.zero	;
 		m_driftRatio		= 0				;
-		m_startLineFlag		= 0				;
+		m_lastCrossingDirection		= 0				;
 		m_energy			= 1.0f			;
 		m_boostCount		= 0				;
 		m_userBoostCooldown	= false			;
@@ -264,7 +264,7 @@ public class ShipBehavior : StateMachine.StateBehaviour, GameObjectTracker.ITrac
 		m_trackHover.ObjectTracker = ObjectTracker;
 
 		// Instantiates a fresh animator under the pivot each time Init is entered.
-		m_animator = (ShipAnimator)Instantiate(m_animatorPrefab);
+		m_animator = Instantiate(m_animatorPrefab);
 		m_animator.transform.SetParent(m_pivot, false);
 		m_animator.HueRatio = HueRatio;
 		m_animator.IsProjectorEnabled = EnableProjector;
@@ -687,7 +687,7 @@ public class ShipBehavior : StateMachine.StateBehaviour, GameObjectTracker.ITrac
 
 			// A refill and event happen only on a forward crossing after a previous forward one,
 			// so the first crossing at the start gives nothing.
-			if (direction > 0 && m_startLineFlag > 0)
+			if (direction > 0 && m_lastCrossingDirection > 0)
 			{
 				if (StartLinePassed != null)
 				{
@@ -696,7 +696,7 @@ public class ShipBehavior : StateMachine.StateBehaviour, GameObjectTracker.ITrac
 
 				m_energy = Mathf.Min(1, m_energy + m_energyLapRefill);
 			}
-			m_startLineFlag = direction;
+			m_lastCrossingDirection = direction;
 		}
 	}
 }
