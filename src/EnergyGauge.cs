@@ -9,7 +9,7 @@ public class EnergyGauge : MonoBehaviour
     [Header("References")]
     [SerializeField] Image m_gaugeImage;
     [SerializeField] Image m_gaugeFeedbackImage;
-    int m_energyGaugeFeedbackFlag = 0;
+    int m_lossesOnDisplay = 0;
     bool m_isBoostUnlocked = false;
     float m_alarmRatio = 0f;
 
@@ -27,7 +27,7 @@ public class EnergyGauge : MonoBehaviour
 
     void Awake()
     {
-        m_energyGaugeFeedbackFlag = 0;
+        m_lossesOnDisplay = 0;
         // Starts at 0, so the first nonzero update always changes the bar and starts feedback.
         m_percentage = 0f;
     }
@@ -58,9 +58,9 @@ public class EnergyGauge : MonoBehaviour
             // Widens the feedback strip by the amount lost; e.g. going from 0.8 to 0.5 adds 0.3.
             m_gaugeFeedbackImage.rectTransform.localScale = new Vector3(m_gaugeFeedbackImage.rectTransform.localScale.x + diff, 1, 1);
             // Counts losses still on display so only the last one to expire starts the fade.
-            ++m_energyGaugeFeedbackFlag;
+            ++m_lossesOnDisplay;
             yield return new WaitForSeconds(m_gaugeFeedbackDisplayDuration);
-            --m_energyGaugeFeedbackFlag;
+            --m_lossesOnDisplay;
         }
         else
         {
@@ -68,7 +68,7 @@ public class EnergyGauge : MonoBehaviour
         }
 
         // A gain fades at once; a loss fades only when no other loss is still showing.
-        if (m_energyGaugeFeedbackFlag == 0 || diff > 0) // Don't start with every new event
+        if (m_lossesOnDisplay == 0 || diff > 0) // Don't start with every new event
             StartCoroutine("EnergyGaugeFeedbackFadeOut");
     }
 
