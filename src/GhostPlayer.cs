@@ -9,7 +9,7 @@ public class GhostPlayer : MonoBehaviour
     [SerializeField] Transform m_pivot;
     [SerializeField] Material m_material;
     [SerializeField] ShipDefinitionList m_shipDefinitionList;
-    int m_tickCounter = 0;
+    int m_snapshotIndex = 0;
     float m_timer = 0;
     bool m_isPlaying = false;
     bool m_isGhostLoaded = false;
@@ -32,7 +32,7 @@ public class GhostPlayer : MonoBehaviour
         {
             // Magenta marks the two snapshots currently being interpolated; the modulo makes the
             // last one pair with the first.
-            Gizmos.color = (i == m_tickCounter || i == (m_tickCounter + 1) % m_ghostData.PlayerSnapshots.Count)
+            Gizmos.color = (i == m_snapshotIndex || i == (m_snapshotIndex + 1) % m_ghostData.PlayerSnapshots.Count)
                 ? Color.magenta : Color.yellow;
             Gizmos.DrawSphere(s.position, 0.1f);
             Gizmos.DrawRay(s.position, (Quaternion.Euler(s.eulerAngles) * Vector3.forward));
@@ -85,25 +85,25 @@ public class GhostPlayer : MonoBehaviour
         {
             // Requires at least one snapshot, which StartPlaying ensures before setting
             // m_isPlaying.
-            GhostData.SGhostSnapshot prevSnapshot = m_ghostData.PlayerSnapshots[m_tickCounter];
-            GhostData.SGhostSnapshot nextSnapshot = m_ghostData.PlayerSnapshots[(m_tickCounter + 1) % m_ghostData.PlayerSnapshots.Count];
+            GhostData.SGhostSnapshot prevSnapshot = m_ghostData.PlayerSnapshots[m_snapshotIndex];
+            GhostData.SGhostSnapshot nextSnapshot = m_ghostData.PlayerSnapshots[(m_snapshotIndex + 1) % m_ghostData.PlayerSnapshots.Count];
             // The fraction of the way from prev to next; e.g. prev 1.0s, next 1.1s, timer 1.05s
             // gives 0.5. With a single snapshot both times match, and the ghost stays on it.
-            float timerBt = (nextSnapshot.time > prevSnapshot.time) ? (m_timer - prevSnapshot.time) / (nextSnapshot.time - prevSnapshot.time) : 0f;
-            transform.position = Vector3.Lerp(prevSnapshot.position, nextSnapshot.position, timerBt);
-            transform.rotation = Quaternion.Lerp(Quaternion.Euler(prevSnapshot.eulerAngles), Quaternion.Euler(nextSnapshot.eulerAngles), timerBt);
-            m_pivot.rotation = Quaternion.Lerp(Quaternion.Euler(prevSnapshot.pivotEulerAngles), Quaternion.Euler(nextSnapshot.pivotEulerAngles), timerBt);
+            float blend = (nextSnapshot.time > prevSnapshot.time) ? (m_timer - prevSnapshot.time) / (nextSnapshot.time - prevSnapshot.time) : 0f;
+            transform.position = Vector3.Lerp(prevSnapshot.position, nextSnapshot.position, blend);
+            transform.rotation = Quaternion.Lerp(Quaternion.Euler(prevSnapshot.eulerAngles), Quaternion.Euler(nextSnapshot.eulerAngles), blend);
+            m_pivot.rotation = Quaternion.Lerp(Quaternion.Euler(prevSnapshot.pivotEulerAngles), Quaternion.Euler(nextSnapshot.pivotEulerAngles), blend);
 
             m_timer += Time.fixedDeltaTime;
             // Moves on at most one snapshot per physics step, so snapshots spaced closer than
             // fixedDeltaTime make playback fall behind.
-            if (m_timer >= m_ghostData.PlayerSnapshots[(m_tickCounter + 1) % m_ghostData.PlayerSnapshots.Count].time)
-                ++m_tickCounter;
+            if (m_timer >= m_ghostData.PlayerSnapshots[(m_snapshotIndex + 1) % m_ghostData.PlayerSnapshots.Count].time)
+                ++m_snapshotIndex;
 
             // After the last pair the timer goes back to 0, so the ghost loops from the start.
-            if (m_tickCounter >= m_ghostData.PlayerSnapshots.Count)
+            if (m_snapshotIndex >= m_ghostData.PlayerSnapshots.Count)
             {
-                m_tickCounter = 0;
+                m_snapshotIndex = 0;
                 m_timer = 0;
             }
         }
@@ -114,7 +114,7 @@ public class GhostPlayer : MonoBehaviour
         if (m_ghostData.PlayerSnapshots.Count > 0)
         {
             m_isPlaying = true;
-            m_tickCounter = 0;
+            m_snapshotIndex = 0;
             m_timer = 0;
             m_pivot.gameObject.SetActive(true);
             Debug.Log("Ghost Player: START");
