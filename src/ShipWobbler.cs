@@ -40,32 +40,32 @@ public class ShipWobbler : MonoBehaviour
 
     private void Solve(float dt)
     {
-        float inv_dt = 1f / dt;
+        float invDt = 1f / dt;
 
         // Previous world position expressed in the current local frame, so parent movement shows
         // up as an offset; the multiplier scales or cancels it per axis.
-        Vector3 c_prevPosition = transform.InverseTransformPoint(m_prevPosition);
-        c_prevPosition = Vector3.Scale(c_prevPosition, m_linearAxisMultiplier);
+        Vector3 localPrevPosition = transform.InverseTransformPoint(m_prevPosition);
+        localPrevPosition = Vector3.Scale(localPrevPosition, m_linearAxisMultiplier);
 
         m_force += (
-            -(transform.localPosition + c_prevPosition) * 
+            -(transform.localPosition + localPrevPosition) * 
             Mathf.Clamp01(m_linearSpringConstant) *
-            inv_dt * inv_dt
+            invDt * invDt
             -
-            Mathf.Clamp01(m_linearDamping) * m_linearVelocity * inv_dt
+            Mathf.Clamp01(m_linearDamping) * m_linearVelocity * invDt
         );
 
         // Eulers from FromToRotation come in 0..360; wrapping them to -180..180 keeps 359° from
         // counting as a huge error.
-        Vector3 c_prevEulerAngles = ClampAngle180(Quaternion.FromToRotation(transform.InverseTransformDirection(m_prevUp), Vector3.up).eulerAngles);
-        Vector3 c_currentEulerAngles = ClampAngle180(transform.localEulerAngles);
+        Vector3 prevEulerAngles = ClampAngle180(Quaternion.FromToRotation(transform.InverseTransformDirection(m_prevUp), Vector3.up).eulerAngles);
+        Vector3 currentEulerAngles = ClampAngle180(transform.localEulerAngles);
 
         m_torque += (
-            -(c_currentEulerAngles - c_prevEulerAngles) * 
+            -(currentEulerAngles - prevEulerAngles) * 
             Mathf.Clamp01(m_angularSpringConstant) *
-            inv_dt * inv_dt
+            invDt * invDt
             -
-            Mathf.Clamp01(m_angularDamping) * m_angularVelocity * inv_dt
+            Mathf.Clamp01(m_angularDamping) * m_angularVelocity * invDt
         );
 
         // semi-implicit Euler
