@@ -177,36 +177,36 @@ public class ShipAnimator : MonoBehaviour
     private void Awake() {
         if (m_sparksParticleSystemPrefab != null) {                            // Initialize sparks at each side of the ship.
              if (m_sideTransformLeft != null) {
-                m_sparksLeft = Instantiate(m_sparksParticleSystemPrefab, m_sideTransformLeft.position, m_sideTransformLeft.rotation) as ParticleSystem;
+                m_sparksLeft = Instantiate(m_sparksParticleSystemPrefab, m_sideTransformLeft.position, m_sideTransformLeft.rotation);
                 m_sparksLeft.transform.parent = m_sideTransformLeft;
             }
 
             if (m_sideTransformRight != null) {
-                m_sparksRight = Instantiate(m_sparksParticleSystemPrefab, m_sideTransformRight.position, m_sideTransformRight.rotation) as ParticleSystem;
+                m_sparksRight = Instantiate(m_sparksParticleSystemPrefab, m_sideTransformRight.position, m_sideTransformRight.rotation);
                 m_sparksRight.transform.parent = m_sideTransformRight;
             }
         }
 
         if (m_driftParticleSystemPrefab != null && m_driftOriginTransform != null) { // Initialize drifting VFX.
-            m_drift = Instantiate(m_driftParticleSystemPrefab) as ParticleSystem;
+            m_drift = Instantiate(m_driftParticleSystemPrefab);
             m_drift.transform.SetParent(m_driftOriginTransform, false);
         }
 
         // The Count check also requires that the list exists. A null list throws here even when
         // the prefab is set.
         if (m_mainReactorPrefab != null && m_mainReactorTransform.Count > 0) foreach (Transform reactorTrans in m_mainReactorTransform) {               // Initialize reactors VFX.
-            ShipReactor reactor = Instantiate(m_mainReactorPrefab, reactorTrans.position, reactorTrans.rotation) as ShipReactor;
+            ShipReactor reactor = Instantiate(m_mainReactorPrefab, reactorTrans.position, reactorTrans.rotation);
             reactor.transform.parent = reactorTrans;
             m_reactors.Add(reactor);
         }
         if (m_extraReactorPrefab != null && m_extraReactorTransform.Count > 0) foreach (Transform reactorTrans in m_extraReactorTransform) {         // Initialize extra reactors VFX.
-            ShipReactor reactor = Instantiate(m_extraReactorPrefab, reactorTrans.position, reactorTrans.rotation) as ShipReactor;
+            ShipReactor reactor = Instantiate(m_extraReactorPrefab, reactorTrans.position, reactorTrans.rotation);
             reactor.transform.parent = reactorTrans;
             m_reactors.Add(reactor);
         }
 
         if (m_smokeParticleSystemPrefab != null && m_smokeOriginTransform != null) { // Initialize smoke.
-            m_smoke = Instantiate(m_smokeParticleSystemPrefab, m_smokeOriginTransform.position, m_smokeOriginTransform.rotation) as ParticleSystem;
+            m_smoke = Instantiate(m_smokeParticleSystemPrefab, m_smokeOriginTransform.position, m_smokeOriginTransform.rotation);
             m_smoke.transform.parent = m_smokeOriginTransform;
         }
 
@@ -315,7 +315,7 @@ public class ShipAnimator : MonoBehaviour
     private void DisplayCollisionSparks(int colliderIndex, Vector3 contactPoint, Vector3 contactNormal) {
         // There is one sparks instance per collider index, so repeated contacts with the same
         // collider move the existing effect instead of spawning another.
-        CollisionSparks cs = m_collisionSparks.Find((CollisionSparks csps) => { return csps.index == colliderIndex; }); // retrieve collision sparks from its id.
+        CollisionSparks cs = m_collisionSparks.Find((CollisionSparks sparks) => { return sparks.index == colliderIndex; }); // retrieve collision sparks from its id.
         if (cs == null) {     // collision sparks not yet present in scene.
             // The pool is static and shared by every ship. A pooled instance is reparented to this
             // ship before reuse.
@@ -327,7 +327,7 @@ public class ShipAnimator : MonoBehaviour
             } else {
                 // The id is set here and again below. Both the pooled and the new path must end
                 // with index, free and looping set the same way.
-                cs = new CollisionSparks(colliderIndex, Instantiate(m_sparksParticleSystemPrefab) as ParticleSystem);
+                cs = new CollisionSparks(colliderIndex, Instantiate(m_sparksParticleSystemPrefab));
                 cs.particleSystem.transform.parent = transform;
                 cs.particleSystem.name += "(CollisionSparksPool)";
             }
@@ -368,24 +368,24 @@ public class ShipAnimator : MonoBehaviour
     private IEnumerator DoBlink() {
         if (m_model != null && m_model.material.HasProperty("_WhiteFlashIntensity")) {
             m_model.material.SetFloat("_WhiteFlashIntensity", 0);
-            float timer1 = 0f;
+            float blinkTime = 0f;
             // A blink rate of 0 makes the beat infinite, so the inner loop never ends.
             float beat = 1f / m_collisionBlinkRate;
-            while (timer1 < m_collisionBlinkDuration) {
+            while (blinkTime < m_collisionBlinkDuration) {
                 float flashIntensity = 0;
-                float timer2 = 0f;
-                while (timer2 < beat) {
+                float beatTime = 0f;
+                while (beatTime < beat) {
                     // Lerping from the current value rather than from 0 makes each beat ease
                     // toward 1, so the rise is not linear in time.
-                    flashIntensity = Mathf.Lerp(m_model.material.GetFloat("_WhiteFlashIntensity"), 1, timer2 / beat);
+                    flashIntensity = Mathf.Lerp(m_model.material.GetFloat("_WhiteFlashIntensity"), 1, beatTime / beat);
                     m_model.material.SetFloat("_WhiteFlashIntensity", flashIntensity);
-                    timer2 += Time.deltaTime;
+                    beatTime += Time.deltaTime;
                     yield return null;
                 }
                 m_model.material.SetFloat("_WhiteFlashIntensity", 0);
-                // timer2 overshoots the beat by up to one frame, and that overshoot counts toward
+                // beatTime overshoots the beat by up to one frame, and that overshoot counts toward
                 // the total duration.
-                timer1 += timer2;
+                blinkTime += beatTime;
             }
         }
     }
