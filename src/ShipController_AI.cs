@@ -127,10 +127,10 @@ public class ShipController_AI : IShipController
                 // Averaging ship up and track normal gives a stable plane for comparing heading
                 // with track direction on banked or curved sections.
                 Vector3 mix = Vector3.Lerp(transform.up, m_targetTrackData.TrackNormal, 0.5f);
-                float relative_angle = Utils.VectorHelper.SignedAngle(Vector3.ProjectOnPlane(transform.forward, mix), Vector3.ProjectOnPlane(m_targetTrackData.TrackDirection, mix), mix);
+                float relativeAngle = Utils.VectorHelper.SignedAngle(Vector3.ProjectOnPlane(transform.forward, mix), Vector3.ProjectOnPlane(m_targetTrackData.TrackDirection, mix), mix);
                 // 1 when aligned with the track, 0 when perpendicular; |cos| also gives 1 when
                 // facing backwards.
-                turningInfluence = Mathf.Abs(Mathf.Cos(relative_angle * Mathf.Deg2Rad));
+                turningInfluence = Mathf.Abs(Mathf.Cos(relativeAngle * Mathf.Deg2Rad));
 
                 // Straighter sections look further ahead, e.g. influence 0.5 with defaults 15..20
                 // gives offset 18 (17.5 rounded).
@@ -138,36 +138,36 @@ public class ShipController_AI : IShipController
             }
 
             // If the tracker call fails, the previous target is reused.
-            Vector3 target_direction = m_targetTrackData.TrackProjection - transform.position;
-            float target_angle =  Utils.VectorHelper.SignedAngle(transform.forward, target_direction, transform.up);
-            float target_distance = target_direction.magnitude;
+            Vector3 targetDirection = m_targetTrackData.TrackProjection - transform.position;
+            float targetAngle =  Utils.VectorHelper.SignedAngle(transform.forward, targetDirection, transform.up);
+            float targetDistance = targetDirection.magnitude;
 
             // E.g. Medium with influence 0: Lerp(0.5,1,0)·0.9 = 0.45 throttle; straight: 0.9.
-            float accel_value = Mathf.Lerp(m_currentDifficulty.accelInTurnRatio, 1f, turningInfluence) * m_currentDifficulty.speedMaxRatio;
-            if (Mathf.Abs(target_angle) > m_targetAngle)
+            float throttle = Mathf.Lerp(m_currentDifficulty.accelInTurnRatio, 1f, turningInfluence) * m_currentDifficulty.speedMaxRatio;
+            if (Mathf.Abs(targetAngle) > m_targetAngle)
             {
-                // time_bound is the seconds to reach the target point; time_target_angle is the
+                // timeToTarget is the seconds to reach the target point; timeToTurn is the
                 // seconds to rotate to within m_targetAngle. 666 is a large sentinel used when the
                 // ship is not moving or not rotating.
-                float time_bound = m_shipBehavior.WorldVelocity.magnitude > 0f ? target_distance / m_shipBehavior.WorldVelocity.magnitude : 666f;
-                float time_target_angle = Mathf.Abs(m_shipBehavior.AngularVelocity) > 0f ? Mathf.Abs((Mathf.Abs(target_angle) - m_targetAngle) / m_shipBehavior.AngularVelocity) : 666f;
-                float turn_value = 0f;
+                float timeToTarget = m_shipBehavior.WorldVelocity.magnitude > 0f ? targetDistance / m_shipBehavior.WorldVelocity.magnitude : 666f;
+                float timeToTurn = Mathf.Abs(m_shipBehavior.AngularVelocity) > 0f ? Mathf.Abs((Mathf.Abs(targetAngle) - m_targetAngle) / m_shipBehavior.AngularVelocity) : 666f;
+                float turnValue = 0f;
 
-                if (time_bound > 0)
+                if (timeToTarget > 0)
                 {
                     // E.g. 0.3s to turn, 0.6s to reach the target gives a turn of 0.5 in the sign
                     // of the angle; clamped to full turn once turning would take longer than
                     // reaching.
-                    turn_value = Mathf.Clamp01(time_target_angle / time_bound) * Mathf.Sign(target_angle);
+                    turnValue = Mathf.Clamp01(timeToTurn / timeToTarget) * Mathf.Sign(targetAngle);
 
-                    Turn_Set(turn_value);
-                    Slide_Set(turn_value);
+                    Turn_Set(turnValue);
+                    Slide_Set(turnValue);
                 }
 
                 // Slow down only when the turn cannot finish before the target is reached and the
                 // ship is already turning at least as hard as the straightness measure. The first
                 // frame drops the throttle, a later frame starts braking.
-                if (time_target_angle > time_bound && Mathf.Abs(m_shipBehavior.TurnRatio) >= turningInfluence)
+                if (timeToTurn > timeToTarget && Mathf.Abs(m_shipBehavior.TurnRatio) >= turningInfluence)
                 {
                     if (IsAccelerating)
                     {
@@ -186,13 +186,13 @@ public class ShipController_AI : IShipController
                     }
                     if (!IsAccelerating)
                     {
-                        Accel_Set(accel_value);
+                        Accel_Set(throttle);
                     }
                 }
             }
             else
             {
-                Accel_Set(accel_value);
+                Accel_Set(throttle);
                 Brake_Stop();
                 Turn_Stop();
                 Slide_Stop();
