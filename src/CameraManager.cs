@@ -122,8 +122,8 @@ public class CameraManager : MonoBehaviour
 		m_cameras[ECameraType.Close] = close;
 
 		// The gameplay camera is not parented under this manager, unlike the others.
-		var bundle = Instantiate<CameraGameplay>(m_cameraGameplayPrefab);
-		m_cameras[ECameraType.Gameplay] = bundle;
+		var gameplay = Instantiate<CameraGameplay>(m_cameraGameplayPrefab);
+		m_cameras[ECameraType.Gameplay] = gameplay;
 
 		var intro = Instantiate<CameraIntro>(m_cameraIntroPrefab);
 		intro.transform.parent = transform;

@@ -9,7 +9,7 @@ public class CameraMarketing : ICameraCustom
 {
     public CameraManager CameraManager { private get; set; }
 
-    private const float m_defaultFixedDeltaTime = 0.02f;
+    private const float k_defaultFixedDeltaTime = 0.02f;
 
     private const int k_actionMoveX = 13;
     private const int k_actionMoveZ = 14;
@@ -190,7 +190,7 @@ public class CameraMarketing : ICameraCustom
         Time.timeScale = Mathf.Clamp(Time.timeScale + input * Time.unscaledDeltaTime, 0.00001f, 1.0f);
         // Physics step shrinks with time scale so slow motion stays smooth. Example: timeScale
         // 0.25 gives 0.005.
-        Time.fixedDeltaTime = m_defaultFixedDeltaTime * Time.timeScale;
+        Time.fixedDeltaTime = k_defaultFixedDeltaTime * Time.timeScale;
     }
 
     private void UpdateFocal(InputActionEventData inputData)
@@ -298,7 +298,7 @@ public class CameraMarketing : ICameraCustom
         input.RemoveInputEventDelegate(Pitch, UpdateLoopType.Update, k_actionPitch);
 
         // Restores normal time on exit, since changes made here are global.
-        Time.fixedDeltaTime = m_defaultFixedDeltaTime;
+        Time.fixedDeltaTime = k_defaultFixedDeltaTime;
         Time.timeScale = 1.0f;
 
         if(m_hudCanvas != null)
