@@ -13,9 +13,9 @@ public class ShipReactor : MonoBehaviour {
 	[SerializeField] private GameObject m_TrailBoostComponent;
 	[SerializeField] [Range(0.0f, 1.0f)] private float m_FlameSmoothness = 0.1f; 
 
-	private TrailRenderer m_TrailRenderer;
+	private TrailRenderer m_boostTrailRenderer;
 
-	private float m_TrailDuration;
+	private float m_boostTrailDuration;
 
 	private Material m_FlameMaterial;
 	private Vector3 m_FlameScale;
@@ -41,9 +41,9 @@ public class ShipReactor : MonoBehaviour {
 
 		if (m_TrailBoostComponent) {
 			m_TrailBoostComponent.SetActive (false);
-			m_TrailRenderer = m_TrailBoostComponent.GetComponent<TrailRenderer> ();
+			m_boostTrailRenderer = m_TrailBoostComponent.GetComponent<TrailRenderer> ();
 			// The authored trail time is the maximum; Update only shortens it.
-			m_TrailDuration = m_TrailRenderer.time;
+			m_boostTrailDuration = m_boostTrailRenderer.time;
 		}
 
 		m_isBoosting = false;
@@ -66,8 +66,8 @@ public class ShipReactor : MonoBehaviour {
 
 		// The trail appears only above a speed ratio of 0.8. At 0.9 it gets a tenth of the stored
 		// time, and at 1.0 a fifth.
-		if(m_TrailRenderer)
-			m_TrailRenderer.time = Mathf.Lerp (0.0f, m_TrailDuration, Mathf.Clamp01(SpeedRatio - 0.8f));
+		if(m_boostTrailRenderer)
+			m_boostTrailRenderer.time = Mathf.Lerp (0.0f, m_boostTrailDuration, Mathf.Clamp01(SpeedRatio - 0.8f));
 	}
 
 	public float ThrustRatio { private get; set;  }
