@@ -61,8 +61,7 @@ public static class Ui
 
     public static Canvas Canvas(string name)
     {
-        Canvas canvas = Object(name, null).AddComponent<Canvas>();
-        return canvas;
+        return Object(name, null).AddComponent<Canvas>();
     }
 
     // With the input module that moves the selection and submits with the pad or the keyboard.

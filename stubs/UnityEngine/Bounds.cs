@@ -110,8 +110,7 @@ namespace UnityEngine
 
         public override string ToString()
         {
-            CultureInfo culture = CultureInfo.InvariantCulture;
-            return string.Format(culture, "Center: {0}, Extents: {1}", m_Center.ToString("F2"), m_Extents.ToString("F2"));
+            return string.Format(CultureInfo.InvariantCulture, "Center: {0}, Extents: {1}", m_Center.ToString("F2"), m_Extents.ToString("F2"));
         }
     }
 }

@@ -36,8 +36,7 @@ namespace UnityEngine
         // A float in [minInclusive, maxInclusive].
         public static float Range(float minInclusive, float maxInclusive)
         {
-            float t = value;
-            return minInclusive + (maxInclusive - minInclusive) * t;
+            return minInclusive + (maxInclusive - minInclusive) * value;
         }
 
         // An int in [minInclusive, maxExclusive); min when the two are equal, and in

@@ -101,8 +101,7 @@ namespace UnityEngine
 
         public override string ToString()
         {
-            CultureInfo culture = CultureInfo.InvariantCulture;
-            return string.Format(culture, "(x:{0:F2}, y:{1:F2}, width:{2:F2}, height:{3:F2})", x, y, width, height);
+            return string.Format(CultureInfo.InvariantCulture, "(x:{0:F2}, y:{1:F2}, width:{2:F2}, height:{3:F2})", x, y, width, height);
         }
     }
 }
