@@ -8,7 +8,7 @@ using UnityEngine.UI;
 /// The track editor's objects, built in code: the TrackEditor prefab that SceneDirector instantiates,
 /// with its camera, grid plane, spline and its selectables, canvas (tool bar, preset browser, options,
 /// camera and help panels), tool groups with their tools and buttons, validator, decorator and preset
-/// database. The plainest content that lets every editor job run, with only the serialized values the
+/// database. The plainest content that lets every part of the editor run, with only the serialized values the
 /// code reads. The instance is then given a started TrackManager (Tracks.TrackManager) and a
 /// SceneDirector; its message boxes go through the UiManager of Dialogs.Build.
 /// </summary>
@@ -386,11 +386,11 @@ public static class Editor
     // A box centred on its origin, for the bounds of its renderer.
     private static Mesh Box(Vector3 size)
     {
-        Vector3 h = size * 0.5f;
+        Vector3 half = size * 0.5f;
         Mesh mesh = new Mesh();
         Vector3[] vertices = new Vector3[8];
         for (int corner = 0; corner < 8; ++corner)
-            vertices[corner] = new Vector3((corner & 1) != 0 ? h.x : -h.x, (corner & 2) != 0 ? h.y : -h.y, (corner & 4) != 0 ? h.z : -h.z);
+            vertices[corner] = new Vector3((corner & 1) != 0 ? half.x : -half.x, (corner & 2) != 0 ? half.y : -half.y, (corner & 4) != 0 ? half.z : -half.z);
         mesh.vertices = vertices;
         mesh.triangles = new[]
         {

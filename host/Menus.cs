@@ -234,16 +234,16 @@ public static class Menus
     private static MenuOptionList_ShipDefinition ShipOption(Transform parent, ShipDefinitionList ships)
     {
         MenuOptionList_ShipDefinition option = Ui.Object("Ship", parent).AddComponent<MenuOptionList_ShipDefinition>();
-        Transform t = option.transform;
+        Transform optionTransform = option.transform;
         Inspector.Set(option, "m_options", ships);
         Inspector.Set(option, "m_defaultOptionIndex", 0);
-        Inspector.Set(option, "m_shipNameText", new List<Text> { Ui.Text("Name", t) });
-        Inspector.Set(option, "m_shipIcon", new List<Image> { Ui.Image("Icon", t) });
-        Inspector.Set(option, "m_shipPreview", new List<Image> { Ui.Image("Preview", t) });
-        Inspector.Set(option, "m_shipSpeedGauge", Gauge("Speed", t));
-        Inspector.Set(option, "m_shipAccelGauge", Gauge("Accel", t));
-        Inspector.Set(option, "m_shipBodyGauge", Gauge("Body", t));
-        Inspector.Set(option, "m_shipGripGauge", Gauge("Grip", t));
+        Inspector.Set(option, "m_shipNameText", new List<Text> { Ui.Text("Name", optionTransform) });
+        Inspector.Set(option, "m_shipIcon", new List<Image> { Ui.Image("Icon", optionTransform) });
+        Inspector.Set(option, "m_shipPreview", new List<Image> { Ui.Image("Preview", optionTransform) });
+        Inspector.Set(option, "m_shipSpeedGauge", Gauge("Speed", optionTransform));
+        Inspector.Set(option, "m_shipAccelGauge", Gauge("Accel", optionTransform));
+        Inspector.Set(option, "m_shipBodyGauge", Gauge("Body", optionTransform));
+        Inspector.Set(option, "m_shipGripGauge", Gauge("Grip", optionTransform));
         return option;
     }
 
@@ -264,19 +264,19 @@ public static class Menus
     {
         MenuOptionList_Text option = Ui.Object(name, parent).AddComponent<MenuOptionList_Text>();
         Inspector.Set(page, field, option);
-        Transform t = option.transform;
+        Transform optionTransform = option.transform;
         object[][] entries = new object[values.Length][];
         for (int i = 0; i < values.Length; ++i)
             entries[i] = new object[] { "value", values[i], "text", texts[i] };
         Inspector.SetList(option, "m_options", entries);
         Inspector.Set(option, "m_defaultOptionIndex", defaultIndex);
-        Inspector.Set(option, "m_valueText", Ui.Text("Value", t));
-        Selectable item = Ui.Object("Item", t).AddComponent<Selectable>();
+        Inspector.Set(option, "m_valueText", Ui.Text("Value", optionTransform));
+        Selectable item = Ui.Object("Item", optionTransform).AddComponent<Selectable>();
         Inspector.Set(option, "m_selectableItem", item);
-        Button minus = Ui.Button("Minus", t, "-");
+        Button minus = Ui.Button("Minus", optionTransform, "-");
         minus.onClick.AddPersistentListener(option.Previous);
         OnUpdateSelected(minus, option.Previous);
-        Button plus = Ui.Button("Plus", t, "+");
+        Button plus = Ui.Button("Plus", optionTransform, "+");
         plus.onClick.AddPersistentListener(option.Next);
         OnUpdateSelected(plus, option.Next);
         Inspector.Set(option, "m_minusButton", minus);
