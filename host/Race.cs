@@ -5,7 +5,7 @@ using UnityEngine.UI;
 /// <summary>
 /// The race's objects, built in code: the RaceManager prefab with the camera manager and its cameras,
 /// the HUD with its minimap, and the ghost; and per ship definition the ship and its model. The
-/// plainest content that lets the race jobs run, with only the serialized values the code reads.
+/// plainest content that lets the race run, with only the serialized values the code reads.
 /// </summary>
 public static class Race
 {

@@ -5,7 +5,7 @@ using UnityEngine;
 /// The track's objects, built in code: the TrackManager with its prefabs (spline, track and its
 /// sections, decorator with its rule groups and ornaments, environment with terrain, metadata), and
 /// the preview prefab the menus and the HUD show a track with. The plainest content that lets the
-/// generation, decoration and preview jobs run, with only the serialized values the code reads.
+/// generation, decoration and preview run, with only the serialized values the code reads.
 /// Ornaments and terrain objects are registered in Resources, where saved tracks find them again.
 /// </summary>
 public static class Tracks

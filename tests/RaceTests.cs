@@ -10,7 +10,7 @@ using Xunit;
 using Object = UnityEngine.Object;
 
 /// <summary>
-/// The race jobs through RaceManager, built by the host and set up as the scene director does, on a
+/// The race through RaceManager, built by the host and set up as the scene director does, on a
 /// small generated loop with a boost pad.
 /// </summary>
 public class RaceTests : EngineTest

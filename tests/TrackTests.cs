@@ -7,7 +7,7 @@ using UnityEngine;
 using Xunit;
 
 /// <summary>
-/// The track jobs through TrackManager, as the host builds it: generation, save and load, the
+/// The tracks through TrackManager, as the host builds it: generation, save and load, the
 /// environment, decoration, the preview, and the procedural data the race reads.
 /// </summary>
 public class TrackTests : EngineTest
