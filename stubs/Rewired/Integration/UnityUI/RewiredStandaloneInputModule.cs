@@ -14,9 +14,9 @@ namespace Rewired.Integration.UnityUI
         private const float MoveThreshold = 0.5f;
 
         // The Menu category's actions.
-        [SerializeField] private int m_horizontalAction = 10;
-        [SerializeField] private int m_verticalAction = 9;
-        [SerializeField] private int m_submitAction = 11;
+        [SerializeField] private int m_horizontalAction = RewiredActions.Horizontal;
+        [SerializeField] private int m_verticalAction = RewiredActions.Vertical;
+        [SerializeField] private int m_submitAction = RewiredActions.Submit;
 
         private readonly Dictionary<int, Vector2> m_lastMoves = new Dictionary<int, Vector2>();
 
