@@ -2,8 +2,8 @@
 // the mouse, can't be had here). The host says which object the pointer is over; Hover sends pointer
 // exit and enter, Click sends enter, down, up and click as the engine's input module does, and
 // EventSystem.RaycastAll reports that object. As in the engine, the pointer reaches an object only if it
-// is active in the running scene and no CanvasGroup above it has blocksRaycasts off (the game turns it
-// off while a pad or the keyboard is in use, MenuInputHandler.cs:61, :174); otherwise it is over nothing.
+// is active in the running scene and no CanvasGroup above it has blocksRaycasts off (MenuInputHandler turns
+// it off while a pad or the keyboard is in use); otherwise it is over nothing.
 using System.Collections.Generic;
 
 namespace UnityEngine.EventSystems
