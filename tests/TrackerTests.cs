@@ -41,7 +41,7 @@ public class TrackerTests : EngineTest
         for (int frames = 0; m_manager.IsGeneratingTrack && frames < 2000; frames++)
             EngineHost.Step();
         Assert.False(m_manager.IsGeneratingTrack);
-        Time.fixedDeltaTime = 1.0f / 60.0f;
+        Time.fixedDeltaTime = EngineHost.FrameDeltaTime;
 
         m_tracker = new GameObject("Tracker").AddComponent<GameObjectTracker>();
         m_tracker.TrackManager = m_manager;
